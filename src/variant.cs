@@ -1,0 +1,39 @@
+using Newtonsoft.Json;
+using System;
+
+namespace Finch
+{
+    /// <summary>
+    /// A project variant; Archived is null when the field is absent.
+    /// </summary>
+    public class Variant
+    {
+        [JsonProperty("id")]
+        public string Id { get; set; }
+
+        [JsonProperty("name")]
+        public string Name { get; set; }
+
+        [JsonProperty("archived")]
+        public bool? Archived { get; set; }
+
+        /// <summary>
+        /// Equality uses Id and Name, so renaming a variant makes it unequal; Archived is ignored.
+        /// </summary>
+        public override bool Equals(Object obj)
+        {
+            if (!(obj is Variant))
+            {
+                return false;
+            }
+            var computeObj = obj as Variant;
+            return computeObj.Id == Id &&
+                computeObj.Name == Name;
+        }
+
+        public override int GetHashCode()
+        {
+            return HashCode.Combine(Id, Name);
+        }
+    }
+}
