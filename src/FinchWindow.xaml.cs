@@ -17,7 +17,6 @@ using ComboBox = System.Windows.Controls.ComboBox;
 using System.Timers;
 using Element = Autodesk.Revit.DB.Element;
 using Units = Autodesk.Revit.DB.DisplayUnit;
-using Finch.PlanTemplateImport;
 using CheckBox = System.Windows.Controls.CheckBox;
 using Image = System.Windows.Controls.Image;
 
