@@ -1,7 +1,7 @@
 using Autodesk.Revit.DB;
 using Finch.Geometry;
 using Finch.Properties;
-using NewtonsoftHelpers;
+using Settings = Finch.Properties.Settings;
 using Newtonsoft.Json.Linq;
 using System;
 using System.Collections.Generic;
@@ -14,7 +14,6 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Navigation;
 using System.Windows.Threading;
-using static Finch.Import.JsonHelper;
 
 namespace Finch
 {
@@ -576,7 +575,7 @@ namespace Finch
         {
             if (FinchWindow.enableExportOptionsCheck && !AuthHelper.HasExportOptionsAccess())
             {
-                var win = new MessageDialogWithLink(
+                var upgradeDialog = new MessageDialogWithLink(
                     "To access this feature, please upgrade to Finch Standard. ",
                     "View pricing here",
                     "https://pricing.vendor.example/enterprise_pricing",
@@ -585,7 +584,7 @@ namespace Finch
                 {
                     Owner = this
                 };
-                win.ShowDialog();
+                upgradeDialog.ShowDialog();
 
                 return;
             }
@@ -838,7 +837,7 @@ namespace Finch
                 // Example with five steps and stepIndex 2: steps 0-1 are Completed, step 2 is
                 // Active, steps 3-4 are Pending, and the bar shows 2 of 5.
                 var newStatus = i < stepIndex ? ImportStepStatus.Completed
-                              : i == stepIndex ? ImportStepStatus.Active
+                              : i == stepIndex ? ImportStepStatus.InProgress
                               : ImportStepStatus.Pending;
                 // Assigned only on a real change, to avoid needless change notifications to the
                 // tree.

@@ -1,4 +1,3 @@
-using ARUI;
 using Autodesk.Revit.DB;
 using System;
 using System.Collections.Generic;

@@ -1,7 +1,7 @@
-using ACSmartSetup;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 using Finch.Properties;
+using Settings = Finch.Properties.Settings;
 using Finch.Revit;
 using Newtonsoft.Json;
 using Sentry;

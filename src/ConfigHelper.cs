@@ -45,6 +45,17 @@ namespace Finch
 			{ "SegmentWriteKey", "<SEGMENT_WRITE_KEY>" }
 		};
 
+		// The server stand-in (stubs/FinchServer) on this machine.
+		private static readonly IDictionary<string, string> localSettings = new Dictionary<string, string>
+		{
+			{ "ApiBaseUrl", "localhost:5443" },
+			{ "AppBaseUrl", "localhost:5443" },
+			{ "AuthBaseUrl", "localhost:5443" },
+			{ "AuthUserPoolId", "local" },
+			{ "AuthClientId", "finch-local" },
+			{ "SegmentWriteKey", "local" }
+		};
+
 		public static string GetEnvironmentName()
 		{
 			return Properties.Settings.Default.Environment;
@@ -55,7 +66,7 @@ namespace Finch
 			var environment = GetEnvironmentName();
 			IDictionary<string, string> settings;
 
-			// The environment name must match one of these three strings exactly (case-sensitive);
+			// The environment name must match one of these four strings exactly (case-sensitive);
 			// any other value, including null or empty, throws rather than falling back to a
 			// default.
 			switch(environment)
@@ -68,6 +79,9 @@ namespace Finch
 					break;
 				case "unstable":
 					settings = unstableSettings;
+					break;
+				case "local":
+					settings = localSettings;
 					break;
 				default:
 					throw new Exception("Unknown environment: " + environment);

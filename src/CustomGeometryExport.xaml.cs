@@ -6,8 +6,6 @@ using System.Collections.Generic;
 using System.Windows.Media;
 using System.ComponentModel;
 using System.Windows.Interop;
-using Finch.Forma;
-using Forma.Elements;
 using Autodesk.Revit.DB.Structure;
 
 namespace Finch

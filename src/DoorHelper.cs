@@ -68,7 +68,7 @@ namespace Finch
       return 800;
     }
 
-    public static Wall FindWall(Autodesk.Revit.DB.XYZ location, IEnumerable<Wall> levelWalls)
+    public static Autodesk.Revit.DB.Wall FindWall(Autodesk.Revit.DB.XYZ location, IEnumerable<Autodesk.Revit.DB.Wall> levelWalls)
     {
       var dict = new Dictionary<int, IntersectionResult>();
       // The index advances for walls without a location curve too, so the keys stay aligned with
@@ -91,12 +91,12 @@ namespace Finch
       return wallArray[result.Key];
     }
 
-    public static Wall FindClosestWall(XYZ xyz, List<Wall> walls)
+    public static Autodesk.Revit.DB.Wall FindClosestWall(XYZ xyz, List<Autodesk.Revit.DB.Wall> walls)
     {
       double minDist = double.MaxValue;
-      Wall nearestWall = null;
+      Autodesk.Revit.DB.Wall nearestWall = null;
 
-      foreach (Wall wall in walls)
+      foreach (Autodesk.Revit.DB.Wall wall in walls)
       {
         LocationCurve lc = wall.Location as LocationCurve;
         if (lc != null)
@@ -118,7 +118,7 @@ namespace Finch
       return nearestWall;
     }
 
-    public static FamilyInstance PlaceDoor(Document document, Transition transition, double doorWidth, FamilySymbol doorSymbol, Wall wall, Level wallLevel, XYZ location, ImportTimer timer = null)
+    public static FamilyInstance PlaceDoor(Document document, Transition transition, double doorWidth, FamilySymbol doorSymbol, Autodesk.Revit.DB.Wall wall, Level wallLevel, XYZ location, ImportTimer timer = null)
     {
       if (!doorSymbol.IsActive)
       {

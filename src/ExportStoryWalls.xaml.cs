@@ -17,12 +17,12 @@ namespace Finch
     {
 
         private Document Doc { get; set; }
-        private List<Wall> StoryWalls { get; set; }
+        private List<Autodesk.Revit.DB.Wall> StoryWalls { get; set; }
         private List<Story> Stories { get; set; }
 
         private int updateCount;
 
-        public ExportStoryWalls(Document document, List<Wall> storyWalls, List<Story> stories)
+        public ExportStoryWalls(Document document, List<Autodesk.Revit.DB.Wall> storyWalls, List<Story> stories)
         {
             InitializeComponent();
             Doc = document;

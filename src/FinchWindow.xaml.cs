@@ -1631,7 +1631,7 @@ namespace Finch
             var selectedElementIds = uiDoc.Selection.GetElementIds();
             // Only walls in the selection are kept; other selected elements are dropped without
             // notice.
-            List<Wall> selectedWalls = selectedElementIds.Select(id => document.GetElement(id)).OfType<Wall>().ToList();
+            List<Autodesk.Revit.DB.Wall> selectedWalls = selectedElementIds.Select(id => document.GetElement(id)).OfType<Autodesk.Revit.DB.Wall>().ToList();
 
             var stories = await Download.DownloadStories(SelectedVariant);
 

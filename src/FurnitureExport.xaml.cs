@@ -5,8 +5,6 @@ using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using System.Windows.Media;
 using System.Windows.Interop;
-using Finch.Forma;
-using Forma.Elements;
 using Autodesk.Revit.DB.Structure;
 
 namespace Finch

@@ -27,7 +27,7 @@ namespace Finch
             // Every transaction made while generating runs inside this group, so a thrown
             // exception rolls the whole plan back at once, and success merges it into a single
             // undo step.
-            using (TransactionGroup transGroup = new TransactionGroup(FinchWindow.document, "Generate Plan"))
+            using (TransactionGroup transGroup = new TransactionGroup(GeneratePlanImport.Instance.Doc, "Generate Plan"))
             {
                 transGroup.Start();
                 try
@@ -54,7 +54,7 @@ namespace Finch
         void CreateUnit(GeneratePlanResult genereatedPlanResult)
         {
             var level1 = GeneratePlanImport.Instance.ActiveLevel;
-            Document doc = FinchWindow.document;
+            Document doc = GeneratePlanImport.Instance.Doc;
             List<Element> unitWallElements = new List<Element>();
 
             using (Transaction tx = new Transaction(doc))
@@ -264,11 +264,11 @@ namespace Finch
         void CreateUnitDoors(List<Element> unitWallElements, PlanTemplate planTemplate, Document document, Level wallLevel)
         {
             // Boundary walls + generated unit walls = all walls for snap the doors  on
-            List<Wall> boundsAndUnitWalls = new List<Wall>();
+            List<Autodesk.Revit.DB.Wall> boundsAndUnitWalls = new List<Autodesk.Revit.DB.Wall>();
 
             foreach (var item in unitWallElements)
             {
-                if (item is Wall wall)
+                if (item is Autodesk.Revit.DB.Wall wall)
                 {
                     boundsAndUnitWalls.Add(wall);
                 }
@@ -277,10 +277,10 @@ namespace Finch
             boundsAndUnitWalls.AddRange(GeneratePlanImport.boundaryWalls);
 
             //Entrance Walls from current GP window = walls for entrance placing
-            List<Wall> entranceWalls = new List<Wall>();
+            List<Autodesk.Revit.DB.Wall> entranceWalls = new List<Autodesk.Revit.DB.Wall>();
             foreach (var entranceId in GeneratePlanImport.Instance.EntranceWalls)
             {
-                if (document.GetElement(entranceId) is Wall entranceWall)
+                if (document.GetElement(entranceId) is Autodesk.Revit.DB.Wall entranceWall)
                 {
                     entranceWalls.Add(entranceWall);
                 }
@@ -288,7 +288,7 @@ namespace Finch
 
             // Union removes an entrance wall that is already a boundary wall, so each wall is
             // tested only once when looking for the nearest wall.
-            List<Wall> allWalls = boundsAndUnitWalls.Union(entranceWalls).ToList();
+            List<Autodesk.Revit.DB.Wall> allWalls = boundsAndUnitWalls.Union(entranceWalls).ToList();
 
             foreach (Transition transition in planTemplate.Transitions)
             {
@@ -305,7 +305,7 @@ namespace Finch
                     // door sits on the active level.
                     var point = new XYZ(pointInput.X, pointInput.Y, wallLevel.ProjectElevation);
                     
-                    Wall wallForDoor = DoorHelper.FindClosestWall(point, allWalls);
+                    Autodesk.Revit.DB.Wall wallForDoor = DoorHelper.FindClosestWall(point, allWalls);
                     var finalDoor = DoorHelper.PlaceDoor(document, transition, effectiveWidth, doorFamilySymbol, wallForDoor, wallLevel, point, null);
 
                     if (finalDoor.IsValidObject)
@@ -329,7 +329,7 @@ namespace Finch
         List<Element> CreateUnitWalls(PlanTemplate planTemplate, Level level1)
         {
             List<Element> unitWalls = new List<Element>();
-            var document = FinchWindow.document;
+            var document = GeneratePlanImport.Instance.Doc;
 
             // If a level above exists, walls use it as their top constraint. With no level above,
             // walls keep the default height.
@@ -383,7 +383,7 @@ namespace Finch
                         wallType = RevitTypeHelper.GetOrCreateWallType(document, RevitTypeHelper.FinchUnitWallTypeName + " " + RevitHelper.GetMmValueInDocumentUnits(document, wallGuide.Value.Type.Width), myWidth, WallFunction.Interior);
                         wallTypesByWidth[myWidth] = wallType;
                     }
-                    Wall myWall = Wall.Create(document, curve, level1.Id, false);
+                    Autodesk.Revit.DB.Wall myWall = Autodesk.Revit.DB.Wall.Create(document, curve, level1.Id, false);
                     if (phaseScope != null) {
                         myWall.get_Parameter(BuiltInParameter.WALL_HEIGHT_TYPE).Set(phaseScope.Id);
                     }
@@ -473,6 +473,7 @@ namespace Finch
         public void Execute(UIApplication app)
         {
             var failed = false;
+            GeneratePlanImport.generatePlanEvent ??= ExternalEvent.Create(new GeneratePlanEventHandler());
 
             try {
                 XYZ point = null;
@@ -515,7 +516,7 @@ namespace Finch
                 {
                     foreach (var bound in boundary)
                     {
-                        if (doc.GetElement(bound.ElementId) is Wall wallBorder)
+                        if (doc.GetElement(bound.ElementId) is Autodesk.Revit.DB.Wall wallBorder)
                         {
                             boundsWalls.Add(wallBorder.Id);
 
@@ -678,17 +679,9 @@ namespace Finch
                 // geometry is lost afterwards.
                 tx.RollBack();
             }
-            // An existing room at the point is deleted in a separate committed transaction. This
-            // deletion is permanent and is not undone by the rollback above.
-            if (tempRoom1 != null)
-            {
-                using (Transaction tx1 = new Transaction(document))
-                {
-                    tx1.Start("Deleting existing room");
-                    document.Delete(tempRoom1.Id);
-                    tx1.Commit();
-                }
-            }
+            // An existing room at the point is kept until a plan is placed, when
+            // GeneratePlanEventHandler deletes it.
+            GeneratePlanImport.startingRoom = tempRoom1;
             return (bounds, curves, areaInFeets);
         }
 

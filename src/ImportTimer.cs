@@ -59,7 +59,7 @@ namespace Finch
         /// building with ops but no total gets total 0, and one with a total but no ops gets an
         /// empty list.
         /// </summary>
-        public IReadOnlyList<(string building, long totalMs, IReadOnlyList<(string op, long ms)> ops)> GetBuildingDetails()
+        public IReadOnlyList<(string name, long ms, IReadOnlyList<(string name, long ms)> steps)> GetBuildingDetails()
         {
             var totals = new Dictionary<string, long>();
             var order = new List<string>();

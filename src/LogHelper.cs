@@ -67,6 +67,7 @@ namespace Finch
                 });
 
                 o.Debug = Settings.Default.Debug;
+                o.Release = ConfigHelper.GetPluginVersion();
             });
         }
 
@@ -165,7 +166,6 @@ namespace Finch
 
             SentrySdk.ConfigureScope(scope => {
                 scope.User = new SentryUser { Username = userEmail };
-                scope.Release = ConfigHelper.GetPluginVersion();
                 scope.SetTag("revitVersion", ConfigHelper.GetRevitVersion());
                 scope.SetTag("project", selectedProjectId);
                 scope.SetTag("variant", selectedVariantId);

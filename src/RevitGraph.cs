@@ -33,7 +33,7 @@ namespace Finch
         {
             // Only walls, family instances and rooms are accepted; any other element type throws
             // instead of being added, so callers must filter before adding.
-            if ((node.RevitElement is Wall) ||
+            if ((node.RevitElement is Autodesk.Revit.DB.Wall) ||
                 (node.RevitElement is FamilyInstance) ||
                 (node.RevitElement is Autodesk.Revit.DB.Architecture.Room))
             {

@@ -1,5 +1,7 @@
 using Autodesk.Revit.DB;
 using Finch.Geometry;
+using Line = Autodesk.Revit.DB.Line;
+using Mesh = Autodesk.Revit.DB.Mesh;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
@@ -516,7 +518,7 @@ namespace Finch
         /// <summary>
         /// Find type of element filtered by category and element name.
         /// </summary>
-        public static Element FindElement(Document rvtDoc, System.Type targetType, string targetName, System.Nullable<BuiltInCategory> targetCategory)
+        public static Element FindElement(Document rvtDoc, System.Type targetType, string targetName = null, System.Nullable<BuiltInCategory> targetCategory = null)
         {
             IList<Element> elements = FindElements(rvtDoc, targetType, targetName, targetCategory);
             if (elements.Count > 0)
@@ -555,7 +557,7 @@ namespace Finch
         /// <summary>
         /// Find all elements of a certain type filtered by category.
         /// </summary>
-        public static IList<Element> FindElements(Document doc, System.Type type, System.Nullable<BuiltInCategory> category)
+        public static IList<Element> FindElements(Document doc, System.Type type, System.Nullable<BuiltInCategory> category = null)
         {
             FilteredElementCollector collector = new FilteredElementCollector(doc).OfClass(type);
 

@@ -1,4 +1,3 @@
-using Finch.ApiModels;
 using Finch.Geometry;
 
 namespace Finch

@@ -1,4 +1,3 @@
-using Analytics;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Architecture;
 using Autodesk.Revit.UI;
@@ -11,6 +10,7 @@ using System.Linq;
 using System.Text;
 using System.Threading.Tasks;
 using System.Windows;
+using Settings = Finch.Properties.Settings;
 using View = Autodesk.Revit.DB.View;
 
 namespace Finch
@@ -30,7 +30,7 @@ namespace Finch
         /// style exterior walls differently from interior partitions in the
         /// preview.
         /// </summary>
-        private static bool IsExteriorWall(Wall w)
+        private static bool IsExteriorWall(Autodesk.Revit.DB.Wall w)
         {
             WallType wt = w.WallType;
             return wt != null && wt.Function == WallFunction.Exterior;
@@ -39,7 +39,7 @@ namespace Finch
         /// <summary>
         /// Returns Wall.Width, or 0 when the width can't be read.
         /// </summary>
-        private static double SafeWallWidthFt(Wall wall)
+        private static double SafeWallWidthFt(Autodesk.Revit.DB.Wall wall)
         {
             try { return wall.Width; }
             catch { return 0.0; }
@@ -50,7 +50,7 @@ namespace Finch
         /// recursing into nested groups. visitedGroups stops a group from being flattened twice
         /// when several selected groups share it.
         /// </summary>
-        private static void FlattenGroupMembers(Document doc, Group group, List<Wall> wallsOut, List<Curve> curvesOut, HashSet<ElementId> visitedGroups)
+        private static void FlattenGroupMembers(Document doc, Group group, List<Autodesk.Revit.DB.Wall> wallsOut, List<Curve> curvesOut, HashSet<ElementId> visitedGroups)
         {
             if (group == null) return;
             // Add returns false for a group already seen, which also ends any cycle of nested
@@ -62,7 +62,7 @@ namespace Finch
             {
                 Element member = doc.GetElement(id);
                 if (member == null) continue;
-                if (member is Wall wall)
+                if (member is Autodesk.Revit.DB.Wall wall)
                 {
                     // Walls without a location curve can't take part in the trace and are skipped.
                     if (wall.Location is LocationCurve locCurve)
@@ -101,11 +101,11 @@ namespace Finch
                 UIDocument uiDoc = app.ActiveUIDocument;
 
                 HashSet<ElementId> selectedWallIds = new HashSet<ElementId>();
-                List<Wall> selectedWalls = new List<Wall>();
+                List<Autodesk.Revit.DB.Wall> selectedWalls = new List<Autodesk.Revit.DB.Wall>();
                 List<Curve> wallCurves = new List<Curve>();
 
-                List<Wall> selectedLooseWalls = new List<Wall>();
-                List<Wall> groupSelectedWalls = new List<Wall>();
+                List<Autodesk.Revit.DB.Wall> selectedLooseWalls = new List<Autodesk.Revit.DB.Wall>();
+                List<Autodesk.Revit.DB.Wall> groupSelectedWalls = new List<Autodesk.Revit.DB.Wall>();
 
                 HashSet<ElementId> groupProcessedMemberIds = new HashSet<ElementId>();
 
@@ -153,7 +153,7 @@ namespace Finch
                     foreach (Reference reference in refs)
                     {
                         Element el = doc.GetElement(reference);
-                        if (el is Wall wall)
+                        if (el is Autodesk.Revit.DB.Wall wall)
                         {
                             if (wall.Location is LocationCurve)
                                 selectedLooseWalls.Add(wall);
@@ -163,7 +163,7 @@ namespace Finch
                             wallCurves.Add(curveElem.GeometryCurve);
                         }
                     }
-                    foreach (Wall w in selectedLooseWalls)
+                    foreach (Autodesk.Revit.DB.Wall w in selectedLooseWalls)
                     {
                         LocationCurve loc = w.Location as LocationCurve;
                         if (loc != null)
@@ -189,7 +189,7 @@ namespace Finch
                 double maxWallWidthFeet = 0.0;
                 // Despite its name, maxWallWidthFeet holds a half-width. Every caller below treats
                 // it as one.
-                foreach (Wall w in selectedWalls.Concat(groupSelectedWalls))
+                foreach (Autodesk.Revit.DB.Wall w in selectedWalls.Concat(groupSelectedWalls))
                 {
                     double halfWidth = SafeWallWidthFt(w) / 2.0;
                     if (halfWidth > maxWallWidthFeet) maxWallWidthFeet = halfWidth;
@@ -261,7 +261,7 @@ namespace Finch
                     // Wall classification uses the final boundary, which is either the room
                     // outline or the cleaned trace. Only walls found on it get their openings
                     // shifted and the outline inset.
-                    foreach (Wall w in groupSelectedWalls)
+                    foreach (Autodesk.Revit.DB.Wall w in groupSelectedWalls)
                     {
                         if (selectedWallIds.Contains(w.Id)) continue;
                         LocationCurve wLoc = w.Location as LocationCurve;
@@ -288,7 +288,7 @@ namespace Finch
                 // ---- Elements inside the boundary ----
                 // Walls: any wall other than the boundary walls whose curve
                 // touches the inside of the bounds.
-                List<Wall> wallsInBounds = FindWallsWithinBounds(doc, activeViewId, boundsPoints, selectedWallIds);
+                List<Autodesk.Revit.DB.Wall> wallsInBounds = FindWallsWithinBounds(doc, activeViewId, boundsPoints, selectedWallIds);
 
                 // Doors: every door whose placement point is inside the bounds,
                 // plus doors hosted on the boundary walls.
@@ -479,8 +479,8 @@ namespace Finch
                                 // Preview lines are clipped to the uploaded (inset) outline.
                                 List<CurveElement> separatorsInBounds = FindRoomSeparatorsWithinBounds(doc, activeViewId, boundsPoints);
                                 ElementId boundsId = CreateBoundsPreviewRegion(doc, doc.ActiveView, uploadBounds);
-                                List<Wall> exteriorWallsInBounds = wallsInBounds.Where(IsExteriorWall).ToList();
-                                List<Wall> interiorWallsInBounds = wallsInBounds.Where(w => !IsExteriorWall(w)).ToList();
+                                List<Autodesk.Revit.DB.Wall> exteriorWallsInBounds = wallsInBounds.Where(IsExteriorWall).ToList();
+                                List<Autodesk.Revit.DB.Wall> interiorWallsInBounds = wallsInBounds.Where(w => !IsExteriorWall(w)).ToList();
                                 List<ElementId> exteriorWallPreviewIds = CreateWallPreviewCurves(doc, doc.ActiveView, exteriorWallsInBounds, uploadBounds);
                                 List<ElementId> interiorWallPreviewIds = CreateWallPreviewCurves(doc, doc.ActiveView, interiorWallsInBounds, uploadBounds);
                                 List<ElementId> separatorPreviewIds = CreateSeparatorPreviewCurves(doc, doc.ActiveView, separatorsInBounds, uploadBounds);
@@ -1424,7 +1424,7 @@ namespace Finch
             {
                 // Only openings whose host is one of the boundary walls get an offset. All other
                 // openings keep their own location.
-                if (!(opening.Host is Wall hostWall) || !selectedWallIds.Contains(hostWall.Id)) continue;
+                if (!(opening.Host is Autodesk.Revit.DB.Wall hostWall) || !selectedWallIds.Contains(hostWall.Id)) continue;
                 if (!(opening.Location is LocationPoint openingLoc)) continue;
                 LocationCurve wLoc = hostWall.Location as LocationCurve;
                 if (wLoc == null) continue;
@@ -1714,7 +1714,7 @@ namespace Finch
         /// intersections of adjacent offset edges. Corners that would move more
         /// than three offsets away fall back to the offset edge's start.
         /// </summary>
-        private static List<XYZ> InsetBoundaryPolygon(List<XYZ> polygon, List<Wall> selectedWalls)
+        private static List<XYZ> InsetBoundaryPolygon(List<XYZ> polygon, List<Autodesk.Revit.DB.Wall> selectedWalls)
         {
             int n = polygon.Count;
             if (n < 3) return polygon;
@@ -1742,7 +1742,7 @@ namespace Finch
                 XYZ mid = new XYZ((polygon[i].X + polygon[j].X) / 2.0, (polygon[i].Y + polygon[j].Y) / 2.0, 0.0);
                 double nearestDist = double.MaxValue;
                 double nearestWidth = 0.0;
-                foreach (Wall wall in selectedWalls)
+                foreach (Autodesk.Revit.DB.Wall wall in selectedWalls)
                 {
                     LocationCurve loc = wall.Location as LocationCurve;
                     if (loc == null) continue;
@@ -1922,7 +1922,7 @@ namespace Finch
                 // lists never repeats an element.
                 if (!(element is FamilyInstance fi) || existingIds.Contains(fi.Id)) continue;
                 if (skipNested && fi.SuperComponent != null) continue;
-                if (!(fi.Host is Wall hostWall) || !selectedWallIds.Contains(hostWall.Id)) continue;
+                if (!(fi.Host is Autodesk.Revit.DB.Wall hostWall) || !selectedWallIds.Contains(hostWall.Id)) continue;
                 // The near-bounds check applies only on straight hosts; instances on curved
                 // boundary walls are kept wherever they are. The tolerance is BoundaryToleranceFt.
                 if (boundsPoints != null
@@ -1955,15 +1955,15 @@ namespace Finch
             return result;
         }
 
-        private List<Wall> FindWallsWithinBounds(Document doc, ElementId activeViewId, List<XYZ> boundsPoints, HashSet<ElementId> selectedWallIds)
+        private List<Autodesk.Revit.DB.Wall> FindWallsWithinBounds(Document doc, ElementId activeViewId, List<XYZ> boundsPoints, HashSet<ElementId> selectedWallIds)
         {
             FilteredElementCollector collector = new FilteredElementCollector(doc, activeViewId)
                 .OfCategory(BuiltInCategory.OST_Walls)
                 .WhereElementIsNotElementType();
-            List<Wall> result = new List<Wall>();
+            List<Autodesk.Revit.DB.Wall> result = new List<Autodesk.Revit.DB.Wall>();
             foreach (Element element in collector)
             {
-                if (!(element is Wall wall)) continue;
+                if (!(element is Autodesk.Revit.DB.Wall wall)) continue;
                 if (wall.Location is LocationCurve loc
                     && !selectedWallIds.Contains(wall.Id)
                     && IsCurveWithinBounds(loc.Curve, boundsPoints))
@@ -2130,10 +2130,10 @@ namespace Finch
         /// <summary>
         /// Draws wall curves as detail lines in the active plan view.
         /// </summary>
-        private static List<ElementId> CreateWallPreviewCurves(Document doc, View view, List<Wall> walls, List<XYZ> boundsPoints = null)
+        private static List<ElementId> CreateWallPreviewCurves(Document doc, View view, List<Autodesk.Revit.DB.Wall> walls, List<XYZ> boundsPoints = null)
         {
             List<ElementId> ids = new List<ElementId>();
-            foreach (Wall wall in walls)
+            foreach (Autodesk.Revit.DB.Wall wall in walls)
             {
                 if (!(wall.Location is LocationCurve wallLoc)) continue;
                 CreateClippedPreviewCurves(doc, view, wallLoc.Curve, boundsPoints, ids);

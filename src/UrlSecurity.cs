@@ -85,8 +85,10 @@ namespace Finch
             if (string.IsNullOrEmpty(apiBase))
                 return false;
 
-            // The configured base is a host name (e.g. "staging.vendor-portal.example"); match exactly.
-            return StripTrailingDot(uri.IdnHost).Equals(apiBase, StringComparison.OrdinalIgnoreCase);
+            // The configured base is a host name (e.g. "staging.vendor-portal.example"), with a port
+            // when it is not the default one (e.g. "localhost:5443"); match exactly.
+            string host = StripTrailingDot(uri.IdnHost) + (uri.IsDefaultPort ? "" : ":" + uri.Port);
+            return host.Equals(apiBase, StringComparison.OrdinalIgnoreCase);
         }
 
         /// <summary>Convenience overload for string URLs.</summary>

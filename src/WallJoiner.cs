@@ -19,9 +19,9 @@ namespace Finch
         /// <summary>
         /// Joins colinear walls of the same type and thickness
         /// </summary>
-        public static List<Wall> JoinColinearWalls(Document doc, List<Wall> walls)
+        public static List<Autodesk.Revit.DB.Wall> JoinColinearWalls(Document doc, List<Autodesk.Revit.DB.Wall> walls)
         {
-            List<Wall> result = new List<Wall>();
+            List<Autodesk.Revit.DB.Wall> result = new List<Autodesk.Revit.DB.Wall>();
             
             // Any failure in grouping, or in a loop step that is not caught inside, returns the
             // input list unchanged. Deletions or creations made before that failure are not undone
@@ -37,13 +37,13 @@ namespace Finch
                     if (group.Count > 1)
                     {
                         // Create combined wall
-                        Wall combinedWall = CreateCombinedWall(doc, group);
+                        Autodesk.Revit.DB.Wall combinedWall = CreateCombinedWall(doc, group);
                         if (combinedWall != null)
                         {
                             result.Add(combinedWall);
                             
                             // Delete the individual walls that were combined
-                            foreach (Wall oldWall in group)
+                            foreach (Autodesk.Revit.DB.Wall oldWall in group)
                             {
                                 try
                                 {
@@ -84,19 +84,19 @@ namespace Finch
         /// <summary>
         /// Groups walls that are colinear, have the same type, and same thickness
         /// </summary>
-        private static List<List<Wall>> GroupColinearWalls(List<Wall> walls)
+        private static List<List<Autodesk.Revit.DB.Wall>> GroupColinearWalls(List<Autodesk.Revit.DB.Wall> walls)
         {
-            var groups = new List<List<Wall>>();
+            var groups = new List<List<Autodesk.Revit.DB.Wall>>();
             // Wall uses reference equality, so the same element passed twice as separate objects
             // could land in a group twice.
-            var processed = new HashSet<Wall>();
+            var processed = new HashSet<Autodesk.Revit.DB.Wall>();
             
-            foreach (Wall wall in walls)
+            foreach (Autodesk.Revit.DB.Wall wall in walls)
             {
                 if (processed.Contains(wall))
                     continue;
                     
-                var group = new List<Wall> { wall };
+                var group = new List<Autodesk.Revit.DB.Wall> { wall };
                 processed.Add(wall);
                 
                 // Find colinear walls with the same type and thickness
@@ -107,13 +107,13 @@ namespace Finch
                 while (foundNew)
                 {
                     foundNew = false;
-                    foreach (Wall otherWall in walls)
+                    foreach (Autodesk.Revit.DB.Wall otherWall in walls)
                     {
                         if (processed.Contains(otherWall))
                             continue;
                             
                         // Check if this wall can be joined with any wall in current group
-                        foreach (Wall groupWall in group)
+                        foreach (Autodesk.Revit.DB.Wall groupWall in group)
                         {
                             // A wall is tested against every current group member, not just the
                             // seed wall.
@@ -137,7 +137,7 @@ namespace Finch
         /// <summary>
         /// Checks if two walls are colinear and have the same type and thickness
         /// </summary>
-        private static bool AreWallsColinearAndSameType(Wall wall1, Wall wall2)
+        private static bool AreWallsColinearAndSameType(Autodesk.Revit.DB.Wall wall1, Autodesk.Revit.DB.Wall wall2)
         {
             // Check wall types
             if (wall1.WallType.Id != wall2.WallType.Id)
@@ -213,7 +213,7 @@ namespace Finch
         /// <summary>
         /// Creates a combined wall from a group of colinear walls
         /// </summary>
-        private static Wall CreateCombinedWall(Document doc, List<Wall> wallGroup)
+        private static Autodesk.Revit.DB.Wall CreateCombinedWall(Document doc, List<Autodesk.Revit.DB.Wall> wallGroup)
         {
             if (wallGroup.Count < 2)
                 return null;
@@ -223,7 +223,7 @@ namespace Finch
                 // Get the overall bounds of all walls in the group
                 List<XYZ> allPoints = new List<XYZ>();
                 
-                foreach (Wall wall in wallGroup)
+                foreach (Autodesk.Revit.DB.Wall wall in wallGroup)
                 {
                     LocationCurve curve = wall.Location as LocationCurve;
                     if (curve != null)
@@ -277,7 +277,7 @@ namespace Finch
                 Line combinedLine = Line.CreateBound(startPoint, endPoint);
                 // The first wall in the group supplies the level, type, structural flag and
                 // parameters. Any differing values on the other walls are dropped.
-                Wall firstWall = wallGroup[0];
+                Autodesk.Revit.DB.Wall firstWall = wallGroup[0];
                 WallType wallType = firstWall.WallType;
                 
                 // Get level and structural usage
@@ -293,7 +293,7 @@ namespace Finch
                 bool isStructural = firstWall.StructuralUsage == StructuralWallUsage.Bearing;
                 
                 // Create the combined wall
-                Wall combinedWall = Wall.Create(doc, combinedLine, level.Id, isStructural);
+                Autodesk.Revit.DB.Wall combinedWall = Autodesk.Revit.DB.Wall.Create(doc, combinedLine, level.Id, isStructural);
                 combinedWall.WallType = wallType;
                 
                 if (combinedWall == null)
@@ -318,7 +318,7 @@ namespace Finch
         /// <summary>
         /// Copies important parameters from source wall to target wall
         /// </summary>
-        private static void CopyWallParameters(Wall sourceWall, Wall targetWall)
+        private static void CopyWallParameters(Autodesk.Revit.DB.Wall sourceWall, Autodesk.Revit.DB.Wall targetWall)
         {
             try
             {

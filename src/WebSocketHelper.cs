@@ -430,6 +430,8 @@ namespace Finch
         public enum JobStatus
         {
             InProgress,
+            // The mass upload's name for InProgress: the action has started, its result is awaited.
+            Waiting = InProgress,
             Completed,
             Failed
         }

@@ -9,6 +9,7 @@ using System.Linq;
 using System.Windows.Controls;
 using System.Diagnostics;
 using Mesh = Finch.Geometry.Mesh;
+using Line = Autodesk.Revit.DB.Line;
 using System.Timers;
 using Autodesk.Revit.DB.Analysis;
 using static Finch.WebSocketHelper;

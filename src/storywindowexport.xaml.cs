@@ -142,7 +142,7 @@ namespace Finch
 
                         // create window 
                         XYZ windowPosition = windowLocation;
-                        if (window.Host is Wall wall)
+                        if (window.Host is Autodesk.Revit.DB.Wall wall)
                         {
                             // place window on outside surface of wall
                             double halfWallWidthFt = wall.Width / 2.0;

@@ -5,15 +5,18 @@ using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Architecture;
 using Autodesk.Revit.DB.Structure;
 using Finch.Geometry;
-using Finch.Project;
 
 namespace Finch.Revit
 {
+    using Floor = Autodesk.Revit.DB.Floor;
+    using Line = Autodesk.Revit.DB.Line;
+    using Wall = Autodesk.Revit.DB.Wall;
+
     public class Building
     {
         public List<Floor> floors = new List<Floor>();                                                              //  Lista med alla våningar
         public List<Wall> walls = new List<Wall>();                                                                 //  Temporär lista med alla väggar, bör rensas efter att allt skapats
-        public List<Finch.Story> stories = new List<Finch.Story>();                                                //  Informationi från Backend
+        public List<Story> stories = new List<Story>();                                                            //  Informationi från Backend
         public Dictionary<string, List<Finch.Geometry.Polygon>> floorPoints = new Dictionary<string, List<Finch.Geometry.Polygon>>();  //  Outerwall-Polygonerna på varje våning
         public Dictionary<string, List<string>> floorPointsSubId = new Dictionary<string, List<string>>();
 
@@ -2158,7 +2161,7 @@ namespace Finch.Revit
                 MathComparisonUtils.IsAlmostEqual(RevitHelper.FeetToMm(level.Elevation), Math.Round(elevation)));
         }
 
-        private List<Level> CreateLevels()
+        internal List<Level> CreateLevels()
         {
             List<Level> levels = new List<Level>();
             this.StoryLevel.Clear();
