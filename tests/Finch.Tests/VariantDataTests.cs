@@ -1,0 +1,108 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Net.WebSockets;
+using System.Text;
+using System.Threading;
+using System.Threading.Tasks;
+using Finch.Geometry;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace Finch.Tests
+{
+    [Collection("server")]
+    public class VariantDataTests
+    {
+        private const string VariantId = "v-001-a";
+        private readonly ServerFixture server;
+
+        public VariantDataTests(ServerFixture server)
+        {
+            this.server = server;
+        }
+
+        private static async Task<VariantData> Download(string path)
+        {
+            var manifest = await SyncHelper.FetchManifestData(VariantId);
+            return await SyncHelper.FetchVariantDataFromUrl(manifest.Single(i => i.Path == path).Url);
+        }
+
+        [Fact]
+        public async Task SeededStoriesAndContextComeBackTyped()
+        {
+            await server.SignInAsync("ada@example.com");
+
+            var stories = Assert.IsType<List<Story>>((await Download("outputs/stories")).Value);
+            Assert.Equal(new[] { "1-0", "1-1" }, stories.Select(s => s.Id));
+            var polygon = Assert.IsType<Polygon>(stories[0].Polygon);
+            Assert.Equal(new double[] { 20000, 0, 0 }, polygon.Polylines[0].points[1]);
+            Assert.Equal(3000, stories[1].FindStoryHeight());
+
+            var context = Assert.IsType<GeometryGroup>((await Download("inputs/context")).Value);
+            var centerline = Assert.IsType<GeometryGroup>(Assert.Single(context.items));
+            Assert.Equal("centerline", centerline.Name);
+            Assert.IsType<Polyline>(Assert.Single(centerline.items));
+        }
+
+        [Fact]
+        public async Task UploadedBuildingMassIsReportedDoneAndDownloadsAgain()
+        {
+            await server.SignInAsync("ada@example.com");
+            var mesh = new Mesh
+            {
+                vertices = new[] { new double[] { 0, 0, 0 }, new double[] { 9000, 0, 0 }, new double[] { 9000, 7000, 0 }, new double[] { 0, 7000, 3000 } },
+                faces = new[] { new[] { 0, 1, 2, 3 } }
+            };
+
+            using (var socket = new ClientWebSocket())
+            {
+                socket.Options.SetRequestHeader("Authorization", "Bearer " + (await AuthHelper.GetAuthenticatedUserAsync()).AccessToken);
+                await socket.ConnectAsync(new Uri("wss://localhost:" + ServerFixture.Port + "/realtime"), CancellationToken.None);
+
+                var actionId = await SyncHelper.UploadVariantData(VariantId, "inputs/building_mass",
+                    new VariantData { Type = "array<mesh>", Value = new List<Mesh> { mesh } });
+
+                Assert.False(string.IsNullOrEmpty(actionId));
+                var done = await ReadUntil(socket, m => (string)m["actionId"] == actionId && ((string)m["eventType"]).EndsWith("Succeeded"));
+                Assert.Equal(SyncHelper.ClientInstanceId, (string)done["clientInstanceId"]);
+            }
+
+            var downloaded = Assert.IsType<List<GeometryBase>>((await Download("inputs/building_mass")).Value);
+            var downloadedMesh = Assert.IsType<Mesh>(Assert.Single(downloaded));
+            Assert.Equal(mesh.vertices, downloadedMesh.vertices);
+            Assert.Equal(mesh.faces, downloadedMesh.faces);
+        }
+
+        [Fact]
+        public async Task ADataPathWithNoActionFails()
+        {
+            var error = await Assert.ThrowsAsync<Exception>(() => SyncHelper.UploadVariantData(VariantId, "outputs/stories",
+                new VariantData { Type = "array<story>", Value = new List<Story>() }));
+            Assert.Equal("No Action mapped to dataPath outputs/stories", error.Message);
+        }
+
+        private static async Task<JObject> ReadUntil(ClientWebSocket socket, Func<JObject, bool> wanted)
+        {
+            using (var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(20)))
+            {
+                var buffer = new byte[64 * 1024];
+                while (true)
+                {
+                    var text = new StringBuilder();
+                    WebSocketReceiveResult received;
+                    do
+                    {
+                        received = await socket.ReceiveAsync(new ArraySegment<byte>(buffer), timeout.Token);
+                        text.Append(Encoding.UTF8.GetString(buffer, 0, received.Count));
+                    } while (!received.EndOfMessage);
+                    var message = JObject.Parse(text.ToString());
+                    if (wanted(message))
+                    {
+                        return message;
+                    }
+                }
+            }
+        }
+    }
+}
