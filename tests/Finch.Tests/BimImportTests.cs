@@ -84,24 +84,33 @@ namespace Finch.Tests
 
         /// <summary>
         /// A unit's two plan objects of a template tagged with a furniture family in the document
-        /// become instances of that family on the level, at their locations, turned to their
-        /// directions. Create is entered below its public overload, which only adds the import
-        /// options' types and base level offset (static members of WPF windows).
+        /// become instances of that family on the level, at their locations raised by the base
+        /// level offset, turned to their directions. Create is entered below its public overload,
+        /// which only adds the import options' types and base level offset (static members of WPF
+        /// windows).
         /// </summary>
         [Fact]
         public void FurnitureCreatePlacesTheUnitsInstancesOnTheLevel()
         {
             var doc = new Document();
             Level level = new FilteredElementCollector(doc).OfClass(typeof(Level)).Cast<Level>().Single();
-            string familyFile = Path.Combine(Path.GetTempPath(), "FinchTestChair.rfa");
+            string family = "FinchTestChair" + Guid.NewGuid().ToString("N");
+            string familyFile = Path.Combine(Path.GetTempPath(), family + ".rfa");
             File.WriteAllText(familyFile, "OST_Furniture\n");
-            using (var t = new Transaction(doc, "family"))
+            try
             {
-                t.Start();
-                Assert.True(doc.LoadFamily(familyFile, out Family _));
-                t.Commit();
+                using (var t = new Transaction(doc, "family"))
+                {
+                    t.Start();
+                    Assert.True(doc.LoadFamily(familyFile, out Family _));
+                    t.Commit();
+                }
             }
-            var templates = new List<FurnitureObject> { new FurnitureObject("Chair", "tpl") { Tags = new List<string> { "RevitFamily:FinchTestChair" } } };
+            finally
+            {
+                File.Delete(familyFile);
+            }
+            var templates = new List<FurnitureObject> { new FurnitureObject("Chair", "tpl") { Tags = new List<string> { "RevitFamily:" + family } } };
             var instances = new List<PlanObjectInstance>
             {
                 new PlanObjectInstance { Id = "p1", UnitId = "u", PlanObjectTemplateId = "tpl", Location = new double[] { 1000, 2000, 0 }, Direction = new double[] { 1, 0, 0 } },
@@ -109,16 +118,16 @@ namespace Finch.Tests
             };
 
             var prepared = Furniture.PrepareSymbols(doc, instances, templates, null, null);
-            var placed = Furniture.Create(doc, instances, level, null, prepared, 0).AllIds
+            var placed = Furniture.Create(doc, instances, level, null, prepared, 3000).AllIds
                 .Select(id => (FamilyInstance)doc.GetElement(id)).ToList();
 
             Assert.Equal(2, placed.Count);
             for (int i = 0; i < 2; i++)
             {
-                Assert.Equal("FinchTestChair", placed[i].Symbol.FamilyName);
+                Assert.Equal(family, placed[i].Symbol.FamilyName);
                 Assert.Equal(level.Id, placed[i].LevelId);
                 var location = (LocationPoint)placed[i].Location;
-                Assert.True(location.Point.IsAlmostEqualTo(RevitHelper.FinchToXYZ(instances[i].Location)));
+                Assert.True(location.Point.IsAlmostEqualTo(RevitHelper.FinchToXYZ(new[] { instances[i].Location[0], instances[i].Location[1], 3000 })));
                 Assert.Equal(Math.Atan2(instances[i].Direction[1], instances[i].Direction[0]), location.Rotation, 6);
             }
         }
@@ -126,11 +135,17 @@ namespace Finch.Tests
         [Fact]
         public void ValidateConfigFileRefusesAFileThatIsNotJson()
         {
-            string path = Path.Combine(Path.GetTempPath(), "finch-import-test.finchbim");
+            string path = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".finchbim");
             File.WriteAllText(path, "{ \"outerWalls\": ");
-
-            Assert.False(BimImportConfigFileIO.ValidateConfigFile(path, out string error));
-            Assert.StartsWith("Invalid JSON", error);
+            try
+            {
+                Assert.False(BimImportConfigFileIO.ValidateConfigFile(path, out string error));
+                Assert.StartsWith("Invalid JSON", error);
+            }
+            finally
+            {
+                File.Delete(path);
+            }
         }
     }
 }

@@ -1,6 +1,8 @@
+using System;
 using System.Linq;
 using System.Threading.Tasks;
 using Finch.Geometry;
+using Newtonsoft.Json;
 using Xunit;
 
 namespace Finch.Tests
@@ -31,12 +33,7 @@ namespace Finch.Tests
             };
             request.Params.TemplateIds = new[] { "lib-studio", "lib-two-room" };
 
-            var job = await SyncHelper.StartGeneratePlanJob(request);
-            for (var i = 0; i < 10 && job.Status != "completed"; i++)
-            {
-                job = await SyncHelper.FetchGeneratePlanJob(job.Id);
-            }
-            Assert.Equal("completed", job.Status);
+            var job = await Complete(request);
             Assert.Equal(1, job.ProgressDetails.JobResultsCount);
 
             var listed = Assert.Single(await SyncHelper.FetchGeneratePlanJobResults(job.Id, new JobStatusFilter()));
@@ -47,6 +44,38 @@ namespace Finch.Tests
             var bed = Assert.Single(result.PlanTemplate.PlanObjects).Location;
             Assert.InRange(bed[0], 100000, 105000);
             Assert.InRange(bed[1], 50000, 56000);
+        }
+
+        /// <summary>
+        /// A template uploaded as the Upload Plan pane does (to the personal library) reaches the
+        /// server's templates: a job for its own bounds returns it with its wall guides.
+        /// </summary>
+        [Fact]
+        public async Task AnUploadedPlanTemplateIsGeneratedForItsBounds()
+        {
+            await server.SignInAsync("ada@example.com");
+            var name = "Unit " + Guid.NewGuid().ToString("N");
+            var json = PlanTemplateTests.Upload(name).Json;
+            Assert.True(await SyncHelper.UploadPlanTemplate(json, null));
+
+            var request = new GeneratePlan { OrgId = "org-harbour" };
+            request.Params.Bounds = JsonConvert.DeserializeObject<PlanTemplate>(json, new GeometryBaseConverter()).Bounds;
+            var job = await Complete(request);
+            var results = await Task.WhenAll((await SyncHelper.FetchGeneratePlanJobResults(job.Id, new JobStatusFilter()))
+                .Select(r => SyncHelper.FetchGeneratePlanResult(job.Id, r.Id)));
+
+            Assert.Equal(3, Assert.Single(results, r => r.PlanTemplate.Name == name).PlanTemplate.WallGuides.Guides.Count);
+        }
+
+        private static async Task<GeneratePlanJob> Complete(GeneratePlan request)
+        {
+            var job = await SyncHelper.StartGeneratePlanJob(request);
+            for (var i = 0; i < 10 && job.Status != "completed"; i++)
+            {
+                job = await SyncHelper.FetchGeneratePlanJob(job.Id);
+            }
+            Assert.Equal("completed", job.Status);
+            return job;
         }
     }
 }

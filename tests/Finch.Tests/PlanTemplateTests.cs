@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -22,7 +23,7 @@ namespace Finch.Tests
 
         private static XYZ Mm(double x, double y) => new XYZ(Ft(x), Ft(y), 0);
 
-        private class Plan
+        internal class Plan
         {
             public Document Doc;
             public List<RevitWall> Partitions;
@@ -30,12 +31,10 @@ namespace Finch.Tests
             public string Json;
         }
 
-        private static Plan Upload()
+        internal static Plan Upload(string name = "Unit A")
         {
             Document doc = new Document();
             Level level = new FilteredElementCollector(doc).OfClass(typeof(Level)).Cast<Level>().First();
-            string doorFile = Path.Combine(Path.GetTempPath(), "PlanTemplateTests Door.rfa");
-            File.WriteAllText(doorFile, "OST_Doors\n");
             Plan plan = new Plan { Doc = doc };
             FamilyInstance door;
             Autodesk.Revit.DB.Architecture.Room room;
@@ -52,7 +51,17 @@ namespace Finch.Tests
                     RevitWall.Create(doc, Line.CreateBound(Mm(2400, 1800), Mm(6000, 1800)), level.Id, false)
                 };
                 plan.Separator = doc.Create.NewModelCurve(Line.CreateBound(Mm(4000, 100), Mm(4000, 1800)), SketchPlane.Create(doc, level.Id));
-                doc.LoadFamilySymbol(doorFile, "810", out FamilySymbol doorType);
+                string doorFile = Path.Combine(Path.GetTempPath(), "PlanTemplateTests Door " + Guid.NewGuid().ToString("N") + ".rfa");
+                File.WriteAllText(doorFile, "OST_Doors\n");
+                FamilySymbol doorType;
+                try
+                {
+                    doc.LoadFamilySymbol(doorFile, "810", out doorType);
+                }
+                finally
+                {
+                    File.Delete(doorFile);
+                }
                 doorType.Activate();
                 door = doc.Create.NewFamilyInstance(Mm(4000, 0), doorType, outer[0], level, StructuralType.NonStructural);
                 room = doc.Create.NewRoom(level, new UV(Ft(1200), Ft(1800)));
@@ -62,7 +71,7 @@ namespace Finch.Tests
 
             List<XYZ> bounds = new List<XYZ> { Mm(100, 100), Mm(5900, 100), Mm(5900, 3500), Mm(100, 3500) };
             plan.Json = PlanTemplateBuilder.BuildUploadJson(bounds, plan.Partitions, new List<FamilyInstance> { door }, new List<FamilyInstance>(),
-                new List<SpatialElement> { room }, new List<CurveElement> { plan.Separator }, "Unit A", doc,
+                new List<SpatialElement> { room }, new List<CurveElement> { plan.Separator }, name, doc,
                 new Dictionary<ElementId, XYZ> { { door.Id, Mm(4000, 100) } }, new Dictionary<ElementId, XYZ>(), null,
                 new List<FurnitureItemObject>(), new List<FamilyInstance>(), new List<Group>(), new List<string> { "test" }, null, "EU",
                 new List<ImportInstance>(), false);

@@ -11,10 +11,10 @@ using Xunit;
 namespace Finch.Tests
 {
     /// <summary>
-    /// The server stand-in (stubs/FinchServer) for the tests of the collection "server": starts
-    /// the built server on 127.0.0.1 unless one already answers on its port, points the add-in at
-    /// it (environment "local") and stops it at the end. The machine must trust its certificate
-    /// (README).
+    /// The server stand-in (stubs/FinchServer) for the tests of the collection "server": builds
+    /// and starts the server on 127.0.0.1 unless one already answers on its port, points the
+    /// add-in at it (environment "local") and stops it at the end. The machine must trust its
+    /// certificate (README).
     /// </summary>
     public sealed class ServerFixture : IDisposable
     {
@@ -32,9 +32,11 @@ namespace Finch.Tests
             }
             var project = Path.Combine(RepoRoot(), "stubs", "FinchServer");
             var dll = Path.Combine(project, "bin", "Release", "net10.0", "FinchServer.dll");
-            if (!File.Exists(dll))
+            var build = Start($"build \"{project}\" -c Release");
+            build.WaitForExit();
+            if (build.ExitCode != 0)
             {
-                Start($"build \"{project}\" -c Release").WaitForExit();
+                throw new InvalidOperationException("Building the server stand-in failed with exit code " + build.ExitCode);
             }
             process = Start($"\"{dll}\" --port {Port}");
             for (var i = 0; i < 300 && !Answers(); i++)
@@ -43,6 +45,7 @@ namespace Finch.Tests
             }
             if (!Answers())
             {
+                Dispose();
                 throw new InvalidOperationException("The server stand-in did not start on port " + Port);
             }
         }

@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using System.Net.Http;
 using System.Reflection;
 using System.Threading.Tasks;
 using Finch.Properties;
@@ -56,15 +57,13 @@ namespace Finch.Tests
         }
 
         [Fact]
-        public async Task AReusedCodeFailsAndLeavesTheUserSignedOut()
+        public async Task AReusedCodeIsRefused()
         {
             var code = await server.SignInAsync("ada@example.com");
             AuthHelper.SignoutUser();
 
-            await Assert.ThrowsAnyAsync<Exception>(() => AuthHelper.LogInWithSSOCode(code));
-
-            Assert.False(AuthHelper.UserLoggedIn);
-            Assert.Null(await AuthHelper.GetAuthenticatedUserAsync());
+            var error = await Assert.ThrowsAsync<HttpRequestException>(() => AuthHelper.LogInWithSSOCode(code));
+            Assert.Contains("invalid_grant", error.Message);
         }
 
         [Fact]

@@ -64,7 +64,7 @@ namespace Finch.Tests
                     new VariantData { Type = "array<mesh>", Value = new List<Mesh> { mesh } });
 
                 Assert.False(string.IsNullOrEmpty(actionId));
-                var done = await ReadUntil(socket, m => (string)m["actionId"] == actionId && ((string)m["eventType"]).EndsWith("Succeeded"));
+                var done = await ReadUntil(socket, m => (string)m["actionId"] == actionId && (string)m["eventType"] == "variantActionProcessingSucceeded");
                 Assert.Equal(SyncHelper.ClientInstanceId, (string)done["clientInstanceId"]);
             }
 
@@ -72,6 +72,26 @@ namespace Finch.Tests
             var downloadedMesh = Assert.IsType<Mesh>(Assert.Single(downloaded));
             Assert.Equal(mesh.vertices, downloadedMesh.vertices);
             Assert.Equal(mesh.faces, downloadedMesh.faces);
+        }
+
+        /// <summary>
+        /// A furniture object created and uploaded as Export Furniture does, to the organization's
+        /// library, comes back among the plan-object templates of the organization's project.
+        /// </summary>
+        [Fact]
+        public async Task AnUploadedFurnitureObjectIsAPlanObjectTemplateOfTheOrganizationsProject()
+        {
+            await server.SignInAsync("ada@example.com");
+            var furniture = await SyncHelper.CreateFurnitureObject("Desk", "org-harbour");
+            var outline = new[] { new double[] { 0, 0, 0 }, new double[] { 1600, 0, 0 }, new double[] { 1600, 800, 0 }, new double[] { 0, 800, 0 } };
+            furniture.Shape2d = new List<GeometryBase> { new Polyline { points = outline } };
+            furniture.Tags = new List<string> { "RevitFamily:Desk" };
+            await SyncHelper.UploadFurnitureObject(furniture);
+
+            var fetched = Assert.Single(await SyncHelper.FetchPlanObjectTemplate("p-001"), t => t.Id == furniture.Id);
+            Assert.Equal("Desk", fetched.Name);
+            Assert.Equal(furniture.Tags, fetched.Tags);
+            Assert.Equal(outline, Assert.IsType<Polyline>(Assert.Single(fetched.Shape2d)).points);
         }
 
         [Fact]
