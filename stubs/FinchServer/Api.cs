@@ -27,7 +27,7 @@ static class Api
 
         app.MapGet("/v1/users/me", (HttpContext context) => WithCaller(context, caller =>
         {
-            var features = Store.Features(Store.UserFeatures, caller.UserId);
+            var features = Store.Features(caller.UserId);
             var memberships = new JsonArray(Store.Organizations.OfType<JsonObject>()
                 .Where(o => Store.MemberRole(o, caller.UserId) != null)
                 .Select(o => (JsonNode)new JsonObject
@@ -43,11 +43,7 @@ static class Api
                 ["role"] = (string)caller.User["role"],
                 ["memberships"] = memberships,
                 // No plan unless billing (a test) gave the user features.
-                ["subscription"] = features.Count == 0 ? null : new JsonObject
-                {
-                    ["id"] = "sub-" + caller.UserId,
-                    ["plan"] = new JsonObject { ["id"] = "plan-" + caller.UserId, ["name"] = "Plan", ["features"] = features },
-                },
+                ["subscription"] = features.Count == 0 ? null : new JsonObject { ["plan"] = new JsonObject { ["features"] = features } },
             });
         }));
 
@@ -60,7 +56,6 @@ static class Api
                     {
                         ["id"] = (string)o["id"],
                         ["name"] = (string)o["name"],
-                        ["features"] = Store.Features(Store.OrganizationFeatures, (string)o["id"]),
                         ["viewerPermission"] = caller.SuperUser ? "admin" : Store.MemberRole(o, caller.UserId),
                     }).ToArray()));
         }));
@@ -128,16 +123,12 @@ static class Api
         // Test-only: what the analytics sink holds, and billing features.
         app.MapGet("/test/analytics", () => { lock (Store.Lock) return Json(new JsonArray(Store.Analytics.Select(a => a.DeepClone()).ToArray())); });
 
-        // { "userId": "...", "features": [...] } or { "organizationId": "...", "features": [...] }
+        // { "userId": "...", "features": [...] }
         app.MapPost("/test/features", (JsonObject body) =>
         {
             var features = body?["features"]?.AsArray().Select(f => (string)f).ToList() ?? new List<string>();
-            lock (Store.Lock)
-            {
-                if ((string)body?["userId"] is { } userId) Store.UserFeatures[userId] = features;
-                else if ((string)body?["organizationId"] is { } orgId) Store.OrganizationFeatures[orgId] = features;
-                else return Results.BadRequest("userId or organizationId is required");
-            }
+            if ((string)body?["userId"] is not { } userId) return Results.BadRequest("userId is required");
+            lock (Store.Lock) Store.UserFeatures[userId] = features;
             return Results.Ok();
         });
     }

@@ -55,11 +55,7 @@ static class GeneratePlanJobs
                         ["bedroomCount"] = GeneratePlanEngine.CountRooms(placed, "bedroom"),
                         ["bathroomCount"] = GeneratePlanEngine.CountRooms(placed, "bathroom"),
                         ["planTemplate"] = placed,
-                        ["scores"] = new JsonObject
-                        {
-                            ["combinedScore"] = new JsonObject { ["planScore"] = score },
-                            ["spaceEfficiency"] = new JsonObject { ["planScore"] = score },
-                        },
+                        ["scores"] = new JsonObject { ["combinedScore"] = new JsonObject { ["planScore"] = score } },
                     });
                     job.Images[resultId] = GeneratePlanEngine.Image(placed);
                 }
@@ -119,7 +115,6 @@ static class GeneratePlanJobs
                     ["bedroomCount"] = ((int)r["bedroomCount"]).ToString(),
                     ["bathroomCount"] = ((int)r["bathroomCount"]).ToString(),
                     ["combinedScore"] = Score(r).ToString(CultureInfo.InvariantCulture),
-                    ["complianceScore"] = "1",
                     ["continent"] = (string)r["planTemplate"]["continent"],
                     ["tags"] = new JsonArray(Tags(r).Select(t => (JsonNode)t).ToArray()),
                 }).ToArray()));

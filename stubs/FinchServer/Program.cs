@@ -1,6 +1,6 @@
 // Stand-in for the design server and its sign-in service: one small program on 127.0.0.1 over
 // TLS, holding its data in memory (loaded from seed.json, then changed by what clients send).
-//   FinchServer [--port 5443] [--seed FILE] [--make-cert]
+//   FinchServer [--port 5443] [--make-cert]
 // The self-signed certificate for localhost is made on first start and kept in ~/.finchserver/
 // (localhost.crt is the part the machine trusts); --make-cert makes it, prints its path and exits,
 // so that it can be trusted before the first start.
@@ -8,12 +8,8 @@ using System.Net;
 using FinchServer;
 
 var port = 5443;
-string seedPath = Path.Combine(AppContext.BaseDirectory, "seed.json");
 for (int i = 0; i < args.Length; i++)
-{
     if (args[i] == "--port") port = int.Parse(args[++i]);
-    else if (args[i] == "--seed") seedPath = args[++i];
-}
 
 var certDir = Directory.CreateDirectory(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".finchserver")).FullName;
 var certificate = Certificate.LoadOrCreate(certDir);
@@ -23,7 +19,7 @@ if (args.Contains("--make-cert"))
     return;
 }
 
-Store.Load(seedPath);
+Store.Load(Path.Combine(AppContext.BaseDirectory, "seed.json"));
 
 var builder = WebApplication.CreateBuilder();
 builder.Logging.SetMinimumLevel(LogLevel.Warning);

@@ -17,11 +17,9 @@ static class Store
     public static JsonArray Projects => (JsonArray)Seed["projects"];
 
     /// <summary>
-    /// Billing: plan features per user id and features per organization id. Empty (unpaid) until a
-    /// test sets them through /test/features.
+    /// Billing: plan features per user id. Empty (unpaid) until a test sets them through /test/features.
     /// </summary>
     public static readonly Dictionary<string, List<string>> UserFeatures = new();
-    public static readonly Dictionary<string, List<string>> OrganizationFeatures = new();
 
     /// <summary>What the analytics sink received, in order.</summary>
     public static readonly List<JsonNode> Analytics = new();
@@ -58,9 +56,9 @@ static class Store
             : ownerId == caller.UserId;
     }
 
-    public static JsonArray Features(Dictionary<string, List<string>> table, string id)
+    public static JsonArray Features(string userId)
     {
         lock (Lock)
-            return new JsonArray(table.TryGetValue(id, out var list) ? list.Select(f => (JsonNode)f).ToArray() : []);
+            return new JsonArray(UserFeatures.TryGetValue(userId, out var list) ? list.Select(f => (JsonNode)f).ToArray() : []);
     }
 }

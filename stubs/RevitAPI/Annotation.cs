@@ -7,29 +7,21 @@ namespace Autodesk.Revit.DB
 {
     public class SketchPlane : Element
     {
-        private readonly Plane plane;
-
-        internal SketchPlane(Document document, Plane plane) : base(document)
-        {
-            this.plane = plane;
-        }
+        internal SketchPlane(Document document) : base(document) { }
 
         public static SketchPlane Create(Document document, ElementId levelId)
         {
             var level = document.GetElement(levelId) as Level ?? throw new Autodesk.Revit.Exceptions.ArgumentException("The id is not a level.");
-            var sp = document.AddElement(new SketchPlane(document, Plane.CreateByNormalAndOrigin(XYZ.BasisZ, new XYZ(0, 0, level.Elevation))));
+            var sp = document.AddElement(new SketchPlane(document));
             sp.LevelId = levelId;
             return sp;
         }
-
-        public Plane GetPlane() => plane;
     }
 
     /// <summary>An element that is a curve: a model or detail line, a room separation or area boundary line.</summary>
     public class CurveElement : Element
     {
         private Curve curve;
-        private ElementId lineStyleId = ElementId.InvalidElementId;
 
         internal CurveElement(Document document, Curve curve, BuiltInCategory curveCategory) : base(document)
         {
@@ -39,24 +31,12 @@ namespace Autodesk.Revit.DB
             AddParameter(BuiltInParameter.CURVE_ELEM_LENGTH, null, true, () => GeometryCurve?.Length ?? 0.0);
         }
 
-        public Curve GeometryCurve
-        {
-            get => (Location as LocationCurve)?.Curve ?? curve;
-            set => (Location as LocationCurve).Curve = value;
-        }
+        public Curve GeometryCurve => (Location as LocationCurve)?.Curve ?? curve;
 
         public SketchPlane SketchPlane { get; internal set; }
 
-        /// <summary>The line's graphics style; the style of its own category unless set.</summary>
-        public Element LineStyle
-        {
-            get => Document.GetElement(lineStyleId) as GraphicsStyle ?? Category?.GetGraphicsStyle(GraphicsStyleType.Projection);
-            set
-            {
-                if (!(value is GraphicsStyle)) throw new Autodesk.Revit.Exceptions.ArgumentException("A line style is a graphics style.");
-                SetField(ref lineStyleId, value.Id, v => lineStyleId = v);
-            }
-        }
+        /// <summary>The line's graphics style: the style of its own category.</summary>
+        public Element LineStyle => Category?.GetGraphicsStyle(GraphicsStyleType.Projection);
 
         /// <summary>The area scheme an area boundary line belongs to.</summary>
         internal ElementId AreaSchemeId { get; set; } = ElementId.InvalidElementId;
@@ -68,7 +48,6 @@ namespace Autodesk.Revit.DB
             var c = transform == null ? GeometryCurve : GeometryCurve.CreateTransformed(transform);
             var copy = Make(target, c);
             CopyCommonTo(copy);
-            copy.lineStyleId = lineStyleId;
             copy.SketchPlane = SketchPlane;
             copy.AreaSchemeId = AreaSchemeId;
             return copy;
@@ -82,7 +61,7 @@ namespace Autodesk.Revit.DB
         internal ModelCurve(Document document, Curve curve, BuiltInCategory curveCategory) : base(document, curve, curveCategory) { }
 
         internal static ModelCurve For(Document document, Curve curve, BuiltInCategory curveCategory) =>
-            curve is Line ? new ModelLine(document, curve, curveCategory) : curve is Arc ? new ModelArc(document, curve, curveCategory) : new ModelCurve(document, curve, curveCategory);
+            curve is Line ? new ModelLine(document, curve, curveCategory) : new ModelCurve(document, curve, curveCategory);
 
         internal override CurveElement Make(Document target, Curve c) => For(target, c, category);
     }
@@ -90,11 +69,6 @@ namespace Autodesk.Revit.DB
     public class ModelLine : ModelCurve
     {
         internal ModelLine(Document document, Curve curve, BuiltInCategory curveCategory) : base(document, curve, curveCategory) { }
-    }
-
-    public class ModelArc : ModelCurve
-    {
-        internal ModelArc(Document document, Curve curve, BuiltInCategory curveCategory) : base(document, curve, curveCategory) { }
     }
 
     public class DetailCurve : CurveElement
@@ -105,7 +79,7 @@ namespace Autodesk.Revit.DB
         }
 
         internal static DetailCurve For(Document document, Curve curve, View view) =>
-            curve is Line ? new DetailLine(document, curve, view) : curve is Arc ? new DetailArc(document, curve, view) : new DetailCurve(document, curve, view);
+            curve is Line ? new DetailLine(document, curve, view) : new DetailCurve(document, curve, view);
 
         internal override CurveElement Make(Document target, Curve c) => For(target, c, target.GetElement(OwnerViewId) as View);
     }
@@ -115,17 +89,9 @@ namespace Autodesk.Revit.DB
         internal DetailLine(Document document, Curve curve, View view) : base(document, curve, view) { }
     }
 
-    public class DetailArc : DetailCurve
-    {
-        internal DetailArc(Document document, Curve curve, View view) : base(document, curve, view) { }
-    }
-
     public class ModelCurveArray : IEnumerable<ModelCurve>
     {
         private readonly List<ModelCurve> items = new List<ModelCurve>();
-        public int Size => items.Count;
-        public bool IsEmpty => items.Count == 0;
-        public ModelCurve get_Item(int index) => items[index];
         public void Append(ModelCurve item) => items.Add(item);
         public IEnumerator<ModelCurve> GetEnumerator() => items.GetEnumerator();
         System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => items.GetEnumerator();
@@ -135,8 +101,7 @@ namespace Autodesk.Revit.DB
 
     public class FillPattern
     {
-        internal FillPattern(string name, bool solid) { Name = name; IsSolidFill = solid; }
-        public string Name { get; }
+        internal FillPattern(bool solid) { IsSolidFill = solid; }
         public bool IsSolidFill { get; }
     }
 
@@ -146,7 +111,7 @@ namespace Autodesk.Revit.DB
 
         internal FillPatternElement(Document document, bool solid) : base(document) { this.solid = solid; }
 
-        public FillPattern GetFillPattern() => new FillPattern(Name, solid);
+        public FillPattern GetFillPattern() => new FillPattern(solid);
     }
 
     public class FilledRegionType : ElementType
@@ -187,7 +152,6 @@ namespace Autodesk.Revit.DB
     public class Material : Element
     {
         private Color color = new Color(127, 127, 127);
-        private int transparency;
 
         internal Material(Document document) : base(document)
         {
@@ -209,12 +173,6 @@ namespace Autodesk.Revit.DB
         {
             get => color;
             set => SetField(ref color, value, v => color = v);
-        }
-
-        public int Transparency
-        {
-            get => transparency;
-            set => SetField(ref transparency, value, v => transparency = v);
         }
 
     }

@@ -30,8 +30,6 @@ namespace Autodesk.Revit.ApplicationServices
         /// <summary>Curves shorter than this (in feet) are refused.</summary>
         public double ShortCurveTolerance => 1.0 / 256;
 
-        public DocumentSet Documents => new DocumentSet(documents);
-
         public event EventHandler<DocumentOpenedEventArgs> DocumentOpened;
 
         /// <summary>
@@ -45,7 +43,7 @@ namespace Autodesk.Revit.ApplicationServices
             var open = documents.FirstOrDefault(d => d.PathName != "" && string.Equals(Path.GetFullPath(d.PathName), Path.GetFullPath(fileName), StringComparison.OrdinalIgnoreCase));
             if (open != null) return open;
             bool family = string.Equals(Path.GetExtension(fileName), ".rfa", StringComparison.OrdinalIgnoreCase);
-            var document = new Document(this, Path.GetFileName(fileName), fileName, family, UnitSystem.Metric);
+            var document = new Document(this, fileName, family, UnitSystem.Metric);
             DocumentOpened?.Invoke(this, new DocumentOpenedEventArgs(document));
             return document;
         }
@@ -56,7 +54,7 @@ namespace Autodesk.Revit.ApplicationServices
     {
         private readonly Application application;
 
-        public ControlledApplication(Application application) { this.application = application; }
+        internal ControlledApplication(Application application) { this.application = application; }
 
         public string VersionNumber => application.VersionNumber;
 

@@ -17,29 +17,13 @@ namespace Autodesk.Revit.Creation
 
         // ---- family instances ----
 
-        public FamilyInstance NewFamilyInstance(XYZ location, FamilySymbol symbol, StructuralType structuralType) =>
-            Place(location, symbol, null, null, structuralType, null);
-
         public FamilyInstance NewFamilyInstance(XYZ location, FamilySymbol symbol, Level level, StructuralType structuralType) =>
-            Place(location, symbol, null, level, structuralType, null);
-
-        public FamilyInstance NewFamilyInstance(XYZ location, FamilySymbol symbol, Element host, StructuralType structuralType) =>
-            Place(location, symbol, host, null, structuralType, null);
+            Place(location, symbol, null, level, structuralType);
 
         public FamilyInstance NewFamilyInstance(XYZ location, FamilySymbol symbol, Element host, Level level, StructuralType structuralType) =>
-            Place(location, symbol, host, level, structuralType, null);
+            Place(location, symbol, host, level, structuralType);
 
-        public FamilyInstance NewFamilyInstance(XYZ location, FamilySymbol symbol, XYZ referenceDirection, Element host, StructuralType structuralType) =>
-            Place(location, symbol, host, null, structuralType, referenceDirection);
-
-        public FamilyInstance NewFamilyInstance(XYZ origin, FamilySymbol symbol, View specView)
-        {
-            var instance = Place(origin, symbol, null, null, StructuralType.NonStructural, null);
-            instance.OwnerViewId = specView.Id;
-            return instance;
-        }
-
-        private FamilyInstance Place(XYZ location, FamilySymbol symbol, Element host, Level level, StructuralType structuralType, XYZ referenceDirection)
+        private FamilyInstance Place(XYZ location, FamilySymbol symbol, Element host, Level level, StructuralType structuralType)
         {
             if (location == null) throw new Autodesk.Revit.Exceptions.ArgumentNullException(nameof(location));
             if (symbol == null || !symbol.IsValidObject) throw new Autodesk.Revit.Exceptions.ArgumentException("The symbol is not valid.");
@@ -49,7 +33,7 @@ namespace Autodesk.Revit.Creation
             if (level == null && host == null)
                 level = document.All<Level>().Where(l => l.Elevation <= location.Z + 1e-9).OrderByDescending(l => l.Elevation).FirstOrDefault()
                     ?? document.All<Level>().OrderBy(l => l.Elevation).FirstOrDefault();
-            return document.AddElement(new FamilyInstance(document, symbol, location, host, level, structuralType, referenceDirection));
+            return document.AddElement(new FamilyInstance(document, symbol, location, host, level, structuralType));
         }
 
         // ---- groups ----

@@ -8,32 +8,29 @@ using Autodesk.Revit.DB.Architecture;
 
 namespace Autodesk.Revit.DB
 {
-    public class Document : IDisposable
+    public class Document
     {
         private readonly SortedDictionary<long, Element> elements = new SortedDictionary<long, Element>();
-        private readonly Dictionary<string, Element> byUniqueId = new Dictionary<string, Element>();
         private long nextId = 1;
         private bool seeding;
         private bool closed;
         private Units units;
         internal readonly List<Action> undoLog = new List<Action>();
         internal Transaction openTransaction;
-        internal int openSubTransactions;
         internal int openGroups;
         internal readonly List<FailureMessage> postedFailures = new List<FailureMessage>();
         internal readonly HashSet<ElementId> openViews = new HashSet<ElementId>();
         internal readonly List<ElementId> selection = new List<ElementId>();
 
         /// <summary>A new project document, as made from a basic template (one level with its floor plan, and the basic types); it becomes the active document.</summary>
-        public Document() : this(Application.Session, "Project1", null, false, UnitSystem.Metric)
+        public Document() : this(Application.Session, null, false, UnitSystem.Metric)
         {
             Application.activeDocument = this;
         }
 
-        internal Document(Application application, string title, string pathName, bool isFamilyDocument, UnitSystem unitSystem)
+        internal Document(Application application, string pathName, bool isFamilyDocument, UnitSystem unitSystem)
         {
             Application = application;
-            Title = title;
             PathName = pathName ?? "";
             IsFamilyDocument = isFamilyDocument;
             units = new Units(unitSystem);
@@ -45,15 +42,13 @@ namespace Autodesk.Revit.DB
         }
 
         public Application Application { get; }
-        public string Title { get; private set; }
         public string PathName { get; private set; }
         public bool IsFamilyDocument { get; }
         public bool IsValidObject => !closed;
-        public bool IsModifiable => openTransaction != null || openSubTransactions > 0;
+        public bool IsModifiable => openTransaction != null;
         public bool IsModified { get; private set; }
         public Settings Settings { get; }
         public Autodesk.Revit.Creation.Document Create { get; }
-        public ProjectInfo ProjectInformation { get; private set; }
         public View ActiveView { get; internal set; }
         public DisplayUnit DisplayUnitSystem => units.System == UnitSystem.Metric ? DisplayUnit.METRIC : DisplayUnit.IMPERIAL;
 
@@ -75,8 +70,6 @@ namespace Autodesk.Revit.DB
             if (id == null || id == ElementId.InvalidElementId) return null;
             return elements.TryGetValue(id.Value, out var e) ? e : null;
         }
-
-        public Element GetElement(string uniqueId) => uniqueId != null && byUniqueId.TryGetValue(uniqueId, out var e) && Holds(e) ? e : null;
 
         public Element GetElement(Reference reference) => reference == null ? null : GetElement(reference.ElementId);
 
@@ -108,7 +101,6 @@ namespace Autodesk.Revit.DB
         {
             Version++;
             elements[element.Id.Value] = element;
-            byUniqueId[element.UniqueId] = element;
             if (element.Location != null) element.Location.Owner = element;
         }
 
@@ -116,7 +108,6 @@ namespace Autodesk.Revit.DB
         {
             Version++;
             elements.Remove(element.Id.Value);
-            byUniqueId.Remove(element.UniqueId);
         }
 
         public ICollection<ElementId> Delete(ElementId elementId)
@@ -212,9 +203,7 @@ namespace Autodesk.Revit.DB
 
         // ---- rooms ----
 
-        public Room GetRoomAtPoint(XYZ point) => GetRoomAtPoint(point, null);
-
-        public Room GetRoomAtPoint(XYZ point, Phase phase)
+        public Room GetRoomAtPoint(XYZ point)
         {
             foreach (var room in All<Room>())
             {
@@ -325,8 +314,6 @@ namespace Autodesk.Revit.DB
             return true;
         }
 
-        public void Dispose() { }
-
         internal void OpenView(View view)
         {
             openViews.Add(view.Id);
@@ -340,9 +327,7 @@ namespace Autodesk.Revit.DB
             seeding = true;
             try
             {
-                ProjectInformation = AddElement(new ProjectInfo(this));
                 if (IsFamilyDocument) return;
-                AddElement(new Phase(this)).SetNameUnchecked("New Construction");
                 foreach (var vf in new[] { ViewFamily.FloorPlan, ViewFamily.CeilingPlan, ViewFamily.AreaPlan, ViewFamily.Section, ViewFamily.Elevation, ViewFamily.ThreeDimensional, ViewFamily.Drafting, ViewFamily.Sheet })
                     AddElement(new ViewFamilyType(this, vf)).SetNameUnchecked(ViewFamilyType.DefaultName(vf));
                 var generic = AddElement(new Material(this));
@@ -384,45 +369,13 @@ namespace Autodesk.Revit.DB
         internal ElementId TypeOf(ViewFamily family) => All<ViewFamilyType>().FirstOrDefault(t => t.ViewFamily == family)?.Id ?? ElementId.InvalidElementId;
     }
 
-    public enum UnitSystem { Metric, Imperial }
+    public enum UnitSystem { Metric }
 
     /// <summary>The document's unit settings; only the unit system is kept.</summary>
     public class Units
     {
         public Units(UnitSystem unitSystem) { System = unitSystem; }
         internal UnitSystem System { get; }
-    }
-
-    public class DocumentSet : IEnumerable<Document>
-    {
-        private readonly List<Document> items;
-        internal DocumentSet(IEnumerable<Document> items) { this.items = items.ToList(); }
-        public int Size => items.Count;
-        public bool IsEmpty => items.Count == 0;
-        public IEnumerator<Document> GetEnumerator() => items.GetEnumerator();
-        System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => items.GetEnumerator();
-    }
-
-    public class ProjectInfo : Element
-    {
-        internal ProjectInfo(Document document) : base(document)
-        {
-            category = BuiltInCategory.OST_ProjectInformation;
-            SetNameUnchecked("Project Information");
-            AddParameter(BuiltInParameter.PROJECT_NAME, "Project Name");
-            AddParameter(BuiltInParameter.PROJECT_NUMBER, "Project Number");
-            AddParameter(BuiltInParameter.PROJECT_ADDRESS, "");
-            AddParameter(BuiltInParameter.CLIENT_NAME, "");
-        }
-
-        public string Number { get => get_Parameter(BuiltInParameter.PROJECT_NUMBER).AsString(); set => get_Parameter(BuiltInParameter.PROJECT_NUMBER).Set(value); }
-        public string Address { get => get_Parameter(BuiltInParameter.PROJECT_ADDRESS).AsString(); set => get_Parameter(BuiltInParameter.PROJECT_ADDRESS).Set(value); }
-        public string ClientName { get => get_Parameter(BuiltInParameter.CLIENT_NAME).AsString(); set => get_Parameter(BuiltInParameter.CLIENT_NAME).Set(value); }
-    }
-
-    public class Phase : Element
-    {
-        internal Phase(Document document) : base(document) { }
     }
 
     // ---- categories ----
@@ -433,7 +386,7 @@ namespace Autodesk.Revit.DB
         public Categories Categories { get; }
     }
 
-    public class Categories : IEnumerable<Category>
+    public class Categories
     {
         private readonly Document document;
         private readonly Dictionary<BuiltInCategory, Category> made = new Dictionary<BuiltInCategory, Category>();
@@ -445,84 +398,44 @@ namespace Autodesk.Revit.DB
             if (categoryId == BuiltInCategory.INVALID) return null;
             if (!made.TryGetValue(categoryId, out var c))
             {
-                c = new Category(document, categoryId, null, Category.NameOf(categoryId));
+                c = new Category(document, categoryId, Category.NameOf(categoryId));
                 made[categoryId] = c;
             }
             return c;
         }
 
-        public Category get_Item(string name) => this.FirstOrDefault(c => c.Name == name);
-
-        public int Size => Enum.GetValues(typeof(BuiltInCategory)).Length - 1;
-
-        public Category NewSubcategory(Category parentCategory, string name)
-        {
-            if (parentCategory == null) throw new Autodesk.Revit.Exceptions.ArgumentNullException(nameof(parentCategory));
-            if (parentCategory.SubCategories.Contains(name)) throw new Autodesk.Revit.Exceptions.ArgumentException($"The subcategory \"{name}\" exists.");
-            return parentCategory.AddSubCategory(name);
-        }
-
-        internal Category Find(ElementId id)
-        {
-            foreach (var c in made.Values)
-            {
-                if (c.Id == id) return c;
-                var sub = c.SubCategories.Cast<Category>().FirstOrDefault(s => s.Id == id);
-                if (sub != null) return sub;
-            }
-            if (Enum.IsDefined(typeof(BuiltInCategory), (int)id.Value) && id.Value < -1) return get_Item((BuiltInCategory)(int)id.Value);
-            return null;
-        }
-
-        public IEnumerator<Category> GetEnumerator() =>
-            Enum.GetValues(typeof(BuiltInCategory)).Cast<BuiltInCategory>().Where(b => b != BuiltInCategory.INVALID).Select(get_Item).GetEnumerator();
-
-        System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
     }
 
     public class Category
     {
         private readonly Document document;
         private readonly Dictionary<GraphicsStyleType, GraphicsStyle> styles = new Dictionary<GraphicsStyleType, GraphicsStyle>();
-        private static long nextSubId = 10_000_000;
 
-        internal Category(Document document, BuiltInCategory builtIn, Category parent, string name)
+        internal Category(Document document, BuiltInCategory builtIn, string name)
         {
             this.document = document;
             BuiltInCategory = builtIn;
-            Parent = parent;
             Name = name;
-            Id = parent == null ? new ElementId(builtIn) : new ElementId(System.Threading.Interlocked.Increment(ref nextSubId));
+            Id = new ElementId(builtIn);
             SubCategories = new CategoryNameMap();
         }
 
         public ElementId Id { get; }
         public string Name { get; set; }
         public BuiltInCategory BuiltInCategory { get; }
+        /// <summary>No subcategories are made here: no category has a parent, none has subcategories.</summary>
         public Category Parent { get; }
         public CategoryNameMap SubCategories { get; }
-        public Material Material { get; set; }
-        public Color LineColor { get; set; } = new Color(0, 0, 0);
-        public bool AllowsBoundParameters => CategoryType == CategoryType.Model;
-        public bool IsCuttable => BuiltInCategory == BuiltInCategory.OST_Walls || BuiltInCategory == BuiltInCategory.OST_Floors || BuiltInCategory == BuiltInCategory.OST_Doors || BuiltInCategory == BuiltInCategory.OST_Windows;
-        public bool HasMaterialQuantities => CategoryType == CategoryType.Model;
-        public bool CanAddSubcategory => Parent == null;
 
         public CategoryType CategoryType
         {
             get
             {
-                switch (Parent?.BuiltInCategory ?? BuiltInCategory)
+                switch (BuiltInCategory)
                 {
                     case BuiltInCategory.OST_RoomTags:
-                    case BuiltInCategory.OST_MEPSpaceTags:
-                    case BuiltInCategory.OST_GenericAnnotation:
-                    case BuiltInCategory.OST_TextNotes:
-                    case BuiltInCategory.OST_Dimensions:
                     case BuiltInCategory.OST_Viewports:
-                    case BuiltInCategory.OST_Sections:
                     case BuiltInCategory.OST_Elevations:
-                    case BuiltInCategory.OST_ElevationMarks:
                     case BuiltInCategory.OST_Grids:
                     case BuiltInCategory.OST_Levels:
                     case BuiltInCategory.OST_TitleBlocks:
@@ -531,7 +444,6 @@ namespace Autodesk.Revit.DB
                     case BuiltInCategory.OST_IOSDetailGroups:
                         return CategoryType.Annotation;
                     case BuiltInCategory.OST_Materials:
-                    case BuiltInCategory.OST_ProjectInformation:
                     case BuiltInCategory.OST_Sheets:
                     case BuiltInCategory.OST_Views:
                     case BuiltInCategory.OST_AreaSchemes:
@@ -542,27 +454,18 @@ namespace Autodesk.Revit.DB
             }
         }
 
-        internal Category AddSubCategory(string name)
-        {
-            var sub = new Category(document, BuiltInCategory.INVALID, this, name);
-            SubCategories.Insert(name, sub);
-            return sub;
-        }
-
         /// <summary>The style of this category's lines and faces; geometry refers to it by its id.</summary>
         public GraphicsStyle GetGraphicsStyle(GraphicsStyleType graphicsStyleType)
         {
             if (!styles.TryGetValue(graphicsStyleType, out var style) || !document.Holds(style))
             {
-                style = document.AddQuietly(new GraphicsStyle(document, this, graphicsStyleType));
+                style = document.AddQuietly(new GraphicsStyle(document, this));
                 styles[graphicsStyleType] = style;
             }
             return style;
         }
 
         public static Category GetCategory(Document document, BuiltInCategory categoryId) => document.Settings.Categories.get_Item(categoryId);
-
-        public static Category GetCategory(Document document, ElementId categoryId) => document.Settings.Categories.Find(categoryId);
 
         internal static string NameOf(BuiltInCategory category)
         {
@@ -575,10 +478,7 @@ namespace Autodesk.Revit.DB
                 case BuiltInCategory.OST_RoomSeparationLines: return "Room Separation";
                 case BuiltInCategory.OST_SpecialityEquipment: return "Specialty Equipment";
                 case BuiltInCategory.OST_GenericModel: return "Generic Models";
-                case BuiltInCategory.OST_PipeCurves: return "Pipes";
-                case BuiltInCategory.OST_SWallRectOpening: return "Rectangular Wall Opening";
                 case BuiltInCategory.OST_ImportObjectStyles: return "Imports in Families";
-                case BuiltInCategory.OST_RvtLinks: return "RVT Links";
             }
             var raw = category.ToString().Substring(4);
             var sb = new System.Text.StringBuilder();
@@ -594,24 +494,17 @@ namespace Autodesk.Revit.DB
     public class CategoryNameMap : System.Collections.IEnumerable
     {
         private readonly SortedDictionary<string, Category> items = new SortedDictionary<string, Category>();
-        public int Size => items.Count;
-        public bool IsEmpty => items.Count == 0;
-        public bool Contains(string key) => items.ContainsKey(key);
-        public Category get_Item(string key) => items.TryGetValue(key, out var c) ? c : null;
-        public bool Insert(string key, Category item) { if (items.ContainsKey(key)) return false; items[key] = item; return true; }
         public System.Collections.IEnumerator GetEnumerator() => items.Values.GetEnumerator();
     }
 
     public class GraphicsStyle : Element
     {
-        internal GraphicsStyle(Document document, Category category, GraphicsStyleType type) : base(document)
+        internal GraphicsStyle(Document document, Category category) : base(document)
         {
             GraphicsStyleCategory = category;
-            GraphicsStyleType = type;
             SetNameUnchecked(category.Name);
         }
 
         public Category GraphicsStyleCategory { get; }
-        public GraphicsStyleType GraphicsStyleType { get; }
     }
 }

@@ -22,14 +22,12 @@ namespace Autodesk.Revit.DB
         {
             Document = document;
             Id = ElementId.InvalidElementId;
-            UniqueId = Guid.NewGuid().ToString();
             AddParameter(BuiltInParameter.ALL_MODEL_INSTANCE_COMMENTS, "");
             AddParameter(BuiltInParameter.ALL_MODEL_MARK, "");
         }
 
         public Document Document { get; }
         public ElementId Id { get; internal set; }
-        public string UniqueId { get; }
 
         /// <summary>True while the element is held by its document (not deleted, not rolled back).</summary>
         public bool IsValidObject => Document != null && Document.Holds(this);
@@ -117,8 +115,6 @@ namespace Autodesk.Revit.DB
         /// <summary>The built-in parameter, or null when this kind of element has none such.</summary>
         public Parameter get_Parameter(BuiltInParameter parameterId) =>
             parameters.FirstOrDefault(p => p.Definition is InternalDefinition d && d.BuiltInParameter == parameterId);
-
-        public Parameter LookupParameter(string name) => parameters.FirstOrDefault(p => p.Definition.Name == name);
 
         public ParameterSet Parameters => new ParameterSet(parameters);
 
@@ -337,8 +333,6 @@ namespace Autodesk.Revit.DB
             }
         }
 
-        public bool HasValue => Value != null && !(Value is string s && s.Length == 0);
-
         public double AsDouble() => StorageType == StorageType.Double && Value is double d ? d : 0.0;
         public int AsInteger() => StorageType == StorageType.Integer && Value is int i ? i : 0;
         public string AsString() => StorageType == StorageType.String ? Value as string : null;
@@ -402,8 +396,6 @@ namespace Autodesk.Revit.DB
     {
         private readonly List<Parameter> items;
         internal ParameterSet(IEnumerable<Parameter> items) { this.items = items.ToList(); }
-        public int Size => items.Count;
-        public bool IsEmpty => items.Count == 0;
         public IEnumerator<Parameter> GetEnumerator() => items.GetEnumerator();
         System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => items.GetEnumerator();
     }
@@ -414,14 +406,12 @@ namespace Autodesk.Revit.DB
         private static readonly Dictionary<BuiltInParameter, (string name, ParameterKind kind)> Table = new Dictionary<BuiltInParameter, (string, ParameterKind)>
         {
             { BuiltInParameter.ALL_MODEL_TYPE_NAME, ("Type Name", ParameterKind.Text) },
-            { BuiltInParameter.ALL_MODEL_FAMILY_NAME, ("Family Name", ParameterKind.Text) },
             { BuiltInParameter.ALL_MODEL_INSTANCE_COMMENTS, ("Comments", ParameterKind.Text) },
             { BuiltInParameter.ALL_MODEL_MARK, ("Mark", ParameterKind.Text) },
             { BuiltInParameter.ALL_MODEL_DESCRIPTION, ("Description", ParameterKind.Text) },
             { BuiltInParameter.ALL_MODEL_MODEL, ("Model", ParameterKind.Text) },
             { BuiltInParameter.ALL_MODEL_MANUFACTURER, ("Manufacturer", ParameterKind.Text) },
             { BuiltInParameter.ALL_MODEL_TYPE_COMMENTS, ("Type Comments", ParameterKind.Text) },
-            { BuiltInParameter.SYMBOL_NAME_PARAM, ("Type Name", ParameterKind.Text) },
             { BuiltInParameter.SYMBOL_FAMILY_NAME_PARAM, ("Family Name", ParameterKind.Text) },
             { BuiltInParameter.DOOR_WIDTH, ("Width", ParameterKind.Length) },
             { BuiltInParameter.DOOR_HEIGHT, ("Height", ParameterKind.Length) },
@@ -432,7 +422,6 @@ namespace Autodesk.Revit.DB
             { BuiltInParameter.INSTANCE_SILL_HEIGHT_PARAM, ("Sill Height", ParameterKind.Length) },
             { BuiltInParameter.INSTANCE_HEAD_HEIGHT_PARAM, ("Head Height", ParameterKind.Length) },
             { BuiltInParameter.INSTANCE_ELEVATION_PARAM, ("Elevation from Level", ParameterKind.Length) },
-            { BuiltInParameter.INSTANCE_FREE_HOST_OFFSET_PARAM, ("Offset from Host", ParameterKind.Length) },
             { BuiltInParameter.FAMILY_LEVEL_PARAM, ("Level", ParameterKind.ElementId) },
             { BuiltInParameter.WALL_USER_HEIGHT_PARAM, ("Unconnected Height", ParameterKind.Length) },
             { BuiltInParameter.WALL_HEIGHT_TYPE, ("Top Constraint", ParameterKind.ElementId) },
@@ -452,7 +441,6 @@ namespace Autodesk.Revit.DB
             { BuiltInParameter.FLOOR_HEIGHTABOVELEVEL_PARAM, ("Height Offset From Level", ParameterKind.Length) },
             { BuiltInParameter.LEVEL_ELEV, ("Elevation", ParameterKind.Length) },
             { BuiltInParameter.LEVEL_PARAM, ("Level", ParameterKind.ElementId) },
-            { BuiltInParameter.DATUM_TEXT, ("Name", ParameterKind.Text) },
             { BuiltInParameter.ROOM_NAME, ("Name", ParameterKind.Text) },
             { BuiltInParameter.ROOM_NUMBER, ("Number", ParameterKind.Text) },
             { BuiltInParameter.ROOM_AREA, ("Area", ParameterKind.Area) },
@@ -462,27 +450,14 @@ namespace Autodesk.Revit.DB
             { BuiltInParameter.ROOM_PERIMETER, ("Perimeter", ParameterKind.Length) },
             { BuiltInParameter.ROOM_VOLUME, ("Volume", ParameterKind.Volume) },
             { BuiltInParameter.VIEW_NAME, ("View Name", ParameterKind.Text) },
-            { BuiltInParameter.VIEW_SCALE, ("View Scale", ParameterKind.Integer) },
-            { BuiltInParameter.VIEW_DETAIL_LEVEL, ("Detail Level", ParameterKind.Integer) },
-            { BuiltInParameter.VIEW_PHASE, ("Phase", ParameterKind.ElementId) },
             { BuiltInParameter.VIEWER_BOUND_OFFSET_FAR, ("Far Clip Offset", ParameterKind.Length) },
-            { BuiltInParameter.VIEWER_CROP_REGION, ("Crop View", ParameterKind.YesNo) },
             { BuiltInParameter.VIEWPORT_ATTR_SHOW_LABEL, ("Show Title", ParameterKind.Integer) },
-            { BuiltInParameter.PLAN_VIEW_LEVEL, ("Associated Level", ParameterKind.Text) },
             { BuiltInParameter.SHEET_NAME, ("Sheet Name", ParameterKind.Text) },
             { BuiltInParameter.SHEET_NUMBER, ("Sheet Number", ParameterKind.Text) },
             { BuiltInParameter.GROUP_LEVEL, ("Reference Level", ParameterKind.ElementId) },
-            { BuiltInParameter.GROUP_OFFSET_FROM_LEVEL, ("Origin Level Offset", ParameterKind.Length) },
             { BuiltInParameter.PHASE_CREATED, ("Phase Created", ParameterKind.ElementId) },
-            { BuiltInParameter.PHASE_DEMOLISHED, ("Phase Demolished", ParameterKind.ElementId) },
-            { BuiltInParameter.MATERIAL_ID_PARAM, ("Material", ParameterKind.ElementId) },
-            { BuiltInParameter.STRUCTURAL_MATERIAL_PARAM, ("Structural Material", ParameterKind.ElementId) },
             { BuiltInParameter.IMPORT_SYMBOL_NAME, ("Name", ParameterKind.Text) },
             { BuiltInParameter.HOST_ID_PARAM, ("Host Id", ParameterKind.ElementId) },
-            { BuiltInParameter.PROJECT_NAME, ("Project Name", ParameterKind.Text) },
-            { BuiltInParameter.PROJECT_NUMBER, ("Project Number", ParameterKind.Text) },
-            { BuiltInParameter.PROJECT_ADDRESS, ("Project Address", ParameterKind.Text) },
-            { BuiltInParameter.CLIENT_NAME, ("Client Name", ParameterKind.Text) },
         };
 
         public static string NameOf(BuiltInParameter bip) => Table.TryGetValue(bip, out var e) ? e.name : bip.ToString();

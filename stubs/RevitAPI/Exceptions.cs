@@ -1,12 +1,7 @@
 // Stand-in for Revit's API (RevitAPI): the exceptions the API throws.
 namespace Autodesk.Revit.Exceptions
 {
-    public class ApplicationException : System.Exception
-    {
-        public ApplicationException(string message) : base(message) { }
-    }
-
-    public class ArgumentException : ApplicationException
+    public class ArgumentException : System.Exception
     {
         public ArgumentException(string message) : base(message) { }
     }
@@ -26,7 +21,7 @@ namespace Autodesk.Revit.Exceptions
         public ArgumentsInconsistentException(string message) : base(message) { }
     }
 
-    public class InvalidOperationException : ApplicationException
+    public class InvalidOperationException : System.Exception
     {
         public InvalidOperationException(string message) : base(message) { }
     }
@@ -42,7 +37,7 @@ namespace Autodesk.Revit.Exceptions
     }
 
     /// <summary>The user cancelled an interactive operation (such as picking).</summary>
-    public class OperationCanceledException : ApplicationException
+    public class OperationCanceledException : System.Exception
     {
         public OperationCanceledException(string message) : base(message) { }
     }

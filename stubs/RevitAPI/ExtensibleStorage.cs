@@ -11,16 +11,13 @@ namespace Autodesk.Revit.DB.ExtensibleStorage
         private static readonly Dictionary<Guid, Schema> registered = new Dictionary<Guid, Schema>();
         private readonly List<Field> fields;
 
-        internal Schema(Guid guid, string name, IEnumerable<Field> fields)
+        internal Schema(Guid guid, IEnumerable<Field> fields)
         {
             GUID = guid;
-            SchemaName = name;
             this.fields = fields.ToList();
-            foreach (var f in this.fields) f.Schema = this;
         }
 
         public Guid GUID { get; }
-        public string SchemaName { get; }
         public static Schema Lookup(Guid guid)
         {
             lock (registered) return registered.TryGetValue(guid, out var s) ? s : null;
@@ -43,7 +40,6 @@ namespace Autodesk.Revit.DB.ExtensibleStorage
         internal Field(string name, Type valueType) { FieldName = name; ValueType = valueType; }
         public string FieldName { get; }
         public Type ValueType { get; }
-        public Schema Schema { get; internal set; }
     }
 
     public class SchemaBuilder
@@ -72,7 +68,7 @@ namespace Autodesk.Revit.DB.ExtensibleStorage
         public Schema Finish()
         {
             if (name == null) throw new Autodesk.Revit.Exceptions.InvalidOperationException("The schema has no name.");
-            var schema = new Schema(guid, name, fields);
+            var schema = new Schema(guid, fields);
             Schema.Register(schema);
             return schema;
         }

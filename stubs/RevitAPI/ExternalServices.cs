@@ -1,4 +1,4 @@
-// Stand-in for Revit's API (RevitAPI): external services and the DirectContext3D drawing service, whose servers draw into a log per view.
+// Stand-in for Revit's API (RevitAPI): external services and the DirectContext3D drawing service, whose servers' buffers are checked as they are flushed.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -76,7 +76,7 @@ namespace Autodesk.Revit.DB.ExternalService
 
         internal override void Removed(Guid serverId) => active.Remove(serverId);
 
-        /// <summary>Draws a view: every active drawing server that can draw it renders into the view's log.</summary>
+        /// <summary>Draws a view: every active drawing server that can draw it renders it (again in the transparent pass if it asks).</summary>
         internal void Render(View view)
         {
             DrawContext.Begin(view);
@@ -85,13 +85,8 @@ namespace Autodesk.Revit.DB.ExternalService
                 foreach (var id in active.ToList())
                 {
                     if (!(GetServer(id) is IDirectContext3DServer server) || !server.CanExecute(view)) continue;
-                    DrawContext.transparentPass = false;
                     server.RenderScene(view, DisplayStyle.Shading);
-                    if (server.UseInTransparentPass(view))
-                    {
-                        DrawContext.transparentPass = true;
-                        server.RenderScene(view, DisplayStyle.Shading);
-                    }
+                    if (server.UseInTransparentPass(view)) server.RenderScene(view, DisplayStyle.Shading);
                 }
             }
             finally
@@ -114,7 +109,7 @@ namespace Autodesk.Revit.DB.ExternalService
 
 namespace Autodesk.Revit.DB
 {
-    public enum DisplayStyle { Undefined = -1, Wireframe = 1, HLR = 2, Shading = 3, ShadingWithEdges = 4, Rendering = 5, Realistic = 6, FlatColors = 7, RealisticWithEdges = 8 }
+    public enum DisplayStyle { Shading = 3 }
 }
 
 namespace Autodesk.Revit.DB.DirectContext3D
@@ -130,23 +125,21 @@ namespace Autodesk.Revit.DB.DirectContext3D
         void RenderScene(View view, DisplayStyle displayStyle);
     }
 
-    public enum PrimitiveType { TriangleList, LineList, PointList }
+    public enum PrimitiveType { TriangleList, LineList }
 
-    public enum VertexFormatBits { Position, PositionNormal, PositionColored, PositionNormalColored }
+    public enum VertexFormatBits { Position }
 
-    public class VertexFormat : IDisposable
+    public class VertexFormat
     {
         public VertexFormat(VertexFormatBits bits) { }
-        public void Dispose() { }
     }
 
-    public class EffectInstance : IDisposable
+    public class EffectInstance
     {
         public EffectInstance(VertexFormatBits bits) { }
-        internal Color Color { get; private set; }
 
-        public void SetColor(Color color) => Color = color;
-        public void Dispose() { }
+        /// <summary>Nothing is shown here, so the colour is not kept.</summary>
+        public void SetColor(Color color) { }
     }
 
     // ---- vertices and indices ----
@@ -168,7 +161,7 @@ namespace Autodesk.Revit.DB.DirectContext3D
     }
 
     /// <summary>A vertex buffer: its streams write vertices while it is mapped.</summary>
-    public class VertexBuffer : IDisposable
+    public class VertexBuffer
     {
         internal readonly List<XYZ> positions = new List<XYZ>();
         private int mappedSize = -1;
@@ -194,7 +187,6 @@ namespace Autodesk.Revit.DB.DirectContext3D
         }
 
         public VertexStreamPosition GetVertexStreamPosition() => new VertexStreamPosition(this);
-        public void Dispose() { }
     }
 
     public class VertexStreamPosition
@@ -205,7 +197,7 @@ namespace Autodesk.Revit.DB.DirectContext3D
     }
 
     /// <summary>An index buffer: its streams write triangles, lines or points while it is mapped.</summary>
-    public class IndexBuffer : IDisposable
+    public class IndexBuffer
     {
         internal readonly List<int> indices = new List<int>();
         private int mappedSize = -1;
@@ -231,7 +223,6 @@ namespace Autodesk.Revit.DB.DirectContext3D
         }
 
         public IndexStreamTriangle GetIndexStreamTriangle() => new IndexStreamTriangle(this);
-        public void Dispose() { }
     }
 
     public class IndexStreamTriangle
@@ -241,44 +232,14 @@ namespace Autodesk.Revit.DB.DirectContext3D
         public void AddTriangle(IndexTriangle triangle) => buffer.Write(triangle.Index0, triangle.Index1, triangle.Index2);
     }
 
-    /// <summary>What a drawing server drew: the primitives of one flush, in model coordinates.</summary>
-    public class DrawnPrimitives
-    {
-        internal DrawnPrimitives(PrimitiveType type, IList<XYZ> vertices, IList<int> indices, Color color, bool transparentPass)
-        {
-            PrimitiveType = type;
-            Vertices = vertices;
-            Indices = indices;
-            Color = color;
-            TransparentPass = transparentPass;
-        }
-
-        public PrimitiveType PrimitiveType { get; }
-        public IList<XYZ> Vertices { get; }
-        public IList<int> Indices { get; }
-        public Color Color { get; }
-        public bool TransparentPass { get; }
-    }
-
-    /// <summary>The drawing context of a render pass; what is flushed is kept per view.</summary>
+    /// <summary>The drawing context of a render pass: it checks what is flushed against the buffers.</summary>
     public static class DrawContext
     {
-        private static readonly Dictionary<ElementId, List<DrawnPrimitives>> drawn = new Dictionary<ElementId, List<DrawnPrimitives>>();
         private static View current;
-        internal static bool transparentPass;
 
-        internal static void Begin(View view)
-        {
-            current = view;
-            drawn[view.Id] = new List<DrawnPrimitives>();
-        }
+        internal static void Begin(View view) => current = view;
 
         internal static void End() => current = null;
-
-        /// <summary>What the last render of the view drew.</summary>
-        public static IList<DrawnPrimitives> GetDrawn(View view) => drawn.TryGetValue(view.Id, out var list) ? list.ToList() : new List<DrawnPrimitives>();
-
-        public static bool IsTransparentPass() => transparentPass;
 
         public static void FlushBuffer(VertexBuffer vertexBuffer, int vertexCount, IndexBuffer indexBuffer, int indexCount, VertexFormat vertexFormat, EffectInstance effectInstance, PrimitiveType primitiveType, int start, int primitiveCount)
         {
@@ -288,7 +249,6 @@ namespace Autodesk.Revit.DB.DirectContext3D
                 throw new Autodesk.Revit.Exceptions.ArgumentException("The counts exceed what the buffers hold.");
             var indices = indexBuffer.indices.Skip(start * per).Take(primitiveCount * per).ToList();
             if (indices.Any(i => i < 0 || i >= vertexCount)) throw new Autodesk.Revit.Exceptions.ArgumentException("An index is outside the vertices.");
-            drawn[current.Id].Add(new DrawnPrimitives(primitiveType, vertexBuffer.positions.Take(vertexCount).ToList(), indices, effectInstance?.Color, transparentPass));
         }
     }
 }

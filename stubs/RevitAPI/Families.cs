@@ -13,8 +13,6 @@ namespace Autodesk.Revit.DB
             category = familyCategory;
         }
 
-        public Category FamilyCategory => Category;
-
         public FamilyPlacementType FamilyPlacementType
         {
             get
@@ -90,8 +88,6 @@ namespace Autodesk.Revit.DB
 
         /// <summary>The frame of the instance: origin at its point, X along its hand, Y along its facing.</summary>
         public virtual Transform GetTransform() => Transform.Identity;
-
-        public Transform GetTotalTransform() => GetTransform();
     }
 
     public class FamilyInstance : Instance
@@ -101,14 +97,14 @@ namespace Autodesk.Revit.DB
         private ElementId hostId = ElementId.InvalidElementId;
         private ElementId superComponentId = ElementId.InvalidElementId;
 
-        internal FamilyInstance(Document document, FamilySymbol symbol, XYZ point, Element host, Level level, StructuralType structuralType, XYZ referenceDirection) : base(document)
+        internal FamilyInstance(Document document, FamilySymbol symbol, XYZ point, Element host, Level level, StructuralType structuralType) : base(document)
         {
             category = symbol.category;
             SetTypeId(symbol.Id);
             StructuralType = structuralType;
             if (host != null) hostId = host.Id;
             LevelId = level?.Id ?? ElementId.InvalidElementId;
-            double rotation = referenceDirection == null ? 0 : Math.Atan2(referenceDirection.Y, referenceDirection.X);
+            double rotation = 0;
             if (host is Wall wall && (wall.Location as LocationCurve)?.Curve is Curve wallCurve)
             {
                 var projected = wallCurve.Project(point)?.XYZPoint ?? point;
@@ -129,11 +125,7 @@ namespace Autodesk.Revit.DB
             }
         }
 
-        public FamilySymbol Symbol
-        {
-            get => Document.GetElement(GetTypeId()) as FamilySymbol;
-            set => ChangeTypeId(value.Id);
-        }
+        public FamilySymbol Symbol => Document.GetElement(GetTypeId()) as FamilySymbol;
 
         public override string Name
         {
@@ -224,7 +216,7 @@ namespace Autodesk.Revit.DB
         internal override Element CopyInto(Document target, Transform transform)
         {
             var lp = (LocationPoint)Location;
-            var copy = new FamilyInstance(target, Symbol, transform == null ? lp.Point : transform.OfPoint(lp.Point), null, null, StructuralType, null)
+            var copy = new FamilyInstance(target, Symbol, transform == null ? lp.Point : transform.OfPoint(lp.Point), null, null, StructuralType)
             {
                 facingFlipped = facingFlipped,
                 handFlipped = handFlipped,

@@ -28,11 +28,7 @@ namespace Autodesk.Revit.DB
             AddParameter(BuiltInParameter.GROUP_LEVEL, null, true, () => LevelId);
         }
 
-        public GroupType GroupType
-        {
-            get => Document.GetElement(GetTypeId()) as GroupType;
-            set => ChangeTypeId(value.Id);
-        }
+        public GroupType GroupType => Document.GetElement(GetTypeId()) as GroupType;
 
         public override string Name
         {
@@ -73,21 +69,6 @@ namespace Autodesk.Revit.DB
 
     public class CopyPasteOptions
     {
-        private IDuplicateTypeNamesHandler handler;
-        public void SetDuplicateTypeNamesHandler(IDuplicateTypeNamesHandler handler) => this.handler = handler;
-        public IDuplicateTypeNamesHandler GetDuplicateTypeNamesHandler() => handler;
-    }
-
-    public enum DuplicateTypeAction { Abort, UseDestinationTypes }
-
-    public interface IDuplicateTypeNamesHandler
-    {
-        DuplicateTypeAction OnDuplicateTypeNamesFound(DuplicateTypeNamesHandlerArgs args);
-    }
-
-    public class DuplicateTypeNamesHandlerArgs
-    {
-        internal DuplicateTypeNamesHandlerArgs() { }
     }
 
     public static class ElementTransformUtils

@@ -6,11 +6,6 @@ using Autodesk.Revit.DB.Structure;
 
 namespace Autodesk.Revit.DB
 {
-    public class HostObject : Element
-    {
-        internal HostObject(Document document) : base(document) { }
-    }
-
     public class HostObjAttributes : ElementType
     {
         private CompoundStructure structure;
@@ -70,7 +65,7 @@ namespace Autodesk.Revit.DB
         }
     }
 
-    public class Wall : HostObject
+    public class Wall : Element
     {
         internal bool flipped;
         internal readonly bool[] joinAllowed = { true, true };
@@ -113,20 +108,6 @@ namespace Autodesk.Revit.DB
             return document.AddElement(wall);
         }
 
-        public static Wall Create(Document document, IList<Curve> profile, bool structural)
-        {
-            if (profile == null || profile.Count == 0) throw new Autodesk.Revit.Exceptions.ArgumentException("The profile is empty.");
-            var points = profile.SelectMany(c => new[] { c.GetEndPoint(0), c.GetEndPoint(1) }).ToList();
-            double minZ = points.Min(p => p.Z), maxZ = points.Max(p => p.Z);
-            var bottom = points.Where(p => Math.Abs(p.Z - minZ) < 1e-6).ToList();
-            var a = bottom.First();
-            var b = bottom.OrderByDescending(p => p.DistanceTo(a)).First();
-            var level = document.All<Level>().OrderBy(l => Math.Abs(l.Elevation - minZ)).FirstOrDefault()
-                ?? throw new Autodesk.Revit.Exceptions.InvalidOperationException("The document has no level.");
-            var type = document.All<WallType>().First(t => t.Kind == WallKind.Basic);
-            return Create(document, Line.CreateBound(new XYZ(a.X, a.Y, level.Elevation), new XYZ(b.X, b.Y, level.Elevation)), type.Id, level.Id, maxZ - minZ, minZ - level.Elevation, false, structural);
-        }
-
         public WallType WallType
         {
             get => Document.GetElement(GetTypeId()) as WallType;
@@ -145,11 +126,7 @@ namespace Autodesk.Revit.DB
 
         public double Width => WallType?.Width ?? 0;
 
-        public StructuralWallUsage StructuralUsage
-        {
-            get => (StructuralWallUsage)get_Parameter(BuiltInParameter.WALL_STRUCTURAL_USAGE_PARAM).AsInteger();
-            set => get_Parameter(BuiltInParameter.WALL_STRUCTURAL_USAGE_PARAM).Set((int)value);
-        }
+        public StructuralWallUsage StructuralUsage => (StructuralWallUsage)get_Parameter(BuiltInParameter.WALL_STRUCTURAL_USAGE_PARAM).AsInteger();
 
         /// <summary>The side the exterior faces: left of the wall's direction, or right when flipped.</summary>
         public XYZ Orientation
@@ -222,13 +199,6 @@ namespace Autodesk.Revit.DB
     public static class WallUtils
     {
         public static void DisallowWallJoinAtEnd(Wall wall, int end) => SetJoin(wall, end, false);
-        public static void AllowWallJoinAtEnd(Wall wall, int end) => SetJoin(wall, end, true);
-
-        public static bool IsWallJoinAllowedAtEnd(Wall wall, int end)
-        {
-            CheckEnd(end);
-            return wall.joinAllowed[end];
-        }
 
         private static void SetJoin(Wall wall, int end, bool allowed)
         {
@@ -261,7 +231,7 @@ namespace Autodesk.Revit.DB
         internal override ElementType CreateBlank(Document target) => new FloorType(target);
     }
 
-    public class Floor : HostObject
+    public class Floor : Element
     {
         private readonly List<CurveLoop> profile;
 
@@ -288,25 +258,16 @@ namespace Autodesk.Revit.DB
             return document.AddElement(new Floor(document, profile, floorTypeId, levelId));
         }
 
-        public static Floor Create(Document document, IList<CurveLoop> profile, ElementId floorTypeId, ElementId levelId, bool isStructural, Line slopeArrow, double slope) =>
-            Create(document, profile, floorTypeId, levelId);
-
         public static ElementId GetDefaultFloorType(Document document, bool isFoundation) =>
             document.All<FloorType>().FirstOrDefault(t => t.IsFoundationSlab == isFoundation)?.Id ?? ElementId.InvalidElementId;
 
-        public FloorType FloorType
-        {
-            get => Document.GetElement(GetTypeId()) as FloorType;
-            set => ChangeTypeId(value.Id);
-        }
+        public FloorType FloorType => Document.GetElement(GetTypeId()) as FloorType;
 
         public override string Name
         {
             get => FloorType?.Name ?? base.Name;
             set => base.Name = value;
         }
-
-        internal IList<CurveLoop> Profile => profile;
 
         private double ProfileArea
         {
@@ -368,7 +329,7 @@ namespace Autodesk.Revit.DB
 
 namespace Autodesk.Revit.DB.Structure
 {
-    public enum StructuralType { NonStructural, Beam, Brace, Column, Footing, UnknownFraming }
+    public enum StructuralType { NonStructural }
 
-    public enum StructuralWallUsage { NonBearing, Bearing, Shear, Combined }
+    public enum StructuralWallUsage { NonBearing, Bearing }
 }

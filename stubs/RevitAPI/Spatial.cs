@@ -9,7 +9,6 @@ namespace Autodesk.Revit.DB
     public class SpatialElementBoundaryOptions
     {
         public SpatialElementBoundaryLocation SpatialElementBoundaryLocation { get; set; } = SpatialElementBoundaryLocation.Finish;
-        public bool StoreFreeBoundaryFaces { get; set; }
     }
 
     /// <summary>One piece of a boundary loop and the element that bounds it there.</summary>
@@ -24,7 +23,6 @@ namespace Autodesk.Revit.DB
         }
 
         public ElementId ElementId { get; }
-        public ElementId LinkElementId => ElementId.InvalidElementId;
         public Curve GetCurve() => curve;
     }
 
@@ -119,7 +117,6 @@ namespace Autodesk.Revit.DB
         }
 
         internal ElementId AreaSchemeId { get; }
-        public AreaScheme AreaScheme => Document.GetElement(AreaSchemeId) as AreaScheme;
 
         internal override string BoundaryKey => "area" + AreaSchemeId;
 
@@ -471,11 +468,7 @@ namespace Autodesk.Revit.DB.Architecture
 
         public Room Room => Document.GetElement(roomId) as Room;
 
-        public XYZ TagHeadPosition
-        {
-            get => (Location as LocationPoint).Point;
-            set => (Location as LocationPoint).Point = value;
-        }
+        public XYZ TagHeadPosition => (Location as LocationPoint).Point;
 
         internal override IEnumerable<ElementId> Owners()
         {

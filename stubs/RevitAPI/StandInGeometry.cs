@@ -106,19 +106,5 @@ namespace Autodesk.Revit.DB
             var first = loop.First().GetEndPoint(0);
             return CurveLoop.CreateViaTransform(loop, Transform.CreateTranslation(new XYZ(0, 0, z - first.Z)));
         }
-
-        /// <summary>Whether any solid of the element shares volume with the solid.</summary>
-        internal static bool Intersects(Element element, Solid solid)
-        {
-            var geometry = element.get_Geometry(new Options());
-            if (geometry == null) return false;
-            foreach (var s in SolidsOf(geometry))
-            {
-                if (s.Volume <= 0) continue;
-                var common = BooleanOperationsUtils.ExecuteBooleanOperation(s, solid, BooleanOperationsType.Intersect);
-                if (common != null && common.Volume > 1e-9) return true;
-            }
-            return false;
-        }
     }
 }

@@ -45,8 +45,6 @@ namespace Autodesk.Revit.DB
             this.curve = curve;
         }
 
-        public static Grid Create(Document document, Line line) => document.AddElement(new Grid(document, line));
-
         public Curve Curve => curve;
 
         internal override bool NameClashesWith(Element other) => other is Grid;
@@ -77,23 +75,17 @@ namespace Autodesk.Revit.DB
         internal override ElementType CreateBlank(Document target) => new ViewFamilyType(target, ViewFamily);
     }
 
+    /// <summary>How a view draws an element. Nothing is drawn here, so the settings are not kept; only their ranges are checked.</summary>
     public class OverrideGraphicSettings
     {
-        public Color ProjectionLineColor { get; private set; }
-        public int ProjectionLineWeight { get; private set; } = -1;
-        public ElementId SurfaceForegroundPatternId { get; private set; } = ElementId.InvalidElementId;
-        public Color SurfaceForegroundPatternColor { get; private set; }
-        public int Transparency { get; private set; }
-
-        public OverrideGraphicSettings SetProjectionLineColor(Color color) { ProjectionLineColor = color; return this; }
-        public OverrideGraphicSettings SetProjectionLineWeight(int weight) { ProjectionLineWeight = weight; return this; }
-        public OverrideGraphicSettings SetSurfaceForegroundPatternId(ElementId patternId) { SurfaceForegroundPatternId = patternId; return this; }
-        public OverrideGraphicSettings SetSurfaceForegroundPatternColor(Color color) { SurfaceForegroundPatternColor = color; return this; }
+        public OverrideGraphicSettings SetProjectionLineColor(Color color) => this;
+        public OverrideGraphicSettings SetProjectionLineWeight(int weight) => this;
+        public OverrideGraphicSettings SetSurfaceForegroundPatternId(ElementId patternId) => this;
+        public OverrideGraphicSettings SetSurfaceForegroundPatternColor(Color color) => this;
 
         public OverrideGraphicSettings SetSurfaceTransparency(int transparency)
         {
             if (transparency < 0 || transparency > 100) throw new Autodesk.Revit.Exceptions.ArgumentOutOfRangeException(nameof(transparency), "Transparency is 0 to 100.");
-            Transparency = transparency;
             return this;
         }
     }
@@ -117,9 +109,6 @@ namespace Autodesk.Revit.DB
         public virtual Level GenLevel => null;
 
         internal override bool NameClashesWith(Element other) => other is View v && (v is ViewSheet) == (this is ViewSheet);
-
-        public virtual XYZ ViewDirection => XYZ.BasisZ;
-        public virtual XYZ Origin => XYZ.Zero;
 
         /// <summary>The crop box; when never set, the extents of what the view shows.</summary>
         public BoundingBoxXYZ CropBox
@@ -151,18 +140,16 @@ namespace Autodesk.Revit.DB
             return box ?? new BoundingBoxXYZ();
         }
 
-        /// <summary>The plane new lines of this view are drawn on: the level's plane for plans.</summary>
+        /// <summary>The plane new lines of this view are drawn on, made when first asked for.</summary>
         public SketchPlane SketchPlane
         {
             get
             {
                 if (Document.GetElement(sketchPlaneId) is SketchPlane existing) return existing;
-                var origin = GenLevel == null ? Origin : new XYZ(0, 0, GenLevel.Elevation);
-                var plane = Document.AddQuietly(new SketchPlane(Document, Plane.CreateByNormalAndOrigin(ViewDirection, origin)));
+                var plane = Document.AddQuietly(new SketchPlane(Document));
                 sketchPlaneId = plane.Id;
                 return plane;
             }
-            set => SetField(ref sketchPlaneId, value?.Id ?? ElementId.InvalidElementId, v => sketchPlaneId = v);
         }
 
         public void SetElementOverrides(ElementId elementId, OverrideGraphicSettings overrideGraphicSettings)
@@ -224,7 +211,6 @@ namespace Autodesk.Revit.DB
 
         public override Level GenLevel => Document.GetElement(levelId) as Level;
         internal ElementId AreaSchemeId { get; private set; } = ElementId.InvalidElementId;
-        public AreaScheme AreaScheme => Document.GetElement(AreaSchemeId) as AreaScheme;
 
         internal override IEnumerable<ElementId> Owners()
         {
@@ -258,11 +244,8 @@ namespace Autodesk.Revit.DB
 
     public class ViewSection : View
     {
-        private readonly BoundingBoxXYZ sectionBox;
-
         internal ViewSection(Document document, ViewType viewType, ElementId typeId, BoundingBoxXYZ sectionBox) : base(document, viewType, typeId)
         {
-            this.sectionBox = sectionBox;
             AddParameter(BuiltInParameter.VIEWER_BOUND_OFFSET_FAR, sectionBox.Max.Z - sectionBox.Min.Z);
         }
 
@@ -277,9 +260,6 @@ namespace Autodesk.Revit.DB
             return document.AddElement(view);
         }
 
-        public override XYZ ViewDirection => sectionBox?.Transform?.BasisZ.Negate() ?? XYZ.BasisY;
-        public override XYZ Origin => sectionBox?.Transform?.Origin ?? XYZ.Zero;
-
         internal ElevationMarker Marker { get; set; }
 
         internal override IEnumerable<ElementId> Owners()
@@ -291,17 +271,6 @@ namespace Autodesk.Revit.DB
     public class View3D : View
     {
         internal View3D(Document document, ElementId typeId) : base(document, ViewType.ThreeD, typeId) { }
-
-        public static View3D CreateIsometric(Document document, ElementId viewFamilyTypeId)
-        {
-            var type = document.GetElement(viewFamilyTypeId) as ViewFamilyType;
-            if (type == null || type.ViewFamily != ViewFamily.ThreeDimensional) throw new Autodesk.Revit.Exceptions.ArgumentException("The type is not a 3D view type.");
-            var view = new View3D(document, viewFamilyTypeId);
-            view.SetNameUnchecked(ViewPlan.UniqueViewName(document, "{3D}"));
-            return document.AddElement(view);
-        }
-
-        public override XYZ ViewDirection => new XYZ(-1, 1, -1).Normalize();
     }
 
     public class ViewSheet : View

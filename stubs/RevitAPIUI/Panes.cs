@@ -30,16 +30,14 @@ namespace Autodesk.Revit.UI
         public static bool operator !=(DockablePaneId a, DockablePaneId b) => !(a == b);
     }
 
-    /// <summary>A registered pane; showing or hiding it raises the visibility event.</summary>
+    /// <summary>A registered pane; showing it raises the visibility event.</summary>
     public class DockablePane
     {
         internal DockablePane(DockablePaneId id) { Id = id; }
 
         public DockablePaneId Id { get; }
-        public bool IsShown() => Panes.Entry(Id).shown;
 
         public void Show() => Panes.SetShown(Id, true);
-        public void Hide() => Panes.SetShown(Id, false);
     }
 
     internal static class Panes
@@ -85,17 +83,7 @@ namespace Autodesk.Revit.UI
 
     public class PushButtonData : RibbonItemData
     {
-        public PushButtonData(string name, string text, string assemblyName, string className) : base(name)
-        {
-            Text = text;
-            AssemblyName = assemblyName;
-            ClassName = className;
-        }
-
-        public string Text { get; set; }
-        public string AssemblyName { get; set; }
-        public string ClassName { get; set; }
-        public ImageSource LargeImage { get; set; }
+        public PushButtonData(string name, string text, string assemblyName, string className) : base(name) { }
     }
 
     public class RibbonItem
@@ -107,17 +95,8 @@ namespace Autodesk.Revit.UI
     /// <summary>A button that runs an external command (a class implementing IExternalCommand).</summary>
     public class PushButton : RibbonItem
     {
-        internal PushButton(PushButtonData data) : base(data)
-        {
-            ItemText = data.Text;
-            AssemblyName = data.AssemblyName;
-            ClassName = data.ClassName;
-            LargeImage = data.LargeImage;
-        }
+        internal PushButton(PushButtonData data) : base(data) { }
 
-        public string ItemText { get; set; }
-        public string AssemblyName { get; }
-        public string ClassName { get; }
         public ImageSource LargeImage { get; set; }
     }
 
@@ -142,12 +121,6 @@ namespace Autodesk.Revit.UI
     {
         internal const string AddInsTab = "Add-Ins";
         private static readonly Dictionary<string, List<RibbonPanel>> tabs = new Dictionary<string, List<RibbonPanel>> { { AddInsTab, new List<RibbonPanel>() } };
-
-        internal static void CreateTab(string tabName)
-        {
-            if (tabs.ContainsKey(tabName)) throw new Autodesk.Revit.Exceptions.ArgumentException($"The tab \"{tabName}\" exists.");
-            tabs[tabName] = new List<RibbonPanel>();
-        }
 
         internal static RibbonPanel CreatePanel(string tabName, string panelName)
         {

@@ -8,7 +8,7 @@ using Autodesk.Revit.UI.Events;
 
 namespace Autodesk.Revit.UI
 {
-    public enum Result { Failed = -1, Succeeded = 0, Cancelled = 1 }
+    public enum Result { Succeeded = 0 }
 
     public interface IExternalApplication
     {
@@ -23,7 +23,7 @@ namespace Autodesk.Revit.UI
 
     public class ExternalCommandData
     {
-        public ExternalCommandData(UIApplication application) { Application = application; }
+        internal ExternalCommandData(UIApplication application) { Application = application; }
         public UIApplication Application { get; }
     }
 
@@ -33,7 +33,7 @@ namespace Autodesk.Revit.UI
         string GetName();
     }
 
-    public enum ExternalEventRequest { Accepted, Pending, Denied, TimedOut }
+    public enum ExternalEventRequest { Accepted, Denied }
 
     /// <summary>An event an add-in raises from outside Revit's API context; here its handler runs at once, in the API context.</summary>
     public class ExternalEvent : IDisposable
@@ -56,7 +56,7 @@ namespace Autodesk.Revit.UI
         public void Dispose() => disposed = true;
     }
 
-    /// <summary>The session as the user interface sees it: the active document, panes, ribbon and view events.</summary>
+    /// <summary>The session as the user interface sees it: the active document and the panes.</summary>
     public class UIApplication
     {
         public UIApplication(Autodesk.Revit.ApplicationServices.Application application)
@@ -72,33 +72,19 @@ namespace Autodesk.Revit.UI
         /// <summary>No main window exists here.</summary>
         public IntPtr MainWindowHandle => IntPtr.Zero;
 
-        public event EventHandler<ViewActivatedEventArgs> ViewActivated
-        {
-            add => UIEvents.ViewActivated += value;
-            remove => UIEvents.ViewActivated -= value;
-        }
-
-        public void CreateRibbonTab(string tabName) => Ribbon.CreateTab(tabName);
-        public RibbonPanel CreateRibbonPanel(string panelName) => Ribbon.CreatePanel(Ribbon.AddInsTab, panelName);
-        public RibbonPanel CreateRibbonPanel(string tabName, string panelName) => Ribbon.CreatePanel(tabName, panelName);
         public DockablePane GetDockablePane(DockablePaneId id) => Panes.Get(id);
-        public void RegisterDockablePane(DockablePaneId id, string title, IDockablePaneProvider provider) => Panes.Register(id, title, provider);
     }
 
     /// <summary>What an add-in gets while Revit starts it: the application, the ribbon, panes and view events.</summary>
     public class UIControlledApplication
     {
-        private readonly Autodesk.Revit.ApplicationServices.Application application;
-
         /// <summary>Made by the host that starts add-ins, for its session.</summary>
-        public UIControlledApplication(Autodesk.Revit.ApplicationServices.Application application)
+        internal UIControlledApplication(Autodesk.Revit.ApplicationServices.Application application)
         {
-            this.application = application ?? throw new Autodesk.Revit.Exceptions.ArgumentNullException(nameof(application));
-            ControlledApplication = new Autodesk.Revit.ApplicationServices.ControlledApplication(application);
+            ControlledApplication = new Autodesk.Revit.ApplicationServices.ControlledApplication(application ?? throw new Autodesk.Revit.Exceptions.ArgumentNullException(nameof(application)));
         }
 
         public Autodesk.Revit.ApplicationServices.ControlledApplication ControlledApplication { get; }
-        public IntPtr MainWindowHandle => IntPtr.Zero;
 
         public event EventHandler<ViewActivatedEventArgs> ViewActivated
         {
@@ -112,11 +98,8 @@ namespace Autodesk.Revit.UI
             remove => UIEvents.DockableFrameVisibilityChanged -= value;
         }
 
-        public void CreateRibbonTab(string tabName) => Ribbon.CreateTab(tabName);
         public RibbonPanel CreateRibbonPanel(string panelName) => Ribbon.CreatePanel(Ribbon.AddInsTab, panelName);
-        public RibbonPanel CreateRibbonPanel(string tabName, string panelName) => Ribbon.CreatePanel(tabName, panelName);
         public void RegisterDockablePane(DockablePaneId id, string title, IDockablePaneProvider provider) => Panes.Register(id, title, provider);
-        public DockablePane GetDockablePane(DockablePaneId id) => Panes.Get(id);
     }
 
     /// <summary>A document as the user interface sees it: its selection, its open views.</summary>
@@ -130,22 +113,6 @@ namespace Autodesk.Revit.UI
         public Document Document { get; }
         public UIApplication Application => new UIApplication(Document.Application);
         public Autodesk.Revit.UI.Selection.Selection Selection => new Autodesk.Revit.UI.Selection.Selection(Document);
-
-        /// <summary>The active view; setting it opens the view and raises the view-activated event.</summary>
-        public View ActiveView
-        {
-            get => Document.ActiveView;
-            set => Activate(value);
-        }
-
-        private void Activate(View view)
-        {
-            if (view == null || !view.IsValidObject || view.Document != Document) throw new Autodesk.Revit.Exceptions.ArgumentException("The view is not a view of this document.");
-            var previous = Document.ActiveView;
-            Document.OpenView(view);
-            Document.Application.activeDocument = Document;
-            if (previous != view) UIEvents.RaiseViewActivated(Document, previous, view);
-        }
 
         public IList<UIView> GetOpenUIViews() =>
             Document.openViews.Where(id => Document.GetElement(id) is View).Select(id => new UIView(Document, id)).ToList();
@@ -190,9 +157,8 @@ namespace Autodesk.Revit.UI
             if (document.ActiveView?.Id == ViewId)
             {
                 var next = document.openViews.Select(document.GetElement).OfType<View>().First();
-                var previous = document.ActiveView;
                 document.OpenView(next);
-                UIEvents.RaiseViewActivated(document, previous, next);
+                UIEvents.RaiseViewActivated(document);
             }
         }
     }
@@ -202,8 +168,8 @@ namespace Autodesk.Revit.UI
         internal static event EventHandler<ViewActivatedEventArgs> ViewActivated;
         internal static event EventHandler<DockableFrameVisibilityChangedEventArgs> DockableFrameVisibilityChanged;
 
-        internal static void RaiseViewActivated(Document document, View previous, View current) =>
-            ViewActivated?.Invoke(new UIApplication(document.Application), new ViewActivatedEventArgs(document, previous, current));
+        internal static void RaiseViewActivated(Document document) =>
+            ViewActivated?.Invoke(new UIApplication(document.Application), new ViewActivatedEventArgs(document));
 
         internal static void RaiseVisibilityChanged(DockablePaneId id, bool shown) =>
             DockableFrameVisibilityChanged?.Invoke(null, new DockableFrameVisibilityChangedEventArgs(id, shown));
@@ -211,16 +177,14 @@ namespace Autodesk.Revit.UI
 
     // ---- dialogs ----
 
-    public enum TaskDialogResult { None, Ok, Cancel, Retry, Yes, No, Close }
+    public enum TaskDialogResult { Ok, Cancel, Retry, Yes, No, Close }
 
     [Flags]
-    public enum TaskDialogCommonButtons { None = 0, Ok = 1, Yes = 2, No = 4, Cancel = 8, Retry = 16, Close = 32 }
+    public enum TaskDialogCommonButtons { Ok = 1, Yes = 2, No = 4, Cancel = 8, Retry = 16, Close = 32 }
 
     /// <summary>A message dialog. Nobody answers here: a dialog gets its default answer.</summary>
     public static class TaskDialog
     {
-        public static TaskDialogResult Show(string title, string mainInstruction) => Show(title, mainInstruction, TaskDialogCommonButtons.Close);
-
         /// <summary>The answer of the first of the dialog's buttons.</summary>
         public static TaskDialogResult Show(string title, string mainInstruction, TaskDialogCommonButtons buttons)
         {
@@ -235,16 +199,9 @@ namespace Autodesk.Revit.UI.Events
 {
     public class ViewActivatedEventArgs : EventArgs
     {
-        internal ViewActivatedEventArgs(Document document, View previous, View current)
-        {
-            Document = document;
-            PreviousActiveView = previous;
-            CurrentActiveView = current;
-        }
+        internal ViewActivatedEventArgs(Document document) { Document = document; }
 
         public Document Document { get; }
-        public View PreviousActiveView { get; }
-        public View CurrentActiveView { get; }
     }
 
     public class DockableFrameVisibilityChangedEventArgs : EventArgs

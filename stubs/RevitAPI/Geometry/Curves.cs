@@ -1,5 +1,5 @@
 // Stand-in for Revit's API (RevitAPI): curves (Curve, Line, Arc, Ellipse, NurbSpline, HermiteSpline),
-// PolyLine and Point, curve loops and arrays, and projection/intersection results. Lines and arcs are
+// PolyLine, curve loops and arrays, and projection/intersection results. Lines and arcs are
 // evaluated, measured, projected and intersected exactly; other curves through fine sampling.
 using System;
 using System.Collections;
@@ -50,10 +50,6 @@ namespace Autodesk.Revit.DB
 
         public bool IsBound => bound;
 
-        public virtual bool IsCyclic => false;
-
-        public virtual double Period => 0;
-
         public XYZ GetEndPoint(int startOrEnd) => At(GetEndParameter(startOrEnd));
 
         public double GetEndParameter(int startOrEnd)
@@ -82,13 +78,9 @@ namespace Autodesk.Revit.DB
             }
         }
 
-        public double ApproximateLength => Length;
-
         public XYZ Evaluate(double parameter, bool normalized) => At(normalized ? ComputeRawParameter(parameter) : parameter);
 
         public double ComputeRawParameter(double normalizedParameter) => start + (end - start) * normalizedParameter;
-
-        public double ComputeNormalizedParameter(double rawParameter) => (rawParameter - start) / (end - start);
 
         /// <summary>Origin = the point, BasisX = first derivative, BasisY = second, BasisZ = their cross product.</summary>
         public Transform ComputeDerivatives(double parameter, bool normalized)
@@ -140,11 +132,7 @@ namespace Autodesk.Revit.DB
             return new IntersectionResult { XYZPoint = p, Parameter = t, Distance = p.DistanceTo(point) };
         }
 
-        public double Distance(XYZ point) => Project(point).Distance;
-
         public Curve CreateTransformed(Transform transform) => (Curve)TransformedBy(transform);
-
-        public abstract Curve CreateReversed();
 
         public Curve Clone() => Copy();
 
@@ -156,18 +144,12 @@ namespace Autodesk.Revit.DB
             bound = true;
         }
 
-        public void MakeUnbound() => bound = false;
-
-        public SetComparisonResult Intersect(Curve curve) => Intersect(curve, out _);
-
         /// <summary>
         /// Equal, Subset (this lies on the other), Superset, Overlap (they meet at points or share a
-        /// part) or Disjoint. The results hold the meeting points, U the parameter on this curve and
-        /// V on the other.
+        /// part) or Disjoint.
         /// </summary>
-        public SetComparisonResult Intersect(Curve curve, out IntersectionResultArray resultArray)
+        public SetComparisonResult Intersect(Curve curve)
         {
-            resultArray = new IntersectionResultArray();
             bool thisOnOther = LiesOn(this, curve), otherOnThis = LiesOn(curve, this);
             if (thisOnOther && otherOnThis) return SetComparisonResult.Equal;
             if (thisOnOther) return SetComparisonResult.Subset;
@@ -187,8 +169,6 @@ namespace Autodesk.Revit.DB
                         if (curve.Project(q).Distance > 1e-4 || Project(q).Distance > 1e-4) continue;
                         if (!found.Any(f => f.DistanceTo(q) < PointTolerance)) found.Add(q);
                     }
-            foreach (var p in found)
-                resultArray.Append(new IntersectionResult { XYZPoint = p, Parameter = Project(p).Parameter, UVPoint = new UV(Project(p).Parameter, curve.Project(p).Parameter) });
             return found.Count > 0 ? SetComparisonResult.Overlap : SetComparisonResult.Disjoint;
         }
 
@@ -292,9 +272,6 @@ namespace Autodesk.Revit.DB
             if (length < 1e-12) throw new Autodesk.Revit.Exceptions.InvalidOperationException("The transform collapses the line.");
             return new Line(a, (b - a) / length) { start = 0, end = length };
         }
-
-        public override Curve CreateReversed() =>
-            bound ? new Line(GetEndPoint(1), -direction) { start = 0, end = end - start } : CreateUnbound(origin, -direction);
     }
 
     /// <summary>A circular arc: Center + Radius (cos t XDirection + sin t YDirection), t in radians.</summary>
@@ -313,11 +290,6 @@ namespace Autodesk.Revit.DB
 
         public XYZ Center => center;
         public double Radius => radius;
-        public XYZ XDirection => xDir;
-        public XYZ YDirection => yDir;
-        public XYZ Normal => xDir.CrossProduct(yDir);
-        public override bool IsCyclic => true;
-        public override double Period => 2 * Math.PI;
 
         /// <summary>The arc from end0 through pointOnArc to end1.</summary>
         public static Arc Create(XYZ end0, XYZ end1, XYZ pointOnArc)
@@ -336,12 +308,6 @@ namespace Autodesk.Revit.DB
             if (angle <= 0) angle += 2 * Math.PI;
             return new Arc(c, r, x, y, 0, angle);
         }
-
-        public static Arc Create(XYZ center, double radius, double startAngle, double endAngle, XYZ xAxis, XYZ yAxis) =>
-            new Arc(center, radius, xAxis.Normalize(), yAxis.Normalize(), startAngle, endAngle);
-
-        public static Arc Create(Plane plane, double radius, double startAngle, double endAngle) =>
-            new Arc(plane.Origin, radius, plane.XVec, plane.YVec, startAngle, endAngle);
 
         internal override XYZ At(double t) => center + (xDir * Math.Cos(t) + yDir * Math.Sin(t)) * radius;
 
@@ -382,40 +348,15 @@ namespace Autodesk.Revit.DB
             copy.radius = radius * scale;
             return copy;
         }
-
-        public override Curve CreateReversed()
-        {
-            var x = (At(end) - center).Normalize();
-            var n = -Normal;
-            return new Arc(center, radius, x, n.CrossProduct(x), 0, end - start);
-        }
     }
 
-    /// <summary>An elliptical arc: Center + RadiusX cos t XDirection + RadiusY sin t YDirection.</summary>
+    /// <summary>An elliptical arc: center + radiusX cos t xDir + radiusY sin t yDir. The add-in only tells it apart; none is made here.</summary>
     public class Ellipse : Curve
     {
         private XYZ center, xDir, yDir;
         private double radiusX, radiusY;
 
-        public XYZ Center => center;
-        public double RadiusX => radiusX;
-        public double RadiusY => radiusY;
-        public XYZ XDirection => xDir;
-        public XYZ YDirection => yDir;
-        public XYZ Normal => xDir.CrossProduct(yDir);
-        public override bool IsCyclic => true;
-        public override double Period => 2 * Math.PI;
-
-        public static Curve CreateCurve(XYZ center, double radiusX, double radiusY, XYZ xDirection, XYZ yDirection, double startParameter, double endParameter)
-        {
-            if (radiusX <= 0 || radiusY <= 0) throw new Autodesk.Revit.Exceptions.ArgumentException("The radii must be positive.");
-            if (endParameter <= startParameter) throw new Autodesk.Revit.Exceptions.ArgumentException("The end parameter must be greater than the start parameter.");
-            return new Ellipse
-            {
-                center = center, radiusX = radiusX, radiusY = radiusY, xDir = xDirection.Normalize(), yDir = yDirection.Normalize(),
-                start = startParameter, end = endParameter,
-            };
-        }
+        private Ellipse() { }
 
         internal override XYZ At(double t) => center + xDir * (radiusX * Math.Cos(t)) + yDir * (radiusY * Math.Sin(t));
 
@@ -434,15 +375,6 @@ namespace Autodesk.Revit.DB
             copy.radiusX = radiusX * x.GetLength(); copy.radiusY = radiusY * y.GetLength();
             return copy;
         }
-
-        public override Curve CreateReversed()
-        {
-            // Mirroring YDirection runs the same points backwards over the negated range.
-            var copy = (Ellipse)Copy();
-            copy.yDir = -yDir;
-            copy.start = -end; copy.end = -start;
-            return copy;
-        }
     }
 
     /// <summary>A rational B-spline over a clamped knot vector.</summary>
@@ -452,12 +384,6 @@ namespace Autodesk.Revit.DB
         private List<double> weights;
         private List<double> knots;
         private int degree;
-
-        public IList<XYZ> CtrlPoints => ctrlPoints.ToList();
-        public IList<double> Weights => weights.ToList();
-        public IList<double> Knots => knots.ToList();
-        public int Degree => degree;
-        public bool isRational => weights.Any(w => Math.Abs(w - weights[0]) > 1e-12);
 
         /// <summary>A spline of degree 3 (less when there are fewer than four points) with uniform clamped knots.</summary>
         public static Curve CreateCurve(IList<XYZ> controlPoints, IList<double> weights)
@@ -483,9 +409,6 @@ namespace Autodesk.Revit.DB
                 start = knots[degree], end = knots[controlPoints.Count],
             };
         }
-
-        public static Curve CreateCurve(int degree, IList<double> knots, IList<XYZ> controlPoints) =>
-            CreateCurve(degree, knots, controlPoints, controlPoints.Select(_ => 1.0).ToList());
 
         /// <summary>The same curve as a cubic spline: each Hermite piece becomes a Bezier piece.</summary>
         public static NurbSpline Create(HermiteSpline hermiteSpline)
@@ -544,87 +467,40 @@ namespace Autodesk.Revit.DB
             copy.ctrlPoints = ctrlPoints.Select(transform.OfPoint).ToList();
             return copy;
         }
-
-        public override Curve CreateReversed()
-        {
-            var copy = (NurbSpline)Copy();
-            copy.ctrlPoints = Enumerable.Reverse(ctrlPoints).ToList();
-            copy.weights = Enumerable.Reverse(weights).ToList();
-            double a = knots.First(), b = knots.Last();
-            copy.knots = Enumerable.Reverse(knots).Select(x => a + b - x).ToList();
-            copy.start = a + b - end; copy.end = a + b - start;
-            return copy;
-        }
     }
 
-    /// <summary>A cubic Hermite spline through points, with chord-length parameters and finite-difference tangents.</summary>
+    /// <summary>A cubic Hermite spline: points with tangents at parameters. The add-in only tells it apart and converts it; none is made here.</summary>
     public class HermiteSpline : Curve
     {
-        private List<XYZ> points, tangents;
-        private List<double> parameters;
+        private HermiteSpline() { }
 
-        public IList<XYZ> ControlPoints => points.ToList();
-        public IList<XYZ> Tangents => tangents.ToList();
-        public IList<double> Parameters => parameters.ToList();
-
-        public static HermiteSpline Create(IList<XYZ> controlPoints, bool periodic)
-        {
-            if (controlPoints == null || controlPoints.Count < 2) throw new Autodesk.Revit.Exceptions.ArgumentException("At least two control points are needed.");
-            var pts = controlPoints.ToList();
-            if (periodic && !pts[0].IsAlmostEqualTo(pts[pts.Count - 1])) pts.Add(pts[0]);
-            var par = new List<double> { 0 };
-            for (int i = 1; i < pts.Count; i++) par.Add(par[i - 1] + Math.Max(1e-9, pts[i].DistanceTo(pts[i - 1])));
-            var tan = new List<XYZ>();
-            int n = pts.Count;
-            for (int i = 0; i < n; i++)
-            {
-                if (i == 0 || i == n - 1)
-                {
-                    if (periodic && n > 2)
-                        tan.Add((pts[1] - pts[n - 2]) / ((par[1] - par[0]) + (par[n - 1] - par[n - 2])));
-                    else if (i == 0) tan.Add((pts[1] - pts[0]) / (par[1] - par[0]));
-                    else tan.Add((pts[n - 1] - pts[n - 2]) / (par[n - 1] - par[n - 2]));
-                }
-                else tan.Add((pts[i + 1] - pts[i - 1]) / (par[i + 1] - par[i - 1]));
-            }
-            return new HermiteSpline { points = pts, tangents = tan, parameters = par, start = 0, end = par[n - 1] };
-        }
+        public IList<XYZ> ControlPoints { get; private set; }
+        public IList<XYZ> Tangents { get; private set; }
+        public IList<double> Parameters { get; }
 
         internal override XYZ At(double t)
         {
             int i = 0;
-            while (i < parameters.Count - 2 && t > parameters[i + 1]) i++;
-            double h = parameters[i + 1] - parameters[i];
-            double s = (t - parameters[i]) / h;
+            while (i < Parameters.Count - 2 && t > Parameters[i + 1]) i++;
+            double h = Parameters[i + 1] - Parameters[i];
+            double s = (t - Parameters[i]) / h;
             double h00 = 2 * s * s * s - 3 * s * s + 1, h10 = s * s * s - 2 * s * s + s, h01 = -2 * s * s * s + 3 * s * s, h11 = s * s * s - s * s;
-            return points[i] * h00 + tangents[i] * (h10 * h) + points[i + 1] * h01 + tangents[i + 1] * (h11 * h);
+            return ControlPoints[i] * h00 + Tangents[i] * (h10 * h) + ControlPoints[i + 1] * h01 + Tangents[i + 1] * (h11 * h);
         }
 
         internal override IEnumerable<double> SampleParameters()
         {
-            yield return parameters[0];
-            for (int s = 0; s + 1 < parameters.Count; s++)
-                for (int i = 1; i <= 8; i++) yield return parameters[s] + (parameters[s + 1] - parameters[s]) * i / 8;
+            yield return Parameters[0];
+            for (int s = 0; s + 1 < Parameters.Count; s++)
+                for (int i = 1; i <= 8; i++) yield return Parameters[s] + (Parameters[s + 1] - Parameters[s]) * i / 8;
         }
 
         internal override Curve TransformCurve(Transform transform)
         {
             var copy = (HermiteSpline)Copy();
-            copy.points = points.Select(transform.OfPoint).ToList();
-            copy.tangents = tangents.Select(transform.OfVector).ToList();
+            copy.ControlPoints = ControlPoints.Select(transform.OfPoint).ToList();
+            copy.Tangents = Tangents.Select(transform.OfVector).ToList();
             return copy;
-        }
-
-        public override Curve CreateReversed()
-        {
-            double last = parameters[parameters.Count - 1];
-            return new HermiteSpline
-            {
-                points = Enumerable.Reverse(points).ToList(),
-                tangents = Enumerable.Reverse(tangents).Select(v => -v).ToList(),
-                parameters = Enumerable.Reverse(parameters).Select(p => last - p).ToList(),
-                start = 0, end = last,
-            };
         }
     }
 
@@ -635,58 +511,17 @@ namespace Autodesk.Revit.DB
 
         private PolyLine(IEnumerable<XYZ> coordinates) { this.coordinates = coordinates.ToList(); }
 
-        public static PolyLine Create(IList<XYZ> coordinates)
-        {
-            if (coordinates == null || coordinates.Count < 2) throw new Autodesk.Revit.Exceptions.ArgumentException("A polyline needs at least two points.");
-            return new PolyLine(coordinates);
-        }
-
-        public int NumberOfCoordinates => coordinates.Count;
         public IList<XYZ> GetCoordinates() => coordinates.ToList();
-        public XYZ GetCoordinate(int index) => coordinates[index];
-        public Outline GetOutline()
-        {
-            var box = BoundingBoxXYZ.Around(coordinates);
-            return new Outline(box.Min, box.Max);
-        }
-
-        public PolyLine GetTransformed(Transform transform) => (PolyLine)TransformedBy(transform);
         internal override GeometryObject TransformedBy(Transform transform) => CopyStyleTo(new PolyLine(coordinates.Select(transform.OfPoint)));
         internal override IEnumerable<XYZ> Extent() => coordinates;
     }
 
-    /// <summary>A single point of geometry.</summary>
-    public class Point : GeometryObject
-    {
-        private Point(XYZ coord) { Coord = coord; }
-        public static Point Create(XYZ coord) => new Point(coord);
-        public XYZ Coord { get; }
-        internal override GeometryObject TransformedBy(Transform transform) => CopyStyleTo(new Point(transform.OfPoint(Coord)));
-        internal override IEnumerable<XYZ> Extent() { yield return Coord; }
-    }
-
-    /// <summary>A projection or intersection: the point, the curve parameter (or face UV) and the distance.</summary>
+    /// <summary>A projection or intersection: the point, the curve parameter and the distance.</summary>
     public class IntersectionResult
     {
         public XYZ XYZPoint { get; internal set; }
-        public UV UVPoint { get; internal set; }
         public double Parameter { get; internal set; }
         public double Distance { get; internal set; }
-        public Edge EdgeObject { get; internal set; }
-        public double EdgeParameter { get; internal set; }
-    }
-
-    public class IntersectionResultArray : IEnumerable<IntersectionResult>
-    {
-        private readonly List<IntersectionResult> items = new List<IntersectionResult>();
-        public int Size => items.Count;
-        public bool IsEmpty => items.Count == 0;
-        public IntersectionResult get_Item(int index) => items[index];
-        [System.Runtime.CompilerServices.IndexerName("Items")]
-        public IntersectionResult this[int index] => items[index];
-        public void Append(IntersectionResult item) => items.Add(item);
-        public IEnumerator<IntersectionResult> GetEnumerator() => items.GetEnumerator();
-        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
 
     /// <summary>Curves joined end to start; closed when the last ends where the first starts.</summary>
@@ -702,8 +537,6 @@ namespace Autodesk.Revit.DB
             foreach (var c in curves) loop.Append(c);
             return loop;
         }
-
-        public static CurveLoop CreateViaCopy(CurveLoop original) => Create(original.curves.Select(c => c.Copy()).ToList());
 
         public static CurveLoop CreateViaTransform(CurveLoop loop, Transform transform) =>
             Create(loop.curves.Select(c => c.CreateTransformed(transform)).ToList());
@@ -785,26 +618,8 @@ namespace Autodesk.Revit.DB
             curves.Add(curve);
         }
 
-        public int NumberOfCurves() => curves.Count;
-
         public bool IsOpen() =>
             curves.Count == 0 || curves[curves.Count - 1].GetEndPoint(1).DistanceTo(curves[0].GetEndPoint(0)) > Curve.PointTolerance;
-
-        public double GetExactLength() => curves.Sum(c => c.Length);
-
-        public void Flip()
-        {
-            var reversed = curves.Select(c => c.CreateReversed()).Reverse().ToList();
-            curves.Clear();
-            curves.AddRange(reversed);
-        }
-
-        public void Transform(Transform transform)
-        {
-            var moved = curves.Select(c => c.CreateTransformed(transform)).ToList();
-            curves.Clear();
-            curves.AddRange(moved);
-        }
 
         /// <summary>The loop's points in order, without repeating the closing point.</summary>
         internal List<XYZ> Polygon()
@@ -833,8 +648,6 @@ namespace Autodesk.Revit.DB
             return new XYZ(x, y, z);
         }
 
-        public bool IsCounterclockwise(XYZ normal) => Newell(Polygon()).DotProduct(normal) > 0;
-
         public bool HasPlane()
         {
             var pts = Polygon();
@@ -859,29 +672,8 @@ namespace Autodesk.Revit.DB
     public class CurveArray : IEnumerable<Curve>
     {
         private readonly List<Curve> items = new List<Curve>();
-        public int Size => items.Count;
-        public bool IsEmpty => items.Count == 0;
-        public Curve get_Item(int index) => items[index];
-        [System.Runtime.CompilerServices.IndexerName("Items")]
-        public Curve this[int index] { get => items[index]; set => items[index] = value; }
         public void Append(Curve item) => items.Add(item);
-        public void Insert(Curve item, int index) => items.Insert(index, item);
-        public void Clear() => items.Clear();
         public IEnumerator<Curve> GetEnumerator() => items.GetEnumerator();
-        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
-    }
-
-    public class CurveArrArray : IEnumerable<CurveArray>
-    {
-        private readonly List<CurveArray> items = new List<CurveArray>();
-        public int Size => items.Count;
-        public bool IsEmpty => items.Count == 0;
-        public CurveArray get_Item(int index) => items[index];
-        [System.Runtime.CompilerServices.IndexerName("Items")]
-        public CurveArray this[int index] { get => items[index]; set => items[index] = value; }
-        public void Append(CurveArray item) => items.Add(item);
-        public void Clear() => items.Clear();
-        public IEnumerator<CurveArray> GetEnumerator() => items.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
 }

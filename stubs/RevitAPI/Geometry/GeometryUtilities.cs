@@ -1,5 +1,5 @@
 // Stand-in for Revit's API (RevitAPI): solid making and solid utilities (GeometryCreationUtilities,
-// BooleanOperationsUtils, SolidUtils, SolidCurveIntersection, solid tessellation) and the
+// BooleanOperationsUtils, SolidUtils, SolidCurveIntersection) and the
 // TessellatedShapeBuilder that turns triangles into meshes or solids. Extrusions are exact for
 // straight-sided profiles (arcs are tessellated); booleans give the simplest result computed from
 // their inputs: the faces of both inputs, with the shared volume measured exactly for boxes and by
@@ -169,87 +169,13 @@ namespace Autodesk.Revit.DB
         public static Solid Clone(Solid solid) => (Solid)solid.TransformedBy(Transform.Identity);
 
         public static Solid CreateTransformed(Solid solid, Transform transform) => (Solid)solid.TransformedBy(transform);
-
-        public static bool IsValidForTessellation(Solid solid) => solid != null && solid.FaceList.Count > 0;
-
-        /// <summary>The faces' triangles as one shell over shared vertices.</summary>
-        public static TriangulatedSolidOrShell TessellateSolidOrShell(Solid solid, SolidOrShellTessellationControls tessellationControls)
-        {
-            var vertices = new List<XYZ>();
-            var index = new Dictionary<string, int>();
-            var triangles = new List<TriangleInShellComponent>();
-            int Vertex(XYZ p)
-            {
-                string key = $"{Math.Round(p.X * 1e9)},{Math.Round(p.Y * 1e9)},{Math.Round(p.Z * 1e9)}";
-                if (!index.TryGetValue(key, out int i)) { i = vertices.Count; vertices.Add(p); index[key] = i; }
-                return i;
-            }
-            foreach (var t in solid.Triangles())
-                triangles.Add(new TriangleInShellComponent(Vertex(t[0]), Vertex(t[1]), Vertex(t[2])));
-            return new TriangulatedSolidOrShell(new TriangulatedShellComponent(vertices, triangles, true));
-        }
     }
-
-    public class SolidOrShellTessellationControls
-    {
-        public double LevelOfDetail { get; set; } = -1;
-        public double Accuracy { get; set; } = 0.01;
-        public double MinAngleInTriangle { get; set; }
-        public double MinExternalAngleBetweenTriangles { get; set; } = 2 * Math.PI;
-    }
-
-    public class TriangulatedSolidOrShell
-    {
-        private readonly List<TriangulatedShellComponent> components;
-
-        internal TriangulatedSolidOrShell(params TriangulatedShellComponent[] components) { this.components = components.ToList(); }
-
-        public int ShellComponentCount => components.Count;
-        public TriangulatedShellComponent GetShellComponent(int component) => components[component];
-    }
-
-    public class TriangulatedShellComponent
-    {
-        private readonly List<XYZ> vertices;
-        private readonly List<TriangleInShellComponent> triangles;
-
-        internal TriangulatedShellComponent(List<XYZ> vertices, List<TriangleInShellComponent> triangles, bool isClosed)
-        {
-            this.vertices = vertices; this.triangles = triangles; IsClosed = isClosed;
-        }
-
-        public bool IsClosed { get; }
-        public int TriangleCount => triangles.Count;
-        public int VertexCount => vertices.Count;
-        public TriangleInShellComponent GetTriangle(int triangleIndex) => triangles[triangleIndex];
-        public XYZ GetVertex(int vertexIndex) => vertices[vertexIndex];
-        public IList<XYZ> GetVertices() => vertices.ToList();
-    }
-
-    public class TriangleInShellComponent
-    {
-        internal TriangleInShellComponent(int v0, int v1, int v2) { VertexIndex0 = v0; VertexIndex1 = v1; VertexIndex2 = v2; }
-        public int VertexIndex0 { get; }
-        public int VertexIndex1 { get; }
-        public int VertexIndex2 { get; }
-    }
-
-    public enum SolidCurveIntersectionMode { CurveSegmentsInside, CurveSegmentsOutside }
 
     public class SolidCurveIntersectionOptions
     {
-        public SolidCurveIntersectionMode ResultType { get; set; } = SolidCurveIntersectionMode.CurveSegmentsInside;
     }
 
-    public class CurveExtents
-    {
-        internal CurveExtents(double start, double end) { StartParameter = start; EndParameter = end; }
-        public double StartParameter { get; }
-        public double EndParameter { get; }
-        public double GetEndParameter(int end) => end == 0 ? StartParameter : EndParameter;
-    }
-
-    /// <summary>The pieces of a curve inside (or outside) a solid, by raw parameter range.</summary>
+    /// <summary>The pieces of a curve inside a solid, by raw parameter range.</summary>
     public class SolidCurveIntersection
     {
         private readonly Curve curve;
@@ -258,8 +184,6 @@ namespace Autodesk.Revit.DB
         internal SolidCurveIntersection(Curve curve, List<(double a, double b)> ranges) { this.curve = curve; this.ranges = ranges; }
 
         public int SegmentCount => ranges.Count;
-
-        public CurveExtents GetCurveSegmentExtents(int index) => new CurveExtents(ranges[index].a, ranges[index].b);
 
         public Curve GetCurveSegment(int index)
         {
@@ -271,11 +195,9 @@ namespace Autodesk.Revit.DB
         }
     }
 
-    public enum TessellatedShapeBuilderTarget { AnyGeometry, Solid, Mesh }
+    public enum TessellatedShapeBuilderTarget { Solid, Mesh }
 
-    public enum TessellatedShapeBuilderFallback { Abort, Mesh, Salvage }
-
-    public enum TessellatedShapeBuilderOutcome { Nothing, Mesh, Solid, SolidOrMesh }
+    public enum TessellatedShapeBuilderFallback { Abort, Mesh }
 
     /// <summary>A planar polygon face given by its points (counterclockwise seen from outside) and material.</summary>
     public class TessellatedFace
@@ -300,7 +222,6 @@ namespace Autodesk.Revit.DB
 
         public TessellatedShapeBuilderTarget Target { get; set; } = TessellatedShapeBuilderTarget.Solid;
         public TessellatedShapeBuilderFallback Fallback { get; set; } = TessellatedShapeBuilderFallback.Mesh;
-        public ElementId GraphicsStyleId { get; set; } = ElementId.InvalidElementId;
 
         public void OpenConnectedFaceSet(bool isSolid)
         {
@@ -322,17 +243,9 @@ namespace Autodesk.Revit.DB
             open = null;
         }
 
-        public void Clear()
-        {
-            sets.Clear();
-            open = null;
-            result = null;
-        }
-
         public void Build()
         {
             var objects = new List<GeometryObject>();
-            var outcome = TessellatedShapeBuilderOutcome.Nothing;
             foreach (var (faces, isSolid) in sets)
             {
                 var polys = faces.Where(f => f.Vertices.Count >= 3 && CurveLoop.Newell(f.Vertices).GetLength() > 1e-12).ToList();
@@ -340,15 +253,13 @@ namespace Autodesk.Revit.DB
                 bool wantSolid = Target != TessellatedShapeBuilderTarget.Mesh && isSolid;
                 if (wantSolid && IsClosed(polys))
                 {
-                    objects.Add(new Solid(polys.Select(f => (Face)new PlanarFace(new[] { f.Vertices.ToList() }, CurveLoop.Newell(f.Vertices), f.MaterialId))) { GraphicsStyleId = GraphicsStyleId });
-                    outcome = outcome == TessellatedShapeBuilderOutcome.Mesh ? TessellatedShapeBuilderOutcome.SolidOrMesh : TessellatedShapeBuilderOutcome.Solid;
+                    objects.Add(new Solid(polys.Select(f => (Face)new PlanarFace(new[] { f.Vertices.ToList() }, CurveLoop.Newell(f.Vertices), f.MaterialId))));
                     continue;
                 }
                 if (Target == TessellatedShapeBuilderTarget.Solid && Fallback == TessellatedShapeBuilderFallback.Abort) continue;
                 objects.Add(MeshOf(polys));
-                outcome = outcome == TessellatedShapeBuilderOutcome.Solid ? TessellatedShapeBuilderOutcome.SolidOrMesh : TessellatedShapeBuilderOutcome.Mesh;
             }
-            result = new TessellatedShapeBuilderResult(outcome, objects);
+            result = new TessellatedShapeBuilderResult(objects);
         }
 
         public TessellatedShapeBuilderResult GetBuildResult()
@@ -386,7 +297,7 @@ namespace Autodesk.Revit.DB
                     indices.Add(k);
                 }
             }
-            return new Mesh(vertices, indices) { MaterialElementId = faces[0].MaterialId, GraphicsStyleId = GraphicsStyleId };
+            return new Mesh(vertices, indices) { MaterialElementId = faces[0].MaterialId };
         }
     }
 
@@ -394,12 +305,8 @@ namespace Autodesk.Revit.DB
     {
         private readonly List<GeometryObject> objects;
 
-        internal TessellatedShapeBuilderResult(TessellatedShapeBuilderOutcome outcome, List<GeometryObject> objects)
-        {
-            Outcome = outcome; this.objects = objects;
-        }
+        internal TessellatedShapeBuilderResult(List<GeometryObject> objects) { this.objects = objects; }
 
-        public TessellatedShapeBuilderOutcome Outcome { get; }
         public bool IsValidObject => true;
         public bool AreObjectsAvailable => objects.Count > 0;
         public IList<GeometryObject> GetGeometricalObjects() => objects.ToList();

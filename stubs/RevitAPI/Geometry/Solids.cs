@@ -14,17 +14,12 @@ using System.Linq;
 
 namespace Autodesk.Revit.DB
 {
-    public enum ViewDetailLevel { Undefined, Coarse, Medium, Fine }
-
-    public enum DistributionOfNormals { AtEachPoint, OnePerFace, OnEachFacet }
-
     /// <summary>What get_Geometry returns, and for which view.</summary>
     public class Options
     {
         public View View { get; set; }
         public bool IncludeNonVisibleObjects { get; set; }
         public bool ComputeReferences { get; set; }
-        public ViewDetailLevel DetailLevel { get; set; } = ViewDetailLevel.Undefined;
     }
 
     /// <summary>Any piece of geometry.</summary>
@@ -93,11 +88,7 @@ namespace Autodesk.Revit.DB
 
         public GeometryElement GetSymbolGeometry() => symbolGeometry;
 
-        public GeometryElement GetSymbolGeometry(Transform transform) => symbolGeometry.GetTransformed(transform);
-
         public GeometryElement GetInstanceGeometry() => symbolGeometry.GetTransformed(transform);
-
-        public GeometryElement GetInstanceGeometry(Transform transform) => symbolGeometry.GetTransformed(transform.Multiply(this.transform));
 
         internal override GeometryObject TransformedBy(Transform transform) =>
             CopyStyleTo(new GeometryInstance(symbolGeometry, transform.Multiply(this.transform)));
@@ -109,7 +100,6 @@ namespace Autodesk.Revit.DB
     public class Solid : GeometryObject
     {
         private readonly List<Face> faces;
-        private EdgeArray edges;
         private List<XYZ[]> triangles;
         private readonly double? volume;
 
@@ -147,48 +137,17 @@ namespace Autodesk.Revit.DB
             }
         }
 
-        /// <summary>The distinct edges of the faces, each knowing the faces on both sides.</summary>
-        public EdgeArray Edges
-        {
-            get
-            {
-                if (edges == null)
-                {
-                    edges = new EdgeArray();
-                    var seen = new HashSet<Edge>();
-                    foreach (var f in faces)
-                        foreach (var loop in f.loops)
-                            foreach (var e in loop)
-                                if (seen.Add(e)) edges.Append(e);
-                }
-                return edges;
-            }
-        }
-
         /// <summary>Exact for planar faces: the sum over faces of (normal . point) times area, over three.</summary>
         public double Volume => volume ?? faces.Sum(f => f.normal.DotProduct(f.origin) * f.Area) / 3;
 
         public double SurfaceArea => faces.Sum(f => f.Area);
 
-        public XYZ ComputeCentroid()
-        {
-            double v = 0; XYZ sum = XYZ.Zero;
-            foreach (var t in Triangles())
-            {
-                double tv = t[0].DotProduct(t[1].CrossProduct(t[2])) / 6;
-                v += tv;
-                sum += (t[0] + t[1] + t[2]) * (tv / 4);
-            }
-            return Math.Abs(v) < 1e-15 ? XYZ.Zero : sum / v;
-        }
-
         public BoundingBoxXYZ GetBoundingBox() => BoundingBoxXYZ.Around(Extent()) ?? new BoundingBoxXYZ();
 
-        /// <summary>The parts of the curve inside (or outside) the solid, in order along the curve.</summary>
+        /// <summary>The parts of the curve inside the solid, in order along the curve.</summary>
         public SolidCurveIntersection IntersectWithCurve(Curve curve, SolidCurveIntersectionOptions options)
         {
             if (curve == null) throw new Autodesk.Revit.Exceptions.ArgumentNullException(nameof(curve));
-            bool inside = (options?.ResultType ?? SolidCurveIntersectionMode.CurveSegmentsInside) == SolidCurveIntersectionMode.CurveSegmentsInside;
             var pts = curve.Tessellate();
             double t0 = curve.GetEndParameter(0), t1 = curve.GetEndParameter(1);
             // Raw parameters where the curve crosses a face.
@@ -205,7 +164,7 @@ namespace Autodesk.Revit.DB
             {
                 double a = cuts[i], b = cuts[i + 1];
                 if (b - a < 1e-9) continue;
-                if (Contains(curve.Evaluate((a + b) / 2, false)) != inside) continue;
+                if (!Contains(curve.Evaluate((a + b) / 2, false))) continue;
                 if (ranges.Count > 0 && Math.Abs(ranges[ranges.Count - 1].b - a) < 1e-9) ranges[ranges.Count - 1] = (ranges[ranges.Count - 1].a, b);
                 else ranges.Add((a, b));
             }
@@ -274,10 +233,6 @@ namespace Autodesk.Revit.DB
         /// <summary>The face's material. Settable for the element stand-ins.</summary>
         public ElementId MaterialElementId { get; set; } = ElementId.InvalidElementId;
 
-        public bool IsTwoSided => false;
-
-        public bool OrientationMatchesSurfaceOrientation => true;
-
         public EdgeArrayArray EdgeLoops
         {
             get
@@ -303,58 +258,6 @@ namespace Autodesk.Revit.DB
         public double Area => Polygons().Sum(p => CurveLoop.Newell(p).DotProduct(normal)) / 2;
 
         internal UV ToUV(XYZ p) => new UV((p - origin).DotProduct(xVec), (p - origin).DotProduct(yVec));
-
-        public XYZ Evaluate(UV point) => origin + xVec * point.U + yVec * point.V;
-
-        public XYZ ComputeNormal(UV point) => normal;
-
-        public BoundingBoxUV GetBoundingBox()
-        {
-            var uvs = Polygons().SelectMany(p => p).Select(ToUV).ToList();
-            return new BoundingBoxUV(uvs.Min(u => u.U), uvs.Min(u => u.V), uvs.Max(u => u.U), uvs.Max(u => u.V));
-        }
-
-        /// <summary>Whether the plane point lies on the face (holes excluded), by crossings of all loops.</summary>
-        public bool IsInside(UV point)
-        {
-            bool inside = false;
-            foreach (var poly in Polygons())
-            {
-                var uv = poly.Select(ToUV).ToList();
-                for (int i = 0, j = uv.Count - 1; i < uv.Count; j = i++)
-                    if ((uv[i].V > point.V) != (uv[j].V > point.V) &&
-                        point.U < (uv[j].U - uv[i].U) * (point.V - uv[i].V) / (uv[j].V - uv[i].V) + uv[i].U)
-                        inside = !inside;
-            }
-            return inside;
-        }
-
-        /// <summary>The nearest point of the face; null when the point's foot on the plane falls outside it.</summary>
-        public IntersectionResult Project(XYZ point)
-        {
-            var uv = ToUV(point);
-            if (!IsInside(uv)) return null;
-            var p = Evaluate(uv);
-            return new IntersectionResult { XYZPoint = p, UVPoint = uv, Distance = p.DistanceTo(point) };
-        }
-
-        /// <summary>Where the curve crosses the face.</summary>
-        public SetComparisonResult Intersect(Curve curve, out IntersectionResultArray results)
-        {
-            results = new IntersectionResultArray();
-            var tris = Triangles();
-            var pts = curve.Tessellate();
-            for (int i = 0; i + 1 < pts.Count; i++)
-                foreach (var t in tris)
-                {
-                    var hit = Solid.SegmentHitsTriangle(pts[i], pts[i + 1], t);
-                    if (hit != null && !results.Any(r => r.XYZPoint.DistanceTo(hit) < Curve.PointTolerance))
-                        results.Append(new IntersectionResult { XYZPoint = hit, UVPoint = ToUV(hit), Parameter = curve.Project(hit).Parameter });
-                }
-            return results.Size > 0 ? SetComparisonResult.Overlap : SetComparisonResult.Disjoint;
-        }
-
-        public SetComparisonResult Intersect(Curve curve) => Intersect(curve, out _);
 
         internal IEnumerable<XYZ[]> Triangles()
         {
@@ -382,7 +285,7 @@ namespace Autodesk.Revit.DB
         internal override IEnumerable<XYZ> Extent() => Polygons().SelectMany(p => p);
     }
 
-    /// <summary>A flat face: Origin, FaceNormal and the in-plane axes XVector, YVector.</summary>
+    /// <summary>A flat face: Origin and FaceNormal.</summary>
     public class PlanarFace : Face
     {
         /// <summary>A face from point loops (outer first, counterclockwise about the normal; holes clockwise).</summary>
@@ -404,8 +307,6 @@ namespace Autodesk.Revit.DB
 
         public XYZ FaceNormal => normal;
         public XYZ Origin => origin;
-        public XYZ XVector => xVec;
-        public XYZ YVector => yVec;
 
         internal override Face TransformedFace(Transform transform)
         {
@@ -434,14 +335,6 @@ namespace Autodesk.Revit.DB
 
         public Curve AsCurveFollowingFace(Face faceForDir) => faceForDir == face1 ? Line.Between(end, start) : AsCurve();
 
-        public double ApproximateLength => start.DistanceTo(end);
-
-        public XYZ Evaluate(double param) => start + (end - start) * param;
-
-        public IList<XYZ> Tessellate() => new List<XYZ> { start, end };
-
-        public Face GetFace(int index) => index == 0 ? face0 : face1;
-
         internal override GeometryObject TransformedBy(Transform transform) =>
             CopyStyleTo(new Edge(transform.OfPoint(start), transform.OfPoint(end), null));
 
@@ -451,11 +344,6 @@ namespace Autodesk.Revit.DB
     public class EdgeArray : IEnumerable<Edge>
     {
         private readonly List<Edge> items = new List<Edge>();
-        public int Size => items.Count;
-        public bool IsEmpty => items.Count == 0;
-        public Edge get_Item(int index) => items[index];
-        [System.Runtime.CompilerServices.IndexerName("Items")]
-        public Edge this[int index] => items[index];
         public void Append(Edge item) => items.Add(item);
         public IEnumerator<Edge> GetEnumerator() => items.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
@@ -464,11 +352,6 @@ namespace Autodesk.Revit.DB
     public class EdgeArrayArray : IEnumerable<EdgeArray>
     {
         private readonly List<EdgeArray> items = new List<EdgeArray>();
-        public int Size => items.Count;
-        public bool IsEmpty => items.Count == 0;
-        public EdgeArray get_Item(int index) => items[index];
-        [System.Runtime.CompilerServices.IndexerName("Items")]
-        public EdgeArray this[int index] => items[index];
         public void Append(EdgeArray item) => items.Add(item);
         public IEnumerator<EdgeArray> GetEnumerator() => items.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
@@ -478,16 +361,12 @@ namespace Autodesk.Revit.DB
     {
         private readonly List<Face> items = new List<Face>();
         public int Size => items.Count;
-        public bool IsEmpty => items.Count == 0;
-        public Face get_Item(int index) => items[index];
-        [System.Runtime.CompilerServices.IndexerName("Items")]
-        public Face this[int index] => items[index];
         public void Append(Face item) => items.Add(item);
         public IEnumerator<Face> GetEnumerator() => items.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
 
-    /// <summary>Triangles over shared vertices; one normal per triangle.</summary>
+    /// <summary>Triangles over shared vertices.</summary>
     public class Mesh : GeometryObject
     {
         private readonly List<XYZ> vertices;
@@ -507,38 +386,6 @@ namespace Autodesk.Revit.DB
         public int NumTriangles => indices.Count / 3;
 
         public MeshTriangle get_Triangle(int index) => new MeshTriangle(this, index);
-
-        public DistributionOfNormals DistributionOfNormals => DistributionOfNormals.OnEachFacet;
-
-        public int NumberOfNormals => NumTriangles;
-
-        public XYZ GetNormal(int index)
-        {
-            var t = get_Triangle(index);
-            return (t.get_Vertex(1) - t.get_Vertex(0)).CrossProduct(t.get_Vertex(2) - t.get_Vertex(0)).Normalize();
-        }
-
-        public IList<XYZ> GetNormals() => Enumerable.Range(0, NumTriangles).Select(GetNormal).ToList();
-
-        public bool IsClosed
-        {
-            get
-            {
-                // Closed when every edge is used once in each direction.
-                var half = new HashSet<(int, int)>();
-                for (int i = 0; i < indices.Count; i += 3)
-                    for (int k = 0; k < 3; k++) half.Add((indices[i + k], indices[i + (k + 1) % 3]));
-                return half.Count > 0 && half.All(h => half.Contains((h.Item2, h.Item1)));
-            }
-        }
-
-        public double SurfaceArea => Enumerable.Range(0, NumTriangles).Sum(i =>
-        {
-            var t = get_Triangle(i);
-            return (t.get_Vertex(1) - t.get_Vertex(0)).CrossProduct(t.get_Vertex(2) - t.get_Vertex(0)).GetLength() / 2;
-        });
-
-        public Mesh get_Transformed(Transform transform) => (Mesh)TransformedBy(transform);
 
         internal override GeometryObject TransformedBy(Transform transform)
         {
@@ -561,8 +408,6 @@ namespace Autodesk.Revit.DB
             if (index < 0 || index >= mesh.NumTriangles) throw new Autodesk.Revit.Exceptions.ArgumentOutOfRangeException(nameof(index), "no such triangle");
             this.mesh = mesh; this.index = index;
         }
-
-        public XYZ get_Vertex(int idx) => mesh.Vertices[mesh.indices[3 * index + idx]];
 
         public uint get_Index(int idx) => (uint)mesh.indices[3 * index + idx];
     }
