@@ -336,6 +336,7 @@ namespace Finch
             // SaveAccessToken sets expiresAt again with the same five-minute buffer.
             SaveAccessToken(response.AccessToken, response.ExpiresIn);
             user = await FetchUser(response.AccessToken);
+            AnalyticsHelper.Identify(user);
             Settings.Default.UserEmail = user.Email;
             SaveRefreshToken(response.RefreshToken, user.Id);
         }

@@ -1405,7 +1405,11 @@ namespace Finch
             }
             await SyncHelper.CheckUserPool();
             this.TbEmail.Text = "";
+            this.CbOrganization.ItemsSource = null;
+            this.CbProjects.ItemsSource = null;
+            this.CbVariants.ItemsSource = null;
             this.EnableSignIn(true);
+            this.RefreshUI();
         }
 
         /**
@@ -1779,8 +1783,7 @@ namespace Finch
 
         /// <summary>
         /// Runs on a thread-pool thread from the timer, so every control change below goes through
-        /// the Dispatcher; the catch block at the end sets controls directly and so relies on being
-        /// on the UI thread.
+        /// the Dispatcher.
         /// </summary>
         private async void PollLogin(object sender, ElapsedEventArgs e)
         {
@@ -1863,9 +1866,12 @@ namespace Finch
             {
                 LogHelper.CaptureException(exception);
                 MessageBox.Show("Error during login: " + exception.Message);
-                this.EnableSignIn(true);
-                this.PbSignIn.Visibility = System.Windows.Visibility.Hidden;
-                this.BtnCancelLogin.Visibility = System.Windows.Visibility.Collapsed;
+                await this.Dispatcher.InvokeAsync(() =>
+                {
+                    this.EnableSignIn(true);
+                    this.PbSignIn.Visibility = System.Windows.Visibility.Hidden;
+                    this.BtnCancelLogin.Visibility = System.Windows.Visibility.Collapsed;
+                });
             }
         }
 

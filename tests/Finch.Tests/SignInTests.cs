@@ -1,9 +1,11 @@
 using System;
 using System.Linq;
+using System.Net;
 using System.Net.Http;
 using System.Reflection;
 using System.Threading.Tasks;
 using Finch.Properties;
+using Newtonsoft.Json.Linq;
 using Xunit;
 
 namespace Finch.Tests
@@ -39,6 +41,18 @@ namespace Finch.Tests
             Assert.False(legacyPlaintext);
             Assert.False(string.IsNullOrEmpty(refreshToken));
             Assert.DoesNotContain(refreshToken, stored);
+
+            // Events after a fresh sign-in carry the signed-in user, not the previous one.
+            await server.SignInAsync("root@example.com");
+            var marker = Guid.NewGuid().ToString();
+            AnalyticsHelper.Track(marker);
+            JToken tracked = null;
+            for (var i = 0; i < 50 && tracked == null; i++)
+            {
+                await Task.Delay(100);
+                tracked = JArray.Parse(new WebClient().DownloadString(ServerFixture.BaseUrl + "/test/analytics")).FirstOrDefault(e => (string)e["event"] == marker);
+            }
+            Assert.Equal("u-root", (string)tracked?["userId"]);
         }
 
         [Fact]
