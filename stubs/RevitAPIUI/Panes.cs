@@ -58,6 +58,9 @@ namespace Autodesk.Revit.UI
         internal static (string title, DockablePaneProviderData data, bool shown) Entry(DockablePaneId id) =>
             panes.TryGetValue(id, out var e) ? e : throw new Autodesk.Revit.Exceptions.InvalidOperationException("The pane is not registered.");
 
+        /// <summary>What the host shows: the panes that are shown.</summary>
+        internal static IEnumerable<DockablePaneProviderData> Shown => panes.Values.Where(p => p.shown).Select(p => p.data);
+
         internal static DockablePane Get(DockablePaneId id)
         {
             Entry(id);
