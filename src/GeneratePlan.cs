@@ -24,6 +24,8 @@ namespace Finch
     {
         public void Execute(UIApplication app)
         {
+            // A rolled back placement restores the earlier one, so it is tracked again.
+            var earlierElements = GeneratePlanImport.gpAddedElements.ToList();
             // Every transaction made while generating runs inside this group, so a thrown
             // exception rolls the whole plan back at once, and success merges it into a single
             // undo step.
@@ -40,6 +42,7 @@ namespace Finch
                     LogHelper.CaptureException(e);
                     LogHelper.Debug(e.Message);
                     transGroup.RollBack();
+                    GeneratePlanImport.gpAddedElements = earlierElements;
                 }
             }
             // Runs after the group is closed whether generation succeeded or was rolled back, so
@@ -178,15 +181,18 @@ namespace Finch
                 string name = GeneratePlanImport.generatePlanResult?.PlanTemplate?.Name;
                 string id = GeneratePlanImport.generatePlanResult?.PlanTemplate?.Id;
                 // Falls back to the template id when there is no name. Characters that are not
-                // allowed in a group type name are stripped before it is assigned.
+                // allowed in a group type name are stripped before it is assigned. A name already
+                // in use (the template placed before) gets " (2)", " (3)" and so on.
                 name = RevitHelper.RemoveIllegalCharacters(name ?? id);
+                string typeName = name;
+                for (int n = 2; new FilteredElementCollector(doc).OfClass(typeof(GroupType)).Any(t => t.Name == typeName); n++) typeName = $"{name} ({n})";
                 tx1.Start($"Creating Group for PlanTemplate {name} ({id})");
                 Revit.Building.SetTransactionFailureHandler(tx1);
                 Group group = doc.Create.NewGroup(groupIds);
                 // The group is added to the tracked list so the next run deletes it along with its
                 // members.
                 GeneratePlanImport.gpAddedElements.Add(group);
-                group.GroupType.Name = name;
+                group.GroupType.Name = typeName;
                 tx1.Commit();
             }
         }
