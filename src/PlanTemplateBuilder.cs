@@ -15,8 +15,8 @@ namespace Finch
     public static class PlanTemplateBuilder
     {
         /// <summary>
-        /// Doors are written against this definition, scaled to their width (the inverse of
-        /// DoorHelper.GetEffectiveWidth).
+        /// Doors of a width with no shipped definition are written against this one, scaled to
+        /// their width (the inverse of DoorHelper.GetEffectiveWidth).
         /// </summary>
         private const string DoorDefinitionId = "door";
         private const string WindowDefinitionId = "standard";
@@ -50,13 +50,13 @@ namespace Finch
                 Transitions = doors.Select(door => new TransitionUpload
                 {
                     Type = "door",
-                    DefinitionId = DoorDefinitionId,
+                    DefinitionId = DoorDefinitionFor(door),
                     // DoorHelper flips the hand once more when it flips the facing.
                     IsFlipped = door.HandFlipped != door.FacingFlipped,
                     Id = Guid.NewGuid().ToString(),
                     Location = ToMm(OpeningPoint(door, doorBoundsOffsets)),
                     Direction = Direction2D(door.FacingOrientation),
-                    Scale = WidthMm(door, BuiltInParameter.DOOR_WIDTH) / DoorHelper.DoorDefinitions[DoorDefinitionId].Width
+                    Scale = WidthMm(door, BuiltInParameter.DOOR_WIDTH) / DoorHelper.DoorDefinitions[DoorDefinitionFor(door)].Width
                 }).ToList(),
                 Windows = windows.Select(window => new WindowUpload
                 {
@@ -252,6 +252,13 @@ namespace Finch
             if (boundsOffsets != null && boundsOffsets.TryGetValue(opening.Id, out XYZ shifted)) return shifted;
             return ((LocationPoint)opening.Location).Point;
         }
+
+        /// <summary>
+        /// The shipped definition of the door's width (door600 … door1000), the one the reader
+        /// gives that width; the scaled "door" when none matches.
+        /// </summary>
+        private static string DoorDefinitionFor(FamilyInstance door) =>
+            DoorHelper.DoorDefinitions.FirstOrDefault(d => d.Key != DoorDefinitionId && d.Value.Width == FinchHelper.SnapWidth(WidthMm(door, BuiltInParameter.DOOR_WIDTH))).Key ?? DoorDefinitionId;
 
         private static double WidthMm(FamilyInstance opening, BuiltInParameter widthParameter)
         {

@@ -56,7 +56,7 @@ namespace Finch.Tests
                 FamilySymbol doorType;
                 try
                 {
-                    doc.LoadFamilySymbol(doorFile, "810", out doorType);
+                    doc.LoadFamilySymbol(doorFile, "900", out doorType);
                 }
                 finally
                 {
@@ -97,7 +97,8 @@ namespace Finch.Tests
             JToken door = Assert.Single((JArray)json["transitions"]);
             Assert.Equal("door", (string)door["type"]);
             Assert.Equal(new[] { 4000.0, 100.0 }, door["location"].Take(2).Select(v => (double)v));
-            Assert.Equal(810, DoorHelper.GetEffectiveWidth(door.ToObject<Transition>()));
+            Assert.Equal("door900", (string)door["definitionId"]);
+            Assert.Equal(900, DoorHelper.GetEffectiveWidth(door.ToObject<Transition>()));
 
             JToken room = Assert.Single((JArray)json["subContainers"]);
             Assert.Equal(new[] { 1200.0, 1800.0 }, room["referencePoint"].Take(2).Select(v => (double)v));
