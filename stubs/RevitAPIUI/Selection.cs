@@ -42,8 +42,9 @@ namespace Autodesk.Revit.UI.Selection
         private List<Reference> Allowed(ISelectionFilter filter) =>
             GetElementIds().Select(document.GetElement).Where(e => filter == null || filter.AllowElement(e)).Select(e => new Reference(e)).ToList();
 
-        /// <summary>No pointer exists here to click with, so picking a point is cancelled.</summary>
+        /// <summary>The location point of the selected element (a room or an instance), as if the user had clicked there; cancelled when there is none.</summary>
         public XYZ PickPoint(ObjectSnapTypes snapSettings, string statusPrompt) =>
-            throw new Autodesk.Revit.Exceptions.OperationCanceledException("No point was picked.");
+            GetElementIds().Select(id => (document.GetElement(id).Location as LocationPoint)?.Point).FirstOrDefault(p => p != null)
+                ?? throw new Autodesk.Revit.Exceptions.OperationCanceledException("No point was picked.");
     }
 }
