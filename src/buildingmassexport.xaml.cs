@@ -155,16 +155,7 @@ namespace Finch
             // is registered, so the first message can already match.
             if (ActionID == actionId)
             {
-                // Without a running application there is no dispatcher to get back to the UI
-                // thread, so the status is only logged.
-                if (System.Windows.Application.Current == null)
-                {
-                    var msg =
-                        $"BuildingMassExport callback invoked but Application.Current is null. ActionID: {actionId}, Status: {jobStatus}";
-                    LogHelper.Debug(msg);
-                    return;
-                }
-                System.Windows.Application.Current.Dispatcher.Invoke(() =>
+                Dispatcher.Invoke(() =>
                 {
                     var statusMessage = "";
                     // Each callback stops the timer and only a Waiting status starts it again.
