@@ -964,15 +964,14 @@ namespace Finch
             // Use a large but finite distance (10000 feet should be sufficient for most cases)
             Line rayLine = Line.CreateBound(point, point + rayDir * 10000);
 
-            // Count intersections with the solid surface
+            // The pieces of the ray inside the solid
             SolidCurveIntersectionOptions options = new SolidCurveIntersectionOptions();
 
             SolidCurveIntersection intersection = solid.IntersectWithCurve(rayLine, options);
-            // SegmentCount counts the pieces of the ray that lie inside the solid, not surface
-            // crossings. From an interior point the first piece starts at the point itself, so the
-            // parity test assumes the ray passes cleanly through the solid, with no tangent grazes
-            // or edge hits.
-            return intersection != null && intersection.SegmentCount % 2 == 1; // Odd number of intersections means point is inside
+            // From an interior point one piece starts at the point itself; a ray from outside
+            // only has pieces that start further along.
+            return intersection != null && Enumerable.Range(0, intersection.SegmentCount)
+                .Any(i => intersection.GetCurveSegment(i).GetEndPoint(0).IsAlmostEqualTo(point));
         }
     }
 }

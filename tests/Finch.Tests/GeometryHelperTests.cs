@@ -48,6 +48,17 @@ namespace Finch.Tests
         }
 
         [Fact]
+        public void PointIsInsideTheMassThatHoldsItAndNotTheMassBesideIt()
+        {
+            // Mass B lies east of mass A, so a ray east from a point in A runs through B.
+            Solid a = Slab(LShape(0)), b = Slab(LShape(0).Select(p => p + new XYZ(30, 0, 0)).ToList());
+            var inA = new XYZ(5, 5, 0.5);
+
+            Assert.True(RevitHelper.IsPointInsideSolid(a, inA));
+            Assert.False(RevitHelper.IsPointInsideSolid(b, inA));
+        }
+
+        [Fact]
         public void PointTakenIntoAStoryFrameAndBackReturnsWhereItStarted()
         {
             // Row-major: a quarter turn about Z, then a move of (1000, 2000, 3000) mm.
