@@ -92,6 +92,7 @@ namespace Finch
                     case GeometryInstance instance:
                         try
                         {
+                            var found = solids.Count + meshes.Count;
                             var instanceGeom = instance.GetInstanceGeometry();
                             if (instanceGeom != null)
                             {
@@ -102,11 +103,11 @@ namespace Finch
                                 }
                             }
 
-                            // Symbol geometry is read in addition to instance geometry, so the
-                            // same shape can be added twice; symbol solids are moved by the
-                            // instance transform, symbol meshes are added untransformed.
+                            // Symbol geometry is read only where the instance geometry gave
+                            // nothing; symbol solids are moved by the instance transform, symbol
+                            // meshes are added untransformed.
                             var symbolGeom = instance.GetSymbolGeometry();
-                            if (symbolGeom != null)
+                            if (symbolGeom != null && solids.Count + meshes.Count == found)
                             {
                                 foreach (var obj in symbolGeom)
                                 {
