@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
 
 namespace Finch
 {
@@ -33,6 +34,13 @@ namespace Finch
 
         [JsonProperty("class")]
         public string Class { get; set; }
+
+        /// <summary>
+        /// Keys that no property names (colour, slabCut, exclusion flags) are kept here, so they
+        /// are not lost when the space type is written back out.
+        /// </summary>
+        [JsonExtensionData]
+        public IDictionary<string, JToken> AdditionalData { get; set; }
     }
 
     /// <summary>

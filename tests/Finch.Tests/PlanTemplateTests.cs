@@ -111,10 +111,11 @@ namespace Finch.Tests
         /// <summary>
         /// Reads the guides back as GeneratePlanEventHandler.CreateUnitWalls does (edge vertices,
         /// "simple" with the width in mm, "none" for separation lines): each lies on the element it
-        /// was written from, inside the bounds.
+        /// was written from, inside the bounds. Written out again, as Export Story Windows uploads
+        /// it, the template keeps its space type whole.
         /// </summary>
         [Fact]
-        public void GuidesReadBackOntoTheirWallsAndSeparator()
+        public void GuidesReadBackOntoTheirWallsAndSeparatorAndTheSpaceTypeWritesBackWhole()
         {
             Plan plan = Upload();
             PlanTemplate template = JsonConvert.DeserializeObject<PlanTemplate>(plan.Json, new GeometryBaseConverter());
@@ -137,6 +138,7 @@ namespace Finch.Tests
             Assert.Equal("none", Assert.Single(read, g => OnLine(g.curve, plan.Separator.GeometryCurve)).type);
             // Clipped to the bounds: the partition from 0 to 3600 mm keeps 100 to 3500.
             Assert.All(read, g => Assert.All(new[] { g.curve.GetEndPoint(0), g.curve.GetEndPoint(1) }, p => Assert.InRange(p.Y, Ft(99), Ft(3501))));
+            Assert.True(JToken.DeepEquals(JObject.Parse(plan.Json)["spaceTypes"], JObject.FromObject(template)["spaceTypes"]));
         }
 
         private static bool OnLine(Curve piece, Curve line) =>
