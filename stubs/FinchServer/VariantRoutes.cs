@@ -144,7 +144,7 @@ static class VariantStore
             case "removeStoryPlans":
                 {
                     // The stories lose their plan: the plan template link, their units and what
-                    // the units held.
+                    // the units held, and their story walls.
                     var storyIds = payload["storyIds"].AsArray().Select(s => (string)s).ToHashSet();
                     foreach (var story in List(data, "outputs/stories").OfType<JsonObject>().Where(s => storyIds.Contains((string)s["id"])))
                         story["planTemplateId"] = null;
@@ -153,7 +153,8 @@ static class VariantStore
                     foreach (var path in data.Keys.Where(p => p.StartsWith("outputs/")))
                     {
                         var list = data[path]["value"] as JsonArray;
-                        foreach (var item in list?.OfType<JsonObject>().Where(i => unitIds.Contains((string)i["id"]) || unitIds.Contains((string)i["unitId"])).ToList() ?? new())
+                        foreach (var item in list?.OfType<JsonObject>().Where(i => unitIds.Contains((string)i["id"]) || unitIds.Contains((string)i["unitId"])
+                            || (string)i["scope"] == "story" && storyIds.Contains((string)i["storyId"])).ToList() ?? new())
                             list.Remove(item);
                     }
                     break;
