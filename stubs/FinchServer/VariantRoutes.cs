@@ -119,6 +119,7 @@ static class VariantStore
         {
             var value = payload[input.payloadKey] ?? throw new InvalidOperationException($"payload.{input.payloadKey} is required");
             data[input.path] = new JsonObject { ["type"] = input.type, ["version"] = "1", ["value"] = value.DeepClone() };
+            if (type == "updateBuildingMass") MassOutputs(data, value.AsArray());
             return;
         }
         switch (type)
@@ -191,6 +192,52 @@ static class VariantStore
                 throw new InvalidOperationException($"unknown action type {type}");
         }
     }
+
+    /// <summary>
+    /// What the server computes from the uploaded masses: per mesh an input group at a point inside
+    /// it, a building of that group and stories of about 3000 mm that fill the mesh's height.
+    /// </summary>
+    static void MassOutputs(Dictionary<string, JsonNode> data, JsonArray meshes)
+    {
+        JsonArray groups = new(), buildings = new(), stories = new();
+        for (int m = 0; m < meshes.Count; m++)
+        {
+            var v = meshes[m]["vertices"].AsArray().Select(p => p.AsArray().Select(c => (double)c).ToArray()).ToArray();
+            var faces = meshes[m]["faces"].AsArray().Select(f => f.AsArray().Select(i => (int)i).ToArray());
+            string groupId = $"g{m + 1}", buildingId = $"{m + 1}";
+            groups.Add(new JsonObject { ["id"] = groupId, ["location"] = new JsonArray(PointInside(v, faces).Select(c => (JsonNode)c).ToArray()), ["direction"] = new JsonArray(1, 0, 0) });
+            buildings.Add(new JsonObject { ["id"] = buildingId, ["name"] = $"Building {m + 1}", ["inputGroupId"] = groupId });
+            double bottom = v.Min(p => p[2]), height = v.Max(p => p[2]) - bottom;
+            int count = Math.Max(1, (int)Math.Round(height / 3000));
+            for (int k = 0; k < count; k++)
+                stories.Add(new JsonObject { ["id"] = $"{buildingId}-{k}", ["buildingId"] = buildingId, ["heightOffset"] = bottom + k * height / count, ["height"] = height / count });
+        }
+        data["inputs/groups"] = new JsonObject { ["type"] = "array<input_group>", ["version"] = "1", ["value"] = groups };
+        data["outputs/buildings"] = new JsonObject { ["type"] = "array<building>", ["version"] = "1", ["value"] = buildings };
+        data["outputs/stories"] = new JsonObject { ["type"] = "array<story>", ["version"] = "1", ["value"] = stories };
+    }
+
+    /// <summary>
+    /// A point inside a closed mesh: a line along x through the middle of one of its triangles
+    /// enters the mesh at its first crossing and leaves it at the second; halfway between.
+    /// </summary>
+    static double[] PointInside(double[][] v, IEnumerable<int[]> faces)
+    {
+        var triangles = faces.SelectMany(f => Enumerable.Range(1, f.Length - 2).Select(i => new[] { v[f[0]], v[f[i]], v[f[i + 1]] }))
+            .Where(t => Area(t) != 0).ToList();
+        double[] mid = { 0, triangles[0].Average(p => p[1]), triangles[0].Average(p => p[2]) };
+        var xs = new SortedSet<double>();
+        foreach (var t in triangles)
+        {
+            double b = Area(new[] { t[0], mid, t[2] }) / Area(t), c = Area(new[] { t[0], t[1], mid }) / Area(t);
+            if (b >= -1e-9 && c >= -1e-9 && b + c <= 1 + 1e-9)
+                xs.Add(Math.Round(t[0][0] + b * (t[1][0] - t[0][0]) + c * (t[2][0] - t[0][0]), 6));
+        }
+        return new[] { (xs.Min + xs.ElementAt(1)) / 2, mid[1], mid[2] };
+    }
+
+    /// <summary>Twice the signed area of a triangle seen along x.</summary>
+    static double Area(double[][] t) => (t[1][1] - t[0][1]) * (t[2][2] - t[0][2]) - (t[2][1] - t[0][1]) * (t[1][2] - t[0][2]);
 
     /// <summary>
     /// The list value at a path; created empty with the given type when missing (without a

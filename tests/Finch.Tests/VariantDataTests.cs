@@ -45,33 +45,64 @@ namespace Finch.Tests
             Assert.IsType<Polyline>(Assert.Single(centerline.items));
         }
 
+        /// <summary>
+        /// A box mass uploaded to a new variant, then what the mass job's follow-up reads: an input
+        /// group inside the mass, the building of that group, and its stories taking the heights of
+        /// the mass floors.
+        /// </summary>
         [Fact]
-        public async Task UploadedBuildingMassIsReportedDoneAndDownloadsAgain()
+        public async Task UploadedBuildingMassIsReportedDoneAndDownloadsAgainWithItsGroup()
         {
             await server.SignInAsync("ada@example.com");
+            var token = (await AuthHelper.GetAuthenticatedUserAsync()).AccessToken;
+            string variantId;
+            using (var client = new System.Net.WebClient())
+            {
+                client.Headers["Authorization"] = "Bearer " + token;
+                client.Headers["Content-Type"] = "application/json";
+                variantId = (string)JObject.Parse(client.UploadString(ServerFixture.BaseUrl + "/v1/projects/p-003/variants", "{\"name\":\"Mass\"}"))["id"];
+            }
+            async Task<VariantData> Download(string path) =>
+                await SyncHelper.FetchVariantDataFromUrl((await SyncHelper.FetchManifestData(variantId)).Single(i => i.Path == path).Url);
+            // A box of 9000 x 7000 x 6000 mm; vertex 4x + 2y + z.
             var mesh = new Mesh
             {
-                vertices = new[] { new double[] { 0, 0, 0 }, new double[] { 9000, 0, 0 }, new double[] { 9000, 7000, 0 }, new double[] { 0, 7000, 3000 } },
-                faces = new[] { new[] { 0, 1, 2, 3 } }
+                vertices = (from x in new[] { 0.0, 9000 } from y in new[] { 0.0, 7000 } from z in new[] { 0.0, 6000 } select new[] { x, y, z }).ToArray(),
+                faces = new[] { new[] { 0, 1, 3, 2 }, new[] { 4, 6, 7, 5 }, new[] { 0, 4, 5, 1 }, new[] { 2, 3, 7, 6 }, new[] { 0, 2, 6, 4 }, new[] { 1, 5, 7, 3 } }
             };
 
             using (var socket = new ClientWebSocket())
             {
-                socket.Options.SetRequestHeader("Authorization", "Bearer " + (await AuthHelper.GetAuthenticatedUserAsync()).AccessToken);
+                socket.Options.SetRequestHeader("Authorization", "Bearer " + token);
                 await socket.ConnectAsync(new Uri("wss://localhost:" + ServerFixture.Port + "/realtime"), CancellationToken.None);
 
-                var actionId = await SyncHelper.UploadVariantData(VariantId, "inputs/building_mass",
+                var actionId = await SyncHelper.UploadVariantData(variantId, "inputs/building_mass",
                     new VariantData { Type = "array<mesh>", Value = new List<Mesh> { mesh } });
 
                 Assert.False(string.IsNullOrEmpty(actionId));
                 var done = await ReadUntil(socket, m => (string)m["actionId"] == actionId && (string)m["eventType"] == "variantActionProcessingSucceeded");
                 Assert.Equal(SyncHelper.ClientInstanceId, (string)done["clientInstanceId"]);
+
+                var group = Assert.Single(Assert.IsType<List<InputGroup>>((await Download("inputs/groups")).Value));
+                Assert.InRange(group.Location[0], 1, 8999);
+                Assert.InRange(group.Location[1], 1, 6999);
+                Assert.InRange(group.Location[2], 1, 5999);
+                var building = Assert.Single(Assert.IsType<List<Building>>((await Download("outputs/buildings")).Value));
+                Assert.Equal(group.Id, building.InputGroupId);
+                var heightsId = await SyncHelper.UploadLevelHeight(variantId, new StoryHeightPayLoad
+                {
+                    BuildingId = building.Id,
+                    LevelHeights = new SortedDictionary<string, double> { { "0", 2500 }, { "1", 3500 } }
+                });
+                await ReadUntil(socket, m => (string)m["actionId"] == heightsId && (string)m["eventType"] == "variantActionProcessingSucceeded");
             }
 
             var downloaded = Assert.IsType<List<GeometryBase>>((await Download("inputs/building_mass")).Value);
             var downloadedMesh = Assert.IsType<Mesh>(Assert.Single(downloaded));
             Assert.Equal(mesh.vertices, downloadedMesh.vertices);
             Assert.Equal(mesh.faces, downloadedMesh.faces);
+            var stories = Assert.IsType<List<Story>>((await Download("outputs/stories")).Value);
+            Assert.Equal(new[] { (0.0, 2500.0), (2500, 3500) }, stories.Select(s => (s.HeightOffset, s.Height)));
         }
 
         /// <summary>
