@@ -287,7 +287,7 @@ namespace Finch
         /// Keys are wall widths; each is snapped so lookups match widths snapped the same way
         /// elsewhere. Two raw widths that snap alike collapse to one entry, the later winning.
         /// </summary>
-        private static Dictionary<double, Element> RestoreWallDictionary(Document doc, Dictionary<double, ElementIdentifier> serialized,
+        internal static Dictionary<double, Element> RestoreWallDictionary(Document doc, Dictionary<double, ElementIdentifier> serialized,
             out int imported, out int notFound)
         {
             imported = 0;

@@ -300,7 +300,7 @@ namespace Finch
             }
         }
 
-        private static Dictionary<double, Element> RestoreWallDictionary(
+        internal static Dictionary<double, Element> RestoreWallDictionary(
             Document doc, Dictionary<double, ElementIdentifier> serialized)
         {
             var restored = new Dictionary<double, Element>();

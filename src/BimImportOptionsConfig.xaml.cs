@@ -947,7 +947,7 @@ namespace Finch
                             // Walls keep only real type selections, so "Create Finch Wall" leaves
                             // the width out of the dictionary. Dictionary.Add throws if two rows
                             // produce the same width key.
-                            settings.Add(selectedOption.RevitWidth, element);
+                            settings.Add(FinchHelper.SnapWidth(RevitHelper.FeetToMm(selectedOption.RevitWidth)), element);
                         }
                     }
                 }

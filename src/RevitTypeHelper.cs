@@ -96,37 +96,26 @@ namespace Finch
             WallFunction wallFunction)
         {
             // Prefer settings-cached types for known Finch presets
-            if (name.Contains(FinchOuterWallTypeName))
+            var settings = name.Contains(FinchOuterWallTypeName) ? BimImportOptionsConfig.outerWallSettings
+                : name.Contains(FinchStoryWallTypeName) ? BimImportOptionsConfig.storyWallSettings
+                : name.Contains(FinchUnitWallTypeName) ? BimImportOptionsConfig.unitWallSettings
+                : null;
+            return GetOrCreateWallType(document, name, width, wallFunction, settings);
+        }
+
+        /// <summary>
+        /// The settings hold the import options' wall types of the name's preset, keyed by the
+        /// width in whole mm.
+        /// </summary>
+        internal static WallType GetOrCreateWallType(Document document, string name, double width, WallFunction wallFunction, Dictionary<double, Element> settings)
+        {
+            double widthMm = FinchHelper.SnapWidth(RevitHelper.FeetToMm(width));
+            if (settings != null &&
+                settings.ContainsKey(widthMm) &&
+                settings[widthMm] is WallType cached &&
+                cached.IsValidObject)
             {
-                // The settings lookup is keyed by the exact double width. A width that differs
-                // only by rounding falls through to the name search and creation path below.
-                if (BimImportOptionsConfig.outerWallSettings != null &&
-                    BimImportOptionsConfig.outerWallSettings.ContainsKey(width) &&
-                    BimImportOptionsConfig.outerWallSettings[width] is WallType cachedOuter &&
-                    cachedOuter.IsValidObject)
-                {
-                    return cachedOuter;
-                }
-            }
-            else if (name.Contains(FinchStoryWallTypeName))
-            {
-                if (BimImportOptionsConfig.storyWallSettings != null &&
-                    BimImportOptionsConfig.storyWallSettings.ContainsKey(width) &&
-                    BimImportOptionsConfig.storyWallSettings[width] is WallType cachedStory &&
-                    cachedStory.IsValidObject)
-                {
-                    return cachedStory;
-                }
-            }
-            else if (name.Contains(FinchUnitWallTypeName))
-            {
-                if (BimImportOptionsConfig.unitWallSettings != null &&
-                    BimImportOptionsConfig.unitWallSettings.ContainsKey(width) &&
-                    BimImportOptionsConfig.unitWallSettings[width] is WallType cachedUnit &&
-                    cachedUnit.IsValidObject)
-                {
-                    return cachedUnit;
-                }
+                return cached;
             }
 
             // 0) Try to find existing by name

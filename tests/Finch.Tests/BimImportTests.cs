@@ -5,6 +5,7 @@ using System.Linq;
 using Autodesk.Revit.DB;
 using Finch;
 using Finch.Geometry;
+using Newtonsoft.Json;
 using Xunit;
 using RevitBuilding = Finch.Revit.Building;
 using RevitStory = Finch.Revit.Story;
@@ -129,6 +130,31 @@ namespace Finch.Tests
                 var location = (LocationPoint)placed[i].Location;
                 Assert.True(location.Point.IsAlmostEqualTo(RevitHelper.FinchToXYZ(new[] { instances[i].Location[0], instances[i].Location[1], 3000 })));
                 Assert.Equal(Math.Atan2(instances[i].Direction[1], instances[i].Direction[0]), location.Rotation, 6);
+            }
+        }
+
+        /// <summary>
+        /// A story wall type chosen for 200 mm, saved as the import options store it (keyed in mm)
+        /// and read back as settings and as an imported settings file, is the type the import takes
+        /// for a 200 mm story wall. The lookup is entered below its public overload, which only
+        /// picks the import options' settings (static members of a WPF window).
+        /// </summary>
+        [Fact]
+        public void AWallChoiceSavedAndReadBackIsFoundAgain()
+        {
+            var doc = new Document();
+            WallType chosen = new FilteredElementCollector(doc).OfClass(typeof(WallType)).Cast<WallType>().Single(w => w.Name == "Generic - 200mm");
+            string json = JsonConvert.SerializeObject(new BimImportConfigData { StoryWalls = { [200] = new ElementIdentifier(chosen.Name) } });
+            var saved = JsonConvert.DeserializeObject<BimImportConfigData>(json).StoryWalls;
+
+            foreach (var settings in new[] { BimImportConfigPersistence.RestoreWallDictionary(doc, saved), BimImportConfigFileIO.RestoreWallDictionary(doc, saved, out _, out _) })
+            {
+                using (var t = new Transaction(doc, "wall type"))
+                {
+                    t.Start();
+                    Assert.Equal(chosen.Id, RevitTypeHelper.GetOrCreateWallType(doc, RevitTypeHelper.FinchStoryWallTypeName + " 200", RevitHelper.MmToFeet(200), WallFunction.Interior, settings).Id);
+                    t.Commit();
+                }
             }
         }
 
