@@ -853,9 +853,14 @@ namespace Finch
             {
                 if (BIMImport.ShouldImportStory(story.BuildingId, story.Id))
                 {
+                    var polygon = story.CenterPolygon as Finch.Geometry.Polygon;
+                    if (polygon == null || polygon.Polylines == null)
+                    {
+                        throw new ApplicationException("Story data missing from " + story.Id + " please try to recalculate the building (eg add/remove a wall)");
+                    }
 
                     // each Story has a different height, group by buildingId and height
-                    foreach (Finch.Geometry.Polyline polyline in (story.CenterPolygon as Finch.Geometry.Polygon).Polylines)
+                    foreach (Finch.Geometry.Polyline polyline in polygon.Polylines)
                     {
                         // The height comes from the first point's Z only; a polyline with no
                         // points would throw.
@@ -901,12 +906,6 @@ namespace Finch
                     buildingInfo_level.finchStories.Add(story.Id, story);
                 }
                 var polygon = story.CenterPolygon as Finch.Geometry.Polygon;
-                if (polygon == null || polygon.Polylines == null)
-                {
-                    // Checked only after grouping, so a story whose CenterPolygon is not a Polygon
-                    // fails at the cast above before reaching this message.
-                    throw new ApplicationException("Story data missing from " + story.Id + " please try to recalculate the building (eg add/remove a wall)");
-                }
 
                 // Optionally offset floor polygon points by the base level elevation offset (in mm)
                 double offsetMm = BIMImport.BaseLevelElevationOffsetMm;
