@@ -37,6 +37,7 @@ namespace Finch.Tests
             Assert.Equal(new[] { "1-0", "1-1" }, stories.Select(s => s.Id));
             var polygon = Assert.IsType<Polygon>(stories[0].Polygon);
             Assert.Equal(new double[] { 20000, 0, 0 }, polygon.Polylines[0].points[1]);
+            Assert.Equal(new[] { 0.0, 3000.0 }, stories.Select(s => Assert.IsType<Polygon>(s.CenterPolygon).Polylines[0].points[0][2]));
             Assert.Equal(3000, stories[1].FindStoryHeight());
 
             var context = Assert.IsType<GeometryGroup>((await Download("inputs/context")).Value);
