@@ -190,6 +190,13 @@ namespace Autodesk.Revit.DB
             var curve = (Location as LocationCurve).Curve;
             var copy = new Wall(target, transform == null ? curve : curve.CreateTransformed(transform), GetTypeId(), LevelId, 0, 0, false) { flipped = flipped };
             CopyCommonTo(copy);
+            // A vertical move raises the copy's base (and its top, when bound to a level) by the move.
+            if (transform != null)
+            {
+                copy.get_Parameter(BuiltInParameter.WALL_BASE_OFFSET).RawValue = ParamDouble(BuiltInParameter.WALL_BASE_OFFSET) + transform.Origin.Z;
+                if (ParamId(BuiltInParameter.WALL_HEIGHT_TYPE) != ElementId.InvalidElementId)
+                    copy.get_Parameter(BuiltInParameter.WALL_TOP_OFFSET).RawValue = ParamDouble(BuiltInParameter.WALL_TOP_OFFSET) + transform.Origin.Z;
+            }
             copy.get_Parameter(BuiltInParameter.WALL_USER_HEIGHT_PARAM).IsReadOnly = get_Parameter(BuiltInParameter.WALL_USER_HEIGHT_PARAM).IsReadOnly;
             joinAllowed.CopyTo(copy.joinAllowed, 0);
             return copy;

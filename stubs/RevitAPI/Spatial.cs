@@ -435,9 +435,16 @@ namespace Autodesk.Revit.DB.Architecture
         internal override Element CopyInto(Document target, Transform transform)
         {
             var p = Point;
-            if (transform != null) p = transform.OfPoint(p);
-            var copy = new Room(target, Level, new UV(p.X, p.Y)) { UpperLimitId = UpperLimitId };
+            var level = Level;
+            if (transform != null)
+            {
+                // The copy stands on the level at or below its new height, as a room copied up a story.
+                p = transform.OfPoint(p);
+                level = target.All<Level>().Where(l => l.Elevation <= p.Z + 1e-6).OrderByDescending(l => l.Elevation).FirstOrDefault() ?? level;
+            }
+            var copy = new Room(target, level, new UV(p.X, p.Y)) { UpperLimitId = UpperLimitId == LevelId ? level.Id : UpperLimitId };
             CopyCommonTo(copy);
+            copy.LevelId = level.Id;
             copy.Number = NextNumber(target);
             return copy;
         }
