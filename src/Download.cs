@@ -21,8 +21,8 @@ namespace Finch
 
     public static async Task<Dictionary<string, WallDefaultWidth>> DownloadDefaultWallWidths(Variant variant, List<VariantDataInfo> variantDataInfos)
     {
-      // Results are added from concurrently running continuations into a plain Dictionary; a
-      // manifest listing the same path twice makes Add throw.
+      // Results are added from concurrently running continuations, under a lock on the Dictionary;
+      // a manifest listing the same path twice makes Add throw.
       var remoteVariantData = new Dictionary<string, WallDefaultWidth>(); ;
       if (variantDataInfos == null)
       {
@@ -37,7 +37,7 @@ namespace Finch
             // outer, fire or inner walls.
             if (variantData != null)
             {
-              remoteVariantData.Add(variantDataInfo.Path, variantData);
+              lock (remoteVariantData) remoteVariantData.Add(variantDataInfo.Path, variantData);
             }
           }
       );
@@ -179,7 +179,7 @@ namespace Finch
               async variantDataInfo =>
               {
                 var variantData = await SyncHelper.FetchVariantDataFromUrl(variantDataInfo.Url);
-                variantDatas.Add(variantDataInfo.Path, variantData);
+                lock (variantDatas) variantDatas.Add(variantDataInfo.Path, variantData);
               }
           );
           await Task.WhenAll(tasksInner);
@@ -210,7 +210,7 @@ namespace Finch
             async variantDataInfo =>
             {
               var variantData = await SyncHelper.FetchVariantDataFromUrl(variantDataInfo.Url);
-              variantDatas.Add(variantDataInfo.Path, variantData);
+              lock (variantDatas) variantDatas.Add(variantDataInfo.Path, variantData);
             }
         );
 
