@@ -204,12 +204,8 @@ namespace Finch
 
         private static async Task<T> ReadJson<T>(HttpResponseMessage response)
         {
-            var body = await response.Content.ReadAsStringAsync();
-            if (!response.IsSuccessStatusCode)
-            {
-                throw new HttpRequestException($"{response.RequestMessage?.RequestUri?.AbsolutePath}: {(int)response.StatusCode} {body}");
-            }
-            return JsonConvert.DeserializeObject<T>(body);
+            await EnsureSuccess(response);
+            return JsonConvert.DeserializeObject<T>(await response.Content.ReadAsStringAsync());
         }
     }
 }
