@@ -186,7 +186,7 @@ namespace Finch
             return new Polygon
             {
                 Polylines = rings
-                    .OrderByDescending(r => Math.Abs(SignedArea2D(r)))
+                    .OrderByDescending(r => Math.Abs(PolygonSignedArea2D(r)))
                     .Select(r => new Polyline
                     {
                         points = r.Append(r[0])
@@ -441,7 +441,7 @@ namespace Finch
                     var rings = loops
                         .Select(loop => loop.SelectMany(c => c.Tessellate().Skip(1)).ToList())
                         .Where(r => r.Count >= 3)
-                        .OrderByDescending(r => Math.Abs(SignedArea2D(r)))
+                        .OrderByDescending(r => Math.Abs(PolygonSignedArea2D(r)))
                         .ToList();
                     if (rings.Count == 0) continue;
                     candidateFaces.Add(new CandidateFace
@@ -594,18 +594,6 @@ namespace Finch
         private static bool Near2D(XYZ a, XYZ b)
         {
             return Math.Sqrt(DistSq2D(a, b)) <= OcclusionTolerance;
-        }
-
-        private static double SignedArea2D(List<XYZ> ring)
-        {
-            double area = 0;
-            for (int i = 0; i < ring.Count; i++)
-            {
-                var p = ring[i];
-                var q = ring[(i + 1) % ring.Count];
-                area += p.X * q.Y - q.X * p.Y;
-            }
-            return area / 2;
         }
     }
 }

@@ -1568,8 +1568,8 @@ namespace Finch
         /// </summary>
         private static bool RoomBoundsAcceptable(List<XYZ> roomBounds, List<XYZ> wallTrace)
         {
-            double roomArea = Math.Abs(PolygonSignedArea2D(roomBounds));
-            double traceArea = Math.Abs(PolygonSignedArea2D(wallTrace));
+            double roomArea = Math.Abs(GeometryHelper.PolygonSignedArea2D(roomBounds));
+            double traceArea = Math.Abs(GeometryHelper.PolygonSignedArea2D(wallTrace));
             // A degenerate outline on either side is rejected rather than divided by.
             if (roomArea < 1e-6 || traceArea < 1e-6) return false;
 
@@ -1597,18 +1597,6 @@ namespace Finch
                 if (!GeometryHelper.IsPointWithinOrNearPolygon2D(p, wallTrace, 1.0)) return false;
             }
             return true;
-        }
-
-        private static double PolygonSignedArea2D(List<XYZ> poly)
-        {
-            double twiceArea = 0.0;
-            int n = poly.Count;
-            for (int i = 0; i < n; i++)
-            {
-                int j = (i + 1) % n;
-                twiceArea += poly[i].X * poly[j].Y - poly[j].X * poly[i].Y;
-            }
-            return twiceArea / 2.0;
         }
 
         /// <summary>
