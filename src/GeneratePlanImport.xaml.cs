@@ -351,16 +351,13 @@ namespace Finch
         internal const string OuterClass = "exterior";
         internal const string EntranceClass = "corridor";
 
-        // Two curve ends closer than this (feet) are the same corner.
-        private const double JoinToleranceFt = 0.01;
-
         /// <summary>
         /// The request for a unit: its outline (the largest loop of the room's 2D curves) in
         /// millimetres and one adjacent segment per edge, classed by the nearest boundary wall.
         /// </summary>
         internal static GeneratePlan Build(Document doc, List<Curve> roomCurves, List<ElementId> boundaryWalls, List<ElementId> outerWalls, List<ElementId> entranceWalls, string orgId)
         {
-            List<XYZ> ring = LargestLoop(roomCurves);
+            List<XYZ> ring = GeometryHelper.JoinCurvesIntoRings(roomCurves).FirstOrDefault() ?? new List<XYZ>();
             List<double[]> points = ring.Select(ToMm).ToList();
             points.Add(points[0]);
 
@@ -412,46 +409,6 @@ namespace Finch
             }
             return best <= 0.25 ? nearest : null;
         }
-
-        /// <summary>
-        /// Chains the curves end to end into loops and returns the corners of the largest.
-        /// </summary>
-        private static List<XYZ> LargestLoop(List<Curve> curves)
-        {
-            List<(XYZ a, XYZ b)> pieces = curves.SelectMany(c => GeometryHelper.CurveToLineSegments(c)).ToList();
-            List<XYZ> largest = new List<XYZ>();
-            double largestArea = -1;
-            while (pieces.Count > 0)
-            {
-                XYZ start = pieces[0].a;
-                XYZ current = pieces[0].b;
-                pieces.RemoveAt(0);
-                List<XYZ> loop = new List<XYZ> { start };
-                while (!Same(current, start))
-                {
-                    int next = pieces.FindIndex(p => Same(p.a, current) || Same(p.b, current));
-                    if (next < 0) break;
-                    loop.Add(current);
-                    current = Same(pieces[next].a, current) ? pieces[next].b : pieces[next].a;
-                    pieces.RemoveAt(next);
-                }
-                double area = 0;
-                for (int i = 0; i < loop.Count; i++)
-                {
-                    XYZ p = loop[i];
-                    XYZ q = loop[(i + 1) % loop.Count];
-                    area += p.X * q.Y - q.X * p.Y;
-                }
-                if (Math.Abs(area) > largestArea)
-                {
-                    largestArea = Math.Abs(area);
-                    largest = loop;
-                }
-            }
-            return largest;
-        }
-
-        private static bool Same(XYZ p, XYZ q) => Math.Abs(p.X - q.X) < JoinToleranceFt && Math.Abs(p.Y - q.Y) < JoinToleranceFt;
 
         private static double[] ToMm(XYZ point) => new[] { RevitHelper.FeetToMm(point.X), RevitHelper.FeetToMm(point.Y), 0.0 };
     }

@@ -155,6 +155,25 @@ namespace Finch
         /// </summary>
         public static Polygon ConvertCurvesToPolygon(List<Curve> curves)
         {
+            return new Polygon
+            {
+                Polylines = JoinCurvesIntoRings(curves)
+                    .Select(r => new Polyline
+                    {
+                        points = r.Append(r[0])
+                            .Select(p => new[] { RevitHelper.FeetToMm(p.X), RevitHelper.FeetToMm(p.Y), 0.0 })
+                            .ToArray()
+                    })
+                    .ToArray()
+            };
+        }
+
+        /// <summary>
+        /// Joins curves end to end into rings (without repeating the first point), the largest
+        /// first. Chains of fewer than three points are dropped.
+        /// </summary>
+        internal static List<List<XYZ>> JoinCurvesIntoRings(List<Curve> curves)
+        {
             var pieces = curves
                 .Select(c => c is Line ? new List<XYZ> { c.GetEndPoint(0), c.GetEndPoint(1) } : c.Tessellate().ToList())
                 .Where(p => p.Count >= 2)
@@ -183,18 +202,7 @@ namespace Finch
                 if (Near2D(ring[0], ring[ring.Count - 1])) ring.RemoveAt(ring.Count - 1);
                 if (ring.Count >= 3) rings.Add(ring);
             }
-            return new Polygon
-            {
-                Polylines = rings
-                    .OrderByDescending(r => Math.Abs(PolygonSignedArea2D(r)))
-                    .Select(r => new Polyline
-                    {
-                        points = r.Append(r[0])
-                            .Select(p => new[] { RevitHelper.FeetToMm(p.X), RevitHelper.FeetToMm(p.Y), 0.0 })
-                            .ToArray()
-                    })
-                    .ToArray()
-            };
+            return rings.OrderByDescending(r => Math.Abs(PolygonSignedArea2D(r))).ToList();
         }
 
         /// <summary>
