@@ -532,14 +532,10 @@ namespace Finch
                     result.Add(curve);
                     continue;
                 }
-                var points = curve is Line
-                    ? new List<XYZ> { curve.GetEndPoint(0), curve.GetEndPoint(1) }
-                    : curve.Tessellate().ToList();
                 var visible = new List<(XYZ a, XYZ b)>();
                 bool whole = true;
-                for (int s = 0; s + 1 < points.Count; s++)
+                foreach (var (a, b) in CurveToLineSegments(curve))
                 {
-                    XYZ a = points[s], b = points[s + 1];
                     var cuts = new List<double> { 0, 1 };
                     foreach (var face in faces)
                     {
