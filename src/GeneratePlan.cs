@@ -184,8 +184,7 @@ namespace Finch
                 // allowed in a group type name are stripped before it is assigned. A name already
                 // in use (the template placed before) gets " (2)", " (3)" and so on.
                 name = RevitHelper.RemoveIllegalCharacters(name ?? id);
-                string typeName = name;
-                for (int n = 2; new FilteredElementCollector(doc).OfClass(typeof(GroupType)).Any(t => t.Name == typeName); n++) typeName = $"{name} ({n})";
+                string typeName = Revit.Building.GetUniqueLevelName(name, new HashSet<string>(new FilteredElementCollector(doc).OfClass(typeof(GroupType)).Select(t => t.Name)));
                 tx1.Start($"Creating Group for PlanTemplate {name} ({id})");
                 Revit.Building.SetTransactionFailureHandler(tx1);
                 Group group = doc.Create.NewGroup(groupIds);

@@ -2122,7 +2122,7 @@ namespace Finch.Revit
             return BuildingName + " " + formattedStoryId;
         }
 
-        private string GetUniqueLevelName(string baseName, HashSet<string> usedNames)
+        internal static string GetUniqueLevelName(string baseName, HashSet<string> usedNames)
         {
             if (!usedNames.Contains(baseName))
             {
@@ -2131,7 +2131,8 @@ namespace Finch.Revit
 
             int suffix = 2;
             // Duplicate names get suffixes starting at (2). For "L1" with "L1" and "L1 (2)"
-            // already taken, the result is "L1 (3)". Names are compared case-insensitively.
+            // already taken, the result is "L1 (3)". Names are compared as usedNames compares them
+            // (level names case-insensitively).
             string candidate = $"{baseName} ({suffix})";
             while (usedNames.Contains(candidate))
             {
