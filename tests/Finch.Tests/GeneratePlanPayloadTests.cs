@@ -11,8 +11,6 @@ namespace Finch.Tests
 {
     public class GeneratePlanPayloadTests
     {
-        private static XYZ Mm(double x, double y) => new XYZ(x / 304.8, y / 304.8, 0);
-
         /// <summary>
         /// A unit inside a 6000 x 3600 mm rectangle of 200 mm walls, its room outline given as
         /// unordered, partly reversed curves; the south wall is outer, the east wall the entrance.
@@ -22,7 +20,7 @@ namespace Finch.Tests
         {
             Document doc = new Document();
             Level level = new FilteredElementCollector(doc).OfClass(typeof(Level)).Cast<Level>().First();
-            XYZ[] corners = { Mm(0, 0), Mm(6000, 0), Mm(6000, 3600), Mm(0, 3600) };
+            XYZ[] corners = { PlanTemplateTests.Mm(0, 0), PlanTemplateTests.Mm(6000, 0), PlanTemplateTests.Mm(6000, 3600), PlanTemplateTests.Mm(0, 3600) };
             List<RevitWall> walls;
             using (Transaction tx = new Transaction(doc, "walls"))
             {
@@ -32,10 +30,10 @@ namespace Finch.Tests
             }
             List<Curve> roomCurves = new List<Curve>
             {
-                Line.CreateBound(Mm(100, 100), Mm(5900, 100)),
-                Line.CreateBound(Mm(100, 3500), Mm(5900, 3500)),
-                Line.CreateBound(Mm(5900, 100), Mm(5900, 3500)),
-                Line.CreateBound(Mm(100, 100), Mm(100, 3500))
+                Line.CreateBound(PlanTemplateTests.Mm(100, 100), PlanTemplateTests.Mm(5900, 100)),
+                Line.CreateBound(PlanTemplateTests.Mm(100, 3500), PlanTemplateTests.Mm(5900, 3500)),
+                Line.CreateBound(PlanTemplateTests.Mm(5900, 100), PlanTemplateTests.Mm(5900, 3500)),
+                Line.CreateBound(PlanTemplateTests.Mm(100, 100), PlanTemplateTests.Mm(100, 3500))
             };
 
             GeneratePlan payload = GeneratePlanPayload.Build(doc, roomCurves, walls.Select(w => w.Id).ToList(),

@@ -19,9 +19,7 @@ namespace Finch.Tests
     /// </summary>
     public class PlanTemplateTests
     {
-        private static double Ft(double mm) => mm / 304.8;
-
-        private static XYZ Mm(double x, double y) => new XYZ(Ft(x), Ft(y), 0);
+        internal static XYZ Mm(double x, double y) => RevitHelper.FinchToXYZ(new[] { x, y, 0 });
 
         internal class Plan
         {
@@ -44,7 +42,7 @@ namespace Finch.Tests
                 XYZ[] corners = { Mm(0, 0), Mm(6000, 0), Mm(6000, 3600), Mm(0, 3600) };
                 List<RevitWall> outer = Enumerable.Range(0, 4).Select(i => RevitWall.Create(doc, Line.CreateBound(corners[i], corners[(i + 1) % 4]), level.Id, false)).ToList();
                 WallType thin = (WallType)outer[0].WallType.Duplicate("Partition 100");
-                thin.SetCompoundStructure(CompoundStructure.CreateSingleLayerCompoundStructure(MaterialFunctionAssignment.Structure, Ft(100), thin.GetCompoundStructure().GetMaterialId(0)));
+                thin.SetCompoundStructure(CompoundStructure.CreateSingleLayerCompoundStructure(MaterialFunctionAssignment.Structure, RevitHelper.MmToFeet(100), thin.GetCompoundStructure().GetMaterialId(0)));
                 plan.Partitions = new List<RevitWall>
                 {
                     RevitWall.Create(doc, Line.CreateBound(Mm(2400, 0), Mm(2400, 3600)), thin.Id, level.Id, 10, 0, false, false),
@@ -64,7 +62,7 @@ namespace Finch.Tests
                 }
                 doorType.Activate();
                 door = doc.Create.NewFamilyInstance(Mm(4000, 0), doorType, outer[0], level, StructuralType.NonStructural);
-                room = doc.Create.NewRoom(level, new UV(Ft(1200), Ft(1800)));
+                room = doc.Create.NewRoom(level, RevitHelper.FinchToUV(new double[] { 1200, 1800 }));
                 room.Name = "Bedroom 1";
                 tx.Commit();
             }
@@ -137,7 +135,7 @@ namespace Finch.Tests
             }
             Assert.Equal("none", Assert.Single(read, g => OnLine(g.curve, plan.Separator.GeometryCurve)).type);
             // Clipped to the bounds: the partition from 0 to 3600 mm keeps 100 to 3500.
-            Assert.All(read, g => Assert.All(new[] { g.curve.GetEndPoint(0), g.curve.GetEndPoint(1) }, p => Assert.InRange(p.Y, Ft(99), Ft(3501))));
+            Assert.All(read, g => Assert.All(new[] { g.curve.GetEndPoint(0), g.curve.GetEndPoint(1) }, p => Assert.InRange(p.Y, RevitHelper.MmToFeet(99), RevitHelper.MmToFeet(3501))));
             Assert.True(JToken.DeepEquals(JObject.Parse(plan.Json)["spaceTypes"], JObject.FromObject(template)["spaceTypes"]));
         }
 
