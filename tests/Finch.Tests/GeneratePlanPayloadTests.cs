@@ -20,12 +20,11 @@ namespace Finch.Tests
         {
             Document doc = new Document();
             Level level = new FilteredElementCollector(doc).OfClass(typeof(Level)).Cast<Level>().First();
-            XYZ[] corners = { PlanTemplateTests.Mm(0, 0), PlanTemplateTests.Mm(6000, 0), PlanTemplateTests.Mm(6000, 3600), PlanTemplateTests.Mm(0, 3600) };
             List<RevitWall> walls;
             using (Transaction tx = new Transaction(doc, "walls"))
             {
                 tx.Start();
-                walls = Enumerable.Range(0, 4).Select(i => RevitWall.Create(doc, Line.CreateBound(corners[i], corners[(i + 1) % 4]), level.Id, false)).ToList();
+                walls = PlanTemplateTests.OuterWalls(doc, level);
                 tx.Commit();
             }
             List<Curve> roomCurves = new List<Curve>
@@ -44,8 +43,7 @@ namespace Finch.Tests
             Assert.Equal("org-1", (string)json["orgId"]);
             JArray ring = (JArray)json["params"]["bounds"]["polylines"][0]["points"];
             Assert.Equal(5, ring.Count);
-            Assert.Equal(new HashSet<string> { "100,100", "5900,100", "5900,3500", "100,3500" },
-                new HashSet<string>(ring.Select(p => $"{(double)p[0]},{(double)p[1]}")));
+            Assert.Equal(new HashSet<string> { "100,100", "5900,100", "5900,3500", "100,3500" }, PlanTemplateTests.Corners(json["params"]["bounds"]));
 
             // Each segment's class, keyed by the side of the rectangle it runs along.
             Dictionary<string, string> classes = json["params"]["adjacentSegments"].ToDictionary(

@@ -21,6 +21,16 @@ namespace Finch.Tests
     {
         internal static XYZ Mm(double x, double y) => RevitHelper.FinchToXYZ(new[] { x, y, 0 });
 
+        /// <summary>
+        /// The 6000 x 3600 mm rectangle of walls of the default type, south, east, north, west;
+        /// the caller holds the transaction open.
+        /// </summary>
+        internal static List<RevitWall> OuterWalls(Document doc, Level level)
+        {
+            XYZ[] corners = { Mm(0, 0), Mm(6000, 0), Mm(6000, 3600), Mm(0, 3600) };
+            return Enumerable.Range(0, 4).Select(i => RevitWall.Create(doc, Line.CreateBound(corners[i], corners[(i + 1) % 4]), level.Id, false)).ToList();
+        }
+
         internal class Plan
         {
             public Document Doc;
@@ -39,8 +49,7 @@ namespace Finch.Tests
             using (Transaction tx = new Transaction(doc, "plan"))
             {
                 tx.Start();
-                XYZ[] corners = { Mm(0, 0), Mm(6000, 0), Mm(6000, 3600), Mm(0, 3600) };
-                List<RevitWall> outer = Enumerable.Range(0, 4).Select(i => RevitWall.Create(doc, Line.CreateBound(corners[i], corners[(i + 1) % 4]), level.Id, false)).ToList();
+                List<RevitWall> outer = OuterWalls(doc, level);
                 WallType thin = (WallType)outer[0].WallType.Duplicate("Partition 100");
                 thin.SetCompoundStructure(CompoundStructure.CreateSingleLayerCompoundStructure(MaterialFunctionAssignment.Structure, RevitHelper.MmToFeet(100), thin.GetCompoundStructure().GetMaterialId(0)));
                 plan.Partitions = new List<RevitWall>
@@ -76,7 +85,7 @@ namespace Finch.Tests
             return plan;
         }
 
-        private static HashSet<string> Corners(JToken polygon) =>
+        internal static HashSet<string> Corners(JToken polygon) =>
             new HashSet<string>(polygon["polylines"][0]["points"].Select(p => $"{(double)p[0]},{(double)p[1]}"));
 
         [Fact]
