@@ -19,13 +19,13 @@ namespace Finch.Tests
         };
 
         /// <summary>
-        /// A story slab as the story-wall and story-window exports make it: the outline extruded
-        /// 1 ft up.
+        /// The outline extruded height ft up; by default 1 ft, a story slab as the story-wall and
+        /// story-window exports make it.
         /// </summary>
-        private static Solid Slab(List<XYZ> outline)
+        private static Solid Slab(List<XYZ> outline, double height = 1)
         {
             var curves = outline.Select((p, i) => (Curve)Line.CreateBound(p, outline[(i + 1) % outline.Count])).ToList();
-            return GeometryCreationUtilities.CreateExtrusionGeometry(new List<CurveLoop> { CurveLoop.Create(curves) }, XYZ.BasisZ, 1);
+            return GeometryCreationUtilities.CreateExtrusionGeometry(new List<CurveLoop> { CurveLoop.Create(curves) }, XYZ.BasisZ, height);
         }
 
         [Fact]
@@ -81,8 +81,7 @@ namespace Finch.Tests
         public void MassSolidMeshesToOneFinchMeshInMillimetres()
         {
             var square = new List<XYZ> { new XYZ(0, 0, 0), new XYZ(10, 0, 0), new XYZ(10, 10, 0), new XYZ(0, 10, 0) };
-            var curves = square.Select((p, i) => (Curve)Line.CreateBound(p, square[(i + 1) % 4])).ToList();
-            Solid mass = GeometryCreationUtilities.CreateExtrusionGeometry(new List<CurveLoop> { CurveLoop.Create(curves) }, XYZ.BasisZ, 10);
+            Solid mass = Slab(square, 10);
 
             var mesh = GeometryHelper.SolidToMesh(mass).Single();
 
