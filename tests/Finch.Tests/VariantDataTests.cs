@@ -22,9 +22,9 @@ namespace Finch.Tests
             this.server = server;
         }
 
-        private static async Task<VariantData> Download(string path)
+        private static async Task<VariantData> Download(string path, string variantId = VariantId)
         {
-            var manifest = await SyncHelper.FetchManifestData(VariantId);
+            var manifest = await SyncHelper.FetchManifestData(variantId);
             return await SyncHelper.FetchVariantDataFromUrl(manifest.Single(i => i.Path == path).Url);
         }
 
@@ -63,8 +63,6 @@ namespace Finch.Tests
                 client.Headers["Content-Type"] = "application/json";
                 variantId = (string)JObject.Parse(client.UploadString(ServerFixture.BaseUrl + "/v1/projects/p-003/variants", "{\"name\":\"Mass\"}"))["id"];
             }
-            async Task<VariantData> Download(string path) =>
-                await SyncHelper.FetchVariantDataFromUrl((await SyncHelper.FetchManifestData(variantId)).Single(i => i.Path == path).Url);
             // A box of 9000 x 7000 x 6000 mm; vertex 4x + 2y + z.
             var mesh = new Mesh
             {
@@ -84,11 +82,11 @@ namespace Finch.Tests
                 var done = await ReadUntil(socket, m => (string)m["actionId"] == actionId && (string)m["eventType"] == "variantActionProcessingSucceeded");
                 Assert.Equal(SyncHelper.ClientInstanceId, (string)done["clientInstanceId"]);
 
-                var group = Assert.Single(Assert.IsType<List<InputGroup>>((await Download("inputs/groups")).Value));
+                var group = Assert.Single(Assert.IsType<List<InputGroup>>((await Download("inputs/groups", variantId)).Value));
                 Assert.InRange(group.Location[0], 1, 8999);
                 Assert.InRange(group.Location[1], 1, 6999);
                 Assert.InRange(group.Location[2], 1, 5999);
-                var building = Assert.Single(Assert.IsType<List<Building>>((await Download("outputs/buildings")).Value));
+                var building = Assert.Single(Assert.IsType<List<Building>>((await Download("outputs/buildings", variantId)).Value));
                 Assert.Equal(group.Id, building.InputGroupId);
                 var heightsId = await SyncHelper.UploadLevelHeight(variantId, new StoryHeightPayLoad
                 {
@@ -98,11 +96,11 @@ namespace Finch.Tests
                 await ReadUntil(socket, m => (string)m["actionId"] == heightsId && (string)m["eventType"] == "variantActionProcessingSucceeded");
             }
 
-            var downloaded = Assert.IsType<List<GeometryBase>>((await Download("inputs/building_mass")).Value);
+            var downloaded = Assert.IsType<List<GeometryBase>>((await Download("inputs/building_mass", variantId)).Value);
             var downloadedMesh = Assert.IsType<Mesh>(Assert.Single(downloaded));
             Assert.Equal(mesh.vertices, downloadedMesh.vertices);
             Assert.Equal(mesh.faces, downloadedMesh.faces);
-            var stories = Assert.IsType<List<Story>>((await Download("outputs/stories")).Value);
+            var stories = Assert.IsType<List<Story>>((await Download("outputs/stories", variantId)).Value);
             Assert.Equal(new[] { (0.0, 2500.0), (2500, 3500) }, stories.Select(s => (s.HeightOffset, s.Height)));
         }
 
