@@ -70,7 +70,7 @@ namespace Finch.Tests
         private static async Task<GeneratePlanJob> Complete(GeneratePlan request)
         {
             var job = await SyncHelper.StartGeneratePlanJob(request);
-            for (var i = 0; i < 10 && job.Status != "completed"; i++)
+            for (var i = 0; i < 10 && !GeneratePlanPayload.IsFinished(job); i++)
             {
                 job = await SyncHelper.FetchGeneratePlanJob(job.Id);
             }
