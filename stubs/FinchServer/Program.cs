@@ -1,5 +1,6 @@
 // Stand-in for the design server and its sign-in service: one small program on 127.0.0.1 over
-// TLS, holding its data in memory (loaded from seed.json, then changed by what clients send).
+// TLS, holding its data in memory (loaded from seed.json and seed-variants.json, then changed by
+// what clients send).
 //   FinchServer [--port 5443] [--make-cert]
 // The self-signed certificate for localhost is made on first start and kept in ~/.finchserver/
 // (localhost.crt is the part the machine trusts); --make-cert makes it, prints its path and exits,
@@ -20,6 +21,7 @@ if (args.Contains("--make-cert"))
 }
 
 Store.Load(Path.Combine(AppContext.BaseDirectory, "seed.json"));
+VariantStore.Load(Path.Combine(AppContext.BaseDirectory, "seed-variants.json"));
 
 var builder = WebApplication.CreateBuilder();
 builder.Logging.SetMinimumLevel(LogLevel.Warning);
@@ -30,7 +32,9 @@ app.UseWebSockets();
 SignIn.Map(app);
 Api.Map(app);
 Realtime.Map(app);
-Routes.MapAll(app);
+VariantStore.Map(app);
+Libraries.Map(app);
+GeneratePlanJobs.Map(app);
 
 Console.WriteLine($"FinchServer listening on https://localhost:{port}");
 app.Run();

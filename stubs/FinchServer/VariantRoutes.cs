@@ -8,17 +8,6 @@ using System.Text.Json.Nodes;
 
 namespace FinchServer;
 
-static partial class Routes
-{
-    static partial void MapVariants(WebApplication app)
-    {
-        VariantStore.Load(Path.Combine(AppContext.BaseDirectory, "seed-variants.json"));
-        VariantStore.Map(app);
-        Libraries.Map(app);
-        GeneratePlanJobs.Map(app);
-    }
-}
-
 static class VariantStore
 {
     /// <summary>Data bodies per variant id, then per data path.</summary>
