@@ -97,10 +97,14 @@ static class GeneratePlanEngine
         return new[] { m[0] * x + m[1] * y + m[2] * z + m[3] * t, m[4] * x + m[5] * y + m[6] * z + m[7] * t, z };
     }
 
+    /// <summary>A JSON point moved by m, as a new JSON point.</summary>
+    static JsonArray Apply(double[] m, JsonArray p, bool translate) =>
+        new(Apply(m, p.Select(v => (double)v).ToArray(), translate).Select(v => (JsonNode)v).ToArray());
+
     static void SetPoint(JsonNode holder, string key, double[] m, bool translate)
     {
         if (holder?[key] is JsonArray a && a.Count >= 2)
-            holder[key] = new JsonArray(Apply(m, a.Select(v => (double)v).ToArray(), translate).Select(v => (JsonNode)v).ToArray());
+            holder[key] = Apply(m, a, translate);
     }
 
     static void SetPolygon(JsonNode polygon, double[] m)
@@ -109,7 +113,7 @@ static class GeneratePlanEngine
         {
             var points = polyline["points"].AsArray();
             for (int i = 0; i < points.Count; i++)
-                points[i] = new JsonArray(Apply(m, points[i].AsArray().Select(v => (double)v).ToArray(), true).Select(v => (JsonNode)v).ToArray());
+                points[i] = Apply(m, points[i].AsArray(), true);
         }
     }
 
@@ -122,7 +126,7 @@ static class GeneratePlanEngine
         SetPolygon(template["bounds"], m);
         var vertices = template["wallGuides"]?["edgeGraph"]?["vertices"]?.AsArray();
         for (int i = 0; i < (vertices?.Count ?? 0); i++)
-            vertices[i] = new JsonArray(Apply(m, vertices[i].AsArray().Select(v => (double)v).ToArray(), true).Select(v => (JsonNode)v).ToArray());
+            vertices[i] = Apply(m, vertices[i].AsArray(), true);
         foreach (var key in new[] { "planObjects", "transitions", "windows" })
         {
             foreach (var item in template[key]?.AsArray() ?? new JsonArray())
