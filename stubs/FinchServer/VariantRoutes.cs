@@ -107,7 +107,7 @@ static class VariantStore
         if (inputActions.TryGetValue(type, out var input))
         {
             var value = payload[input.payloadKey] ?? throw new InvalidOperationException($"payload.{input.payloadKey} is required");
-            data[input.path] = new JsonObject { ["type"] = input.type, ["version"] = "1", ["value"] = value.DeepClone() };
+            data[input.path] = Body(input.type, value.DeepClone());
             if (type == "updateBuildingMass") MassOutputs(data, value.AsArray());
             return;
         }
@@ -201,9 +201,10 @@ static class VariantStore
             for (int k = 0; k < count; k++)
                 stories.Add(new JsonObject { ["id"] = $"{buildingId}-{k}", ["buildingId"] = buildingId, ["heightOffset"] = bottom + k * height / count, ["height"] = height / count });
         }
-        data["inputs/groups"] = new JsonObject { ["type"] = "array<input_group>", ["version"] = "1", ["value"] = groups };
-        data["outputs/buildings"] = new JsonObject { ["type"] = "array<building>", ["version"] = "1", ["value"] = buildings };
-        data["outputs/stories"] = new JsonObject { ["type"] = "array<story>", ["version"] = "1", ["value"] = stories };
+        var groupsInput = inputActions["updateInputGroups"];
+        data[groupsInput.path] = Body(groupsInput.type, groups);
+        data["outputs/buildings"] = Body("array<building>", buildings);
+        data["outputs/stories"] = Body("array<story>", stories);
     }
 
     /// <summary>
@@ -236,7 +237,10 @@ static class VariantStore
     {
         if (data.TryGetValue(path, out var body) && body["value"] is JsonArray list) return list;
         list = new JsonArray();
-        if (type != null) data[path] = new JsonObject { ["type"] = type, ["version"] = "1", ["value"] = list };
+        if (type != null) data[path] = Body(type, list);
         return list;
     }
+
+    /// <summary>A data body: the value with its data type, at version "1".</summary>
+    static JsonObject Body(string type, JsonNode value) => new() { ["type"] = type, ["version"] = "1", ["value"] = value };
 }
