@@ -147,7 +147,7 @@ static class Api
     {
         caller = SignIn.GetCaller(context);
         if (caller == null) return Results.Unauthorized();
-        if (!caller.SuperUser && string.Equals(context.Request.Headers["X-Assume-Super-User"], "true", StringComparison.OrdinalIgnoreCase))
+        if (caller.AsksSuperUser && !caller.SuperUser)
             return Results.StatusCode(403);
         return null;
     }

@@ -10,8 +10,11 @@ using Microsoft.AspNetCore.WebUtilities;
 
 namespace FinchServer;
 
-/// <summary>The signed-in user behind a request, and whether they act as super user.</summary>
-record Caller(string UserId, JsonObject User, bool SuperUser);
+/// <summary>
+/// The signed-in user behind a request, whether they act as super user, and whether the request
+/// asks for it.
+/// </summary>
+record Caller(string UserId, JsonObject User, bool SuperUser, bool AsksSuperUser);
 
 static class SignIn
 {
@@ -79,8 +82,8 @@ static class SignIn
 
     /// <summary>
     /// The user whose unexpired access token the request carries (Authorization: Bearer), or
-    /// null. SuperUser is set when the request asks for it (X-Assume-Super-User: true) and the
-    /// user's role allows it.
+    /// null. AsksSuperUser is set when the request asks for super-user mode (X-Assume-Super-User:
+    /// true), SuperUser when it asks and the user's role allows it.
     /// </summary>
     public static Caller GetCaller(HttpContext context)
     {
@@ -90,7 +93,7 @@ static class SignIn
         var user = Store.FindUser(grant.UserId);
         if (user == null) return null;
         var asks = string.Equals(context.Request.Headers["X-Assume-Super-User"], "true", StringComparison.OrdinalIgnoreCase);
-        return new Caller(grant.UserId, user, asks && (string)user["role"] == "superuser");
+        return new Caller(grant.UserId, user, asks && (string)user["role"] == "superuser", asks);
     }
 
     /// <summary>The client instance the request comes from (header X-Client-Instance-Id).</summary>
