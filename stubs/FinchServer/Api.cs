@@ -29,12 +29,13 @@ static class Api
         {
             var features = Store.Features(caller.UserId);
             var memberships = new JsonArray(Store.Organizations.OfType<JsonObject>()
-                .Where(o => Store.MemberRole(o, caller.UserId) != null)
-                .Select(o => (JsonNode)new JsonObject
+                .Select(o => (org: o, role: Store.MemberRole(o, caller.UserId)))
+                .Where(m => m.role != null)
+                .Select(m => (JsonNode)new JsonObject
                 {
-                    ["organizationId"] = (string)o["id"],
+                    ["organizationId"] = (string)m.org["id"],
                     ["userId"] = caller.UserId,
-                    ["role"] = Store.MemberRole(o, caller.UserId),
+                    ["role"] = m.role,
                 }).ToArray());
             return Json(new JsonObject
             {
@@ -51,12 +52,13 @@ static class Api
         {
             lock (Store.Lock)
                 return Json(new JsonArray(Store.Organizations.OfType<JsonObject>()
-                    .Where(o => caller.SuperUser || Store.MemberRole(o, caller.UserId) != null)
-                    .Select(o => (JsonNode)new JsonObject
+                    .Select(o => (org: o, role: caller.SuperUser ? "admin" : Store.MemberRole(o, caller.UserId)))
+                    .Where(m => m.role != null)
+                    .Select(m => (JsonNode)new JsonObject
                     {
-                        ["id"] = (string)o["id"],
-                        ["name"] = (string)o["name"],
-                        ["viewerPermission"] = caller.SuperUser ? "admin" : Store.MemberRole(o, caller.UserId),
+                        ["id"] = (string)m.org["id"],
+                        ["name"] = (string)m.org["name"],
+                        ["viewerPermission"] = m.role,
                     }).ToArray()));
         }));
 
@@ -67,7 +69,7 @@ static class Api
         app.MapGet("/v1/organizations/{orgId}/projects", (HttpContext context, string orgId, int? limit, int? offset) => WithCaller(context, caller =>
         {
             var org = Store.FindOrganization(orgId);
-            if (org == null || !(caller.SuperUser || Store.MemberRole(org, caller.UserId) != null))
+            if (org == null || !Store.IsMember(caller, org))
                 return Results.NotFound();
             return Page(p => (string)p["ownerType"] == "organization" && (string)p["ownerId"] == orgId, limit, offset);
         }));

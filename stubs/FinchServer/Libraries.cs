@@ -105,8 +105,7 @@ static class Libraries
     /// A caller uses an organization's library when a member of it, and always their own.
     /// </summary>
     static bool CanWrite(Caller caller, string ownerId) =>
-        ownerId == null || ownerId == caller.UserId || caller.SuperUser
-        || Store.FindOrganization(ownerId) is { } org && Store.MemberRole(org, caller.UserId) != null;
+        ownerId == null || ownerId == caller.UserId || Store.IsMember(caller, Store.FindOrganization(ownerId));
 
     static JsonArray Distinct(IEnumerable<JsonNode> items) =>
         new(items.GroupBy(i => (string)i["id"]).Select(g => g.First().DeepClone()).ToArray());

@@ -44,6 +44,13 @@ static class Store
             .FirstOrDefault(m => (string)m["userId"] == userId)?["role"]?.GetValue<string>();
 
     /// <summary>
+    /// Whether the caller acts as a member of the organization (null when there is none): a super
+    /// user always, anyone else when among its members.
+    /// </summary>
+    public static bool IsMember(Caller caller, JsonObject organization) =>
+        caller.SuperUser || organization != null && MemberRole(organization, caller.UserId) != null;
+
+    /// <summary>
     /// A project is seen by its owner, by the members of its owning organization, and by a super
     /// user who assumes that role.
     /// </summary>
@@ -52,7 +59,7 @@ static class Store
         if (caller.SuperUser) return true;
         var ownerId = (string)project["ownerId"];
         return (string)project["ownerType"] == "organization"
-            ? FindOrganization(ownerId) is { } org && MemberRole(org, caller.UserId) != null
+            ? IsMember(caller, FindOrganization(ownerId))
             : ownerId == caller.UserId;
     }
 
