@@ -35,11 +35,7 @@ static class Libraries
             lock (Store.Lock)
             {
                 if (!CanWrite(caller, orgId)) return Results.StatusCode(403);
-                var created = (JsonObject)body.DeepClone();
-                created["id"] = Guid.NewGuid().ToString();
-                created["ownerId"] = orgId ?? caller.UserId;
-                planObjectTemplates.Add(created);
-                return Api.Json(created.DeepClone());
+                return Api.Json(Add(planObjectTemplates, body, orgId ?? caller.UserId).DeepClone());
             }
         }));
 
@@ -92,11 +88,7 @@ static class Libraries
             lock (Store.Lock)
             {
                 if (!CanWrite(caller, orgId)) return Results.StatusCode(403);
-                var created = (JsonObject)body.DeepClone();
-                created["id"] = Guid.NewGuid().ToString();
-                created["ownerId"] = orgId ?? caller.UserId;
-                PlanTemplates.Add(created);
-                return Api.Json(new JsonObject { ["id"] = (string)created["id"] });
+                return Api.Json(new JsonObject { ["id"] = (string)Add(PlanTemplates, body, orgId ?? caller.UserId)["id"] });
             }
         }));
     }
@@ -106,6 +98,16 @@ static class Libraries
     /// </summary>
     static bool CanWrite(Caller caller, string ownerId) =>
         ownerId == null || ownerId == caller.UserId || Store.IsMember(caller, Store.FindOrganization(ownerId));
+
+    /// <summary>A copy of the body added to the library under a new id and the given owner.</summary>
+    static JsonObject Add(List<JsonObject> library, JsonObject body, string ownerId)
+    {
+        var created = (JsonObject)body.DeepClone();
+        created["id"] = Guid.NewGuid().ToString();
+        created["ownerId"] = ownerId;
+        library.Add(created);
+        return created;
+    }
 
     static JsonArray Distinct(IEnumerable<JsonNode> items) =>
         new(items.GroupBy(i => (string)i["id"]).Select(g => g.First().DeepClone()).ToArray());
