@@ -196,7 +196,7 @@ namespace Autodesk.Revit.DB
             foreach (var (curve, id, half) in curves)
             {
                 if (curve == null) continue;
-                var pts = curve is Line ? new List<XYZ> { curve.GetEndPoint(0), curve.GetEndPoint(1) } : curve.Tessellate().ToList();
+                var pts = curve.Tessellate();
                 for (int i = 0; i + 1 < pts.Count; i++)
                     if (Math.Abs(pts[i].X - pts[i + 1].X) > Tol || Math.Abs(pts[i].Y - pts[i + 1].Y) > Tol)
                         segs.Add(new Seg { X1 = pts[i].X, Y1 = pts[i].Y, X2 = pts[i + 1].X, Y2 = pts[i + 1].Y, Id = id, Half = half });

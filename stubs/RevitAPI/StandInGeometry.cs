@@ -57,12 +57,7 @@ namespace Autodesk.Revit.DB
         /// <summary>The signed area of a loop's polygon in plan (positive when counter-clockwise).</summary>
         internal static double SignedArea(CurveLoop loop)
         {
-            var pts = new List<XYZ>();
-            foreach (var c in loop)
-            {
-                var t = c is Line ? new List<XYZ> { c.GetEndPoint(0), c.GetEndPoint(1) } : c.Tessellate().ToList();
-                pts.AddRange(t.Take(t.Count - 1));
-            }
+            var pts = loop.Polygon();
             double a = 0;
             for (int i = 0; i < pts.Count; i++)
             {
@@ -76,8 +71,7 @@ namespace Autodesk.Revit.DB
         /// <summary>A closed band of the given width around a curve, flat at height z.</summary>
         internal static CurveLoop BandAround(Curve curve, double width, double z)
         {
-            var pts = (curve is Line ? new List<XYZ> { curve.GetEndPoint(0), curve.GetEndPoint(1) } : curve.Tessellate().ToList())
-                .Select(p => new XYZ(p.X, p.Y, z)).ToList();
+            var pts = curve.Tessellate().Select(p => new XYZ(p.X, p.Y, z)).ToList();
             var left = new List<XYZ>();
             var right = new List<XYZ>();
             for (int i = 0; i < pts.Count; i++)
