@@ -52,8 +52,8 @@ namespace Autodesk.Revit.Creation
             while (document.All<GroupType>().Any(t => t.Name == $"Group {n}")) n++;
             var type = document.AddElement(new GroupType(document, category));
             type.SetNameUnchecked($"Group {n}");
-            var boxes = members.Select(m => m.get_BoundingBox(null)).Where(b => b != null).ToList();
-            var origin = boxes.Count == 0 ? XYZ.Zero : new XYZ((boxes.Min(b => b.Min.X) + boxes.Max(b => b.Max.X)) / 2, (boxes.Min(b => b.Min.Y) + boxes.Max(b => b.Max.Y)) / 2, boxes.Min(b => b.Min.Z));
+            var box = BoundingBoxXYZ.Around(members.Select(m => m.get_BoundingBox(null)).Where(b => b != null));
+            var origin = box == null ? XYZ.Zero : new XYZ((box.Min.X + box.Max.X) / 2, (box.Min.Y + box.Max.Y) / 2, box.Min.Z);
             var level = members.Select(m => document.GetElement(m.LevelId) as Level).FirstOrDefault(l => l != null);
             if (level != null) origin = new XYZ(origin.X, origin.Y, level.Elevation);
             var group = document.AddElement(new Group(document, type, origin, level?.Id ?? ElementId.InvalidElementId));

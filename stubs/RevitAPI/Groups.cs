@@ -47,16 +47,8 @@ namespace Autodesk.Revit.DB
         internal override GeometryElement BuildGeometry(Options options) =>
             StandInGeometry.Join(this, GetMemberIds().Select(id => Document.GetElement(id).get_Geometry(options)).Where(g => g != null));
 
-        internal override BoundingBoxXYZ FallbackBoundingBox()
-        {
-            var boxes = GetMemberIds().Select(id => Document.GetElement(id).get_BoundingBox(null)).Where(b => b != null).ToList();
-            if (boxes.Count == 0) return null;
-            return new BoundingBoxXYZ
-            {
-                Min = new XYZ(boxes.Min(b => b.Min.X), boxes.Min(b => b.Min.Y), boxes.Min(b => b.Min.Z)),
-                Max = new XYZ(boxes.Max(b => b.Max.X), boxes.Max(b => b.Max.Y), boxes.Max(b => b.Max.Z)),
-            };
-        }
+        internal override BoundingBoxXYZ FallbackBoundingBox() =>
+            BoundingBoxXYZ.Around(GetMemberIds().Select(id => Document.GetElement(id).get_BoundingBox(null)).Where(b => b != null));
 
         internal override Element CopyInto(Document target, Transform transform)
         {

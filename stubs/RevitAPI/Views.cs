@@ -123,22 +123,8 @@ namespace Autodesk.Revit.DB
             set => SetField(ref cropBoxActive, value, v => cropBoxActive = v);
         }
 
-        private BoundingBoxXYZ ExtentsBox()
-        {
-            BoundingBoxXYZ box = null;
-            foreach (var e in new FilteredElementCollector(Document, Id))
-            {
-                var b = e.get_BoundingBox(this);
-                if (b == null) continue;
-                box = box == null ? new BoundingBoxXYZ { Min = b.Min, Max = b.Max }
-                    : new BoundingBoxXYZ
-                    {
-                        Min = new XYZ(Math.Min(box.Min.X, b.Min.X), Math.Min(box.Min.Y, b.Min.Y), Math.Min(box.Min.Z, b.Min.Z)),
-                        Max = new XYZ(Math.Max(box.Max.X, b.Max.X), Math.Max(box.Max.Y, b.Max.Y), Math.Max(box.Max.Z, b.Max.Z)),
-                    };
-            }
-            return box ?? new BoundingBoxXYZ();
-        }
+        private BoundingBoxXYZ ExtentsBox() =>
+            BoundingBoxXYZ.Around(new FilteredElementCollector(Document, Id).Select(e => e.get_BoundingBox(this)).Where(b => b != null)) ?? new BoundingBoxXYZ();
 
         /// <summary>The plane new lines of this view are drawn on, made when first asked for.</summary>
         public SketchPlane SketchPlane

@@ -2,6 +2,7 @@
 // (BoundingBoxXYZ, BoundingBoxUV, Outline), Plane and the DB Color, with exact arithmetic.
 using System;
 using System.Collections.Generic;
+using System.Linq;
 
 namespace Autodesk.Revit.DB
 {
@@ -181,6 +182,13 @@ namespace Autodesk.Revit.DB
                 maxX = Math.Max(maxX, p.X); maxY = Math.Max(maxY, p.Y); maxZ = Math.Max(maxZ, p.Z);
             }
             return any ? new BoundingBoxXYZ { Min = new XYZ(minX, minY, minZ), Max = new XYZ(maxX, maxY, maxZ) } : null;
+        }
+
+        /// <summary>The box from the least Min to the greatest Max of the boxes, or null when there are none.</summary>
+        internal static BoundingBoxXYZ Around(IEnumerable<BoundingBoxXYZ> boxes)
+        {
+            var list = boxes.ToList();
+            return list.Count == 0 ? null : new BoundingBoxXYZ { Min = Around(list.Select(b => b.Min)).Min, Max = Around(list.Select(b => b.Max)).Max };
         }
     }
 
