@@ -41,7 +41,7 @@ namespace Autodesk.Revit.DB
                 if (value.Length == 0 || value.IndexOfAny(new[] { '\\', ':', '{', '}', '[', ']', '|', ';', '<', '>', '?', '`', '~' }) >= 0)
                     throw new Autodesk.Revit.Exceptions.ArgumentException("The name is empty or holds a character Revit does not allow.");
                 if (value == name) return;
-                if (Document != null && Document.ElementsOfDocument().Any(e => e != this && e.Name == value && NameClashesWith(e)))
+                if (Document != null && NameTaken(value))
                     throw new Autodesk.Revit.Exceptions.ArgumentException($"The name \"{value}\" is already in use.");
                 SetField(ref name, value, v => name = v);
             }
@@ -49,6 +49,9 @@ namespace Autodesk.Revit.DB
 
         /// <summary>Whether two elements of this kind may not share a name (views, levels, types of one family).</summary>
         internal virtual bool NameClashesWith(Element other) => false;
+
+        /// <summary>Whether another element of the document that may not share a name with this one has the name.</summary>
+        internal bool NameTaken(string value) => Document.ElementsOfDocument().Any(e => e != this && e.Name == value && NameClashesWith(e));
 
         /// <summary>Lets a subclass refuse a value before a parameter takes it.</summary>
         internal virtual void CheckParameterValue(Parameter parameter, object value) { }
@@ -254,7 +257,7 @@ namespace Autodesk.Revit.DB
         public ElementType Duplicate(string name)
         {
             if (string.IsNullOrEmpty(name)) throw new Autodesk.Revit.Exceptions.ArgumentException("The name is empty.");
-            if (Document.ElementsOfDocument().Any(e => e != this && e.Name == name && NameClashesWith(e)))
+            if (NameTaken(name))
                 throw new Autodesk.Revit.Exceptions.ArgumentException($"The name \"{name}\" is already in use.");
             var copy = (ElementType)CopyInto(Document, null);
             copy.SetNameUnchecked(name);
