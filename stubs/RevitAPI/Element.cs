@@ -185,12 +185,8 @@ namespace Autodesk.Revit.DB
         /// <summary>Sets a field inside the open transaction and records how to undo it.</summary>
         internal void SetField<T>(ref T field, T value, Action<T> restore)
         {
-            if (Document != null && Document.Holds(this))
-            {
-                Document.CheckModifiable();
-                T old = field;
-                Document.Record(() => restore(old));
-            }
+            T old = field;
+            Changed(() => restore(old));
             field = value;
         }
 
