@@ -302,14 +302,17 @@ namespace Autodesk.Revit.DB
         /// <summary>Joins consecutive collinear edges that come from the same element.</summary>
         private static List<(double x1, double y1, double x2, double y2, ElementId id, double half)> Merge(List<Seg> edges)
         {
+            // whether a piece of element id running along (dx, dy) goes on straight from a
+            bool GoesOn((double x1, double y1, double x2, double y2, ElementId id, double half) a, ElementId id, double dx, double dy) =>
+                a.id == id && Math.Abs((a.x2 - a.x1) * dy - (a.y2 - a.y1) * dx) < 1e-9 * (1 + Math.Abs(a.x2 - a.x1) + Math.Abs(a.y2 - a.y1));
+
             var result = new List<(double x1, double y1, double x2, double y2, ElementId id, double half)>();
             foreach (var s in edges)
             {
                 if (result.Count > 0)
                 {
                     var last = result[result.Count - 1];
-                    double cross = (last.x2 - last.x1) * (s.Y2 - s.Y1) - (last.y2 - last.y1) * (s.X2 - s.X1);
-                    if (last.id == s.Id && Math.Abs(cross) < 1e-9 * (1 + Math.Abs(last.x2 - last.x1) + Math.Abs(last.y2 - last.y1)))
+                    if (GoesOn(last, s.Id, s.X2 - s.X1, s.Y2 - s.Y1))
                     {
                         result[result.Count - 1] = (last.x1, last.y1, s.X2, s.Y2, s.Id, s.Half);
                         continue;
@@ -321,8 +324,7 @@ namespace Autodesk.Revit.DB
             {
                 var first = result[0];
                 var last = result[result.Count - 1];
-                double cross = (last.x2 - last.x1) * (first.y2 - first.y1) - (last.y2 - last.y1) * (first.x2 - first.x1);
-                if (first.id == last.id && Math.Abs(cross) < 1e-9 * (1 + Math.Abs(last.x2 - last.x1) + Math.Abs(last.y2 - last.y1)))
+                if (GoesOn(last, first.id, first.x2 - first.x1, first.y2 - first.y1))
                 {
                     result[0] = (last.x1, last.y1, first.x2, first.y2, first.id, first.half);
                     result.RemoveAt(result.Count - 1);
