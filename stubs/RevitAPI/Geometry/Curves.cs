@@ -350,32 +350,8 @@ namespace Autodesk.Revit.DB
         }
     }
 
-    /// <summary>An elliptical arc: center + radiusX cos t xDir + radiusY sin t yDir. The add-in only tells it apart; none is made here.</summary>
-    public class Ellipse : Curve
-    {
-        private XYZ center, xDir, yDir;
-        private double radiusX, radiusY;
-
-        private Ellipse() { }
-
-        internal override XYZ At(double t) => center + xDir * (radiusX * Math.Cos(t)) + yDir * (radiusY * Math.Sin(t));
-
-        internal override IEnumerable<double> SampleParameters()
-        {
-            int n = Math.Max(2, (int)Math.Ceiling((end - start) / (Math.PI / 18)));
-            for (int i = 0; i <= n; i++) yield return start + (end - start) * i / n;
-        }
-
-        internal override Curve TransformCurve(Transform transform)
-        {
-            var x = transform.OfVector(xDir); var y = transform.OfVector(yDir);
-            var copy = (Ellipse)Copy();
-            copy.center = transform.OfPoint(center);
-            copy.xDir = x.Normalize(); copy.yDir = y.Normalize();
-            copy.radiusX = radiusX * x.GetLength(); copy.radiusY = radiusY * y.GetLength();
-            return copy;
-        }
-    }
+    /// <summary>An elliptical arc. The add-in only tells it apart; none is made here.</summary>
+    public abstract class Ellipse : Curve { }
 
     /// <summary>A rational B-spline over a clamped knot vector.</summary>
     public class NurbSpline : Curve
@@ -470,38 +446,11 @@ namespace Autodesk.Revit.DB
     }
 
     /// <summary>A cubic Hermite spline: points with tangents at parameters. The add-in only tells it apart and converts it; none is made here.</summary>
-    public class HermiteSpline : Curve
+    public abstract class HermiteSpline : Curve
     {
-        private HermiteSpline() { }
-
-        public IList<XYZ> ControlPoints { get; private set; }
-        public IList<XYZ> Tangents { get; private set; }
+        public IList<XYZ> ControlPoints { get; }
+        public IList<XYZ> Tangents { get; }
         public IList<double> Parameters { get; }
-
-        internal override XYZ At(double t)
-        {
-            int i = 0;
-            while (i < Parameters.Count - 2 && t > Parameters[i + 1]) i++;
-            double h = Parameters[i + 1] - Parameters[i];
-            double s = (t - Parameters[i]) / h;
-            double h00 = 2 * s * s * s - 3 * s * s + 1, h10 = s * s * s - 2 * s * s + s, h01 = -2 * s * s * s + 3 * s * s, h11 = s * s * s - s * s;
-            return ControlPoints[i] * h00 + Tangents[i] * (h10 * h) + ControlPoints[i + 1] * h01 + Tangents[i + 1] * (h11 * h);
-        }
-
-        internal override IEnumerable<double> SampleParameters()
-        {
-            yield return Parameters[0];
-            for (int s = 0; s + 1 < Parameters.Count; s++)
-                for (int i = 1; i <= 8; i++) yield return Parameters[s] + (Parameters[s + 1] - Parameters[s]) * i / 8;
-        }
-
-        internal override Curve TransformCurve(Transform transform)
-        {
-            var copy = (HermiteSpline)Copy();
-            copy.ControlPoints = ControlPoints.Select(transform.OfPoint).ToList();
-            copy.Tangents = Tangents.Select(transform.OfVector).ToList();
-            return copy;
-        }
     }
 
     /// <summary>A chain of straight segments through points.</summary>
