@@ -196,7 +196,7 @@ namespace Autodesk.Revit.DB
 
         public override Transform GetTransform() => transform;
 
-        internal override GeometryElement BuildGeometry(Options options) => StandInGeometry.OfInstance(this, geometry, transform);
+        internal override GeometryElement BuildGeometry(Options options) => StandInGeometry.OfInstance(geometry, transform);
     }
 
     public class DesignOption : Element

@@ -131,7 +131,7 @@ namespace Autodesk.Revit.DB
         public BoundingBoxXYZ get_BoundingBox(View view)
         {
             var geometry = BuildGeometry(new Options());
-            var box = geometry == null ? null : StandInGeometry.BoundingBoxOf(geometry);
+            var box = geometry?.GetBoundingBox();
             return box ?? FallbackBoundingBox();
         }
 

@@ -204,7 +204,7 @@ namespace Autodesk.Revit.DB
         {
             var symbol = Symbol;
             if (symbol == null || symbol.geometry.Count == 0) return StandInGeometry.Empty();
-            return StandInGeometry.OfInstance(this, symbol.geometry, GetTransform());
+            return StandInGeometry.OfInstance(symbol.geometry, GetTransform());
         }
 
         internal override BoundingBoxXYZ FallbackBoundingBox()

@@ -45,7 +45,7 @@ namespace Autodesk.Revit.DB
         }
 
         internal override GeometryElement BuildGeometry(Options options) =>
-            StandInGeometry.Join(this, GetMemberIds().Select(id => Document.GetElement(id).get_Geometry(options)).Where(g => g != null));
+            StandInGeometry.Join(GetMemberIds().Select(id => Document.GetElement(id).get_Geometry(options)).Where(g => g != null));
 
         internal override BoundingBoxXYZ FallbackBoundingBox() =>
             BoundingBoxXYZ.Around(GetMemberIds().Select(id => Document.GetElement(id).get_BoundingBox(null)).Where(b => b != null));

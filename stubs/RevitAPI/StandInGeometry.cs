@@ -32,12 +32,10 @@ namespace Autodesk.Revit.DB
         }
 
         /// <summary>A type's geometry placed by the instance's frame.</summary>
-        internal static GeometryElement OfInstance(Element owner, IEnumerable<GeometryObject> symbolGeometry, Transform transform) =>
+        internal static GeometryElement OfInstance(IEnumerable<GeometryObject> symbolGeometry, Transform transform) =>
             new GeometryElement(new GeometryObject[] { new GeometryInstance(new GeometryElement(symbolGeometry), transform) { IsElementGeometry = true } });
 
-        internal static GeometryElement Join(Element owner, IEnumerable<GeometryElement> parts) => new GeometryElement(parts.SelectMany(p => p));
-
-        internal static BoundingBoxXYZ BoundingBoxOf(GeometryElement geometry) => geometry.GetBoundingBox();
+        internal static GeometryElement Join(IEnumerable<GeometryElement> parts) => new GeometryElement(parts.SelectMany(p => p));
 
         internal static IEnumerable<ElementId> MaterialIdsOf(GeometryElement geometry) =>
             SolidsOf(geometry).SelectMany(s => s.Faces.Cast<Face>()).Select(f => f.MaterialElementId).Distinct();
