@@ -107,9 +107,10 @@ namespace Autodesk.Revit.DB
             double rotation = 0;
             if (host is Wall wall && (wall.Location as LocationCurve)?.Curve is Curve wallCurve)
             {
-                var projected = wallCurve.Project(point)?.XYZPoint ?? point;
+                var onWall = wallCurve.Project(point);
+                var projected = onWall?.XYZPoint ?? point;
                 point = new XYZ(projected.X, projected.Y, point.Z);
-                var d = wallCurve.ComputeDerivatives(wallCurve.Project(point)?.Parameter ?? 0, false).BasisX;
+                var d = wallCurve.ComputeDerivatives(onWall?.Parameter ?? 0, false).BasisX;
                 rotation = Math.Atan2(d.Y, d.X);
                 if (LevelId == ElementId.InvalidElementId) LevelId = wall.LevelId;
             }
