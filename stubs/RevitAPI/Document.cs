@@ -207,9 +207,10 @@ namespace Autodesk.Revit.DB
         {
             foreach (var room in All<Room>())
             {
-                if (room.Area <= 0) continue;
+                var loop = room.Loop(SpatialElementBoundaryLocation.Finish);
+                if (Math.Abs(Boundaries.LoopArea(loop)) <= 0) continue;
                 if (room.Level != null && (point.Z < room.Level.Elevation - 1e-6 || point.Z > room.Level.Elevation + room.UnboundedHeight + 1e-6)) continue;
-                if (room.IsPointInRoom(point)) return room;
+                if (Boundaries.Contains(loop, point)) return room;
             }
             return null;
         }
