@@ -48,8 +48,9 @@ namespace Autodesk.Revit.Creation
             // a model group holds model elements only; view-specific ones (tags) stay outside it
             if (!detail) members = members.Where(m => m.OwnerViewId == ElementId.InvalidElementId).ToList();
             var category = detail ? BuiltInCategory.OST_IOSDetailGroups : BuiltInCategory.OST_IOSModelGroups;
-            int n = document.All<GroupType>().Count() + 1;
-            while (document.All<GroupType>().Any(t => t.Name == $"Group {n}")) n++;
+            var names = document.All<GroupType>().Select(t => t.Name).ToList();
+            int n = names.Count + 1;
+            while (names.Contains($"Group {n}")) n++;
             var type = document.AddElement(new GroupType(document, category));
             type.SetNameUnchecked($"Group {n}");
             var box = BoundingBoxXYZ.Around(members.Select(m => m.get_BoundingBox(null)).Where(b => b != null));

@@ -276,8 +276,9 @@ namespace Autodesk.Revit.DB
             if (titleBlockTypeId != ElementId.InvalidElementId && !(document.GetElement(titleBlockTypeId) is FamilySymbol s && s.Category?.BuiltInCategory == BuiltInCategory.OST_TitleBlocks))
                 throw new Autodesk.Revit.Exceptions.ArgumentException("The id is not a title block type.");
             var sheet = new ViewSheet(document, titleBlockTypeId);
-            int number = document.All<ViewSheet>().Count() + 1;
-            while (document.All<ViewSheet>().Any(v => v.get_Parameter(BuiltInParameter.SHEET_NUMBER).AsString() == $"A{number:000}")) number++;
+            var numbers = document.All<ViewSheet>().Select(v => v.get_Parameter(BuiltInParameter.SHEET_NUMBER).AsString()).ToList();
+            int number = numbers.Count + 1;
+            while (numbers.Contains($"A{number:000}")) number++;
             sheet.get_Parameter(BuiltInParameter.SHEET_NUMBER).RawValue = $"A{number:000}";
             sheet.SetNameUnchecked("Unnamed");
             return document.AddElement(sheet);
