@@ -508,8 +508,10 @@ namespace Finch.Revit
                             copiedGroupCache.Add(transformCacheKey, group);
 
                             // Mirrored groups get a " (mirrored)" suffix so that both handedness
-                            // variants of one template have distinct group type names.
-                            group.GroupType.Name = currentHandedness < 0 ? $"{planTemplateName} (mirrored)" : planTemplateName;
+                            // variants of one template have distinct group type names. A name
+                            // already in use (a template of that name placed before) gets " (2)",
+                            // " (3)" and so on.
+                            group.GroupType.Name = GetUniqueLevelName(currentHandedness < 0 ? $"{planTemplateName} (mirrored)" : planTemplateName, new HashSet<string>(new FilteredElementCollector(document).OfClass(typeof(GroupType)).Select(gt => gt.Name)));
                             // The inverse is stored together with the group so that later copies
                             // can undo this unit's placement. The group and the transform must be
                             // added under the same key. Otherwise the copy branch below throws
