@@ -1309,9 +1309,9 @@ namespace Finch.Revit
             {
                 var levelId = DataStorageHelper.ReadFinchLevelId(level);
 
-                // Filter spaces that belong to current level
+                // Filter spaces that belong to current level (a space without a unit by its own id)
                 var filteredSpaces = this.spaces.Where(s =>
-                    levelId == this.GetLevelIdFromUnitId(s.UnitId));
+                    levelId == this.GetLevelIdFromUnitId(String.IsNullOrEmpty(s.UnitId) ? s.Id : s.UnitId));
 
                 foreach (var space in filteredSpaces)
                 {
