@@ -773,8 +773,8 @@ namespace Finch.Revit
             {
                 if (transition.UnitId == unitId && transition.Type == "door")
                 {
-                    // A door symbol is looked up by effective width and definition id. A missing
-                    // symbol throws, which aborts door placement for the rest of this unit.
+                    // A door symbol is looked up by effective width and definition id. A door
+                    // with a missing symbol is skipped, so the doors placed keep their ids.
                     var effectiveWidth = DoorHelper.GetEffectiveWidth(transition);
 
                     var doorSymbolSw = System.Diagnostics.Stopwatch.StartNew();
@@ -783,8 +783,8 @@ namespace Finch.Revit
                     timer?.AddDuration("Doors > GetSymbol", doorSymbolSw.ElapsedMilliseconds);
                     if (loadedDoorSymbol == null)
                     {
-                        throw new InvalidOperationException(
-                            $"Door symbol not found for definitionId='{transition.DefinitionId}', width={effectiveWidth}");
+                        LogHelper.Debug($"Door symbol not found for definitionId='{transition.DefinitionId}', width={effectiveWidth}");
+                        continue;
                     }
 
                     var findWallSw = System.Diagnostics.Stopwatch.StartNew();
