@@ -396,6 +396,7 @@ namespace Finch
                         myWall.WallType = wallType;
                     } catch {
                         LogHelper.Debug("Failed to set wall type " + wallType.Name + " for wall");
+                        document.Delete(myWall.Id);
                         continue;
                     }
                     unitWalls.Add(myWall);

@@ -1749,7 +1749,7 @@ namespace Finch.Revit
             Parameter defaultThicknessParameter = floorType.get_Parameter(BuiltInParameter.ROOF_ATTR_DEFAULT_THICKNESS_PARAM);
             if (defaultThicknessParameter != null && !defaultThicknessParameter.IsReadOnly)
             {
-                defaultThicknessParameter.Set(name);
+                defaultThicknessParameter.Set(thickness);
             }
             return floorType;
         }
