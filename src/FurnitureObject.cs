@@ -63,10 +63,9 @@ namespace Finch
         }
 
         /// <summary>
-        /// Hashes more fields than Equals compares, so equal objects can hash differently and miss
-        /// in hashed collections.
+        /// Hashes Id alone, as Equals compares.
         /// </summary>
-        public override int GetHashCode() => HashCode.Combine(Id, Name, Shape2d, ObjectType, AccessibilityBounds, Bounds);
+        public override int GetHashCode() => HashCode.Combine(Id);
 
     }
 }

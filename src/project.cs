@@ -131,11 +131,11 @@ namespace Finch
         }
 
         /// <summary>
-        /// Combines several fields, so two equal projects can hash differently.
+        /// Hashes Id alone, as Equals compares.
         /// </summary>
         public override int GetHashCode()
         {
-            return HashCode.Combine(Name, Id, Variants, PipelineId, Restricted, Tags);
+            return HashCode.Combine(Id);
         }
     }
 }
