@@ -56,10 +56,10 @@ namespace Finch.Geometry
         
         public bool Equals(Mesh other)
         {
-            // Unlike Equals(object), this compares vertex order and faces. faces.SequenceEqual
-            // compares the inner int[] arrays by reference, so two meshes with distinct but
-            // identical face arrays are unequal.
-            return vertices.SequenceEqual(other.vertices) && faces.SequenceEqual(other.faces) && ((vertexColors == null && other.vertexColors == null) || vertexColors.SequenceEqual(other.vertexColors));
+            // Unlike Equals(object), this compares vertex order, faces and colors, each inner array
+            // by its content.
+            var comp = System.Collections.StructuralComparisons.StructuralEqualityComparer;
+            return comp.Equals(vertices, other.vertices) && comp.Equals(faces, other.faces) && comp.Equals(vertexColors, other.vertexColors);
         }
         
         public override int GetHashCode()
