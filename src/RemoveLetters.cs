@@ -8,7 +8,7 @@ namespace Finch
     {
         public override string ReadJson(JsonReader reader, Type objectType, string existingValue, bool hasExistingValue, JsonSerializer serializer)
         {
-            return StripLetters(reader.Value.ToString());
+            return reader.Value == null ? null : StripLetters(reader.Value.ToString());
         }
 
         /// <summary>
