@@ -36,7 +36,7 @@ namespace Finch.Geometry
         /// </summary>
         public GeometryGroup(GeometryGroup oldCustomGeometryGroup, List<GeometryBase> baseItems)
         {
-            if (oldCustomGeometryGroup != null)
+            if (oldCustomGeometryGroup?.items != null)
             {
                 foreach (var group in oldCustomGeometryGroup?.items)
                 {
@@ -60,9 +60,8 @@ namespace Finch.Geometry
 
         public override int GetHashCode()
         {
-            // Hashes the array reference rather than its contents, so groups that are Equal can
-            // hash differently.
-            return System.HashCode.Combine(Type, items);
+            // Hashes the items in order, as Equals compares them.
+            return items?.Aggregate(Type.GetHashCode(), (hash, item) => System.HashCode.Combine(hash, item)) ?? 0;
         }
     }
 }
