@@ -176,6 +176,10 @@ namespace Finch
 
         private void UpdateInternalItems()
         {
+            foreach (var item in InternalItems.OfType<INotifyPropertyChanged>())
+            {
+                item.PropertyChanged -= OnItemPropertyChanged;
+            }
             InternalItems.Clear();
             if (ItemsSource != null)
             {
@@ -215,8 +219,7 @@ namespace Finch
                 {
                     if (item != null)
                     {
-                        // Handlers are added on every source change and never removed, so an item
-                        // in several sources gets several subscriptions.
+                        // UpdateInternalItems removes these handlers again before each refill.
                         item.PropertyChanged += OnItemPropertyChanged;
                     }
                 }
@@ -226,8 +229,9 @@ namespace Finch
         private void OnSourceCollectionChanged(object sender, NotifyCollectionChangedEventArgs e)
         {
             // Any add, remove or reset rebuilds the whole InternalItems list instead of applying
-            // the change.
+            // the change, and subscribes to the items now in the source.
             UpdateInternalItems();
+            SubscribeToItemChanges();
         }
 
         private void OnItemPropertyChanged(object sender, PropertyChangedEventArgs e)
