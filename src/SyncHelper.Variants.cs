@@ -75,7 +75,7 @@ namespace Finch
 
         private static async Task<string> PostAction(string variantId, FinchAction action)
         {
-            // Nulls are left out: read back, a null id such as Transition.StoryId would not pass RemoveLetters.
+            // Nulls are left out of the action body.
             var body = JsonConvert.SerializeObject(action, new JsonSerializerSettings { NullValueHandling = NullValueHandling.Ignore });
             var json = await SendAsync(HttpMethod.Post, $"{ApiV1}/variants/{Uri.EscapeDataString(variantId)}/actions", body);
             return (string)JObject.Parse(json)["actionId"];
