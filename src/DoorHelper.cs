@@ -71,21 +71,20 @@ namespace Finch
     public static Autodesk.Revit.DB.Wall FindWall(Autodesk.Revit.DB.XYZ location, IEnumerable<Autodesk.Revit.DB.Wall> levelWalls)
     {
       var dict = new Dictionary<int, IntersectionResult>();
-      // The index advances for walls without a location curve too, so the keys stay aligned with
-      // positions in levelWalls. Invalid walls skip that increment, which shifts the alignment.
+      // The index advances for invalid walls and walls without a location curve too, so the keys
+      // stay aligned with positions in levelWalls.
       var index = 0;
       foreach (var wall in levelWalls)
       {
-        if (!wall.IsValidObject) continue;
-        if (wall.Location is LocationCurve)
+        if (wall.IsValidObject && wall.Location is LocationCurve)
         {
           LocationCurve curve = wall.Location as LocationCurve;
           dict.Add(index, curve.Curve.Project(location));
         }
         index++;
       }
-      // When no wall qualifies, FirstOrDefault gives key 0, so the first wall is returned, and an
-      // empty input throws.
+      // When no wall qualifies there is no wall to return.
+      if (dict.Count == 0) return null;
       var result = dict.OrderBy(r => r.Value.Distance).FirstOrDefault();
       var wallArray = levelWalls.ToArray();
       return wallArray[result.Key];

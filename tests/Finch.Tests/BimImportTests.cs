@@ -9,6 +9,7 @@ using Newtonsoft.Json;
 using Xunit;
 using RevitBuilding = Finch.Revit.Building;
 using RevitStory = Finch.Revit.Story;
+using RevitWall = Autodesk.Revit.DB.Wall;
 
 namespace Finch.Tests
 {
@@ -81,6 +82,27 @@ namespace Finch.Tests
             Assert.Equal(990, DoorHelper.GetEffectiveWidth(new Transition { DefinitionId = "door900", Scale = 1.1 }));
             Assert.Equal(700, DoorHelper.GetEffectiveWidth(new Transition { DefinitionId = "door700", Scale = 0 }));
             Assert.Equal(800, DoorHelper.GetEffectiveWidth(new Transition { DefinitionId = "no-such-door", Scale = 2 }));
+        }
+
+        /// <summary>
+        /// Walls at y = 0 (deleted), 20 and 5 ft: the wall nearest a point at y = 4 is the third,
+        /// the deleted one being passed over.
+        /// </summary>
+        [Fact]
+        public void FindWallPassesOverADeletedWallAndReturnsTheNearest()
+        {
+            var doc = new Document();
+            Level level = new FilteredElementCollector(doc).OfClass(typeof(Level)).Cast<Level>().Single();
+            List<RevitWall> walls;
+            using (var t = new Transaction(doc, "walls"))
+            {
+                t.Start();
+                walls = new[] { 0.0, 20.0, 5.0 }.Select(y => RevitWall.Create(doc, Autodesk.Revit.DB.Line.CreateBound(new XYZ(0, y, 0), new XYZ(10, y, 0)), level.Id, false)).ToList();
+                doc.Delete(walls[0].Id);
+                t.Commit();
+            }
+
+            Assert.Same(walls[2], DoorHelper.FindWall(new XYZ(5, 4, 0), walls));
         }
 
         /// <summary>
