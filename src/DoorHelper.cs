@@ -125,10 +125,9 @@ namespace Finch
       }
 
       var wallLocationCurve = wall.Location as LocationCurve;
-      // This assumes a straight wall; for a curved wall the cast yields null and the next line
-      // throws.
-      var wallLine = wallLocationCurve.Curve as Autodesk.Revit.DB.Line;
-      var wallDirection = wallLine.Direction;
+      // The wall's direction at the door point, so a curved wall gives its tangent there.
+      var wallCurve = wallLocationCurve.Curve;
+      var wallDirection = wallCurve.ComputeDerivatives(wallCurve.Project(location).Parameter, false).BasisX;
 
       var angleDiff = ComputeDoorWallAngleDiff(transition, wallDirection);
 

@@ -106,6 +106,36 @@ namespace Finch.Tests
         }
 
         /// <summary>
+        /// A door on a half-circle wall is placed on that wall. The mirror check that follows the
+        /// flips reads the import options, a WPF window's static member, which Mono cannot load.
+        /// </summary>
+        [Fact]
+        public void PlaceDoorHostsADoorOnACurvedWall()
+        {
+            var doc = new Document();
+            Level level = new FilteredElementCollector(doc).OfClass(typeof(Level)).Cast<Level>().Single();
+            string familyFile = Path.Combine(Path.GetTempPath(), "FinchTestDoor" + Guid.NewGuid().ToString("N") + ".rfa");
+            File.WriteAllText(familyFile, "OST_Doors\n");
+            RevitWall wall;
+            FamilySymbol symbol;
+            using (var t = new Transaction(doc, "wall and door"))
+            {
+                t.Start();
+                Assert.True(doc.LoadFamily(familyFile, out Family family));
+                File.Delete(familyFile);
+                symbol = (FamilySymbol)doc.GetElement(family.GetFamilySymbolIds().Single());
+                wall = RevitWall.Create(doc, Arc.Create(new XYZ(10, 0, 0), new XYZ(-10, 0, 0), new XYZ(0, 10, 0)), level.Id, false);
+                var transition = new Transition { DefinitionId = "door", Direction = new double[] { 0, 1, 0 } };
+                var thrown = Record.Exception(() => DoorHelper.PlaceDoor(doc, transition, 800, symbol, wall, level, new XYZ(7.0710678, 7.0710678, 0)));
+                Assert.True(thrown == null || thrown is FileNotFoundException, thrown?.ToString());
+                t.Commit();
+            }
+
+            var door = new FilteredElementCollector(doc).OfClass(typeof(FamilyInstance)).Cast<FamilyInstance>().Single();
+            Assert.Equal(wall.Id, door.Host.Id);
+        }
+
+        /// <summary>
         /// A unit's two plan objects of a template tagged with a furniture family in the document
         /// become instances of that family on the level, at their locations raised by the base
         /// level offset, turned to their directions. Create is entered below its public overload,
