@@ -155,8 +155,7 @@ namespace Finch
 
         /// <summary>
         /// The story number comes from the digits of the second '-' part, plus one. "B1-03" gives 3
-        /// + 1 = 4. Null, empty or single-part ids give 0. A second part with no digits makes
-        /// int.Parse throw a FormatException.
+        /// + 1 = 4. Null, empty or single-part ids, and a second part with no digits, give 0.
         /// </summary>
         private int GetStoryFromStoryId(string storyId)
         {
@@ -169,7 +168,7 @@ namespace Finch
             if (result.Length >= 2)
             {
                 var res = result[1];
-                return int.Parse(new string(res.Where(c => Char.IsDigit(c)).ToArray())) + 1;
+                return int.TryParse(new string(res.Where(c => Char.IsDigit(c)).ToArray()), out int story) ? story + 1 : 0;
             }
             return 0;
         }

@@ -20,6 +20,13 @@ namespace Finch.Tests
         }
 
         [Fact]
+        public void StoryIdWithoutDigitsGivesAnItemWithNoStoryNumber()
+        {
+            Assert.Equal(4, new BimImportItem("b1", "b1-03", "House", null).Story);
+            Assert.Null(new BimImportItem("b1", "b1-roof", "House", null).Story);
+        }
+
+        [Fact]
         public void AllContainersFlattensGroupsAndToleratesNullGroups()
         {
             var groups = JsonConvert.DeserializeObject<StoryContainerGroups>(
