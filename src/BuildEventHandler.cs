@@ -73,13 +73,12 @@ namespace Finch
 
             // Task.Run followed by a blocking wait keeps the async downloads off this thread's
             // context; this handler has to finish synchronously before Revit gets control back.
-            var variantDataInfos = Task.Run(() => Download.DownloadVariantDataInfos(fw.SelectedVariant)).GetAwaiter().GetResult();
-            // These two downloads are outside the try below, so an exception here leaves this
-            // method without re-enabling the GUI.
-            fw.wallDefaultWidths = Task.Run(() => Download.DownloadDefaultWallWidths(fw.SelectedVariant, variantDataInfos)).GetAwaiter().GetResult();
+            List<VariantDataInfo> variantDataInfos = null;
             Dictionary<string, VariantData> output = null;
             try
             {
+                variantDataInfos = Task.Run(() => Download.DownloadVariantDataInfos(fw.SelectedVariant)).GetAwaiter().GetResult();
+                fw.wallDefaultWidths = Task.Run(() => Download.DownloadDefaultWallWidths(fw.SelectedVariant, variantDataInfos)).GetAwaiter().GetResult();
                 output = Task.Run(() => Download.DownloadVariantOutputData(fw.SelectedVariant, variantDataInfos)).GetAwaiter().GetResult();
             }
             catch (Exception e)
