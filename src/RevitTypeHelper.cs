@@ -11,7 +11,7 @@ namespace Finch
     /// Static helpers that resolve Revit types for imported layouts. Lookup order is configured
     /// settings first, then the static caches, then existing document types, then duplication or
     /// family loading. Cached symbols outlive documents, so every hit is checked with
-    /// IsValidObject.
+    /// IsValidObject and against the document asked for.
     /// </summary>
     public static class RevitTypeHelper
     {
@@ -199,7 +199,7 @@ namespace Finch
             string cacheKey = $"{definitionId}|{doorWidth}";
             if (_doorSymbolCache.TryGetValue(cacheKey, out FamilySymbol cachedSymbol))
             {
-                if (cachedSymbol.IsValidObject)
+                if (cachedSymbol.IsValidObject && cachedSymbol.Document.Equals(document))
                 {
                     return cachedSymbol;
                 }
@@ -301,7 +301,7 @@ namespace Finch
             string cacheKey = $"{definitionId}|{windowWidth}|{windowHeight}";
             if (_windowSymbolCache.TryGetValue(cacheKey, out FamilySymbol cachedSymbol))
             {
-                if (cachedSymbol.IsValidObject)
+                if (cachedSymbol.IsValidObject && cachedSymbol.Document.Equals(document))
                 {
                     return cachedSymbol;
                 }
