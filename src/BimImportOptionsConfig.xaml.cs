@@ -459,7 +459,7 @@ namespace Finch
                 // A start of 2 keeps the entry at index 1 out of the sort, so a remembered mapping
                 // inserted there stays directly under "Create Finch Furniture". The same value
                 // goes to SetupFiltering so both treat the same head as fixed.
-                int sortStartIndex = (hasDefault && options.Count > 1) ? 2 : 1;
+                int sortStartIndex = (defaultIndex == 1 && options.Count > 1) ? 2 : 1;
 
                 // Fuzzy preselection runs only when no earlier choice exists for this furniture
                 // name, including an explicit earlier "Create Finch Furniture". A remembered
