@@ -789,9 +789,13 @@ namespace Finch.Revit
 
                     var findWallSw = System.Diagnostics.Stopwatch.StartNew();
                     XYZ xyz = RevitHelper.FinchToXYZ(RevitHelper.OffsetPointZ(transition.Location, BIMImport.BaseLevelElevationOffsetMm));
-                    // This assumes FindWall returns a wall. A null result makes hostWall.LevelId
-                    // throw, and that exception is caught by the caller.
+                    // A door with no wall to host it is skipped, as a window is.
                     Wall hostWall = DoorHelper.FindWall(xyz, walls);
+                    if (hostWall == null)
+                    {
+                        LogHelper.Debug($"No wall found for door at location ({xyz.X:F2}, {xyz.Y:F2})");
+                        continue;
+                    }
                     Level level = document.GetElement(hostWall.LevelId) as Level;
                     // The door Z is snapped to the host wall's level elevation. The backend Z is
                     // only used to find the wall.
