@@ -21,7 +21,7 @@ namespace Finch
         public static readonly double ProcessingTimeout = TimeSpan.FromMinutes(10).TotalMilliseconds;
         /// <summary>
         /// The limit counts characters collected in the StringBuilder, not raw bytes. A message
-        /// that reaches it stops being read part-way and is then dropped whole.
+        /// that reaches it is still read to its end, collecting no more, and is then dropped whole.
         /// </summary>
         private static readonly int maxWebSocketMessageSize = 100_000; // Cap the max message size. This is safer than trying to recover from an exception mid-stream.
         private static readonly object _cancellationTokenLock = new object();
@@ -246,6 +246,8 @@ namespace Finch
         private static async Task ListenWebSocket(ClientWebSocket clientWebSocket, CancellationToken cancellationToken)
         {
             var buffer = new byte[5000];
+            var chars = new char[Encoding.UTF8.GetMaxCharCount(buffer.Length + 3)]; // + the bytes the decoder carries over
+            var decoder = Encoding.UTF8.GetDecoder();
             var messageBuilder = new StringBuilder();
 
             //if the variants are being updated in rapid succession we collect the notificationsn into a counter then log it when it settles
@@ -271,13 +273,13 @@ namespace Finch
                     // Loop to handle message fragmentation
                     do
                     {
-                        // Each fragment is decoded on its own. A multi-byte UTF-8 character split
-                        // across two fragments would decode incorrectly.
+                        // The decoder keeps a multi-byte UTF-8 character split across two fragments
+                        // until its last bytes arrive.
                         receiveResult = await clientWebSocket.ReceiveAsync(new ArraySegment<byte>(buffer), cancellationToken);
-                        var messageFragment = Encoding.UTF8.GetString(buffer, 0, receiveResult.Count);
-                        messageBuilder.Append(messageFragment);
+                        var charCount = decoder.GetChars(buffer, 0, receiveResult.Count, chars, 0, receiveResult.EndOfMessage);
+                        if (messageBuilder.Length < maxWebSocketMessageSize) messageBuilder.Append(chars, 0, charCount);
 
-                    } while (!receiveResult.EndOfMessage && messageBuilder.Length < maxWebSocketMessageSize);
+                    } while (!receiveResult.EndOfMessage);
 
                     // Check if it is a close message.
                     if (receiveResult.MessageType == WebSocketMessageType.Close)
@@ -295,15 +297,16 @@ namespace Finch
                         return;
                     }
 
-                    // An oversized message is skipped and the loop goes on to the next one. Any
-                    // unread remainder of that message is read as a new message.
+                    // An oversized message is skipped and the loop goes on to the next one.
                     if (messageBuilder.Length >= maxWebSocketMessageSize)
                     {
                         LogHelper.Debug($"WebSocket Message larger than{maxWebSocketMessageSize} bytes ignored");
                     } else
                     {
                         //encapsulate in message class
-                        var message = JsonConvert.DeserializeObject<Message>(messageBuilder.ToString());
+                        Message message;
+                        try { message = JsonConvert.DeserializeObject<Message>(messageBuilder.ToString()); }
+                        catch (JsonException) { message = null; } // a malformed message is reported below and skipped
                         if (message != null && message.eventType != null)
                         {
 
