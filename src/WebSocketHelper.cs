@@ -316,11 +316,10 @@ namespace Finch
                             if (message.eventType == "variantActionProcessingStarted" && message.clientInstanceId == SyncHelper.ClientInstanceId)
                             {
                                 LogHelper.Info($"Message: variantActionProcessingStarted action:{message.actionId}");
-                                // A null actionId would make this lookup throw, which ends the
-                                // listener through the general catch.
-                                if (uploadCallbacks.ContainsKey(message.actionId))
+                                // A null actionId has no upload callback.
+                                if (message.actionId != null && uploadCallbacks.TryGetValue(message.actionId, out var callback))
                                 {
-                                    uploadCallbacks[message.actionId]?.Invoke(message.actionId, JobStatus.InProgress);
+                                    callback?.Invoke(message.actionId, JobStatus.InProgress);
                                 }
 
                                 if(!WebSocketHelper.completedActions.Contains(message.actionId))
@@ -335,9 +334,9 @@ namespace Finch
                                 // start event arriving later is ignored.
                                 completedActions.Add(message.actionId);
                                  _onVariantProcessedCallback.Invoke(message.variantId, message.clientInstanceId == SyncHelper.ClientInstanceId);
-                                if (uploadCallbacks.ContainsKey(message.actionId))
+                                if (message.actionId != null && uploadCallbacks.TryGetValue(message.actionId, out var callback))
                                 {
-                                    uploadCallbacks[message.actionId]?.Invoke(message.actionId, JobStatus.Completed);
+                                    callback?.Invoke(message.actionId, JobStatus.Completed);
                                     uploadCallbacks.TryRemove(message.actionId, out var _);
                                 }
                             }
@@ -346,9 +345,9 @@ namespace Finch
 
                                 LogHelper.Info($"Message: variantActionProcessingFailed action:{message.actionId}");
                                 _onErrorCallback.Invoke($"Compute failed action:{message.actionId} message:{message.message}");
-                                 if (uploadCallbacks.ContainsKey(message.actionId))
+                                 if (message.actionId != null && uploadCallbacks.TryGetValue(message.actionId, out var callback))
                                 {
-                                    uploadCallbacks[message.actionId]?.Invoke(message.actionId, JobStatus.Failed);
+                                    callback?.Invoke(message.actionId, JobStatus.Failed);
                                     uploadCallbacks.TryRemove(message.actionId, out var _);
                                 }
                             }
