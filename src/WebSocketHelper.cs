@@ -116,6 +116,7 @@ namespace Finch
 
             if (_clientWebSocket == null || _clientWebSocket.State == WebSocketState.Closed || _clientWebSocket.State == WebSocketState.CloseSent || _clientWebSocket.State == WebSocketState.CloseReceived)
             {
+                _clientWebSocket?.Dispose();
                 _clientWebSocket = new ClientWebSocket();
                 lock(_cancellationTokenLock)
                 {
@@ -148,6 +149,7 @@ namespace Finch
                     LogHelper.CaptureWarning($"WebSocket failed to connect {ex.Message}");
                     // After a failed connect the field is cleared, so the listener below gets null
                     // and exits at once. The next OpenWebSocket call then builds a new socket.
+                    _clientWebSocket?.Dispose();
                     _clientWebSocket = null;
                 }
 
