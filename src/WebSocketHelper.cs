@@ -363,7 +363,7 @@ namespace Finch
                                 // Each update restarts the 500 ms timer, so a burst of updates
                                 // produces one log line with the count once it has been quiet for
                                 // 500 ms.
-                                variantDataUpdatedCount++;
+                                Interlocked.Increment(ref variantDataUpdatedCount);
                                 lock(_timerLock)
                                 {
                                         variantDataUpdatedTimer?.Stop();
@@ -407,12 +407,12 @@ namespace Finch
         private static Timer variantDataUpdatedTimer;
         private static int variantDataUpdatedCount = 0;
         /// <summary>
-        /// Runs on a timer thread and resets the burst count after logging it.
+        /// Runs on a timer thread and logs the burst count, read and reset in one step.
         /// </summary>
         private static void VariantDataUpdatedTimer_Elapsed(object sender, ElapsedEventArgs e)
         {
-            LogHelper.Debug($"Message: variantDataUpdated {variantDataUpdatedCount} time(s)");
-            variantDataUpdatedCount = 0;
+            var count = Interlocked.Exchange(ref variantDataUpdatedCount, 0);
+            LogHelper.Debug($"Message: variantDataUpdated {count} time(s)");
         }
 
         /// <summary>
