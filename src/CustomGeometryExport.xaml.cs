@@ -163,22 +163,29 @@ namespace Finch
                 return;
             }
 
-            // Stays null if the download throws, and the upload then goes ahead as a plain
-            // overwrite without asking.
+            // Stays null if the download fails; the user is then asked before anything is
+            // overwritten.
             Geometry.GeometryGroup finchGroup = null;
+            List<VariantDataInfo> manifest = null;
             try
             {
                 BtnUploadCustomGeometry.IsEnabled = false;
-                finchGroup = await Download.DownloadCustomGeometry(FinchWindow.Instance.SelectedVariant);
+                manifest = await SyncHelper.FetchManifestData(FinchWindow.Instance.SelectedVariant.Id);
+                finchGroup = await Download.DownloadCustomGeometry(FinchWindow.Instance.SelectedVariant, manifest);
             }
             catch (Exception)
             {
-                //could not fetch geometry we will overwite anyway
+                //could not fetch the manifest, asked below
             }
             finally
             {
                 BtnUploadCustomGeometry.IsEnabled = true;
             }
+
+            // DownloadCustomGeometry returns null when its download fails, so a listed context
+            // without a group means the existing geometry could not be read.
+            if ((manifest == null || finchGroup == null && manifest.Exists(p => p.Path == "inputs/context"))
+                && MessageBox.Show("Could not fetch the existing custom geometry on this variant. Do you want to overwrite it?", "Overwrite Custom Geometry", MessageBoxButton.OKCancel) != MessageBoxResult.OK) return;
 
 
             Dictionary<string, List<Geometry.GeometryBase>> customGroups = new Dictionary<string, List<Geometry.GeometryBase>>();
