@@ -365,7 +365,18 @@ namespace Finch
             };
 
             // Uploaded as the variant's context input, so its earlier content there is replaced.
-            await SyncHelper.UploadVariantData(FinchWindow.Instance.SelectedVariant.Id, "inputs/context", data);
+            // The button stays disabled while it runs, so a second click starts no second upload.
+            BtnUploadCustomGeometry.IsEnabled = false;
+            try
+            {
+                await SyncHelper.UploadVariantData(FinchWindow.Instance.SelectedVariant.Id, "inputs/context", data);
+            }
+            catch (Exception ex)
+            {
+                MessageBox.Show(ex.Message, "Custom Geometry Upload Failed");
+                BtnUploadCustomGeometry.IsEnabled = true;
+                return;
+            }
 
             FinchWindow.Instance.UpdateStatusMessage("Custom Geometry Uploaded");
 
