@@ -203,14 +203,14 @@ namespace Finch
             var uploadStep2VariantDataInfos = Task.Run(() => Download.DownloadBuildingMassStep2VariantDataInfos(variant)).GetAwaiter().GetResult();
             var targetVariantDataInfos = Task.Run(() => Download.DownloadVariantData(variant, uploadStep2VariantDataInfos)).GetAwaiter().GetResult();
             
-            if (!targetVariantDataInfos.ContainsKey("inputs/groups"))
+            if (!targetVariantDataInfos.ContainsKey("inputs/groups") || !targetVariantDataInfos.ContainsKey("outputs/buildings"))
             {
-                this.BuildingUploaded("no inputs/groups found for variant");
+                this.BuildingUploaded("no inputs/groups or outputs/buildings found for variant");
                 return;
             }
             
-            var groups = targetVariantDataInfos["inputs/groups"].Value as List<InputGroup>;
-            var buildings = targetVariantDataInfos["outputs/buildings"].Value as List<Building>;
+            var groups = targetVariantDataInfos["inputs/groups"].Value as List<InputGroup> ?? new List<InputGroup>();
+            var buildings = targetVariantDataInfos["outputs/buildings"].Value as List<Building> ?? new List<Building>();
             var elementsInputGroups = new Dictionary<ElementId, string>();
 
             // Each group is linked to the first exported mass whose solids contain the group's
