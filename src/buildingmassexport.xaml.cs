@@ -215,6 +215,7 @@ namespace Finch
 
             // Each group is linked to the first exported mass whose solids contain the group's
             // location. The inner break and the inSolid check stop the search at that first hit.
+            // A mass that holds several groups keeps the first of them.
             foreach (var group in groups)
             {
                 Autodesk.Revit.DB.XYZ revitWorldPos = RevitHelper.FinchToXYZ(group.Location);
@@ -228,7 +229,8 @@ namespace Finch
                         {
                             LogHelper.Debug($"Group {group.Id} connected to mass {massExportItem.Name}");
                             var massElement = Doc.GetElement(massExportItem.GetElement());
-                            elementsInputGroups.Add(massElement.Id, group.Id);
+                            if (!elementsInputGroups.ContainsKey(massElement.Id))
+                                elementsInputGroups.Add(massElement.Id, group.Id);
                             inSolid = true;
                             break;
                         }
