@@ -135,7 +135,7 @@ namespace Finch
             
         }
 
-        private void UploadBuildingMass(List<Finch.Geometry.Mesh> finchMeshes)
+        private async void UploadBuildingMass(List<Finch.Geometry.Mesh> finchMeshes)
         {
             var variant = FinchWindow.Instance.CbVariants.SelectedItem as Variant;
             var dataPath = "inputs/building_mass";
@@ -145,8 +145,17 @@ namespace Finch
                 Type = "array<mesh>"
             };
 
-            // Runs in the background. The result arrives later through UploadBuildingMassCallback.
-            Task.Run(() => UploadVariantData(variant.Id, dataPath, data));
+            // Runs on the UI thread, where the document is read after the upload. The result arrives
+            // later through UploadBuildingMassCallback.
+            try
+            {
+                await UploadVariantData(variant.Id, dataPath, data);
+            }
+            catch (Exception e)
+            {
+                MessageBox.Show("Upload Building Mass failed: " + e.Message, "Upload Failed", MessageBoxButton.OK, MessageBoxImage.Error);
+                BuildingUploaded("Upload Failed");
+            }
         }
 
         private void UploadBuildingMassCallback(string actionId, WebSocketHelper.JobStatus jobStatus)
@@ -174,10 +183,8 @@ namespace Finch
                         statusMessage = "Building Mass Uploaded";
                         var variant = FinchWindow.Instance.SelectedVariant;
                         var exportItems = dgElements.Items.Cast<BuildingMassExportItem>().ToList();
-                        // The variant and the grid items are read here on the UI thread. The
-                        // follow-up work then runs in the background without touching WPF
-                        // controls.
-                        Task.Run(() => BuildingMassUploadCompleted(variant, exportItems));
+                        // The follow-up work reads the document, so it runs here on the UI thread.
+                        BuildingMassUploadCompleted(variant, exportItems).ContinueWith(t => BuildingUploaded("Story heights upload failed: " + t.Exception.InnerException.Message), TaskContinuationOptions.OnlyOnFaulted);
 
                     }
                     else if (jobStatus == WebSocketHelper.JobStatus.Failed)
