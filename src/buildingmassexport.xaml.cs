@@ -117,7 +117,7 @@ namespace Finch
                     }
                 }
                 
-                finchMeshes.AddRange(SolidsToMesh(solids, warnAboutBooleanFail));
+                finchMeshes.AddRange(SolidsToMesh(solids, ref warnAboutBooleanFail));
             }
 
             // The overwrite check runs only after meshing, so a declined upload still pays the
@@ -679,7 +679,7 @@ namespace Finch
             // kept, whatever their volume.
             return totalVolume >= minimumVolume || element.Category.BuiltInCategory == BuiltInCategory.OST_Mass;
         }
-        private List<Finch.Geometry.Mesh> SolidsToMesh(List<Solid> solids, bool warnAboutBooleanFail)
+        private List<Finch.Geometry.Mesh> SolidsToMesh(List<Solid> solids, ref bool warnAboutBooleanFail)
         {
             Solid combinedSolid = null;
             var failedToUnion = new List<Solid>();
@@ -731,13 +731,14 @@ namespace Finch
 
             // All solids that unioned successfully end up in this single result.
             var finchMeshes = GeometryHelper.SolidToMesh(combinedSolid).ToList();
-            if (failedToUnion.Count > 0 & warnAboutBooleanFail)
+            if (failedToUnion.Count > 0)
             {
                 foreach (var item in failedToUnion)
                 {
                     finchMeshes.AddRange(GeometryHelper.SolidToMesh(item));
                 }
-                MessageBox.Show("Some Solids failed to union, they will be uploaded as separate meshes", "Boolean Union Failed", MessageBoxButton.OK, MessageBoxImage.Warning);
+                if (warnAboutBooleanFail)
+                    MessageBox.Show("Some Solids failed to union, they will be uploaded as separate meshes", "Boolean Union Failed", MessageBoxButton.OK, MessageBoxImage.Warning);
                 warnAboutBooleanFail = false;
                 AnalyticsHelper.Track("boolean_union_fail");
             }
