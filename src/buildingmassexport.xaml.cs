@@ -53,7 +53,7 @@ namespace Finch
             var variant = FinchWindow.Instance.SelectedVariant;
             LogHelper.CaptureError($"ProcessingCompleteTimeOut {msg} variant {variant?.Name},{variant?.Id}");
             AnalyticsHelper.Track("building_mass_upload_timeout");
-            System.Windows.MessageBox.Show("Compute timeout",msg);
+            System.Windows.MessageBox.Show(msg, "Compute timeout");
         }
 
         private void DgElements_SelectedCellsChanged(object sender, SelectedCellsChangedEventArgs e)
