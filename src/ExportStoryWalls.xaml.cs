@@ -340,11 +340,11 @@ namespace Finch
             {
                 // Decremented atomically because callbacks for different jobs may arrive
                 // concurrently.
-                Interlocked.Decrement(ref updateCount);
-                Dispatcher.Invoke(() => { return lblStatusMessage.Content = $"{updateCount} jobs left"; });
+                var left = Interlocked.Decrement(ref updateCount);
+                Dispatcher.Invoke(() => { return lblStatusMessage.Content = $"{left} jobs left"; });
                 // The dialog closes only when the last completion brings the count to zero; a
                 // failed job also lowers the count but never triggers the close.
-                if (updateCount <= 0)
+                if (left <= 0)
                 {
                     FinchWindow.Instance.UpdateStatusMessage("Story Walls uploaded");
                     // closing the dialog must run on the UI thread.
