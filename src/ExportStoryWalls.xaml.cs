@@ -283,51 +283,59 @@ namespace Finch
 
             // Old plans are removed only for rows still ticked, and this awaits completion before
             // any new segments are sent.
-            if (cbReplaceOldWalls.IsChecked != null)
+            try
             {
-                if (cbReplaceOldWalls.IsChecked.Value)
+                if (cbReplaceOldWalls.IsChecked != null)
                 {
-                    lblStatusMessage.Content = $"Removing old walls";
-
-                    var wallGuides = Enumerable.Cast<StoryWallsItem>(dgElements.Items).ToList();
-                    var ids = new List<string>();
-                    foreach (var wallGuide in wallGuides)
+                    if (cbReplaceOldWalls.IsChecked.Value)
                     {
-                        if (wallGuide != null && wallGuide.Upload)
+                        lblStatusMessage.Content = $"Removing old walls";
+
+                        var wallGuides = Enumerable.Cast<StoryWallsItem>(dgElements.Items).ToList();
+                        var ids = new List<string>();
+                        foreach (var wallGuide in wallGuides)
                         {
-                            ids.Add(wallGuide.StoryId);
+                            if (wallGuide != null && wallGuide.Upload)
+                            {
+                                ids.Add(wallGuide.StoryId);
+                            }
                         }
+
+                        var payload = new RemoveStoryPlansPayload
+                        {
+                            StoryPlans = ids
+                        };
+
+                        await SyncHelper.RemoveStoryPlans(FinchWindow.Instance.SelectedVariant.Id, payload);
                     }
+                }
 
-                    var payload = new RemoveStoryPlansPayload
+
+
+                var storyWallItems = Enumerable.Cast<StoryWallsItem>(dgElements.Items).Where(x => x.Upload).ToList();
+                // Set before any upload starts so that completion callbacks count down from the full
+                // number of jobs.
+                updateCount = storyWallItems.Count();
+            
+                foreach (var wallItem in storyWallItems)
+                {
+                    // Wall Guide Segments
+                    var wallGuideSegmentPayload = new WallGuideSegmentPayload
                     {
-                        StoryPlans = ids
-                    };
+                        WallGuideSegments = wallItem.GetWallGuides().ToArray(),
+                        StoryIds = new[] { wallItem.StoryId }
 
-                    await SyncHelper.RemoveStoryPlans(FinchWindow.Instance.SelectedVariant.Id, payload);
+                    };
+                    var addWallGuideAction = await SyncHelper.UploadWallGuideSegments(FinchWindow.Instance.SelectedVariant.Id, wallGuideSegmentPayload);
+                    // Each job reports back through WallUploadFinished, possibly on a background
+                    // thread.
+                    WebSocketHelper.RegisterCallBack(addWallGuideAction, WallUploadFinished);
                 }
             }
-
-
-
-            var storyWallItems = Enumerable.Cast<StoryWallsItem>(dgElements.Items).Where(x => x.Upload).ToList();
-            // Set before any upload starts so that completion callbacks count down from the full
-            // number of jobs.
-            updateCount = storyWallItems.Count();
-            
-            foreach (var wallItem in storyWallItems)
+            catch (Exception ex)
             {
-                // Wall Guide Segments
-                var wallGuideSegmentPayload = new WallGuideSegmentPayload
-                {
-                    WallGuideSegments = wallItem.GetWallGuides().ToArray(),
-                    StoryIds = new[] { wallItem.StoryId }
-
-                };
-                var addWallGuideAction = await SyncHelper.UploadWallGuideSegments(FinchWindow.Instance.SelectedVariant.Id, wallGuideSegmentPayload);
-                // Each job reports back through WallUploadFinished, possibly on a background
-                // thread.
-                WebSocketHelper.RegisterCallBack(addWallGuideAction, WallUploadFinished);
+                // The button stays disabled, as on the early return above.
+                MessageBox.Show(ex.Message, "Story Walls Upload Failed");
             }
         }
 
