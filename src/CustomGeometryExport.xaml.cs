@@ -104,8 +104,8 @@ namespace Finch
                             }
 
                             // Symbol geometry is read only where the instance geometry gave
-                            // nothing; symbol solids are moved by the instance transform, symbol
-                            // meshes are added untransformed.
+                            // nothing; symbol solids and meshes are moved by the instance
+                            // transform.
                             var symbolGeom = instance.GetSymbolGeometry();
                             if (symbolGeom != null && solids.Count + meshes.Count == found)
                             {
@@ -128,7 +128,7 @@ namespace Finch
                                                 }
                                                 break;
                                             case Mesh symMesh when symMesh.NumTriangles > 0:
-                                                meshes.Add(symMesh);
+                                                meshes.Add(symMesh.get_Transformed(instance.Transform));
                                                 break;
                                         }
                                     }

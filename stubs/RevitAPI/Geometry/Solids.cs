@@ -387,6 +387,8 @@ namespace Autodesk.Revit.DB
 
         public MeshTriangle get_Triangle(int index) => new MeshTriangle(this, index);
 
+        public Mesh get_Transformed(Transform transform) => (Mesh)TransformedBy(transform);
+
         internal override GeometryObject TransformedBy(Transform transform)
         {
             var idx = indices.ToList();
