@@ -173,15 +173,14 @@ namespace Finch
         private static bool AreLineColinearAndConnected(Line line1, Line line2)
         {
             // Direction is already a unit vector for a bound line; normalizing it again keeps the
-            // dot-product test independent of that.
+            // cross-product test independent of that.
             XYZ dir1 = line1.Direction.Normalize();
             XYZ dir2 = line2.Direction.Normalize();
             
-            // Check if directions are parallel (dot product close to 1 or -1) with very tight tolerance
-            double dotProduct = Math.Abs(dir1.DotProduct(dir2));
-            // The absolute dot product accepts lines drawn in opposite directions. Example:
-            // (1,0,0)·(-1,0,0) = -1, so |dot| = 1.
-            if (Math.Abs(dotProduct - 1.0) > TOLERANCE)
+            // Check if directions are parallel (cross product, the sine of the angle between them,
+            // near zero) with the same tolerance as the off-line check below. It accepts lines drawn
+            // in opposite directions: (1,0,0)×(-1,0,0) = 0.
+            if (dir1.CrossProduct(dir2).GetLength() >= TOLERANCE)
                 return false;
             
             // Check if the lines are on the same line (cross product should be near zero) with very tight tolerance
@@ -273,8 +272,10 @@ namespace Finch
                     return null;
                 }
                 
-                // Create the combined wall
-                Line combinedLine = Line.CreateBound(startPoint, endPoint);
+                // Create the combined wall, running the way the first wall runs so that its
+                // exterior stays on the same side
+                XYZ firstDirection = ((Line)((LocationCurve)wallGroup[0].Location).Curve).Direction;
+                Line combinedLine = (endPoint - startPoint).DotProduct(firstDirection) < 0 ? Line.CreateBound(endPoint, startPoint) : Line.CreateBound(startPoint, endPoint);
                 // The first wall in the group supplies the level, type, structural flag and
                 // parameters. Any differing values on the other walls are dropped.
                 Autodesk.Revit.DB.Wall firstWall = wallGroup[0];
