@@ -331,19 +331,20 @@ namespace Finch
                     targetHeightParam.Set(heightParam.AsDouble());
                 }
 
-                Parameter topOffsetParam = sourceWall.get_Parameter(BuiltInParameter.WALL_TOP_OFFSET);
-                Parameter targetTopOffsetParam = targetWall.get_Parameter(BuiltInParameter.WALL_TOP_OFFSET);
-                if (topOffsetParam != null && targetTopOffsetParam != null && !targetTopOffsetParam.IsReadOnly)
-                {
-                    targetTopOffsetParam.Set(topOffsetParam.AsDouble());
-                }
-                
-                // Copy top constraint level
+                // Copy top constraint level before the top offset, which is read-only while the
+                // wall is unconnected
                 Parameter topConstraintParam = sourceWall.get_Parameter(BuiltInParameter.WALL_HEIGHT_TYPE);
                 Parameter targetTopConstraintParam = targetWall.get_Parameter(BuiltInParameter.WALL_HEIGHT_TYPE);
                 if (topConstraintParam != null && targetTopConstraintParam != null && !targetTopConstraintParam.IsReadOnly)
                 {
                     targetTopConstraintParam.Set(topConstraintParam.AsElementId());
+                }
+                
+                Parameter topOffsetParam = sourceWall.get_Parameter(BuiltInParameter.WALL_TOP_OFFSET);
+                Parameter targetTopOffsetParam = targetWall.get_Parameter(BuiltInParameter.WALL_TOP_OFFSET);
+                if (topOffsetParam != null && targetTopOffsetParam != null && !targetTopOffsetParam.IsReadOnly)
+                {
+                    targetTopOffsetParam.Set(topOffsetParam.AsDouble());
                 }
 
                 Parameter baseOffsetParam = sourceWall.get_Parameter(BuiltInParameter.WALL_BASE_OFFSET);

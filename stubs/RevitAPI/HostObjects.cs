@@ -80,7 +80,7 @@ namespace Autodesk.Revit.DB
             AddParameter(BuiltInParameter.WALL_HEIGHT_TYPE, ElementId.InvalidElementId);
             AddParameter(BuiltInParameter.WALL_USER_HEIGHT_PARAM, height);
             AddParameter(BuiltInParameter.WALL_BASE_OFFSET, offset);
-            AddParameter(BuiltInParameter.WALL_TOP_OFFSET, 0.0);
+            AddParameter(BuiltInParameter.WALL_TOP_OFFSET, 0.0, true);
             AddParameter(BuiltInParameter.WALL_STRUCTURAL_USAGE_PARAM, structural ? (int)StructuralWallUsage.Bearing : (int)StructuralWallUsage.NonBearing);
             AddParameter(BuiltInParameter.WALL_KEY_REF_PARAM, (int)WallLocationLine.WallCenterline);
             AddParameter(BuiltInParameter.CURVE_ELEM_LENGTH, null, true, () => (Location as LocationCurve)?.Curve.Length ?? 0.0);
@@ -162,15 +162,17 @@ namespace Autodesk.Revit.DB
                 throw new Autodesk.Revit.Exceptions.ArgumentException("The top constraint must be a level.");
         }
 
-        /// <summary>A top constraint makes the unconnected height read-only.</summary>
+        /// <summary>A top constraint makes the unconnected height read-only and the top offset writable.</summary>
         internal override void OnParameterChanged(Parameter parameter)
         {
             if (parameter.Definition is InternalDefinition d && d.BuiltInParameter == BuiltInParameter.WALL_HEIGHT_TYPE)
             {
                 var user = get_Parameter(BuiltInParameter.WALL_USER_HEIGHT_PARAM);
+                var topOffset = get_Parameter(BuiltInParameter.WALL_TOP_OFFSET);
                 bool old = user.IsReadOnly;
-                Changed(() => user.IsReadOnly = old);
+                Changed(() => { user.IsReadOnly = old; topOffset.IsReadOnly = !old; });
                 user.IsReadOnly = parameter.AsElementId() != ElementId.InvalidElementId;
+                topOffset.IsReadOnly = !user.IsReadOnly;
             }
         }
 
@@ -198,6 +200,7 @@ namespace Autodesk.Revit.DB
                     copy.get_Parameter(BuiltInParameter.WALL_TOP_OFFSET).RawValue = ParamDouble(BuiltInParameter.WALL_TOP_OFFSET) + transform.Origin.Z;
             }
             copy.get_Parameter(BuiltInParameter.WALL_USER_HEIGHT_PARAM).IsReadOnly = get_Parameter(BuiltInParameter.WALL_USER_HEIGHT_PARAM).IsReadOnly;
+            copy.get_Parameter(BuiltInParameter.WALL_TOP_OFFSET).IsReadOnly = get_Parameter(BuiltInParameter.WALL_TOP_OFFSET).IsReadOnly;
             joinAllowed.CopyTo(copy.joinAllowed, 0);
             return copy;
         }

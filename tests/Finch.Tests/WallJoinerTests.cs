@@ -38,5 +38,30 @@ namespace Finch.Tests
             // End to end at about 1.7 degrees: two walls, as drawn.
             Assert.Equal(2, Join(doc, level, From(0, 10, 10, 10), From(10, 10, 20, 10.3)).Count);
         }
+
+        [Fact]
+        public void JoinedWallKeepsTheTopOffsetAboveItsTopLevel()
+        {
+            var doc = new Document();
+            Level level = new FilteredElementCollector(doc).OfClass(typeof(Level)).Cast<Level>().First();
+            Level top;
+            List<RevitWall> walls;
+            using (var t = new Transaction(doc, "walls"))
+            {
+                t.Start();
+                top = Level.Create(doc, level.Elevation + 10);
+                walls = new[] { From(0, 0, 10, 0), From(10, 0, 20, 0) }.Select(e => RevitWall.Create(doc, Line.CreateBound(e[0], e[1]), level.Id, false)).ToList();
+                foreach (var w in walls)
+                {
+                    w.get_Parameter(BuiltInParameter.WALL_HEIGHT_TYPE).Set(top.Id);
+                    w.get_Parameter(BuiltInParameter.WALL_TOP_OFFSET).Set(2.0);
+                }
+                walls = WallJoiner.JoinColinearWalls(doc, walls);
+                t.Commit();
+            }
+
+            Assert.Equal(top.Id, walls.Single().get_Parameter(BuiltInParameter.WALL_HEIGHT_TYPE).AsElementId());
+            Assert.Equal(2.0, walls.Single().get_Parameter(BuiltInParameter.WALL_TOP_OFFSET).AsDouble());
+        }
     }
 }
