@@ -53,6 +53,8 @@ namespace Finch
                                 }
                                 catch (Exception ex)
                                 {
+                                    // The wall is still in the model, so it stays in the result
+                                    result.Add(oldWall);
                                     // Log the specific exception for debugging
                                     LogHelper.Debug($"WallJoiner: Warning - Could not delete original wall (Id: {oldWall.Id}): {ex.Message}");
                                 }
