@@ -146,10 +146,10 @@ namespace Finch
                         {
                             // place window on outside surface of wall
                             double halfWallWidthFt = wall.Width / 2.0;
-                            // FacingOrientation points outward, so subtracting half the wall width
-                            // along it moves the point toward the opposite face; e.g. a 0.8 ft
-                            // wall shifts the point 0.4 ft.
-                            windowPosition = windowLocation - window.FacingOrientation * halfWallWidthFt;
+                            // FacingOrientation points outward, so adding half the wall width
+                            // along it moves the point onto the outer face; e.g. a 0.8 ft wall
+                            // shifts the point 0.4 ft.
+                            windowPosition = windowLocation + window.FacingOrientation * halfWallWidthFt;
                         }
                         double[] position = GeometryHelper.ToFinchGeometry(windowPosition, true);
 
