@@ -373,13 +373,11 @@ namespace Finch
                 // Never deduplicate Line (from Model Curves) - those are user-created
                 if (geometry is Polyline polyline && polyline.points != null && polyline.points.Length >= 2)
                 {
-                    // Get the first and last points to create a normalized line key
-                    double[] p1 = polyline.points[0];
-                    double[] p2 = polyline.points[polyline.points.Length - 1];
-                    
+                    // Key on every point, so two different curves between the same end points
+                    // (e.g. the two halves of a circle) keep distinct keys.
                     // Normalize key to direction-independent format
-                    string lineKey1 = GetPolylineKey(p1, p2, 0.001);
-                    string lineKey2 = GetPolylineKey(p2, p1, 0.001);
+                    string lineKey1 = GetPolylineKey(polyline.points, 0.001);
+                    string lineKey2 = GetPolylineKey(Enumerable.Reverse(polyline.points).ToArray(), 0.001);
                     // The smaller of the two orderings is used as the key. A→B and B→A then map to
                     // the same key.
                     string lineKey = string.CompareOrdinal(lineKey1, lineKey2) < 0 ? lineKey1 : lineKey2;
@@ -401,20 +399,15 @@ namespace Finch
         }
 
         /// <summary>
-        /// Create a normalized string key for a polyline from its endpoints.
+        /// Create a normalized string key for a polyline from its points.
         /// </summary>
-        private static string GetPolylineKey(double[] p1, double[] p2, double tolerance)
+        private static string GetPolylineKey(double[][] points, double tolerance)
         {
-            if (p1 == null || p1.Length < 2 || p2 == null || p2.Length < 2)
+            if (points.Any(p => p == null || p.Length < 2))
                 return Guid.NewGuid().ToString(); // Unique key if invalid
             
             // Round to nearest grid step to account for floating-point precision
-            int x1 = (int)Math.Round(p1[0] / tolerance);
-            int y1 = (int)Math.Round(p1[1] / tolerance);
-            int x2 = (int)Math.Round(p2[0] / tolerance);
-            int y2 = (int)Math.Round(p2[1] / tolerance);
-            
-            return $"{x1},{y1}|{x2},{y2}";
+            return string.Join("|", points.Select(p => $"{(int)Math.Round(p[0] / tolerance)},{(int)Math.Round(p[1] / tolerance)}"));
         }
 
         /// <summary>
