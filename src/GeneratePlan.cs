@@ -184,7 +184,7 @@ namespace Finch
                 // allowed in a group type name are stripped before it is assigned. A name already
                 // in use (the template placed before) gets " (2)", " (3)" and so on.
                 name = RevitHelper.RemoveIllegalCharacters(name ?? id);
-                string typeName = Revit.Building.GetUniqueLevelName(name, new HashSet<string>(new FilteredElementCollector(doc).OfClass(typeof(GroupType)).Select(t => t.Name)));
+                string typeName = Revit.Building.GetUniqueGroupTypeName(doc, name);
                 tx1.Start($"Creating Group for PlanTemplate {name} ({id})");
                 Revit.Building.SetTransactionFailureHandler(tx1);
                 Group group = doc.Create.NewGroup(groupIds);

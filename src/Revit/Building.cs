@@ -511,7 +511,7 @@ namespace Finch.Revit
                             // variants of one template have distinct group type names. A name
                             // already in use (a template of that name placed before) gets " (2)",
                             // " (3)" and so on.
-                            group.GroupType.Name = GetUniqueLevelName(currentHandedness < 0 ? $"{planTemplateName} (mirrored)" : planTemplateName, new HashSet<string>(new FilteredElementCollector(document).OfClass(typeof(GroupType)).Select(gt => gt.Name)));
+                            group.GroupType.Name = GetUniqueGroupTypeName(document, currentHandedness < 0 ? $"{planTemplateName} (mirrored)" : planTemplateName);
                             // The inverse is stored together with the group so that later copies
                             // can undo this unit's placement. The group and the transform must be
                             // added under the same key. Otherwise the copy branch below throws
@@ -2126,6 +2126,14 @@ namespace Finch.Revit
             }
 
             return BuildingName + " " + formattedStoryId;
+        }
+
+        /// <summary>
+        /// The name, or the name with the first free " (n)", among the document's group types.
+        /// </summary>
+        internal static string GetUniqueGroupTypeName(Document document, string baseName)
+        {
+            return GetUniqueLevelName(baseName, new HashSet<string>(new FilteredElementCollector(document).OfClass(typeof(GroupType)).Select(gt => gt.Name)));
         }
 
         internal static string GetUniqueLevelName(string baseName, HashSet<string> usedNames)
