@@ -59,7 +59,7 @@ namespace Finch
         /// fresh pair.
         /// </summary>
         public static string SSOState => ssoConnect?.State;
-        public static string SSOCodeChallenge => ssoConnect?.CodeChallenge;
+        public static string SSOCodeVerifier => ssoConnect?.CodeVerifier;
 
         /// <summary>
         /// The callback URL is percent-encoded here because it is embedded as a query value in the
@@ -307,7 +307,7 @@ namespace Finch
                 $"client_id={ConfigHelper.GetSetting("AuthClientId")}&" +
                 $"response_type=code&scope=email+openid&" +
                 $"redirect_uri={AuthHelper.SSOCallBackUrl}&" +
-                $"code_challenge={SHA256(ssoConnect.CodeChallenge)}&" +
+                $"code_challenge={SHA256(ssoConnect.CodeVerifier)}&" +
                 $"code_challenge_method=S256&state={ssoConnect.State}";
         }
 

@@ -5,7 +5,7 @@ namespace Finch
 {
     /// <summary>
     /// The secrets of one browser login, fresh and random for each instance. State ties the
-    /// browser's return to this login; CodeChallenge holds the PKCE code verifier: its SHA-256 goes
+    /// browser's return to this login; CodeVerifier holds the PKCE code verifier: its SHA-256 goes
     /// in the login URL, the verifier itself only in the code exchange.
     /// </summary>
     internal class SSOConnect
@@ -15,7 +15,7 @@ namespace Finch
         /// <summary>
         /// 43 characters of the base64url alphabet (32 random bytes), as PKCE asks of a verifier.
         /// </summary>
-        public string CodeChallenge { get; } = RandomUrlSafe(32);
+        public string CodeVerifier { get; } = RandomUrlSafe(32);
 
         private static string RandomUrlSafe(int byteCount)
         {

@@ -88,7 +88,7 @@ namespace Finch
                 { "client_id", ConfigHelper.GetSetting("AuthClientId") },
                 { "code", code },
                 { "redirect_uri", HttpUtility.UrlDecode(AuthHelper.SSOCallBackUrl) },
-                { "code_verifier", AuthHelper.SSOCodeChallenge },
+                { "code_verifier", AuthHelper.SSOCodeVerifier },
             });
         }
 
