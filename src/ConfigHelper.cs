@@ -107,13 +107,9 @@ namespace Finch
 			Properties.Settings.Default.Save();
 		}
 
-		/// <summary>
-		/// The parameter name does not match its use: the value is stored as the window-open flag,
-		/// not as a debug flag.
-		/// </summary>
-		internal static void SetFinchWindowOpen(bool debug)
+		internal static void SetFinchWindowOpen(bool open)
 		{
-			Properties.Settings.Default.FinchWindowOpen = debug;
+			Properties.Settings.Default.FinchWindowOpen = open;
 			Properties.Settings.Default.Save();
 		}
 
