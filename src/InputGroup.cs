@@ -28,14 +28,14 @@ namespace Finch
                 return false;
             }
 
-            var computeObj = (InputGroup)obj;
-            return Location[0] == computeObj.Location[0] &&
-                Location[1] == computeObj.Location[1] &&
-                Location[2] == computeObj.Location[2] &&
-                ((Direction == null && computeObj.Direction == null) ||
-                (Direction != null && computeObj.Direction != null && Direction[0] == computeObj.Direction[0] &&
-                    Direction[1] == computeObj.Direction[1] &&
-                    Direction[2] == computeObj.Direction[2]));
+            var other = (InputGroup)obj;
+            return Location[0] == other.Location[0] &&
+                Location[1] == other.Location[1] &&
+                Location[2] == other.Location[2] &&
+                ((Direction == null && other.Direction == null) ||
+                (Direction != null && other.Direction != null && Direction[0] == other.Direction[0] &&
+                    Direction[1] == other.Direction[1] &&
+                    Direction[2] == other.Direction[2]));
         }
 
         /// <summary>

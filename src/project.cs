@@ -101,12 +101,12 @@ namespace Finch
         /// </summary>
         public override bool Equals(Object obj)
         {
-            var computeObj = obj as Project;
-            if (computeObj == null)
+            var other = obj as Project;
+            if (other == null)
             {
                 return false;
             }
-            return Id == computeObj.Id;
+            return Id == other.Id;
         }
 
         /// <summary>

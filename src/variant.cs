@@ -26,9 +26,9 @@ namespace Finch
             {
                 return false;
             }
-            var computeObj = obj as Variant;
-            return computeObj.Id == Id &&
-                computeObj.Name == Name;
+            var other = obj as Variant;
+            return other.Id == Id &&
+                other.Name == Name;
         }
 
         public override int GetHashCode()
