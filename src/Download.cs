@@ -23,7 +23,7 @@ namespace Finch
     {
       // Results are added from concurrently running continuations, under a lock on the Dictionary;
       // a manifest listing the same path twice makes Add throw.
-      var remoteVariantData = new Dictionary<string, WallDefaultWidth>(); ;
+      var remoteVariantData = new Dictionary<string, WallDefaultWidth>();
       if (variantDataInfos == null)
       {
         variantDataInfos = await SyncHelper.FetchManifestData(variant.Id);
@@ -203,10 +203,10 @@ namespace Finch
         {
           // This falls back to the full import set from DownloadVariantDataInfos, which includes
           // the default wall widths.
-          variantDataInfos = await DownloadVariantDataInfos(variant); ;
+          variantDataInfos = await DownloadVariantDataInfos(variant);
         }
 
-        var taskss = variantDataInfos.Select(
+        var tasks = variantDataInfos.Select(
             async variantDataInfo =>
             {
               var variantData = await SyncHelper.FetchVariantDataFromUrl(variantDataInfo.Url);
@@ -214,7 +214,7 @@ namespace Finch
             }
         );
 
-        await Task.WhenAll(taskss);
+        await Task.WhenAll(tasks);
       }
       catch (System.Exception ex)
       {
