@@ -140,15 +140,15 @@ namespace Finch.Geometry
                 if (p[2] < zMin) zMin = p[2];
             }
 
-            // Despite the name, bottomLeft holds the maxima and topRight holds the minima. For
+            // The corner of the maxima comes first, then the corner of the minima. For
             // points (0,0,0) and (2,3,1), the list is [(2,3,1), (0,0,0)].
-            var bottomLeft = new Point
+            var maxCorner = new Point
             {
                 x = xMax,
                 y = yMax,
                 z = zMax
             };
-            var topRight = new Point
+            var minCorner = new Point
             {
                 x = xMin,
                 y = yMin,
@@ -157,8 +157,8 @@ namespace Finch.Geometry
             
             return new List<Point>
             {
-                bottomLeft,
-                topRight
+                maxCorner,
+                minCorner
             };
         }
 
