@@ -700,9 +700,9 @@ namespace Finch
             if (worldCurves == null || worldCurves.Count == 0) return null;
 
             var transformResult = TransformToLocalCoordinates(worldCurves, instance);
-            if (!transformResult.Item1) return null;
+            if (!transformResult.success) return null;
 
-            var localCurves = transformResult.Item2;
+            var localCurves = transformResult.curves;
             // TransformToLocalCoordinates reports failure separately. An empty-but-successful
             // result also yields no polygon.
             if (localCurves?.Count == 0) return null;
