@@ -1495,11 +1495,11 @@ namespace Finch
             if (string.IsNullOrEmpty(name)) return name;
 
             // Locate the ".dwg" file extension token (case-insensitive).
-            int extEnd = name.IndexOf(".dwg", StringComparison.OrdinalIgnoreCase);
-            if (extEnd < 0) return name;
+            int extStart = name.IndexOf(".dwg", StringComparison.OrdinalIgnoreCase);
+            if (extStart < 0) return name;
             // For example, "Plan.dwg.A-FURN" gives "A-FURN", and "Plan.dwg : SOFA" gives "SOFA".
             // "x.dwg" alone is returned unchanged.
-            int sepIdx = extEnd + 4; // position of the char after ".dwg"
+            int sepIdx = extStart + 4; // position of the char after ".dwg"
             if (sepIdx >= name.Length) return name;
 
             // AIA pattern: single dot separator, then the bare AIA layer name.
@@ -1507,7 +1507,7 @@ namespace Finch
                 return name.Substring(sepIdx + 1).Trim();
 
             // Non-AIA pattern: " : " separator before the block name.
-            int colonSep = name.IndexOf(" : ", extEnd, StringComparison.Ordinal);
+            int colonSep = name.IndexOf(" : ", extStart, StringComparison.Ordinal);
             if (colonSep >= 0)
                 return name.Substring(colonSep + 3).Trim();
 
