@@ -1338,8 +1338,7 @@ namespace Finch
 
                     // Apply occlusion filtering: remove outlines shared with solid faces
                     var solidFaceCurves = GeometryHelper.FilterOccludedFacesAndExtractEdges(candidateFaces);
-                    var combinedOutlines = nestedOutlineGroups;
-                    var occlusionFilteredOutlines = GeometryHelper.FilterOccludedOutlines(combinedOutlines, candidateFaces);
+                    var occlusionFilteredOutlines = GeometryHelper.FilterOccludedOutlines(nestedOutlineGroups, candidateFaces);
                     // Remove duplicate outlines before combining
                     occlusionFilteredOutlines = GeometryHelper.RemoveDuplicateCurvesPublic(occlusionFilteredOutlines);
 
