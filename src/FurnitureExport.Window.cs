@@ -1326,19 +1326,19 @@ namespace Finch
                     // Collect non-solid curves and candidate faces for proper occlusion.
                     var nonSolidCurves = new List<Curve>();
                     var candidateFaces = new List<GeometryHelper.CandidateFace>();
-                    var nestedOutlineGroups = new List<GeometryHelper.SolidOutlineGroup>();
+                    var outlineGroups = new List<GeometryHelper.SolidOutlineGroup>();
                     var solidCounter = new GeometryHelper.SolidIndexCounter();
 
                     // Collect geometry from nested family instances (candidate faces for clean curves)
-                    CollectNestedFamilyCandidates(instance, geomOptions, doc, excludedSet, nonSolidCurves, candidateFaces, nestedOutlineGroups, solidCounter);
+                    CollectNestedFamilyCandidates(instance, geomOptions, doc, excludedSet, nonSolidCurves, candidateFaces, outlineGroups, solidCounter);
 
                     // Collect geometry from the main model element (candidate faces for clean curves)
                     var geometryTypes = new HashSet<GeometryTypes>();
-                    CollectMainGeometryCandidates(instance, geomOptions, doc, excludedSet, geometryTypes, nonSolidCurves, candidateFaces, nestedOutlineGroups, solidCounter);
+                    CollectMainGeometryCandidates(instance, geomOptions, doc, excludedSet, geometryTypes, nonSolidCurves, candidateFaces, outlineGroups, solidCounter);
 
                     // Apply occlusion filtering: remove outlines shared with solid faces
                     var solidFaceCurves = GeometryHelper.FilterOccludedFacesAndExtractEdges(candidateFaces);
-                    var occlusionFilteredOutlines = GeometryHelper.FilterOccludedOutlines(nestedOutlineGroups, candidateFaces);
+                    var occlusionFilteredOutlines = GeometryHelper.FilterOccludedOutlines(outlineGroups, candidateFaces);
                     // Remove duplicate outlines before combining
                     occlusionFilteredOutlines = GeometryHelper.RemoveDuplicateCurvesPublic(occlusionFilteredOutlines);
 
@@ -1349,7 +1349,7 @@ namespace Finch
                         {
                             var debugReport = new FurnitureDebugReport();
                             debugReport.Begin(instance.Symbol?.FamilyName, instance.Symbol?.Name, instance.Id);
-                            debugReport.RecordExtraction(candidateFaces, nestedOutlineGroups, nonSolidCurves.Count, occlusionFilteredOutlines.Count, solidFaceCurves.Count);
+                            debugReport.RecordExtraction(candidateFaces, outlineGroups, nonSolidCurves.Count, occlusionFilteredOutlines.Count, solidFaceCurves.Count);
                             var debugDir = ConfigHelper.GetDebugOutputDir();
                             var debugFileName = ConfigHelper.SanitizeFileName(furnitureItem.familyName ?? "furniture");
                             debugReport.Flush(Path.Combine(debugDir, debugFileName + ".debug.txt"));
