@@ -1125,7 +1125,7 @@ namespace Finch
             var solidFaceCurves = GeometryHelper.FilterOccludedFacesAndExtractEdges(candidateFaces);
             var occlusionFilteredOutlines = GeometryHelper.FilterOccludedOutlines(outlineGroups, candidateFaces);
             // Remove duplicate outlines
-            var dedupedOutlines = GeometryHelper.RemoveDuplicateCurvesPublic(occlusionFilteredOutlines);
+            var dedupedOutlines = GeometryHelper.RemoveDuplicateCurves(occlusionFilteredOutlines);
 
             // Combine non-solid curves and solid face edges
             var allCurves = new List<Curve>(dedupedOutlines);
@@ -1340,7 +1340,7 @@ namespace Finch
                     var solidFaceCurves = GeometryHelper.FilterOccludedFacesAndExtractEdges(candidateFaces);
                     var occlusionFilteredOutlines = GeometryHelper.FilterOccludedOutlines(outlineGroups, candidateFaces);
                     // Remove duplicate outlines before combining
-                    occlusionFilteredOutlines = GeometryHelper.RemoveDuplicateCurvesPublic(occlusionFilteredOutlines);
+                    occlusionFilteredOutlines = GeometryHelper.RemoveDuplicateCurves(occlusionFilteredOutlines);
 
                     // Write a per-family extraction report when debug mode is enabled
                     if (Properties.Settings.Default.Debug)

@@ -285,7 +285,7 @@ namespace Finch
         /// <summary>
         /// Drops curves that repeat another one (same ends either way round and same midpoint).
         /// </summary>
-        public static List<Curve> RemoveDuplicateCurvesPublic(List<Curve> curves)
+        public static List<Curve> RemoveDuplicateCurves(List<Curve> curves)
         {
             var kept = new List<Curve>();
             foreach (var curve in curves)
