@@ -116,23 +116,23 @@ namespace Finch
                 }
 
                 // Re-run the drop tests so the report can say which filter would remove this outline.
-                int diagInt;
+                int faceIndex;
                 // The 0.01 tolerance is in Revit feet, about 3 mm, and matches what the report
                 // assumes the real filter uses.
                 bool noTopFaceDrop = GeometryHelper.DiagnoseRecessedNoTopFace(
-                    group, candidateFaces, 0.01, out diagInt, out string diagMsg);
+                    group, candidateFaces, 0.01, out faceIndex, out string noTopFaceMsg);
                 // The cover test runs only when the no-top-face test keeps the outline, following
                 // the filter order, so one drop reason is reported per group.
                 if (noTopFaceDrop)
                 {
-                    _sb.AppendLine("  No-top-face drop: " + diagMsg);
+                    _sb.AppendLine("  No-top-face drop: " + noTopFaceMsg);
                     _sb.AppendLine("  Outline DROPPED");
                 }
                 else
                 {
                     bool covered = GeometryHelper.DiagnoseGroupCover(
-                        group, candidateFaces, 0.01, out diagInt, out string diagMsg2);
-                    _sb.AppendLine("  Cover test: " + diagMsg2);
+                        group, candidateFaces, 0.01, out faceIndex, out string coverMsg);
+                    _sb.AppendLine("  Cover test: " + coverMsg);
                     _sb.AppendLine("  Outline " + (covered ? "DROPPED" : "kept (subject to per-curve clipping)"));
                 }
                 _sb.AppendLine();
