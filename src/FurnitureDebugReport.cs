@@ -120,7 +120,7 @@ namespace Finch
                 // The 0.01 tolerance is in Revit feet, about 3 mm, and matches what the report
                 // assumes the real filter uses.
                 bool noTopFaceDrop = GeometryHelper.DiagnoseRecessedNoTopFace(
-                    group, candidateFaces, 0.01, out faceIndex, out string noTopFaceMsg);
+                    group, candidateFaces, GeometryHelper.OcclusionTolerance, out faceIndex, out string noTopFaceMsg);
                 // The cover test runs only when the no-top-face test keeps the outline, following
                 // the filter order, so one drop reason is reported per group.
                 if (noTopFaceDrop)
@@ -131,7 +131,7 @@ namespace Finch
                 else
                 {
                     bool covered = GeometryHelper.DiagnoseGroupCover(
-                        group, candidateFaces, 0.01, out faceIndex, out string coverMsg);
+                        group, candidateFaces, GeometryHelper.OcclusionTolerance, out faceIndex, out string coverMsg);
                     _sb.AppendLine("  Cover test: " + coverMsg);
                     _sb.AppendLine("  Outline " + (covered ? "DROPPED" : "kept (subject to per-curve clipping)"));
                 }

@@ -26,7 +26,7 @@ namespace Finch
         /// Tolerance of the occlusion tests and of joining curve ends into loops, in feet (about
         /// 3 mm); FurnitureDebugReport passes the same value to the diagnostics.
         /// </summary>
-        private const double OcclusionTolerance = 0.01;
+        internal const double OcclusionTolerance = 0.01;
 
         /// <summary>
         /// A horizontal, upward-facing planar face of a solid: it hides what lies below it.
