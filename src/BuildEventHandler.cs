@@ -191,35 +191,35 @@ namespace Finch
                 // Templates and story container groups are only kept here and applied after the
                 // loop, since they depend on entities created from the other lists, whatever order
                 // the downloaded entries arrive in.
-                foreach (var kvp in output.Values)
+                foreach (var variantData in output.Values)
                 {
-                    if (kvp == null || kvp.Value == null)
+                    if (variantData == null || variantData.Value == null)
                         continue;
 
-                    if (kvp.Value is List<Story> stories)
+                    if (variantData.Value is List<Story> stories)
                         fw.CreateStories(stories);
-                    else if (kvp.Value is List<WallSegment> wallSegments)
+                    else if (variantData.Value is List<WallSegment> wallSegments)
                         fw.CreateWallSegments(wallSegments);
-                    else if (kvp.Value is List<Transition> transitions)
+                    else if (variantData.Value is List<Transition> transitions)
                         fw.CreateTransitions(transitions);
-                    else if (kvp.Value is List<Space> spaces)
+                    else if (variantData.Value is List<Space> spaces)
                         fw.CreateSpaces(spaces);
-                    else if (kvp.Value is List<Divider> spacedividers)
+                    else if (variantData.Value is List<Divider> spacedividers)
                         fw.CreateSpaceDividers(spacedividers);
-                    else if (kvp.Value is List<Building> buildings)
+                    else if (variantData.Value is List<Building> buildings)
                         fw.CreateBuildings(buildings);
-                    else if (kvp.Value is List<Unit> units)
+                    else if (variantData.Value is List<Unit> units)
                         fw.CreateUnits(units);
-                    else if (kvp.Value is List<PlanTemplate> templates)
+                    else if (variantData.Value is List<PlanTemplate> templates)
                         planTemplates = templates;
-                    else if (kvp.Value is List<PlanObjectInstance> objects)
+                    else if (variantData.Value is List<PlanObjectInstance> objects)
                         fw.CreatePlanObjectInstances(objects);
-                    else if (kvp.Value is List<WindowInstance> windows)
+                    else if (variantData.Value is List<WindowInstance> windows)
                         fw.CreateWindowInstances(windows);
-                    else if (kvp.Value is StoryContainerGroups sg)
+                    else if (variantData.Value is StoryContainerGroups sg)
                         storyContainerGroups = sg;
                     else
-                        throw new Exception($"unknown variant type {kvp.Type}");
+                        throw new Exception($"unknown variant type {variantData.Type}");
                 }
 
                 // Applied in this fixed order after all lists have been dispatched; programs come
