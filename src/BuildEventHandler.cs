@@ -288,8 +288,7 @@ namespace Finch
                 {
                     buildingIndex++;
 
-                    var statusMessageBuilding = "Creating building: " + building.BuildingName;
-                    UpdateStatusMessage(statusMessageBuilding);
+                    UpdateStatusMessage("Creating building: " + building.BuildingName);
                     BIMImport.SetBuildingSubSteps(building.BuildingName, buildingIndex, buildingTotal, hasDesignOption);
                     BIMImport.FlushUI();
 
@@ -300,9 +299,7 @@ namespace Finch
                         // WPF window.
                         fw.Dispatcher.Invoke(() =>
                         {
-                            bool? importFurniture = BIMImport.ImportFurniture;
-                            bool createRooms = BIMImport.CreateRooms;
-                            building.Build(importFurniture, createRooms, timer);
+                            building.Build(BIMImport.ImportFurniture, BIMImport.CreateRooms, timer);
                         });
                     }
                 }
