@@ -314,33 +314,33 @@ namespace Finch
 
             if (list == null) return;
 
-            var yes = new List<Finch.Geometry.Mesh>();
-            var no = new List<Finch.Geometry.Mesh>();
+            var selectedMeshes = new List<Finch.Geometry.Mesh>();
+            var unselectedMeshes = new List<Finch.Geometry.Mesh>();
             foreach (var elem in list)
             {
-                if (elem.Import) yes.Add(elem.GetStoryMesh() as Finch.Geometry.Mesh);
-                else no.Add(elem.GetStoryMesh() as Finch.Geometry.Mesh);
+                if (elem.Import) selectedMeshes.Add(elem.GetStoryMesh() as Finch.Geometry.Mesh);
+                else unselectedMeshes.Add(elem.GetStoryMesh() as Finch.Geometry.Mesh);
             }
 
             // Every preview mesh uses the first material found in the document; the colour comes
             // only from MeshWithColor.
             ElementId id = RevitHelper.FindElement(document, typeof(Autodesk.Revit.DB.Material)).Id;
-            List<Autodesk.Revit.DB.Mesh> yesMeshes = RevitHelper.FinchToRevitMeshes(yes, id);
-            List<Autodesk.Revit.DB.Mesh> noMeshes = RevitHelper.FinchToRevitMeshes(no, id);
+            List<Autodesk.Revit.DB.Mesh> selectedRevitMeshes = RevitHelper.FinchToRevitMeshes(selectedMeshes, id);
+            List<Autodesk.Revit.DB.Mesh> unselectedRevitMeshes = RevitHelper.FinchToRevitMeshes(unselectedMeshes, id);
 
-            var m = new List<MeshWithColor>();
-            foreach (var mesh in yesMeshes)
+            var meshesWithColor = new List<MeshWithColor>();
+            foreach (var mesh in selectedRevitMeshes)
             {
-                m.Add(new MeshWithColor(mesh, FinchContext3D.SelectedColor));
+                meshesWithColor.Add(new MeshWithColor(mesh, FinchContext3D.SelectedColor));
             }
-            foreach (var mesh in noMeshes)
+            foreach (var mesh in unselectedRevitMeshes)
             {
-                m.Add(new MeshWithColor(mesh, FinchContext3D.DefaultColor));
+                meshesWithColor.Add(new MeshWithColor(mesh, FinchContext3D.DefaultColor));
             }
 
             // The meshes are handed to the 3D context through a static field and drawn when the
             // external event runs inside Revit's API context.
-            FinchContext3D.ToAddMeshes = m;
+            FinchContext3D.ToAddMeshes = meshesWithColor;
 
             FinchWindow.Instance.externalEventFinchContext3D.Raise();
             return;
