@@ -164,11 +164,10 @@ namespace Finch
                 return 0;
             }
 
-            string[] result = storyId.Split(new char[] { '-' }, StringSplitOptions.RemoveEmptyEntries);
-            if (result.Length >= 2)
+            string[] parts = storyId.Split(new char[] { '-' }, StringSplitOptions.RemoveEmptyEntries);
+            if (parts.Length >= 2)
             {
-                var res = result[1];
-                return int.TryParse(new string(res.Where(c => Char.IsDigit(c)).ToArray()), out int story) ? story + 1 : 0;
+                return int.TryParse(new string(parts[1].Where(c => Char.IsDigit(c)).ToArray()), out int story) ? story + 1 : 0;
             }
             return 0;
         }
