@@ -265,8 +265,7 @@ namespace Finch
                 }
                 else
                 {
-                    var filtered = CreateFilteredList(_allItems, filterText);
-                    cbRevitWallType.ItemsSource = filtered;
+                    cbRevitWallType.ItemsSource = CreateFilteredList(_allItems, filterText);
                 }
 
                 cbRevitWallType.IsDropDownOpen = true;
