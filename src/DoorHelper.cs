@@ -50,9 +50,7 @@ namespace Finch
       using (Stream stream = assembly.GetManifestResourceStream(resourceName))
       using (StreamReader reader = new StreamReader(stream))
       {
-        string result = reader.ReadToEnd();
-        var doorDefinitions = JsonConvert.DeserializeObject<Dictionary<string, DoorDefinition>>(result, new GeometryBaseConverter());
-        return doorDefinitions;
+        return JsonConvert.DeserializeObject<Dictionary<string, DoorDefinition>>(reader.ReadToEnd(), new GeometryBaseConverter());
       }
     }
 
