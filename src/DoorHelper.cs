@@ -68,7 +68,7 @@ namespace Finch
 
     public static Autodesk.Revit.DB.Wall FindWall(Autodesk.Revit.DB.XYZ location, IEnumerable<Autodesk.Revit.DB.Wall> levelWalls)
     {
-      var dict = new Dictionary<int, IntersectionResult>();
+      var projectionsByIndex = new Dictionary<int, IntersectionResult>();
       // The index advances for invalid walls and walls without a location curve too, so the keys
       // stay aligned with positions in levelWalls.
       var index = 0;
@@ -77,15 +77,14 @@ namespace Finch
         if (wall.IsValidObject && wall.Location is LocationCurve)
         {
           LocationCurve curve = wall.Location as LocationCurve;
-          dict.Add(index, curve.Curve.Project(location));
+          projectionsByIndex.Add(index, curve.Curve.Project(location));
         }
         index++;
       }
       // When no wall qualifies there is no wall to return.
-      if (dict.Count == 0) return null;
-      var result = dict.OrderBy(r => r.Value.Distance).FirstOrDefault();
-      var wallArray = levelWalls.ToArray();
-      return wallArray[result.Key];
+      if (projectionsByIndex.Count == 0) return null;
+      var nearest = projectionsByIndex.OrderBy(r => r.Value.Distance).FirstOrDefault();
+      return levelWalls.ToArray()[nearest.Key];
     }
 
     public static Autodesk.Revit.DB.Wall FindClosestWall(XYZ xyz, List<Autodesk.Revit.DB.Wall> walls)
