@@ -53,10 +53,10 @@ namespace Finch
             // without snapping.
             if (window.Transforms?.Facade != null && window.Transforms.Facade.Length > 10)
             {
-                var propH = window.Transforms.Facade[10];
-                if (propH > 0)
+                var heightFactor = window.Transforms.Facade[10];
+                if (heightFactor > 0)
                 {
-                    return FinchHelper.SnapWidth(propH * height);
+                    return FinchHelper.SnapWidth(heightFactor * height);
                 }
             }
 
