@@ -157,10 +157,10 @@ namespace Finch
                 material.Id);
             newWallType.SetCompoundStructure(compoundStructure);
 
-            Parameter kindParam = newWallType.get_Parameter(BuiltInParameter.ALL_MODEL_TYPE_NAME);
-            if (kindParam != null && !kindParam.IsReadOnly)
+            Parameter typeNameParam = newWallType.get_Parameter(BuiltInParameter.ALL_MODEL_TYPE_NAME);
+            if (typeNameParam != null && !typeNameParam.IsReadOnly)
             {
-                kindParam.Set(name);
+                typeNameParam.Set(name);
             }
             return newWallType;
         }
