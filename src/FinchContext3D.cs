@@ -177,8 +177,8 @@ namespace Finch
             {
                 servers.Clear();
                 if (updateViews)
-                    foreach (Document doc2 in documents)
-                        RefreshView(doc2);
+                    foreach (Document doc in documents)
+                        RefreshView(doc);
                 documents.Clear();
             }
         }
