@@ -213,7 +213,7 @@ namespace Finch
             // rounds down, so 600000 bytes is reported as 585KB.
             if (jsonSizeBytes > 512000)
             {
-                string message = $"BIM import config is too large ({jsonSizeBytes / 1024}KB exceeds {500}KB limit). Configuration not saved. Consider reducing the number of mapped elements.";
+                string message = $"BIM import config is too large ({jsonSizeBytes / 1024}KB exceeds 500KB limit). Configuration not saved. Consider reducing the number of mapped elements.";
                 LogHelper.Debug(message);
                 LogHelper.CaptureException(new InvalidOperationException(message));
                 return null;
