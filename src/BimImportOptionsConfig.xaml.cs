@@ -317,7 +317,7 @@ namespace Finch
             sp.Children.Clear();
 
             BimImportOption option = new BimImportOption();
-            option.FinchWidth.Text = "Room Tag Type";
+            option.FinchItemLabel.Text = "Room Tag Type";
 
             option.cbRevitWallType.Items.Clear();
 
@@ -357,7 +357,7 @@ namespace Finch
             sp.Children.Clear();
 
             BimImportOption option = new BimImportOption();
-            option.FinchWidth.Text = "Floor Type";
+            option.FinchItemLabel.Text = "Floor Type";
 
             option.cbRevitWallType.Items.Clear();
 
@@ -409,7 +409,7 @@ namespace Finch
             foreach (var furniture in furnitureNames)
             {
                 BimImportOption option = new BimImportOption();
-                option.FinchWidth.Text = furniture.FurnitureName;
+                option.FinchItemLabel.Text = furniture.FurnitureName;
 
                 option.cbRevitWallType.Items.Clear();
 
@@ -550,7 +550,7 @@ namespace Finch
             foreach (var wallWidth in wallWidths)
             {
                 BimImportOption option = new BimImportOption();
-                option.FinchWidth.Text = RevitHelper.GetMmValueInDocumentUnits(doc, wallWidth);
+                option.FinchItemLabel.Text = RevitHelper.GetMmValueInDocumentUnits(doc, wallWidth);
 
                 // Initialize ItemsSource with Revit wall types
                 option.cbRevitWallType.Items.Clear();
@@ -620,7 +620,7 @@ namespace Finch
                 foreach (var width in widths)
                 {
                     BimImportOption option = new BimImportOption();
-                    option.FinchWidth.Text = $"{doorTypeName} - {RevitHelper.GetMmValueInDocumentUnits(doc, width)}";
+                    option.FinchItemLabel.Text = $"{doorTypeName} - {RevitHelper.GetMmValueInDocumentUnits(doc, width)}";
 
                     option.cbRevitWallType.Items.Clear();
 
@@ -772,7 +772,7 @@ namespace Finch
                 foreach (var width in widths)
                 {
                     BimImportOption option = new BimImportOption();
-                    option.FinchWidth.Text = $"{windowTypeName} - {RevitHelper.GetMmValueInDocumentUnits(doc, width)}";
+                    option.FinchItemLabel.Text = $"{windowTypeName} - {RevitHelper.GetMmValueInDocumentUnits(doc, width)}";
 
                     option.cbRevitWallType.Items.Clear();
 
