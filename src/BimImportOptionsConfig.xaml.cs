@@ -319,7 +319,7 @@ namespace Finch
             BimImportOption option = new BimImportOption();
             option.FinchItemLabel.Text = "Room Tag Type";
 
-            option.cbRevitWallType.Items.Clear();
+            option.cbRevitType.Items.Clear();
 
             var options = new List<RoomTagItemOption>();
             int defaultIndex = 0;
@@ -343,9 +343,9 @@ namespace Finch
             // The room tag list keeps "Use Default Room Tag" at 0 and sorts only the real tags.
             defaultIndex = SortAndReindex(options, 1, defaultIndex, t => t.Name);
 
-            option.cbRevitWallType.ItemsSource = options;
-            option.cbRevitWallType.DisplayMemberPath = "Name";
-            option.cbRevitWallType.SelectedIndex = defaultIndex;
+            option.cbRevitType.ItemsSource = options;
+            option.cbRevitType.DisplayMemberPath = "Name";
+            option.cbRevitType.SelectedIndex = defaultIndex;
 
             option.SetupFiltering("Name", 1);
 
@@ -359,7 +359,7 @@ namespace Finch
             BimImportOption option = new BimImportOption();
             option.FinchItemLabel.Text = "Floor Type";
 
-            option.cbRevitWallType.Items.Clear();
+            option.cbRevitType.Items.Clear();
 
             var options = new List<FloorTypeItemOption>();
             int defaultIndex = 0;
@@ -390,9 +390,9 @@ namespace Finch
             // shown follows the name and thickness label.
             defaultIndex = SortAndReindex(options, 1, defaultIndex, f => f.Name);
 
-            option.cbRevitWallType.ItemsSource = options;
-            option.cbRevitWallType.DisplayMemberPath = "Name";
-            option.cbRevitWallType.SelectedIndex = defaultIndex;
+            option.cbRevitType.ItemsSource = options;
+            option.cbRevitType.DisplayMemberPath = "Name";
+            option.cbRevitType.SelectedIndex = defaultIndex;
 
             option.SetupFiltering("Name", 1);
 
@@ -411,7 +411,7 @@ namespace Finch
                 BimImportOption option = new BimImportOption();
                 option.FinchItemLabel.Text = furniture.FurnitureName;
 
-                option.cbRevitWallType.Items.Clear();
+                option.cbRevitType.Items.Clear();
 
                 var options = new List<FurnitureItemOption>();
                 int defaultIndex = 0;
@@ -533,9 +533,9 @@ namespace Finch
                     defaultIndex = SortAndReindex(options, sortStartIndex, defaultIndex, f => f.Name);
                 }
 
-                option.cbRevitWallType.ItemsSource = options;
-                option.cbRevitWallType.DisplayMemberPath = "Name";
-                option.cbRevitWallType.SelectedIndex = defaultIndex;
+                option.cbRevitType.ItemsSource = options;
+                option.cbRevitType.DisplayMemberPath = "Name";
+                option.cbRevitType.SelectedIndex = defaultIndex;
 
                 option.SetupFiltering("Name", sortStartIndex);
 
@@ -553,7 +553,7 @@ namespace Finch
                 option.FinchItemLabel.Text = RevitHelper.GetMmValueInDocumentUnits(doc, wallWidth);
 
                 // Initialize ItemsSource with Revit wall types
-                option.cbRevitWallType.Items.Clear();
+                option.cbRevitType.Items.Clear();
                 // Candidate wall types are matched by width, with the row width converted from
                 // millimetres to feet for the lookup.
                 var wallTypes = RevitTypeHelper.GetWallTypeByWidth(doc, RevitHelper.MmToFeet(wallWidth));
@@ -587,9 +587,9 @@ namespace Finch
                 // choice is followed to its new position.
                 defaultIndex = SortAndReindex(options, 1, defaultIndex, w => w.Name);
 
-                option.cbRevitWallType.ItemsSource = options;
-                option.cbRevitWallType.DisplayMemberPath = "Name";
-                option.cbRevitWallType.SelectedIndex = defaultIndex;
+                option.cbRevitType.ItemsSource = options;
+                option.cbRevitType.DisplayMemberPath = "Name";
+                option.cbRevitType.SelectedIndex = defaultIndex;
 
                 option.SetupFiltering("Name", 1);
 
@@ -622,7 +622,7 @@ namespace Finch
                     BimImportOption option = new BimImportOption();
                     option.FinchItemLabel.Text = $"{doorTypeName} - {RevitHelper.GetMmValueInDocumentUnits(doc, width)}";
 
-                    option.cbRevitWallType.Items.Clear();
+                    option.cbRevitType.Items.Clear();
 
                     var options = new List<DoorItemOption>();
                     int defaultIndex = 0;
@@ -675,9 +675,9 @@ namespace Finch
                     int sortStartIndex = (defaultIndex == 1 && options.Count > 2) ? 2 : 1;
                     defaultIndex = SortAndReindex(options, sortStartIndex, defaultIndex, d => d.Name);
 
-                    option.cbRevitWallType.ItemsSource = options;
-                    option.cbRevitWallType.DisplayMemberPath = "Name";
-                    option.cbRevitWallType.SelectedIndex = defaultIndex;
+                    option.cbRevitType.ItemsSource = options;
+                    option.cbRevitType.DisplayMemberPath = "Name";
+                    option.cbRevitType.SelectedIndex = defaultIndex;
 
                     option.SetupFiltering("Name", sortStartIndex);
 
@@ -709,7 +709,7 @@ namespace Finch
             option.cbMirrorHand.IsChecked = isChecked;
 
             // Remember the initially selected element
-            option.cbMirrorHand.Tag = option.cbRevitWallType.SelectedItem is DoorItemOption initialDoor
+            option.cbMirrorHand.Tag = option.cbRevitType.SelectedItem is DoorItemOption initialDoor
                 ? initialDoor.Id
                 : ElementId.InvalidElementId;
 
@@ -718,13 +718,13 @@ namespace Finch
             {
                 // "Create Finch Door" has an invalid id and cannot be mirrored, so the box is
                 // disabled for it.
-                bool hasValidSelection = option.cbRevitWallType.SelectedItem is DoorItemOption doorOption 
+                bool hasValidSelection = option.cbRevitType.SelectedItem is DoorItemOption doorOption 
                     && doorOption.Id != ElementId.InvalidElementId;
                 
                 option.cbMirrorHand.IsEnabled = hasValidSelection;
                 
                 // Reset unchecked when selection changes
-                if (hasValidSelection && option.cbRevitWallType.SelectedItem is DoorItemOption selectedDoor)
+                if (hasValidSelection && option.cbRevitType.SelectedItem is DoorItemOption selectedDoor)
                 {
                     // If the new selection has a different element, reset the checkbox
                     ElementId previousElementId = option.cbMirrorHand.Tag as ElementId;
@@ -741,7 +741,7 @@ namespace Finch
             UpdateMirrorHandState();
 
             // Update state when selection changes
-            option.cbRevitWallType.SelectionChanged += (s, e) => UpdateMirrorHandState();
+            option.cbRevitType.SelectionChanged += (s, e) => UpdateMirrorHandState();
         }
 
         private void UpdateWindowItems(StackPanel sp, Dictionary<string, List<double>> windowTypeWidths, Dictionary<string, Dictionary<double, Element>> windowSettings)
@@ -774,7 +774,7 @@ namespace Finch
                     BimImportOption option = new BimImportOption();
                     option.FinchItemLabel.Text = $"{windowTypeName} - {RevitHelper.GetMmValueInDocumentUnits(doc, width)}";
 
-                    option.cbRevitWallType.Items.Clear();
+                    option.cbRevitType.Items.Clear();
 
                     var options = new List<WindowItemOption>();
                     int defaultIndex = 0;
@@ -820,9 +820,9 @@ namespace Finch
                     int sortStartIndex = (defaultIndex == 1 && options.Count > 2) ? 2 : 1;
                     defaultIndex = SortAndReindex(options, sortStartIndex, defaultIndex, w => w.Name);
 
-                    option.cbRevitWallType.ItemsSource = options;
-                    option.cbRevitWallType.DisplayMemberPath = "Name";
-                    option.cbRevitWallType.SelectedIndex = defaultIndex;
+                    option.cbRevitType.ItemsSource = options;
+                    option.cbRevitType.DisplayMemberPath = "Name";
+                    option.cbRevitType.SelectedIndex = defaultIndex;
 
                     option.SetupFiltering("Name", sortStartIndex);
 
@@ -858,7 +858,7 @@ namespace Finch
 
             foreach (BimImportOption option in sp.Children.OfType<BimImportOption>())
             {
-                if (option.cbRevitWallType.SelectedItem is WindowItemOption selectedOption)
+                if (option.cbRevitType.SelectedItem is WindowItemOption selectedOption)
                 {
                     if (!settings.ContainsKey(selectedOption.DefinitionId))
                     {
@@ -936,7 +936,7 @@ namespace Finch
 
             foreach (BimImportOption option in sp.Children.OfType<BimImportOption>())
             {
-                if (option.cbRevitWallType.SelectedItem is WallItemOption selectedOption)
+                if (option.cbRevitType.SelectedItem is WallItemOption selectedOption)
                 {
                     // An invalid id here is the create option, which is deliberately not stored.
                     if (selectedOption.Id != ElementId.InvalidElementId)
@@ -965,7 +965,7 @@ namespace Finch
 
             foreach (BimImportOption option in sp.Children.OfType<BimImportOption>())
             {
-                if (option.cbRevitWallType.SelectedItem is DoorItemOption selectedOption)
+                if (option.cbRevitType.SelectedItem is DoorItemOption selectedOption)
                 {
                     // Mirror state is stored only for real door symbols, because the checkbox is
                     // disabled for "Create Finch Door".
@@ -997,7 +997,7 @@ namespace Finch
 
             foreach (BimImportOption option in sp.Children.OfType<BimImportOption>())
             {
-                if (option.cbRevitWallType.SelectedItem is DoorItemOption selectedOption)
+                if (option.cbRevitType.SelectedItem is DoorItemOption selectedOption)
                 {
                     if (!settings.ContainsKey(selectedOption.DefinitionId))
                     {
@@ -1033,7 +1033,7 @@ namespace Finch
 
             foreach (BimImportOption option in sp.Children.OfType<BimImportOption>())
             {
-                if (option.cbRevitWallType.SelectedItem is FurnitureItemOption selectedOption)
+                if (option.cbRevitType.SelectedItem is FurnitureItemOption selectedOption)
                 {
                     // A null value records an explicit "Create Finch Furniture" choice, which
                     // later turns off fuzzy preselection for this name.
@@ -1062,7 +1062,7 @@ namespace Finch
         {
             foreach (BimImportOption option in sp.Children.OfType<BimImportOption>())
             {
-                if (option.cbRevitWallType.SelectedItem is RoomTagItemOption selectedOption)
+                if (option.cbRevitType.SelectedItem is RoomTagItemOption selectedOption)
                 {
                     // "Use Default Room Tag" has an invalid id and yields null, the same value as
                     // having no setting.
@@ -1084,7 +1084,7 @@ namespace Finch
         {
             foreach (BimImportOption option in sp.Children.OfType<BimImportOption>())
             {
-                if (option.cbRevitWallType.SelectedItem is FloorTypeItemOption selectedOption)
+                if (option.cbRevitType.SelectedItem is FloorTypeItemOption selectedOption)
                 {
                     // The "Create Finch Floor (500mm)" entry has an invalid id and yields null.
                     if (selectedOption.Id != ElementId.InvalidElementId)

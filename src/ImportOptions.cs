@@ -208,7 +208,7 @@ namespace Finch
         {
             _pinnedCount = pinnedCount;
 
-            if (!(cbRevitWallType.ItemsSource is IList list) || list.Count == 0)
+            if (!(cbRevitType.ItemsSource is IList list) || list.Count == 0)
                 return;
 
             _allItems = CloneList(list);
@@ -222,9 +222,9 @@ namespace Finch
             }
 
             // Force template to apply so we can find the textbox
-            cbRevitWallType.ApplyTemplate();
+            cbRevitType.ApplyTemplate();
 
-            if (cbRevitWallType.Template.FindName("PART_EditableTextBox", cbRevitWallType) is TextBox editableTextBox)
+            if (cbRevitType.Template.FindName("PART_EditableTextBox", cbRevitType) is TextBox editableTextBox)
             {
                 // Removing the handler before adding it keeps a single subscription when this is
                 // called more than once.
@@ -232,8 +232,8 @@ namespace Finch
                 editableTextBox.TextChanged += OnFilterTextChanged;
             }
 
-            cbRevitWallType.DropDownClosed -= OnDropDownClosed;
-            cbRevitWallType.DropDownClosed += OnDropDownClosed;
+            cbRevitType.DropDownClosed -= OnDropDownClosed;
+            cbRevitType.DropDownClosed += OnDropDownClosed;
         }
 
         /// <summary>
@@ -249,9 +249,9 @@ namespace Finch
             var textBox = sender as TextBox;
             string filterText = textBox?.Text ?? "";
 
-            if (cbRevitWallType.SelectedItem != null)
+            if (cbRevitType.SelectedItem != null)
             {
-                string currentDisplay = GetDisplayValue(cbRevitWallType.SelectedItem);
+                string currentDisplay = GetDisplayValue(cbRevitType.SelectedItem);
                 if (currentDisplay == filterText)
                     return;
             }
@@ -261,14 +261,14 @@ namespace Finch
             {
                 if (string.IsNullOrEmpty(filterText))
                 {
-                    cbRevitWallType.ItemsSource = CloneList(_allItems);
+                    cbRevitType.ItemsSource = CloneList(_allItems);
                 }
                 else
                 {
-                    cbRevitWallType.ItemsSource = CreateFilteredList(_allItems, filterText);
+                    cbRevitType.ItemsSource = CreateFilteredList(_allItems, filterText);
                 }
 
-                cbRevitWallType.IsDropDownOpen = true;
+                cbRevitType.IsDropDownOpen = true;
 
                 // Replacing ItemsSource can change the editable text, so the typed text is written
                 // back and the caret is moved to its end to let typing continue.
@@ -294,21 +294,21 @@ namespace Finch
             if (_allItems == null)
                 return;
 
-            var previousSelection = cbRevitWallType.SelectedItem;
+            var previousSelection = cbRevitType.SelectedItem;
 
             _isFiltering = true;
             try
             {
-                cbRevitWallType.ItemsSource = CloneList(_allItems);
+                cbRevitType.ItemsSource = CloneList(_allItems);
 
                 if (previousSelection != null)
                 {
                     string selectedDisplay = GetDisplayValue(previousSelection);
-                    foreach (var item in (IList)cbRevitWallType.ItemsSource)
+                    foreach (var item in (IList)cbRevitType.ItemsSource)
                     {
                         if (GetDisplayValue(item) == selectedDisplay)
                         {
-                            cbRevitWallType.SelectedItem = item;
+                            cbRevitType.SelectedItem = item;
                             break;
                         }
                     }
