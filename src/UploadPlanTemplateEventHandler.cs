@@ -1152,15 +1152,15 @@ namespace Finch
             // repeat.
             List<int> face = new List<int>();
 
-            int cold = startFrom;
+            int currentFrom = startFrom;
             int currentTo = startTo;
             for (int step = 0; step < stepCap; step++)
             {
                 // Meeting an already walked half-edge means the walk has entered a loop that does
                 // not return to the start, or has joined a face another trace already took.
-                if (usedHalfEdges.Contains((cold, currentTo))) return null;
-                usedHalfEdges.Add((cold, currentTo));
-                face.Add(cold);
+                if (usedHalfEdges.Contains((currentFrom, currentTo))) return null;
+                usedHalfEdges.Add((currentFrom, currentTo));
+                face.Add(currentFrom);
 
                 // This requires at least three vertices before a return to the start counts as a
                 // face, so a bare out-and-back along one edge is not accepted.
@@ -1173,21 +1173,21 @@ namespace Finch
 
                 // Angles are measured counter-clockwise from the direction back
                 // to the previous vertex, normalized into (0, 2π].
-                double refAngle = Math.Atan2(vertices[cold].Y - vertices[currentTo].Y, vertices[cold].X - vertices[currentTo].X);
+                double refAngle = Math.Atan2(vertices[currentFrom].Y - vertices[currentTo].Y, vertices[currentFrom].X - vertices[currentTo].X);
                 int next = -1;
                 double minAngle = double.MaxValue;
                 foreach (int n in neighbors)
                 {
                     // Turning straight back is allowed only at a dead end. Otherwise the walk
                     // would bounce along the edge it came from.
-                    if (n == cold && neighbors.Count > 1) continue;
+                    if (n == currentFrom && neighbors.Count > 1) continue;
                     double angle = Math.Atan2(vertices[n].Y - vertices[currentTo].Y, vertices[n].X - vertices[currentTo].X) - refAngle;
                     while (angle < 1e-10) angle += 2 * Math.PI;
                     while (angle > 2 * Math.PI + 1e-10) angle -= 2 * Math.PI;
                     if (angle < minAngle) { minAngle = angle; next = n; }
                 }
                 if (next < 0) return null;
-                cold = currentTo;
+                currentFrom = currentTo;
                 currentTo = next;
             }
             // Reaching stepCap without closing is treated as failure, and the half-edges walked so
