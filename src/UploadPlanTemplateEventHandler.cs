@@ -857,11 +857,11 @@ namespace Finch
                                 // segment, clamped to 0..1. On a 20 ft segment, 0.01 is 0.2 ft.
                                 // Endpoints closer than that to either end are left to vertex
                                 // clustering instead of creating a tiny piece.
-                                double paramCold = ((candidate.X - wStart.X) * dx + (candidate.Y - wStart.Y) * dy) / len2;
-                                paramCold = Math.Max(0.0, Math.Min(1.0, paramCold));
-                                if (paramCold > 0.01 && paramCold < 0.99)
+                                double param = ((candidate.X - wStart.X) * dx + (candidate.Y - wStart.Y) * dy) / len2;
+                                param = Math.Max(0.0, Math.Min(1.0, param));
+                                if (param > 0.01 && param < 0.99)
                                 {
-                                    midParams.Add(paramCold);
+                                    midParams.Add(param);
                                 }
                             }
                         }
