@@ -768,7 +768,7 @@ namespace Finch
                     XYZ bStart = start[wB];
                     XYZ bEnd = end[wB];
 
-                    bool clusterA = false;
+                    bool endpointsClose = false;
                     // This loop only tests whether any endpoint pair is close. The loop below then
                     // snaps every endpoint pair that is within tolerance, not just the first one
                     // found.
@@ -776,9 +776,9 @@ namespace Finch
                     {
                         XYZ endA = pair.Item1 == 0 ? aStart : aEnd;
                         XYZ endB = pair.Item2 == 0 ? bStart : bEnd;
-                        if (GeometryHelper.DistSq2D(endA, endB) <= vertexMergeTolSq) { clusterA = true; break; }
+                        if (GeometryHelper.DistSq2D(endA, endB) <= vertexMergeTolSq) { endpointsClose = true; break; }
                     }
-                    if (!clusterA) continue;
+                    if (!endpointsClose) continue;
 
                     // Compute the line-line intersection of the two walls.
                     XYZ intersection = GeometryHelper.LineLineIntersection2D(aStart, aEnd, bStart, bEnd);
