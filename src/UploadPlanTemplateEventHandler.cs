@@ -756,7 +756,7 @@ namespace Finch
             // When an endpoint of one wall sits very close to an endpoint of
             // another, compute the intersection of the two wall lines and pull
             // both endpoints onto it, provided it is near both.
-            double colTol = vertexMergeTolSq * 4;
+            double intersectionTolSq = vertexMergeTolSq * 4;
             // Every pair of curves is compared, so this pass is O(n²). A curve whose endpoint was
             // already moved by an earlier pair is compared using its moved endpoint.
             for (int wA = 0; wA < wallCurves.Count; wA++)
@@ -791,8 +791,8 @@ namespace Finch
                         XYZ endA = pair.Item1 == 0 ? aStart : aEnd;
                         XYZ endB = pair.Item2 == 0 ? bStart : bEnd;
                         if (GeometryHelper.DistSq2D(endA, endB) > vertexMergeTolSq) { continue; }
-                        if (GeometryHelper.DistSq2D(intersection, endA) > colTol) continue;
-                        if (GeometryHelper.DistSq2D(intersection, endB) > colTol) continue;
+                        if (GeometryHelper.DistSq2D(intersection, endA) > intersectionTolSq) continue;
+                        if (GeometryHelper.DistSq2D(intersection, endB) > intersectionTolSq) continue;
 
                         // Only X and Y are snapped; each endpoint keeps its own Z, so walls at
                         // different base heights stay where they were vertically.
