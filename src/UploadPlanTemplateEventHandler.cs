@@ -891,7 +891,7 @@ namespace Finch
             // Returns the nearest existing vertex within mergeTol, or adds the point as a new
             // vertex. A vertex keeps the position of the first point that created it and is never
             // averaged, so the order of edges decides where clusters sit.
-            int UpsertVertexEdges(XYZ pt)
+            int UpsertVertex(XYZ pt)
             {
                 int foundIdx = -1;
                 double checkT = vertexMergeTolSq;
@@ -907,8 +907,8 @@ namespace Finch
 
             foreach ((XYZ from, XYZ to) in edges)
             {
-                int fromIdx = UpsertVertexEdges(from);
-                int toIdx = UpsertVertexEdges(to);
+                int fromIdx = UpsertVertex(from);
+                int toIdx = UpsertVertex(to);
                 // A piece whose two ends fall into the same cluster is dropped. A piece that
                 // repeats an existing edge is also dropped, because edgeSet stores undirected
                 // pairs with the smaller index first.
