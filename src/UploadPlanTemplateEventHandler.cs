@@ -894,11 +894,11 @@ namespace Finch
             int UpsertVertex(XYZ pt)
             {
                 int foundIdx = -1;
-                double checkT = vertexMergeTolSq;
+                double bestDistSq = vertexMergeTolSq;
                 for (int v = 0; v < vertices.Count; v++)
                 {
                     double d = GeometryHelper.DistSq2D(pt, vertices[v]);
-                    if (d <= checkT) { checkT = d; foundIdx = v; }
+                    if (d <= bestDistSq) { bestDistSq = d; foundIdx = v; }
                 }
                 if (foundIdx >= 0) return foundIdx;
                 vertices.Add(pt);
