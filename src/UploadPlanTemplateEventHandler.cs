@@ -1035,23 +1035,23 @@ namespace Finch
                     // less than a third of its length, which is under about 18.4°. For example,
                     // (0,0)→(0.3,10) qualifies with mergeTol 0.5, but (0,0)→(0.3,0.6) does not.
                     double axisTol = mergeTol;
-                    int n2 = ring.Count;
+                    int n = ring.Count;
                     // Work on copies so nudging decisions read the ORIGINAL ring.
                     List<XYZ> orig = new List<XYZ>(ring);
                     bool EdgeIsVertical(int from, int to) =>
                         Math.Abs(orig[to].Y - orig[from].Y) >= Math.Abs(orig[to].X - orig[from].X);
-                    double[] nX = new double[n2];
-                    double[] nY = new double[n2];
-                    for (int i = 0; i < n2; i++)
+                    double[] nX = new double[n];
+                    double[] nY = new double[n];
+                    for (int i = 0; i < n; i++)
                     {
                         nX[i] = orig[i].X;
                         nY[i] = orig[i].Y;
                     }
-                    for (int i = 0; i < n2; i++)
+                    for (int i = 0; i < n; i++)
                     {
-                        int j = (i + 1) % n2;
-                        int prevI = (i - 1 + n2) % n2;
-                        int nextJ = (j + 1) % n2;
+                        int j = (i + 1) % n;
+                        int prevI = (i - 1 + n) % n;
+                        int nextJ = (j + 1) % n;
                         // Near-vertical edge i→j with a small X offset: move i onto
                         // j's column when only the next edge is vertical, j onto
                         // i's column when only the previous one is, else meet halfway.
@@ -1093,7 +1093,7 @@ namespace Finch
                             }
                         }
                     }
-                    for (int i = 0; i < n2; i++)
+                    for (int i = 0; i < n; i++)
                         ring[i] = new XYZ(nX[i], nY[i], ring[i].Z);
                 }
 
