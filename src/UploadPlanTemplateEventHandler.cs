@@ -1430,7 +1430,7 @@ namespace Finch
                 if (wLoc == null) continue;
 
                 XYZ P = openingLoc.Point;
-                XYZ xform = null;
+                XYZ tangent = null;
                 try
                 {
                     // The tangent comes from the curve derivative at the projected point, which
@@ -1441,24 +1441,24 @@ namespace Finch
                     {
                         XYZ deriv = wLoc.Curve.ComputeDerivatives(ir.Parameter, false).BasisX;
                         if (deriv != null && (deriv.X * deriv.X + deriv.Y * deriv.Y) > 1e-12)
-                            xform = deriv;   // direction at the projected point — correct for arcs too
+                            tangent = deriv;   // direction at the projected point — correct for arcs too
                     }
                 }
                 catch { /* fall through to chord direction */ }
 
-                if (xform == null)
+                if (tangent == null)
                 {
                     XYZ ws = wLoc.Curve.GetEndPoint(0);
                     XYZ we = wLoc.Curve.GetEndPoint(1);
-                    xform = new XYZ(we.X - ws.X, we.Y - ws.Y, 0);   // chord fallback (straight walls)
+                    tangent = new XYZ(we.X - ws.X, we.Y - ws.Y, 0);   // chord fallback (straight walls)
                 }
 
-                double len = Math.Sqrt(xform.X * xform.X + xform.Y * xform.Y);
+                double len = Math.Sqrt(tangent.X * tangent.X + tangent.Y * tangent.Y);
                 if (len < 1e-10) continue;
                 // (nx, ny) is the tangent rotated 90° to the left. Its side relative to the
                 // boundary depends on the wall's drawing direction, so it is tested below.
-                double nx = -xform.Y / len;
-                double ny = xform.X / len;
+                double nx = -tangent.Y / len;
+                double ny = tangent.X / len;
                 // A width of 0 (unreadable) makes the shifted point equal the location point.
                 double wallWidth = SafeWallWidthFt(hostWall);
                 double shift = wallWidth / 2.0;
