@@ -226,7 +226,7 @@ namespace Finch
                         spaceKind = "spaces";
                     }
 
-                    bool usedSpaceBowl = false;
+                    bool usedRoomBounds = false;
                     if (candidateRooms.Count > 0)
                     {
                         List<Curve> spaceBoundaryCurves = ComputeBoundaryCurvesFromSpatialElements(candidateRooms);
@@ -240,13 +240,13 @@ namespace Finch
                                 // The room-derived outline replaces the wall trace only when it
                                 // matches the trace closely in area, extent and position.
                                 boundsPoints = roomBounds;
-                                usedSpaceBowl = true;
+                                usedRoomBounds = true;
                                 LogHelper.Debug($"Upload Plan Template: refined boundary from {candidateRooms.Count} {spaceKind} " +
                                     $"({roomBounds.Count} verts) replacing wall trace ({traceForCheck.Count} verts)");
                             }
                         }
                     }
-                    if (!usedSpaceBowl)
+                    if (!usedRoomBounds)
                     {
                         boundsPoints = traceForCheck;
                         LogHelper.Debug($"Upload Plan Template: using cleaned wall trace ({boundsPoints.Count} verts)");
