@@ -107,7 +107,7 @@ namespace Finch
                 List<Autodesk.Revit.DB.Wall> selectedLooseWalls = new List<Autodesk.Revit.DB.Wall>();
                 List<Autodesk.Revit.DB.Wall> groupSelectedWalls = new List<Autodesk.Revit.DB.Wall>();
 
-                HashSet<ElementId> groupProcessedMemberIds = new HashSet<ElementId>();
+                HashSet<ElementId> visitedGroupIds = new HashSet<ElementId>();
 
                 // Model Group category id
                 ElementId modelGroupCategoryId = new ElementId(BuiltInCategory.OST_IOSModelGroups);
@@ -125,7 +125,7 @@ namespace Finch
                 {
                     FinchWindow.Instance.tbUploadPlanTemplateInfo.Text = "Using the selected model group for the plan boundary…";
                     foreach (Group grp in preSelectedGroups)
-                        FlattenGroupMembers(doc, grp, groupSelectedWalls, wallCurves, groupProcessedMemberIds);
+                        FlattenGroupMembers(doc, grp, groupSelectedWalls, wallCurves, visitedGroupIds);
                     LogHelper.Debug($"Upload Plan Template: {preSelectedGroups.Count} model group(s) selected, {groupSelectedWalls.Count} wall(s) flattened");
                 }
                 else
