@@ -662,8 +662,8 @@ namespace Finch
                     // 255 becomes "#0000FF". Each upload gets a new program id and colour.
                     programsToSend = new List<Program>() { new Program() { Id = Guid.NewGuid().ToString(), DisplayName = uploadProgram, Color = $"#{new Random().Next(0x1000000):X6}" } };
                 }
-                string boundaryJson = PlanTemplateBuilder.BuildUploadJson(uploadBounds, wallsInBounds, allDoors, allWindows, spaces, separators, templateName, doc, doorBoundsOffsets, windowBoundsOffsets, remoteSpaceTypes, furnitureItems, furnitureInstances, furnitureGroups, uploadTags, programsToSend, uploadContinent, importsInBounds, autoGenerateBounds);
-                LogHelper.Debug($"Upload Plan Template JSON:\n{boundaryJson}");
+                string templateJson = PlanTemplateBuilder.BuildUploadJson(uploadBounds, wallsInBounds, allDoors, allWindows, spaces, separators, templateName, doc, doorBoundsOffsets, windowBoundsOffsets, remoteSpaceTypes, furnitureItems, furnitureInstances, furnitureGroups, uploadTags, programsToSend, uploadContinent, importsInBounds, autoGenerateBounds);
+                LogHelper.Debug($"Upload Plan Template JSON:\n{templateJson}");
 
                 // ---- Upload the template JSON ----
                 FinchWindow.Instance.ToggleProgress(true, true);
@@ -671,7 +671,7 @@ namespace Finch
                 {
                     // Blocks Revit's thread until the upload finishes; the progress indicator is
                     // switched off in the finally block either way.
-                    bool success = Task.Run(async () => await SyncHelper.UploadPlanTemplate(boundaryJson, uploadOrgId)).GetAwaiter().GetResult();
+                    bool success = Task.Run(async () => await SyncHelper.UploadPlanTemplate(templateJson, uploadOrgId)).GetAwaiter().GetResult();
 
                     if (success)
                     {
