@@ -186,18 +186,16 @@ namespace Finch
                 // Compute boundary polygon from the selected wall edges, using the
                 // half-width of the thickest selected or group wall as the
                 // snapping scale.
-                double maxWallWidthFeet = 0.0;
-                // Despite its name, maxWallWidthFeet holds a half-width. Every caller below treats
-                // it as one.
+                double maxHalfWidthFt = 0.0;
                 foreach (Autodesk.Revit.DB.Wall w in selectedWalls.Concat(groupSelectedWalls))
                 {
                     double halfWidth = SafeWallWidthFt(w) / 2.0;
-                    if (halfWidth > maxWallWidthFeet) maxWallWidthFeet = halfWidth;
+                    if (halfWidth > maxHalfWidthFt) maxHalfWidthFt = halfWidth;
                 }
 
                 // Near-axis straightening is turned on only for group selections, whose wall sets
                 // tend to carry small misalignments.
-                List<XYZ> boundsPoints = ComputeBoundaryPolygonFromCurves(wallCurves, maxWallWidthFeet,
+                List<XYZ> boundsPoints = ComputeBoundaryPolygonFromCurves(wallCurves, maxHalfWidthFt,
                     straightenNearAxisEdges: groupSelectedWalls.Count > 0);
                 if (boundsPoints == null || boundsPoints.Count < 3)
                 {
@@ -215,7 +213,7 @@ namespace Finch
                     ElementId activeViewIdForRooms = doc.ActiveView.Id;
                     // The spike-cleaned trace is used both to look for rooms and as the fallback
                     // outline.
-                    List<XYZ> traceForCheck = RemoveDegenerateSpikes(boundsPoints, maxWallWidthFeet);
+                    List<XYZ> traceForCheck = RemoveDegenerateSpikes(boundsPoints, maxHalfWidthFt);
                     List<SpatialElement> candidateRooms = FindRoomsWithinBounds(doc, activeViewIdForRooms, traceForCheck).Cast<SpatialElement>().ToList();
                     string spaceKind = "rooms";
                     if (candidateRooms.Count == 0)
@@ -233,7 +231,7 @@ namespace Finch
                         if (spaceBoundaryCurves.Count >= 3)
                         {
                             List<XYZ> roomBounds = ComputeBoundaryPolygonFromCurves(
-                                spaceBoundaryCurves, maxWallWidthFeet, straightenNearAxisEdges: true);
+                                spaceBoundaryCurves, maxHalfWidthFt, straightenNearAxisEdges: true);
                             if (roomBounds != null && roomBounds.Count >= 3 &&
                                 RoomBoundsAcceptable(roomBounds, traceForCheck))
                             {
