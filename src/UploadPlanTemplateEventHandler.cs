@@ -729,7 +729,7 @@ namespace Finch
 
             // Vertex merge tolerance: endpoints within this distance count as
             // the same graph vertex. Half-width driven, clamped to 0.5..1.0 ft.
-            double mergeTol = Math.Min(1.0, Math.Max(0.5, maxHalfWidthFt + 0.1));
+            double mergeTol = Math.Min(1.0, Math.Max(VertexMergeTolFt, maxHalfWidthFt + 0.1));
             double vertexMergeTolSq = mergeTol * mergeTol;
 
             // Distance within which another segment's endpoint splits a segment.
