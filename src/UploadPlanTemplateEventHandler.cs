@@ -2180,7 +2180,7 @@ namespace Finch
             List<ElementId> interiorWallIds,
             List<ElementId> separatorIds)
         {
-            Autodesk.Revit.DB.Color probeBlue = new Autodesk.Revit.DB.Color(0x3F, 0x5A, 0xF8);
+            Autodesk.Revit.DB.Color previewBlue = new Autodesk.Revit.DB.Color(0x3F, 0x5A, 0xF8);
             Autodesk.Revit.DB.Color templateHighlight = new Autodesk.Revit.DB.Color(0xF8, 0xC4, 0x3F);
 
             if (boundsId != ElementId.InvalidElementId)
@@ -2190,12 +2190,12 @@ namespace Finch
                     .Cast<FillPatternElement>()
                     .FirstOrDefault(fp => fp.GetFillPattern().IsSolidFill);
                 OverrideGraphicSettings boundsOvr = new OverrideGraphicSettings();
-                boundsOvr.SetProjectionLineColor(probeBlue);
+                boundsOvr.SetProjectionLineColor(previewBlue);
                 boundsOvr.SetProjectionLineWeight(6);
                 if (solidFill != null)
                 {
                     boundsOvr.SetSurfaceForegroundPatternId(solidFill.Id);
-                    boundsOvr.SetSurfaceForegroundPatternColor(probeBlue);
+                    boundsOvr.SetSurfaceForegroundPatternColor(previewBlue);
                 }
                 // The fill is 90% transparent, so elements under the preview region stay visible.
                 boundsOvr.SetSurfaceTransparency(90);
@@ -2203,7 +2203,7 @@ namespace Finch
             }
 
             OverrideGraphicSettings thinOvr = new OverrideGraphicSettings();
-            thinOvr.SetProjectionLineColor(probeBlue);
+            thinOvr.SetProjectionLineColor(previewBlue);
             thinOvr.SetProjectionLineWeight(6);
 
             OverrideGraphicSettings thickOvr = new OverrideGraphicSettings();
@@ -2211,7 +2211,7 @@ namespace Finch
             thickOvr.SetProjectionLineWeight(8);
 
             OverrideGraphicSettings separatorOvr = new OverrideGraphicSettings();
-            separatorOvr.SetProjectionLineColor(probeBlue);
+            separatorOvr.SetProjectionLineColor(previewBlue);
             separatorOvr.SetProjectionLineWeight(4);
 
             foreach (ElementId id in exteriorWallIds)
