@@ -90,7 +90,7 @@ namespace Finch
         /// </summary>
         public void SetupDockablePane(DockablePaneProviderData data)
         {
-            data.FrameworkElement = this as System.Windows.FrameworkElement;
+            data.FrameworkElement = this;
             data.VisibleByDefault = Finch.Properties.Settings.Default.FinchWindowOpen;
         }
         private readonly SemaphoreSlim projectLoadSemaphore;
