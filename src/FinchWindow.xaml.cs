@@ -581,7 +581,7 @@ namespace Finch
             }
         }
 
-        private void BtnUploadMassingNEW_Click(object sender, RoutedEventArgs e)
+        private void BtnUploadMassing_Click(object sender, RoutedEventArgs e)
         {
             if (this.CbVariants.SelectedItem == null || this.CbProjects.SelectedItem == null)
             {
