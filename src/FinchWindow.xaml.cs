@@ -885,9 +885,9 @@ namespace Finch
 
             // create a flat list
             var stories1D = new List<Story>();
-            foreach (var heights in buildingsWithHeight.Values)
+            foreach (var storiesByHeight in buildingsWithHeight.Values)
             {
-                foreach (var heightOneLevelStories in heights.Values)
+                foreach (var heightOneLevelStories in storiesByHeight.Values)
                 {
                     foreach (var story in heightOneLevelStories)
                     {
@@ -897,7 +897,7 @@ namespace Finch
             }
 
             // collect story elevations
-            var text = new List<string>();
+            var storyElevations = new List<string>();
             foreach (Story story in stories1D)
             {
                 Finch.Revit.Building buildingInfo_level = GetCurrentBuilding(story.BuildingId);
@@ -946,7 +946,7 @@ namespace Finch
                         if (!buildingInfo_level.stories.Contains(newStory))
                         {
                             buildingInfo_level.stories.Add(newStory);
-                            text.Add(newStory.Id + " " + newStory.Elevation);
+                            storyElevations.Add(newStory.Id + " " + newStory.Elevation);
                         }
                     }
                 }
