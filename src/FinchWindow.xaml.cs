@@ -900,10 +900,10 @@ namespace Finch
             var storyElevations = new List<string>();
             foreach (Story story in stories1D)
             {
-                Finch.Revit.Building buildingInfo_level = GetCurrentBuilding(story.BuildingId);
-                if (!buildingInfo_level.finchStories.ContainsKey(story.Id))
+                Finch.Revit.Building buildingInfo = GetCurrentBuilding(story.BuildingId);
+                if (!buildingInfo.finchStories.ContainsKey(story.Id))
                 {
-                    buildingInfo_level.finchStories.Add(story.Id, story);
+                    buildingInfo.finchStories.Add(story.Id, story);
                 }
                 var polygon = story.CenterPolygon as Finch.Geometry.Polygon;
 
@@ -916,17 +916,17 @@ namespace Finch
                     ? OffsetPolygonZ(polygon, offsetMm)
                     : polygon;
 
-                if (!buildingInfo_level.floorPoints.ContainsKey(story.Id))
+                if (!buildingInfo.floorPoints.ContainsKey(story.Id))
                 {
-                    buildingInfo_level.floorPoints.Add(story.Id, new List<Finch.Geometry.Polygon>());
+                    buildingInfo.floorPoints.Add(story.Id, new List<Finch.Geometry.Polygon>());
                 }
-                buildingInfo_level.floorPoints[story.Id].Add(offsetPolygon);
+                buildingInfo.floorPoints[story.Id].Add(offsetPolygon);
 
-                if (!buildingInfo_level.floorPointsSubId.ContainsKey(story.Id))
+                if (!buildingInfo.floorPointsSubId.ContainsKey(story.Id))
                 {
-                    buildingInfo_level.floorPointsSubId.Add(story.Id, new List<string>());
+                    buildingInfo.floorPointsSubId.Add(story.Id, new List<string>());
                 }
-                buildingInfo_level.floorPointsSubId[story.Id].Add(story.SubId);
+                buildingInfo.floorPointsSubId[story.Id].Add(story.SubId);
 
                 foreach (Finch.Geometry.Polyline polyline in offsetPolygon.Polylines)
                 {
@@ -943,9 +943,9 @@ namespace Finch
                         // Contains relies on Finch.Revit.Story equality, so each distinct id and
                         // elevation pair is added only once, even though every point of every
                         // polyline is visited.
-                        if (!buildingInfo_level.stories.Contains(newStory))
+                        if (!buildingInfo.stories.Contains(newStory))
                         {
-                            buildingInfo_level.stories.Add(newStory);
+                            buildingInfo.stories.Add(newStory);
                             storyElevations.Add(newStory.Id + " " + newStory.Elevation);
                         }
                     }
