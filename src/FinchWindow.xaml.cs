@@ -709,8 +709,7 @@ namespace Finch
                 if (BIMImport.ShouldImportBuilding(building.Id))
                 {
                     Finch.Revit.Building buildingInfo = GetCurrentBuilding(building.Id);
-                    string buildingName = RevitHelper.RemoveIllegalCharacters(building.Name);
-                    buildingInfo.BuildingName = buildingName;
+                    buildingInfo.BuildingName = RevitHelper.RemoveIllegalCharacters(building.Name);
                     buildingInfo.BoundingBox = building.BoundingBox;
                 }
             }
