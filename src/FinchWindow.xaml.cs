@@ -1719,7 +1719,7 @@ namespace Finch
             try
             {
                 AnalyticsHelper.Track("sso_signin");
-                var sso_url = AuthHelper.InitiateSSOLogin();
+                var ssoUrl = AuthHelper.InitiateSSOLogin();
 
                 PbSignIn.Visibility = System.Windows.Visibility.Visible;
                 BtnSignInSso.Visibility = System.Windows.Visibility.Collapsed;
@@ -1742,12 +1742,12 @@ namespace Finch
                 {
                     // UseShellExecute opens the URL in the default browser; if that fails, the URL
                     // is shown in a dialog so the user can open it by hand.
-                    Process.Start(new ProcessStartInfo(sso_url) { UseShellExecute = true });
+                    Process.Start(new ProcessStartInfo(ssoUrl) { UseShellExecute = true });
                 }
                 catch (Exception)
                 {
-                    UrlMessageBox url = new UrlMessageBox(sso_url);
-                    url.ShowDialog();
+                    UrlMessageBox urlMessageBox = new UrlMessageBox(ssoUrl);
+                    urlMessageBox.ShowDialog();
                 }
             }
             catch (Exception ex)
