@@ -1846,12 +1846,12 @@ namespace Finch
                                 this.BtnCancelLogin.Visibility = System.Windows.Visibility.Collapsed;
                             }
                         }
-                        catch(Exception ex2)
+                        catch(Exception ex)
                         {
                             this.EnableSignIn(true);
                             this.PbSignIn.Visibility = System.Windows.Visibility.Hidden;
                             this.BtnCancelLogin.Visibility = System.Windows.Visibility.Collapsed;
-                            MessageBox.Show(ex2.Message);
+                            MessageBox.Show(ex.Message);
                         }
                         finally
                         {
