@@ -1571,9 +1571,9 @@ namespace Finch
             }
         }
 
-        internal void CreatePlanObjectInstances(List<PlanObjectInstance> planobjectInstances)
+        internal void CreatePlanObjectInstances(List<PlanObjectInstance> planObjectInstances)
         {
-            foreach (var planObject in planobjectInstances)
+            foreach (var planObject in planObjectInstances)
             {
                 // Instances are grouped by unit id per building; as in CreateUnits, the building
                 // record exists even when its story is filtered out.
