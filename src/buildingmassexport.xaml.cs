@@ -61,7 +61,7 @@ namespace Finch
             
             // Rows selected in the grid are mirrored as the element selection in the Revit
             // document.
-            var buildingMasses = ((System.Windows.Controls.DataGrid)dgElements).SelectedItems.Cast<BuildingMassExportItem>().ToList();
+            var buildingMasses = dgElements.SelectedItems.Cast<BuildingMassExportItem>().ToList();
             if (buildingMasses != null && buildingMasses.Count > 0)
             {
                 var uiDoc = new UIDocument(Doc);
@@ -76,7 +76,7 @@ namespace Finch
 
         private void CreateDataGrid(List<BuildingMassExportItem> buildingMasses)
         {
-            ((System.Windows.Controls.DataGrid)dgElements).Columns.Clear();
+            dgElements.Columns.Clear();
 
             dgElements.ItemsSource = buildingMasses;
         }
