@@ -91,25 +91,25 @@ namespace Finch
             AnalyticsHelper.Track("upload_massing");
             // Items are bucketed by Group. Each bucket's solids are unioned into one set of
             // meshes.
-            var dic = new Dictionary<string, List<BuildingMassExportItem>>();
+            var itemsByGroup = new Dictionary<string, List<BuildingMassExportItem>>();
             foreach (var item in dgElements.Items)
             {
                 if (item is BuildingMassExportItem exportItem)
                 {
-                    if (!dic.ContainsKey(exportItem.Group))
+                    if (!itemsByGroup.ContainsKey(exportItem.Group))
                     {
-                        dic.Add(exportItem.Group, new List<BuildingMassExportItem>());
+                        itemsByGroup.Add(exportItem.Group, new List<BuildingMassExportItem>());
                     }
-                    dic[exportItem.Group].Add(exportItem);
+                    itemsByGroup[exportItem.Group].Add(exportItem);
                 }
             }
 
             var finchMeshes = new List<Finch.Geometry.Mesh>();
             bool warnAboutBooleanFail = true;
-            foreach (var key in dic.Keys)
+            foreach (var key in itemsByGroup.Keys)
             {
                 var solids = new List<Solid>();
-                foreach (var exportItem in dic[key])
+                foreach (var exportItem in itemsByGroup[key])
                 {
                     if (exportItem.Solids.Count > 0)
                     {
