@@ -231,8 +231,7 @@ namespace Finch
                 {
                     foreach (var solid in massExportItem.Solids)
                     {
-                        bool isPointInSolid = RevitHelper.IsPointInsideSolid(solid, revitWorldPos);
-                        if (isPointInSolid)
+                        if (RevitHelper.IsPointInsideSolid(solid, revitWorldPos))
                         {
                             LogHelper.Debug($"Group {group.Id} connected to mass {massExportItem.Name}");
                             var massElement = Doc.GetElement(massExportItem.GetElement());
@@ -349,7 +348,7 @@ namespace Finch
             foreach (var buildingId in storyHeightPayload.Keys)
             {
                 LogHelper.Debug($"Building {buildingId} with {storyHeightPayload[buildingId].LevelHeights.Count} levels");
-                var storyHeightData =  await SyncHelper.UploadLevelHeight(variant.Id, storyHeightPayload[buildingId]);
+                await SyncHelper.UploadLevelHeight(variant.Id, storyHeightPayload[buildingId]);
             }
 
             this.BuildingUploaded("Building Mass Uploaded");
