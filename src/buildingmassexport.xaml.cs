@@ -567,8 +567,8 @@ namespace Finch
                 viewId = Doc.ActiveView.Id;
             }
 
-            var allSolids = GetAllValidSolids(Doc, viewId);
-            buildingMass.AddRange(allSolids);
+            var exportItems = GetAllValidSolids(Doc, viewId);
+            buildingMass.AddRange(exportItems);
             return buildingMass;
         }
 
@@ -576,9 +576,9 @@ namespace Finch
         {
             var filterSolids = GetSolidFilter(doc, viewId);
             var opts = new Autodesk.Revit.DB.Options();
-            var solids = new List<BuildingMassExportItem>();
+            var exportItems = new List<BuildingMassExportItem>();
             if (filterSolids is null)
-                return solids;
+                return exportItems;
             var index = 0;
             // InvalidElementId is mapped to null so that, when no design option is active, the
             // comparison below matches elements whose DesignOption is null.
@@ -651,13 +651,13 @@ namespace Finch
                         bmExportItem.AddElement(fi.Id);
                         bmExportItem.Solids.AddRange(listSolids);
                         bmExportItem.Meshes.AddRange(listMeshes);
-                        solids.Add(bmExportItem);
+                        exportItems.Add(bmExportItem);
                         index++;
                     }
                 }
             }
 
-            return solids;
+            return exportItems;
         }
         
         private static IEnumerable<Element> GetSolidFilter(Document doc, ElementId viewId)
