@@ -5,7 +5,7 @@ namespace Finch
 {
     /// <summary>
     /// Holds the meshes and solids gathered for one element, with the element id kept private and
-    /// reached only through AddElement and GetElement.
+    /// reached only through SetElement and GetElement.
     /// </summary>
     class BuildingMassExportItem
     {
@@ -27,7 +27,7 @@ namespace Finch
         /// <summary>
         /// Overwrites any id set before, so an item refers to at most one element.
         /// </summary>
-        internal void AddElement(ElementId id)
+        internal void SetElement(ElementId id)
         {
             ElementId = id;
         }

@@ -648,7 +648,7 @@ namespace Finch
                             Type = fi.GetType().ToString(),
                             Group = "F" + index.ToString()
                         };
-                        bmExportItem.AddElement(fi.Id);
+                        bmExportItem.SetElement(fi.Id);
                         bmExportItem.Solids.AddRange(listSolids);
                         bmExportItem.Meshes.AddRange(listMeshes);
                         exportItems.Add(bmExportItem);
