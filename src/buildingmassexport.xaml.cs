@@ -255,7 +255,7 @@ namespace Finch
             }
 
             var massLevels = new FilteredElementCollector(Doc)
-                .OfCategory((BuiltInCategory.OST_MassFloor))
+                .OfCategory(BuiltInCategory.OST_MassFloor)
                 .WhereElementIsNotElementType();
 
             var storyHeightPayload = new Dictionary<string, StoryHeightPayLoad>();
@@ -382,7 +382,7 @@ namespace Finch
             
             // Line style names are lower-cased before the comparison, so the match ignores case.
             string[] validnames = new string[2] { "centerline", "<centerline>" };
-            FilteredElementCollector lineCollector = new FilteredElementCollector(this.Doc).OfClass((typeof(CurveElement)));
+            FilteredElementCollector lineCollector = new FilteredElementCollector(this.Doc).OfClass(typeof(CurveElement));
             var rvtLines = new List<Line>();
             foreach (Element elem in lineCollector)
             {
