@@ -365,7 +365,7 @@ namespace Finch
 
                 // Collect checked windows from DataGrid, converted to local coordinates
                 var checkedItems = dgElements.Items.Cast<StoryWindowsItem>().Where(x => x.Upload).ToList();
-                var worldWindowsByPlanTemplateId = new Dictionary<string, List<WindowUpload>>();
+                var localWindowsByPlanTemplateId = new Dictionary<string, List<WindowUpload>>();
 
                 foreach (var item in checkedItems)
                 {
@@ -393,8 +393,8 @@ namespace Finch
 
                     // Several stories may point to the same plan template, so their windows are
                     // appended into one list.
-                    if (!worldWindowsByPlanTemplateId.ContainsKey(ptId))
-                        worldWindowsByPlanTemplateId[ptId] = new List<WindowUpload>();
+                    if (!localWindowsByPlanTemplateId.ContainsKey(ptId))
+                        localWindowsByPlanTemplateId[ptId] = new List<WindowUpload>();
 
                     foreach (var window in item.GetWindows())
                     {
@@ -412,13 +412,13 @@ namespace Finch
                             Scale = window.Scale
                         };
 
-                        worldWindowsByPlanTemplateId[ptId].Add(localWindow);
+                        localWindowsByPlanTemplateId[ptId].Add(localWindow);
                     }
                 }
 
                 // Build plan templates to update
                 var planTemplatesToUpdate = new List<PlanTemplate>();
-                foreach (var kv in worldWindowsByPlanTemplateId)
+                foreach (var kv in localWindowsByPlanTemplateId)
                 {
                     if (!planTemplateLookup.TryGetValue(kv.Key, out var pt))
                     {
