@@ -291,13 +291,13 @@ namespace Finch
                     {
                         lblStatusMessage.Content = $"Removing old walls";
 
-                        var wallGuides = Enumerable.Cast<StoryWallsItem>(dgElements.Items).ToList();
+                        var rows = Enumerable.Cast<StoryWallsItem>(dgElements.Items).ToList();
                         var ids = new List<string>();
-                        foreach (var wallGuide in wallGuides)
+                        foreach (var row in rows)
                         {
-                            if (wallGuide != null && wallGuide.Upload)
+                            if (row != null && row.Upload)
                             {
-                                ids.Add(wallGuide.StoryId);
+                                ids.Add(row.StoryId);
                             }
                         }
 
