@@ -495,24 +495,24 @@ namespace Finch
             return result;
         }
 
-        public static XYZ PointToXYZ(double[] points, bool convertToFeet = true)
+        public static XYZ PointToXYZ(double[] point, bool convertToFeet = true)
         {
             if (convertToFeet)
             {
                 // Needs at least three entries. MmToFeet rounds each coordinate to 1e-6 ft, about
                 // 0.0003 mm.
-                return new XYZ(MmToFeet(points[0]), MmToFeet(points[1]), MmToFeet(points[2]));
+                return new XYZ(MmToFeet(point[0]), MmToFeet(point[1]), MmToFeet(point[2]));
             }
-            return new XYZ(points[0], points[1], points[2]);
+            return new XYZ(point[0], point[1], point[2]);
         }
 
-        public static UV PointToUV(double[] points, bool convertToFeet = true)
+        public static UV PointToUV(double[] point, bool convertToFeet = true)
         {
             if (convertToFeet)
             {
-                return new UV(MmToFeet(points[0]), MmToFeet(points[1]));
+                return new UV(MmToFeet(point[0]), MmToFeet(point[1]));
             }
-            return new UV(points[0], points[1]);
+            return new UV(point[0], point[1]);
         }
 
         /// <summary>
