@@ -456,16 +456,16 @@ namespace Finch
         /// </summary>
         public static FamilySymbol FindFamilySymbol(Document document, string familyName, string name, BuiltInCategory targetCategory)
         {
-            IEnumerable<FamilySymbol> family = from symbol in new FilteredElementCollector(document).OfClass(typeof(FamilySymbol))
+            IEnumerable<FamilySymbol> symbols = from symbol in new FilteredElementCollector(document).OfClass(typeof(FamilySymbol))
                     .OfCategory(targetCategory)
                     .Cast<FamilySymbol>()
                                                where symbol.FamilyName == familyName && symbol.Name == name
                                                select symbol;
             // Count() runs the collector query, and First() runs it again. Both matches are exact
             // and case-sensitive on family and type name.
-            if (family.Count() != 0)
+            if (symbols.Count() != 0)
             {
-                return family.First();
+                return symbols.First();
             }
             return null;
         }
