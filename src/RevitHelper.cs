@@ -909,8 +909,7 @@ namespace Finch
                 var hash = sha256.ComputeHash(bytes);
                 // The first 4 bytes of the hash give 8 lowercase hex characters. The value is
                 // deterministic across runs and machines because the input is encoded as UTF-8.
-                string hex = System.BitConverter.ToString(hash, 0, 4).Replace("-", "").ToLowerInvariant();
-                return hex;
+                return System.BitConverter.ToString(hash, 0, 4).Replace("-", "").ToLowerInvariant();
             }
         }
 
