@@ -73,27 +73,27 @@ namespace Finch
         /// <returns></returns>
         public string Stats()
         {
-            Dictionary<string, int> ht = new Dictionary<string, int>();
+            Dictionary<string, int> typeCounts = new Dictionary<string, int>();
             foreach (var node in Nodes)
             {
                 // A type's first node stores 0 and later ones increment, so the stored value is
                 // one less than the real count.
-                if (!ht.ContainsKey(node.Type))
+                if (!typeCounts.ContainsKey(node.Type))
                 {
-                    ht.Add(node.Type, 0);
+                    typeCounts.Add(node.Type, 0);
                 }
                 else
                 {
-                    ht[node.Type]++;
+                    typeCounts[node.Type]++;
                 }
             }
 
             var sb = new StringBuilder();
-            foreach (var k in ht.Keys)
+            foreach (var k in typeCounts.Keys)
             {
                 // The +1 makes up for the zero-based count above, so a type seen three times
                 // prints 3.
-                sb.Append(k + ":" + (ht[k] + 1) + System.Environment.NewLine);
+                sb.Append(k + ":" + (typeCounts[k] + 1) + System.Environment.NewLine);
             }
             return sb.ToString();
 
