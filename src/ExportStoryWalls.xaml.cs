@@ -61,7 +61,7 @@ namespace Finch
             var wallListPerFloorId = new Dictionary<string, StoryWallsItem>();
             // Built once and shared by both endpoint lookups of every wall.
             var solids = CreateSolids();
-            List<ElementId> invalidHeightValueWalls = new List<ElementId>();
+            List<ElementId> mismatchedStoryWalls = new List<ElementId>();
 
             foreach (var wall in StoryWalls)
             {
@@ -89,7 +89,7 @@ namespace Finch
                 // ids count as a mismatch.
                 if (storyId != endStoryId && endStoryId != "")
                 {
-                    invalidHeightValueWalls.Add(wall.Id);
+                    mismatchedStoryWalls.Add(wall.Id);
                 }
 
                 bool validLevel = true;
@@ -174,13 +174,13 @@ namespace Finch
 
             dgElements.ItemsSource = result;
 
-            if (invalidHeightValueWalls.Count > 0)
+            if (mismatchedStoryWalls.Count > 0)
             {
                 StringBuilder sb = new StringBuilder();
-                sb.AppendLine($"{invalidHeightValueWalls.Count} wall(s) have different Finch story ids for start and endpoint and might not be uploaded to the correct story");
+                sb.AppendLine($"{mismatchedStoryWalls.Count} wall(s) have different Finch story ids for start and endpoint and might not be uploaded to the correct story");
                 // Selecting the mismatched walls in Revit lets the user locate them while the
                 // warning is shown.
-                new UIDocument(Doc).Selection.SetElementIds(invalidHeightValueWalls);
+                new UIDocument(Doc).Selection.SetElementIds(mismatchedStoryWalls);
                 MessageBox.Show(sb.ToString(), "Warning", MessageBoxButton.OK, MessageBoxImage.Warning);
             }
             }
