@@ -338,7 +338,7 @@ namespace Finch
 
             // If a level above exists, walls use it as their top constraint. With no level above,
             // walls keep the default height.
-            Level phaseScope = null;
+            Level levelAbove = null;
             List<Level> allLevels = new FilteredElementCollector(document)
                 .OfClass(typeof(Level))
                 .ToElements()
@@ -347,13 +347,13 @@ namespace Finch
 
             if (allLevels != null && allLevels.Count > 0)
             {
-                phaseScope = Revit.Building.FindLevelAbove(allLevels, level1);
+                levelAbove = Revit.Building.FindLevelAbove(allLevels, level1);
             }
 
             // Caches one wall type per width in feet, so every guide with the same width shares
             // one type, named after the width in document units.
             Dictionary<double, WallType> wallTypesByWidth = new Dictionary<double, WallType>();
-            List<Curve> debugOuterBounds = RevitHelper.FinchPolygonToRevitCurves(planTemplate.Bounds);
+            List<Curve> boundsCurves = RevitHelper.FinchPolygonToRevitCurves(planTemplate.Bounds);
             
             
             foreach (var wallGuide in planTemplate.WallGuides.Guides)
@@ -389,8 +389,8 @@ namespace Finch
                         wallTypesByWidth[myWidth] = wallType;
                     }
                     Autodesk.Revit.DB.Wall myWall = Autodesk.Revit.DB.Wall.Create(document, curve, level1.Id, false);
-                    if (phaseScope != null) {
-                        myWall.get_Parameter(BuiltInParameter.WALL_HEIGHT_TYPE).Set(phaseScope.Id);
+                    if (levelAbove != null) {
+                        myWall.get_Parameter(BuiltInParameter.WALL_HEIGHT_TYPE).Set(levelAbove.Id);
                     }
                     try {
                         myWall.WallType = wallType;
@@ -410,7 +410,7 @@ namespace Finch
                     // An end counts as lying on the bounds when the wall overlaps a bound curve
                     // and that end is within 0.1 feet of it. Disallowing the join there keeps the
                     // unit wall from merging into the boundary wall.
-                    foreach (var boundCurve in debugOuterBounds)
+                    foreach (var boundCurve in boundsCurves)
                     {
                         SetComparisonResult intersection = RevitHelper.IntersectCurves(curve, boundCurve);
                         
