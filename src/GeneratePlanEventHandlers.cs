@@ -449,9 +449,9 @@ namespace Finch
                     Curve curve1 = RevitHelper.FinchToRevitCurve(new double[] { p1[0], p1[1], level1Height}, new double[] { p2[0], p2[1], level1Height});
                     var array1 = new CurveArray();
                     array1.Append(curve1);
-                    var tmp = document.Create.NewRoomBoundaryLines(view.SketchPlane, array1, view);
-                    foreach (var boundarySegments in tmp) {
-                        if (boundarySegments is Element element1) {
+                    var separationLines = document.Create.NewRoomBoundaryLines(view.SketchPlane, array1, view);
+                    foreach (var separationLine in separationLines) {
+                        if (separationLine is Element element1) {
                             unitWalls.Add(element1);
                         }
                     }
