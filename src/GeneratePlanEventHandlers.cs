@@ -645,7 +645,7 @@ namespace Finch
             IList<IList<BoundarySegment>> bounds;
             List<Curve> curves = new List<Curve>();
             double areaInFeets = 0;
-            Room tempRoom1 = null;
+            Room existingRoom = null;
             using (Transaction tx = new Transaction(document))
             {
                 //Find location
@@ -662,7 +662,7 @@ namespace Finch
                 else
                 {
                     //If already exist, remove after finish.
-                    tempRoom1 = room;
+                    existingRoom = room;
                 }
 
                 bounds = room.GetBoundarySegments(new SpatialElementBoundaryOptions());
@@ -687,7 +687,7 @@ namespace Finch
             }
             // An existing room at the point is kept until a plan is placed, when
             // GeneratePlanEventHandler deletes it.
-            GeneratePlanImport.startingRoom = tempRoom1;
+            GeneratePlanImport.startingRoom = existingRoom;
             return (bounds, curves, areaInFeets);
         }
 
