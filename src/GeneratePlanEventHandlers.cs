@@ -54,7 +54,7 @@ namespace Finch
         /// Builds walls and doors, then furniture, then rooms, then groups everything added. Each
         /// stage logs its own failures and keeps going, so a partial plan can still be grouped.
         /// </summary>
-        void CreateUnit(GeneratePlanResult genereatedPlanResult)
+        void CreateUnit(GeneratePlanResult generatedPlanResult)
         {
             var level1 = GeneratePlanImport.Instance.ActiveLevel;
             Document doc = GeneratePlanImport.Instance.Doc;
@@ -83,13 +83,13 @@ namespace Finch
                 // Set before any wall is created so that Revit failures raised by the new walls
                 // and doors go to the custom handler.
                 Revit.Building.SetTransactionFailureHandler(tx);
-                unitWallElements = CreateUnitWalls(genereatedPlanResult.PlanTemplate, level1);
+                unitWallElements = CreateUnitWalls(generatedPlanResult.PlanTemplate, level1);
                 GeneratePlanImport.gpAddedElements.AddRange(unitWallElements);
                 
                 // A door failure, including a missing door type, ends the door loop but still lets
                 // the walls commit. Doors placed before the failure stay in the plan.
                 try {
-                    CreateUnitDoors(unitWallElements, genereatedPlanResult.PlanTemplate, doc, level1);
+                    CreateUnitDoors(unitWallElements, generatedPlanResult.PlanTemplate, doc, level1);
                 } catch (Exception e) {
                     LogHelper.CaptureException(e);
                     LogHelper.Debug(e.Message);
@@ -99,7 +99,7 @@ namespace Finch
             }
 
             var furnitureElementIds = new List<ElementId>();
-            var planObjects = genereatedPlanResult.PlanTemplate.PlanObjects;
+            var planObjects = generatedPlanResult.PlanTemplate.PlanObjects;
             // Furniture placement reads this shared offset. It is set to the level elevation in
             // millimetres only for this call and restored in the finally block, so other imports
             // see the old value.
@@ -111,7 +111,7 @@ namespace Finch
                 {
                     // Furniture.Create is called outside this method's transactions, and it gets
                     // only ids back, so the elements are looked up afterwards.
-                    furnitureElementIds = Furniture.Create(doc, planObjects, genereatedPlanResult.PlanTemplate.PlanObjectTemplates, level1, null, null).AllIds;
+                    furnitureElementIds = Furniture.Create(doc, planObjects, generatedPlanResult.PlanTemplate.PlanObjectTemplates, level1, null, null).AllIds;
                 }
             }
             catch (Exception e)
@@ -140,7 +140,7 @@ namespace Finch
                 tx.Start("Creating Rooms");
                 try
                 {
-                    var roomElements = CreateRooms(doc, genereatedPlanResult.PlanTemplate, level1);
+                    var roomElements = CreateRooms(doc, generatedPlanResult.PlanTemplate, level1);
                     GeneratePlanImport.gpAddedElements.AddRange(roomElements);
                 }
                 catch (Exception e)
