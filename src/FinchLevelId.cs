@@ -19,10 +19,10 @@ namespace Finch
       Schema schema = Schema.Lookup(SchemaGuid);
       if (schema == null)
       {
-        SchemaBuilder flightSchemaBuilder = new SchemaBuilder(SchemaGuid);
-        flightSchemaBuilder.SetSchemaName("FinchLevelId");
-        flightSchemaBuilder.AddSimpleField(levelId, typeof(string));
-        schema = flightSchemaBuilder.Finish();
+        SchemaBuilder schemaBuilder = new SchemaBuilder(SchemaGuid);
+        schemaBuilder.SetSchemaName("FinchLevelId");
+        schemaBuilder.AddSimpleField(levelId, typeof(string));
+        schema = schemaBuilder.Finish();
       }
       return schema;
     }
