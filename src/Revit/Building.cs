@@ -359,8 +359,8 @@ namespace Finch.Revit
                             timer?.AddDuration("CreateRoomsForUnit", roomSw.ElapsedMilliseconds);
                         }
 
+                        var unitWallIds = new List<ElementId>();
                         var doorIds = new List<ElementId>();
-                        var facadeWindowIds = new List<ElementId>();
                         var innerWindowIds = new List<ElementId>();
                         using (Transaction t = new Transaction(document))
                         {
@@ -368,15 +368,13 @@ namespace Finch.Revit
                             SetTransactionFailureHandler(t);
 
                             var wallsSw = System.Diagnostics.Stopwatch.StartNew();
-                            doorIds = CreateUnitWalls(unitWallTypeCache, key, level, levelAbove);
+                            unitWallIds = CreateUnitWalls(unitWallTypeCache, key, level, levelAbove);
                             wallsSw.Stop();
                             timer?.AddDuration("CreateUnitWalls", wallsSw.ElapsedMilliseconds);
                             try
                             {
                                 var doorsSw = System.Diagnostics.Stopwatch.StartNew();
-                                // The ids returned for doors are stored in facadeWindowIds and
-                                // added to the group under that name.
-                                facadeWindowIds = CreateUnitDoors(key, timer);
+                                doorIds = CreateUnitDoors(key, timer);
                                 doorsSw.Stop();
                                 timer?.AddDuration("CreateUnitDoors", doorsSw.ElapsedMilliseconds);
                             }
@@ -427,18 +425,18 @@ namespace Finch.Revit
                             }
                         }
 
-                        // doorIds actually holds the ids of walls and room boundary lines returned
+                        // unitWallIds holds the ids of walls and room boundary lines returned
                         // by CreateUnitWalls. When that list is empty, no group is created and
                         // nothing is cached. The next unit with the same key then tries to build
                         // the group again.
-                        if (doorIds.Count == 0) //no walls found, hence the groupWalls fails
+                        if (unitWallIds.Count == 0) //no walls found, hence the groupWalls fails
                         {
                             continue;
                         }
                         var elementIdsList = new List<ElementId>();
 
                         // Include walls, doors and windows
-                        foreach(ElementId eid in doorIds)
+                        foreach(ElementId eid in unitWallIds)
                         {
                             if(document.GetElement(eid) != null)
                             {
@@ -449,7 +447,7 @@ namespace Finch.Revit
                                 LogHelper.Debug($"Element {eid} not found");
                             }
                         }
-                        elementIdsList.AddRange(facadeWindowIds);
+                        elementIdsList.AddRange(doorIds);
                         elementIdsList.AddRange(innerWindowIds);
                         elementIdsList.AddRange(furnitureIds);
 
