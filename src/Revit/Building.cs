@@ -496,7 +496,7 @@ namespace Finch.Revit
                                     continue;
                                 }
 
-                                groupElementIds.Add((ElementId)elementId);
+                                groupElementIds.Add(elementId);
                             }
 
                             Group group = document.Create.NewGroup(groupElementIds);
