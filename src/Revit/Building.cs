@@ -453,7 +453,7 @@ namespace Finch.Revit
 
                         foreach (Room room in unitRooms)
                         {
-                            if (room != null && room.IsValidObject && room.IsValidObject)
+                            if (room != null && room.IsValidObject)
                             {
                                 elementIdsList.Add(room.Id);
                             }
