@@ -540,11 +540,11 @@ namespace Finch.Revit
                             // transform places them at this unit. For two units that differ only
                             // by a translation, the result is a pure translation by the difference
                             // of their origins.
-                            Transform unitSpecificInverseTransform = currentUnitTransform.Multiply(copiedInverseTransform);
+                            Transform unitSpecificTransform = currentUnitTransform.Multiply(copiedInverseTransform);
                             var groupIdList = new List<ElementId> { copiedGroupCache[transformCacheKey].Id };
 
                             var copyElementsSw = System.Diagnostics.Stopwatch.StartNew();
-                            ICollection<ElementId> copiedIds = ElementTransformUtils.CopyElements(document, groupIdList, document, unitSpecificInverseTransform, copyPasteOptions);
+                            ICollection<ElementId> copiedIds = ElementTransformUtils.CopyElements(document, groupIdList, document, unitSpecificTransform, copyPasteOptions);
                             copyElementsSw.Stop();
                             timer?.AddDuration("CopyGroup > CopyElements", copyElementsSw.ElapsedMilliseconds);
 
