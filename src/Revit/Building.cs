@@ -1012,8 +1012,8 @@ namespace Finch.Revit
         private List<ElementId> CreateUnitWalls(
             Dictionary<double, WallType> unitWallTypeCache,
             string unitId,
-            Level level1,
-            Level level2)
+            Level level,
+            Level levelAbove)
         {
             var boundIds = new List<ElementId>();
             Unit unit = units[unitId];
@@ -1067,15 +1067,15 @@ namespace Finch.Revit
                                 unitWallTypeCache[width] = wallType;
                             }
 
-                            Wall wall = Wall.Create(document, curve, level1.Id, false);
+                            Wall wall = Wall.Create(document, curve, level.Id, false);
                             wall.WallType = wallType;
 
                             // With a valid level above, the wall is constrained to that level.
                             // Otherwise it gets an explicit height from SetTopFloorWallHeight.
-                            if (level2 != null)
-                            { wall.get_Parameter(BuiltInParameter.WALL_HEIGHT_TYPE).Set(level2.Id); }
+                            if (levelAbove != null)
+                            { wall.get_Parameter(BuiltInParameter.WALL_HEIGHT_TYPE).Set(levelAbove.Id); }
                             else
-                            { this.SetTopFloorWallHeight(wall, level1); }
+                            { this.SetTopFloorWallHeight(wall, level); }
 
                             Parameter baseOffsetParameter = wall.get_Parameter(BuiltInParameter.WALL_BASE_OFFSET);
                             if (baseOffsetParameter != null && !baseOffsetParameter.IsReadOnly)
@@ -1111,7 +1111,7 @@ namespace Finch.Revit
                         else if (plan_guide.Value.Type.Type == "none")
                         {
                             // Create line boundaries within plan view, returns their ids
-                            ViewPlan viewPlan = document.GetElement(level1.FindAssociatedPlanViewId()) as ViewPlan;
+                            ViewPlan viewPlan = document.GetElement(level.FindAssociatedPlanViewId()) as ViewPlan;
                             Curve curve1 = RevitHelper.FinchToRevitCurve(point1_base_level, point2_base_level);
 
                             CurveArray curveArray = new CurveArray();
