@@ -1801,25 +1801,25 @@ namespace Finch.Revit
             double epsilon = 0.00001;
             return Math.Abs(height1 - height2) < epsilon;
         }
-        private Level CheckAboveLevel(Level level1, Level level2)
+        private Level CheckAboveLevel(Level level, Level levelAbove)
         {
-            // This is sometimes wrong in finch backend. We check if the level2's difference in
+            // This is sometimes wrong in finch backend. We check if the levelAbove's difference in
             // elevation corresponds with the value in the storey's custom height. If they are not equal
             // we assume they are wrong in Finch.
-            if (level2 != null)
+            if (levelAbove != null)
             {
-                string storyId = DataStorageHelper.ReadFinchLevelId(level1);
+                string storyId = DataStorageHelper.ReadFinchLevelId(level);
                 // This throws KeyNotFoundException when the level's stored story id is not in
                 // finchStories. The caller in CreateUnits catches it per unit, but CreateWalls
                 // does not.
                 double storyHeight = RevitHelper.MmToFeet(this.finchStories[storyId].FindStoryHeight());
-                double diffBetweenLevels = level2.Elevation - level1.Elevation;
+                double diffBetweenLevels = levelAbove.Elevation - level.Elevation;
                 if(!LevelHeightIsEqual(storyHeight, diffBetweenLevels))
                 {
-                    level2 = null;
+                    levelAbove = null;
                 }
             }
-            return level2;
+            return levelAbove;
         }
 
         /// <summary>
@@ -1839,12 +1839,12 @@ namespace Finch.Revit
             for (var i = 0; i < levels.Count; i++)
             {
                 var level = levels[i];
-                Level level2 = null;
+                Level levelAbove = null;
                 if (i + 1 < levels.Count) 
                 { 
-                    level2 = levels[i + 1]; 
+                    levelAbove = levels[i + 1]; 
                 }
-                level2 = CheckAboveLevel(level, level2);
+                levelAbove = CheckAboveLevel(level, levelAbove);
                 // Stories are indexed by the same i as levels. This relies on CreateLevels
                 // returning exactly one distinct level per story, in story order.
                 var storyId = this.stories[i].Id;
@@ -1883,8 +1883,8 @@ namespace Finch.Revit
 
                                 wall.WallType = outerwallType;
 
-                                if (level2 != null)
-                                {  wall.get_Parameter(BuiltInParameter.WALL_HEIGHT_TYPE).Set(level2.Id); }
+                                if (levelAbove != null)
+                                {  wall.get_Parameter(BuiltInParameter.WALL_HEIGHT_TYPE).Set(levelAbove.Id); }
                                 else
                                 { this.SetTopFloorWallHeight(wall, level); }
 
@@ -1923,11 +1923,11 @@ namespace Finch.Revit
                         }
                         WallType wallType = wallTypeCache[width];
                         Wall innerWall;
-                        if (level2 != null)
+                        if (levelAbove != null)
                         {
                             // The inner wall stops one slab thickness below the level above. For
                             // storeys 3000 mm apart with a 500 mm slab, the wall is 2500 mm tall.
-                            double height = level2.Elevation - level.Elevation - actualFloorThicknessFt;
+                            double height = levelAbove.Elevation - level.Elevation - actualFloorThicknessFt;
                             innerWall = Wall.Create(document, curve, wallType.Id, level.Id, height, 0, false, showElevation);
                         } else
                         {
