@@ -1848,7 +1848,7 @@ namespace Finch.Revit
                 // Stories are indexed by the same i as levels. This relies on CreateLevels
                 // returning exactly one distinct level per story, in story order.
                 var storyId = this.stories[i].Id;
-                bool showElevation = true;
+                bool structural = true;
                 if (createOuterWalls)
                 {
                     int meshId = 0;
@@ -1879,7 +1879,7 @@ namespace Finch.Revit
 
                                 unique_walls.Add(uniqueness);
                                 var curve = RevitHelper.FinchToRevitCurve(point1, point2);
-                                var wall = Wall.Create(document, curve, level.Id, showElevation);
+                                var wall = Wall.Create(document, curve, level.Id, structural);
 
                                 wall.WallType = outerwallType;
 
@@ -1897,7 +1897,7 @@ namespace Finch.Revit
 
                 // Get all inner walls for level
                 var innerWalls = wallSegments.Where(w => w.StoryId == stories[i].Id && w.Scope == "story");
-                showElevation = false;
+                structural = false;
                 var wallTypeCache = new Dictionary<double, WallType>();
                 var levelInnerWalls = new List<Wall>();
                 foreach (var wall in innerWalls)
@@ -1928,10 +1928,10 @@ namespace Finch.Revit
                             // The inner wall stops one slab thickness below the level above. For
                             // storeys 3000 mm apart with a 500 mm slab, the wall is 2500 mm tall.
                             double height = levelAbove.Elevation - level.Elevation - actualFloorThicknessFt;
-                            innerWall = Wall.Create(document, curve, wallType.Id, level.Id, height, 0, false, showElevation);
+                            innerWall = Wall.Create(document, curve, wallType.Id, level.Id, height, 0, false, structural);
                         } else
                         {
-                            innerWall = Wall.Create(document, curve, level.Id, showElevation);
+                            innerWall = Wall.Create(document, curve, level.Id, structural);
                             SetTopFloorWallHeight(innerWall, level);
                         }
                         // The type is assigned again because the top-floor Create overload takes
