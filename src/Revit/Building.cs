@@ -1224,12 +1224,12 @@ namespace Finch.Revit
                         RevitHelper.FinchToUV(unit.LabelPosition));
 
                     //retrieve floor ID for unit ID
-                    string FinchLevelId = GetLevelIdFromUnitId(unit.Id);
-                    if (FinchLevelId == "") {
-                        FinchLevelId = unit.StoryId;
+                    string finchLevelId = GetLevelIdFromUnitId(unit.Id);
+                    if (finchLevelId == "") {
+                        finchLevelId = unit.StoryId;
                     }
                     
-                    DataStorageHelper.WriteFinchLevelId(area, FinchLevelId);
+                    DataStorageHelper.WriteFinchLevelId(area, finchLevelId);
 
                     area.Name = programName;
                 }
