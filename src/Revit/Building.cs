@@ -1497,7 +1497,7 @@ namespace Finch.Revit
         {
             var viewFamilyType = RevitTypeHelper.FindFloorPlanViewType(document)
                 ?? throw new Exception("No Floor Plan Family found");
-            var floorSymbol = RevitTypeHelper.GetFinchTitleBlockSymbol(document, "Standard");
+            var titleBlockSymbol = RevitTypeHelper.GetFinchTitleBlockSymbol(document, "Standard");
             ViewPlan firstViewPlan = null;
             BoundingBoxXYZ propertyBoundingBox = null;
             foreach (var level in levels)
@@ -1506,7 +1506,7 @@ namespace Finch.Revit
                 // Check if a ViewPlan with the same name already exists
                 if (!ViewExists(levelName) && !ViewSheetExists(levelName))
                 {
-                    var sheet = ViewSheet.Create(document, floorSymbol.Id);
+                    var sheet = ViewSheet.Create(document, titleBlockSymbol.Id);
                     viewSheets.Add(sheet);
                     sheet.Name = levelName;
 
