@@ -1536,10 +1536,10 @@ namespace Finch.Revit
                         (sheet.Outline.Max.U - sheet.Outline.Min.U) / 2,
                         (sheet.Outline.Max.V - sheet.Outline.Min.V) / 2);
                     Viewport viewport = Viewport.Create(document, sheet.Id, viewPlan.Id, new XYZ(sheetLocation.U, sheetLocation.V, 0));
-                    ElementId viewportId = viewport.GetTypeId();
-                    if (viewportId != null && viewportId != ElementId.InvalidElementId)
+                    ElementId viewportTypeId = viewport.GetTypeId();
+                    if (viewportTypeId != null && viewportTypeId != ElementId.InvalidElementId)
                     {
-                        Element viewportType = document.GetElement(viewportId) as ElementType;
+                        Element viewportType = document.GetElement(viewportTypeId) as ElementType;
                         if (viewportType != null)
                         {
                             // The viewport label is hidden on the viewport type, which affects
