@@ -1565,7 +1565,7 @@ namespace Finch.Revit
             double propertyWidth = cropBox.Max.X - cropBox.Min.X;
             var cropBoxHeight = cropBox.Max.Y - cropBox.Min.Y;
             // The Z extent of the crop box serves as the far depth of both sections.
-            var cropBoxWidth = cropBox.Max.Z - cropBox.Min.Z;
+            var cropBoxDepth = cropBox.Max.Z - cropBox.Min.Z;
             double crossY = (cropBox.Max.X + cropBox.Min.X) / 2;
             double crossX = (cropBox.Max.Y + cropBox.Min.Y) / 2;
             // West
@@ -1573,7 +1573,7 @@ namespace Finch.Revit
 
             // This particular view section has the y and z axis swapped as it looks better
             // when looking west
-            var boundingBoxEastMaxPoint = new XYZ(BuildingHeight, cropBoxHeight, cropBoxWidth);
+            var boundingBoxEastMaxPoint = new XYZ(BuildingHeight, cropBoxHeight, cropBoxDepth);
             var boundingBoxEastMinPoint = new XYZ(0, 0, 0);
             boundingBoxWest.Max = boundingBoxEastMaxPoint;
             boundingBoxWest.Min = boundingBoxEastMinPoint;
@@ -1593,7 +1593,7 @@ namespace Finch.Revit
             }
 
             // North and South is along X axis
-            var boundingBoxSouthMaxPoint = new XYZ(propertyWidth, BuildingHeight, cropBoxWidth);
+            var boundingBoxSouthMaxPoint = new XYZ(propertyWidth, BuildingHeight, cropBoxDepth);
             var boundingBoxSouth = new BoundingBoxXYZ
             {
                 Max = boundingBoxSouthMaxPoint,
