@@ -1609,9 +1609,9 @@ namespace Finch.Revit
             string southSectionName = this.BuildingName + " looking South";
             if (!ViewSectionExists(southSectionName))
             {
-                var northSection = ViewSection.CreateSection(document, sectionViewFamily.Id, boundingBoxSouth);
-                northSection.Name = southSectionName;
-                viewSections.Add(northSection);
+                var sectionSouth = ViewSection.CreateSection(document, sectionViewFamily.Id, boundingBoxSouth);
+                sectionSouth.Name = southSectionName;
+                viewSections.Add(sectionSouth);
             }
             // Sheets are created first because each plan is placed on one. When sheets are not
             // wanted, they are deleted afterwards and the plans are kept.
