@@ -2131,10 +2131,10 @@ namespace Finch.Revit
         /// </summary>
         internal static string GetUniqueGroupTypeName(Document document, string baseName)
         {
-            return GetUniqueLevelName(baseName, new HashSet<string>(new FilteredElementCollector(document).OfClass(typeof(GroupType)).Select(gt => gt.Name)));
+            return GetUniqueName(baseName, new HashSet<string>(new FilteredElementCollector(document).OfClass(typeof(GroupType)).Select(gt => gt.Name)));
         }
 
-        internal static string GetUniqueLevelName(string baseName, HashSet<string> usedNames)
+        internal static string GetUniqueName(string baseName, HashSet<string> usedNames)
         {
             if (!usedNames.Contains(baseName))
             {
@@ -2214,7 +2214,7 @@ namespace Finch.Revit
                 if (newLevel == null)
                 {
                     newLevel = Level.Create(document, RevitHelper.MmToFeet(stories[i].Elevation));
-                    string uniqueLevelName = GetUniqueLevelName(levelName, usedLevelNames);
+                    string uniqueLevelName = GetUniqueName(levelName, usedLevelNames);
                     DataStorageHelper.WriteFinchLevelId(newLevel, stories[i].Id);
                     newLevel.Name = uniqueLevelName;
                     usedLevelNames.Add(uniqueLevelName);
