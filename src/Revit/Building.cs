@@ -1677,19 +1677,19 @@ namespace Finch.Revit
                 .OfClass(typeof(ViewFamilyType));
 
 
-            var viewPlanTypes = new List<ViewFamilyType>();
+            var sectionTypes = new List<ViewFamilyType>();
             foreach (var e in collector.ToElements())
             {
                 if (e is ViewFamilyType viewFamilyType && viewFamilyType.ViewFamily == ViewFamily.Section)
                 {
-                    viewPlanTypes.Add(viewFamilyType);
+                    sectionTypes.Add(viewFamilyType);
                 }
             }
 
-            if (viewPlanTypes.Count > 0)
+            if (sectionTypes.Count > 0)
             {
                 // The first section view type the collector returns is used.
-                return viewPlanTypes[0]; // Return the first found ViewPlanType
+                return sectionTypes[0]; // Return the first found ViewPlanType
             }
             else
             {
