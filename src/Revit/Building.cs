@@ -2056,19 +2056,19 @@ namespace Finch.Revit
                         // the sign is reversed. firstFloor is cleared after the first polyline,
                         // not after the first story.
                         offsetValue = outerWallDefaultWidthft / 2.0;
-                        CurveLoop cloop2 = simplePolyLoop;
+                        CurveLoop offsetLoop = simplePolyLoop;
                         // Switch the direction of the positive offset
                         if (firstFloor)
                         {
                             offsetValue = -offsetValue;
                             try
                             {
-                                cloop2 = CurveLoop.CreateViaOffset(simplePolyLoop, offsetValue, new XYZ(0, 0, 1));
+                                offsetLoop = CurveLoop.CreateViaOffset(simplePolyLoop, offsetValue, new XYZ(0, 0, 1));
                             }
                             catch (Exception)
                             {
                                 LogHelper.CaptureWarning("Building " + this.BuildingName + " firstfloor offset skip");
-                                cloop2 = simplePolyLoop; // Use original curve if offset fails
+                                offsetLoop = simplePolyLoop; // Use original curve if offset fails
                             }
                             firstFloor = false;
                         }
@@ -2076,15 +2076,15 @@ namespace Finch.Revit
                         {
                             try
                             {
-                                cloop2 = CurveLoop.CreateViaOffset(simplePolyLoop, offsetValue, new XYZ(0, 0, 1));
+                                offsetLoop = CurveLoop.CreateViaOffset(simplePolyLoop, offsetValue, new XYZ(0, 0, 1));
                             }
                             catch (Exception)
                             {
                                 LogHelper.CaptureWarning("Building " + this.BuildingName + " floor offset skip");
-                                cloop2 = simplePolyLoop; // Use original curve if offset fails
+                                offsetLoop = simplePolyLoop; // Use original curve if offset fails
                             }
                         }
-                        curveLoopList.Add(cloop2);
+                        curveLoopList.Add(offsetLoop);
                     }
                     try
                     {
