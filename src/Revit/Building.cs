@@ -1786,7 +1786,7 @@ namespace Finch.Revit
             }
 
             // Last fallback: 500 mm
-            return RevitHelper.MmToFeet(500);
+            return RevitHelper.MmToFeet(slabThickness);
         }
 
         /// <summary>
