@@ -229,8 +229,7 @@ namespace Finch.Revit
             Dictionary<string, Level> levelsByFinchId = new Dictionary<string, Level>();
             foreach (Level level in this.levels)
             {
-                string finchLevelId = "";
-                finchLevelId = DataStorageHelper.ReadFinchLevelId(level);
+                string finchLevelId = DataStorageHelper.ReadFinchLevelId(level);
                 // Levels with no stored id, or with an id already taken, are skipped. The first
                 // level carrying a given story id wins.
                 if (!levelsByFinchId.ContainsKey(finchLevelId) && finchLevelId != "")
